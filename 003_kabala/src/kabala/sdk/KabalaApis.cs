@@ -164,5 +164,21 @@ namespace kabala.sdk
             string murl = ResponseJSON.toDataString(resStr);
             return murl;
         }
+        /// <summary>
+        /// Asks the server, before login, for the endpoint to log in at and the RSA public key
+        /// that the password is encrypted with ("endpoint", "rsakey"); unsigned. Returns null when
+        /// the reply body is empty.
+        /// </summary>
+        public static Dictionary<string, object> queryServer(string endpoint)
+        {
+            Dictionary<string, object> payload = new Dictionary<string, object>();
+            payload.Add("op", "queryserver");
+            string resStr = KHttpSignture.DoPost(endpoint + "/kabala", payload, false);
+            if (resStr == null || resStr.Length == 0)
+            {
+                return null;
+            }
+            return ResponseJSON.toData<Dictionary<string, object>>(resStr);
+        }
     }
 }

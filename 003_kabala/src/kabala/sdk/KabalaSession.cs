@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Collections.Generic;
 using System;
 using System.Timers;
-using kabala.sdk.commons;
 using kabala.sdk.bean;
 
 namespace kabala.sdk
@@ -30,7 +29,7 @@ namespace kabala.sdk
                 {
                     for (int i = 0; i < spaces.Count; i++)
                     {
-                        KabalaSpaceNode test_root = KabalaSpace.getnode(spaces[i].spaceroot);
+                        Spacenode test_root = KabalaSpace.getnode(spaces[i].spaceroot);
                         if (test_root != null)
                         {
                             break;

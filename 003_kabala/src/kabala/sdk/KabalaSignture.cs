@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography;
 using com.zalsalio.kabala.commons;
-using kabala.sdk.commons;
 
 namespace kabala.sdk
 {

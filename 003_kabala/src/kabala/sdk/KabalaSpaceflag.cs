@@ -24,6 +24,21 @@ namespace kabala.sdk
         /// <summary>
         /// 在搜索中中 
         /// </summary>
-        SHOWONSEARCH = 8
+        SHOWONSEARCH = 8,
+
+        /// <summary>
+        /// 在云盘（虚拟盘）中显示的空间
+        /// </summary>
+        DESKTOP = 16,
+
+        /// <summary>
+        /// 在线空间，在云盘工作目录中生成文件夹图标
+        /// </summary>
+        Online = 32,
+
+        /// <summary>
+        /// 可作为本地缓存目录根的空间
+        /// </summary>
+        SPACE_ROOT_DIR = 64
     }
 }

@@ -289,7 +289,7 @@ namespace com.zalsalio.kabala.commons
             return execuQuery(dbname, sql, null);
         }
 
-        public static String[][] execuQuery(String dbname, String sql, Object[] objectDatas)
+        public static String[][] execuQuery(String dbname, String sql, params Object[] objectDatas)
         {
             SQLiteConnection conn = null;
             SQLiteCommand cmd = null;
@@ -370,7 +370,7 @@ namespace com.zalsalio.kabala.commons
         /// when the query has no rows, and the rows gathered so far (possibly an empty list) when
         /// it throws.
         /// </summary>
-        public static List<Dictionary<String, Object>> execuQueryJSON(String dbname, String sql, Object[] datas)
+        public static List<Dictionary<String, Object>> execuQueryJSON(String dbname, String sql, params Object[] datas)
         {
             SQLiteConnection conn = null;
             SQLiteCommand cmd = null;
@@ -452,7 +452,7 @@ namespace com.zalsalio.kabala.commons
             }
         }
 
-        public static void execute(String dbname, String sql, Object[] datas)
+        public static void execute(String dbname, String sql, params Object[] datas)
         {
             SQLiteConnection conn = null;
             try

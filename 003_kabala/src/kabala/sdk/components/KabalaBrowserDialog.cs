@@ -4,13 +4,13 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace galvora.sdk.components
+namespace kabala.sdk.components
 {
     /// <summary>
     /// Modal picker over a tree of items. After OK, SelectPath and SelectPaths return what the tree
     /// reported; after Cancel they keep their initial values.
     /// </summary>
-    public class GalvoraBrowserDialog : Form
+    public class KabalaBrowserDialog : Form
     {
         private System.ComponentModel.IContainer components = null;
         /// <summary>
@@ -22,7 +22,7 @@ namespace galvora.sdk.components
         /// Stays empty until OK is pressed.
         /// </summary>
         String selectpath = "";
-        public GalvoraBrowserDialog(bool includeFile, bool singleModel)
+        public KabalaBrowserDialog(bool includeFile, bool singleModel)
         {
             InitializeComponent();
             this.Text = KLanguage.getValue("k.select");
@@ -39,7 +39,7 @@ namespace galvora.sdk.components
             TopMost = true;
             this.BringToFront();
         }
-        public GalvoraBrowserDialog(bool includeFile, bool singleModel, string space)
+        public KabalaBrowserDialog(bool includeFile, bool singleModel, string space)
         {
             InitializeComponent();
             this.Text = KLanguage.getValue("k.select");
@@ -54,7 +54,7 @@ namespace galvora.sdk.components
             TopMost = true;
             this.BringToFront();
         }
-        private void GalvoraBrowserDialog_Load(object sender, EventArgs e)
+        private void KabalaBrowserDialog_Load(object sender, EventArgs e)
         {
             // The buttons are built in Load, not the constructor, so they are added after the
             // Fill-docked tree. The bottom strip takes its 35 pixels and the tree fills what is
@@ -134,14 +134,14 @@ namespace galvora.sdk.components
         {
             this.SuspendLayout();
             // 
-            // GalvoraBrowserDialog
+            // KabalaBrowserDialog
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(800, 450);
-            this.Name = "GalvoraBrowserDialog";
-            this.Text = "GalvoraBrowserDialog";
-            this.Load += new System.EventHandler(this.GalvoraBrowserDialog_Load);
+            this.Name = "KabalaBrowserDialog";
+            this.Text = "KabalaBrowserDialog";
+            this.Load += new System.EventHandler(this.KabalaBrowserDialog_Load);
             this.ResumeLayout(false);
 
         }

@@ -1,0 +1,108 @@
+using com.zalsalio.kabala.commons;
+using commons;
+using kabala.sdk;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace kabaladriver.Tests
+{
+    public class CommonsTests
+    {
+        static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void XmlSetThenGetOnANewFile()
+        {
+            string file = Path.Combine(NewDir(), "config", "user.xml");
+            Assert.Equal("", KXmlTools.getElement(file, "/kabala/driver/bootstart"));
+            KXmlTools.setElement(file, "/kabala/driver/bootstart", "true");
+            KXmlTools.setElement(file, "/kabala/language", "zh_cn");
+            KXmlTools.setElement(file, "/kabala/driver/bootstart", "false");
+            Assert.Equal("false", KXmlTools.getElement(file, "/kabala/driver/bootstart"));
+            Assert.Equal("zh_cn", KXmlTools.getElement(file, "/kabala/language"));
+        }
+
+        [Fact]
+        public void DatabaseParameterisedWriteIsReadBack()
+        {
+            Environment.SetEnvironmentVariable("sqlite.data.home", NewDir());
+            KDatabase.initDb(new string[] { "commonstest" });
+            KDatabase.execute("commonstest", "create table t (id text, name text, size integer)");
+            KDatabase.execute("commonstest", "insert into t values (@1, @2, @3)", "a1", "it's \"quoted\"", 42);
+
+            string[][] rows = KDatabase.execuQuery("commonstest", "select name, size from t where id = @1", "a1");
+            Assert.Single(rows);
+            Assert.Equal(new[] { "it's \"quoted\"", "42" }, rows[0]);
+
+            List<Dictionary<string, object>> json = KDatabase.execuQueryJSON("commonstest", "select * from t where size > @1", 40);
+            Assert.Equal("a1", json.Single()["id"]);
+            Assert.Null(KDatabase.execuQuery("commonstest", "select * from t where id = @1", "none"));
+        }
+
+        [Fact]
+        public void LeveldbSetGetDelete()
+        {
+            Environment.SetEnvironmentVariable("leveldb.data.home", NewDir());
+            KLeveldb.set("hashes", "/a/文件.txt", "d41d8cd9");
+            KLeveldb.set("hashes", "/b", "x");
+            Assert.Equal("d41d8cd9", KLeveldb.get("hashes", "/a/文件.txt"));
+            Assert.Equal(2, KLeveldb.alldatas("hashes").Count());
+            KLeveldb.del("hashes", "/a/文件.txt");
+            Assert.Null(KLeveldb.get("hashes", "/a/文件.txt"));
+            Assert.Equal("x", KLeveldb.gets("hashes", new List<string> { "/a/文件.txt", "/b" }).Single().Value);
+        }
+
+        [Fact]
+        public void SignatureMatchesTheServerVector()
+        {
+            var payload = new Dictionary<string, object>();
+            payload.Add("op", "kgetnodes");
+            payload.Add("paths", Uri.EscapeDataString("[\"@home/a b.txt\"]"));
+            payload.Add("simplifynode", "True");
+            payload.Add("hasmeta", "False");
+            string resource = KabalaSignture.getCanonicalizedResource("http://127.0.0.1:8080/kabala", payload);
+            Assert.Equal("/kabala?hasmeta=False&op=kgetnodes&paths=[\"@home/a b.txt\"]&simplifynode=True", resource);
+            Assert.Equal("UVcuY8n9FHRGhE4u3C/r/h9nnZw=", KabalaSignture.hashSignture("post", "Mon, 01 Jan 2024 00:00:00 GMT", resource, "s3cr3t"));
+        }
+
+        class CountJob : KJob
+        {
+            public static int done;
+            public static int running, maxRunning;
+            public void execute()
+            {
+                int now = Interlocked.Increment(ref running);
+                lock (typeof(CountJob)) { maxRunning = Math.Max(maxRunning, now); }
+                Thread.Sleep(50);
+                Interlocked.Decrement(ref running);
+                Interlocked.Increment(ref done);
+            }
+        }
+
+        [Fact]
+        public void ThreadPoolRunsEveryJobWithinItsLimit()
+        {
+            KThreadPool.create("commonstest", 2);
+            for (int i = 0; i < 6; i++)
+            {
+                KThreadPool.newJob("commonstest", new CountJob());
+            }
+            for (int i = 0; i < 100 && CountJob.done < 6; i++)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.Equal(6, CountJob.done);
+            Assert.True(CountJob.maxRunning <= 2);
+            Assert.Throws<Exception>(() => KThreadPool.newJob("nopool", new CountJob()));
+        }
+    }
+}
