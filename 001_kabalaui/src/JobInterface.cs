@@ -29,6 +29,7 @@ namespace kabala.ui
         PAUSE = 2, 
         OVER = 3, 
         CANCEL = 4, 
-        EXIT = 5 
+        EXIT = 5,
+        Error = 6
     };
 }

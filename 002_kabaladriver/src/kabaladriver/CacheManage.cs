@@ -1,5 +1,4 @@
 using com.zalsalio.kabala.commons;
-using kabala.ui.view;
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

@@ -38,31 +38,31 @@ namespace kabaladriver {
             // balloon.
             if (document.type.Equals(ConsumerType.RenameFile)) {
                 if (result.Equals(FileJobResult.Ok)) {
-                    Tray.ShowSuccessInfo(KLanguage.getValue("k.title.rename"), KFileTools.getName(document.destspace));
+                    com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.title.rename"), KFileTools.getName(document.destspace));
                 } else {
-                    Tray.ShowErrorInfo(KLanguage.getValue("k.title.rename") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.destspace));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.title.rename") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.destspace));
                 }
                 return;
             }
             if (document.type.Equals(ConsumerType.RenameDir)) {
                 if (result.Equals(FileJobResult.Ok)) {
-                    Tray.ShowSuccessInfo(KLanguage.getValue("k.title.dirrename"), KFileTools.getName(document.destspace));
+                    com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.title.dirrename"), KFileTools.getName(document.destspace));
                 } else {
-                    Tray.ShowErrorInfo(KLanguage.getValue("k.title.dirrename") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.destspace));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.title.dirrename") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.destspace));
                 }
                 return;
             }
             if (document.type.Equals(ConsumerType.CreateDir)) {
                 if (result.Equals(FileJobResult.Ok)) {
-                    Tray.ShowSuccessInfo(KLanguage.getValue("k.type.createdir"), KFileTools.getName(document.local));
+                    com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.type.createdir"), KFileTools.getName(document.local));
                 } else {
-                    Tray.ShowErrorInfo(KLanguage.getValue("k.type.createdir") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.local));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.type.createdir") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.local));
                 }
                 return;
             }
             if (document.type.Equals(ConsumerType.DownloadFile) || document.type.Equals(ConsumerType.OnlyDownloadFile)) {
                 if (result.Equals(FileJobResult.Ok)) {
-                    Tray.ShowSuccessInfo(KLanguage.getValue("k.downloadready"), KFileTools.getName(document.local));
+                    com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.downloadready"), KFileTools.getName(document.local));
                 } else {
                     string err = KFileTools.getName(document.local);
                     // Only failures that carry the exception as their data get its message
@@ -70,19 +70,19 @@ namespace kabaladriver {
                     if (data != null && data is Exception) {
                         err = err + "\r\n" + ((Exception)data).Message;
                     }
-                    Tray.ShowErrorInfo(KLanguage.getValue("e.downloaderr"), err);
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("e.downloaderr"), err);
                 }
                 return;
             }
             if (document.type.Equals(ConsumerType.UploadFile) || document.type.Equals(ConsumerType.OnlyUploadFile)) {
                 if (result.Equals(FileJobResult.Ok)) {
-                    Tray.ShowSuccessInfo(KLanguage.getValue("k.uploadok"), KFileTools.getName(document.local));
+                    com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.uploadok"), KFileTools.getName(document.local));
                 } else {
                     string err= KFileTools.getName(document.local);
                     if (data != null && data is Exception) {
                         err = err + "\r\n"+((Exception)data).Message;
                     }
-                    Tray.ShowErrorInfo(KLanguage.getValue("k.uploadfailed"), err);
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.uploadfailed"), err);
                 }
                 return;
             }

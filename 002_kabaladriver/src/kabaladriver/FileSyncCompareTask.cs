@@ -3,21 +3,13 @@ using System.Timers;
 using System.Threading;
 using System.Collections.Generic;
 
-using kabaladriver.log;
-using kabaladriver.driver;
-using kabaladriver.event_;
-using kabaladriver.change;
 using kabaladriver.filesync;
 
-using com.zalsalio.kabala.commons.push;
 using com.zalsalio.kabala.commons;
-using com.zalsalio.kabala.commons.filesync;
 using commons;
 
 using kabala.sdk;
 using kabala.sdk.bean;
-using kabala.sdk.nios;
-using kabala.sdk.auth;
 
 namespace kabaladriver
 {

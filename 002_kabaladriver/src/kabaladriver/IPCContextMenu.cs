@@ -104,7 +104,7 @@ namespace kabaladriver
                         KLogs.info("右键命令-同步目录上传", KStringTools.list2string(paths.ToList<string>(), ","));
                         if (paths != null && paths.Length != 0)
                         {
-                            Tray.ShowSuccessInfoIgnoreTime("", KLanguage.getValue("k.1027"));
+                            com.zalsalio.kabala.commons.Tray.ShowSuccessInfoIgnoreTime("", KLanguage.getValue("k.1027"));
                             for (int i = 0; i < paths.Length; i++)
                             {
                                 string localpath = KStringTools.ParsePath(paths[i]);
@@ -134,7 +134,7 @@ namespace kabaladriver
                     {
                         //同步下载
                         KLogs.info("右键命令-同步目录下载", KStringTools.list2string(paths.ToList<string>(), ","));
-                        Tray.ShowSuccessInfoIgnoreTime("", KLanguage.getValue("k.1027"));
+                        com.zalsalio.kabala.commons.Tray.ShowSuccessInfoIgnoreTime("", KLanguage.getValue("k.1027"));
                         if (paths != null && paths.Length != 0)
                         {
                             for (int i = 0; i < paths.Length; i++)
@@ -252,7 +252,7 @@ namespace kabaladriver
                 {
                     Util.deleteFile(paths[i]);
                 }
-                Tray.ShowSuccessInfo(KLanguage.getValue("k.serverfiledelete"), KFileTools.getName(paths[0]));
+                com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.serverfiledelete"), KFileTools.getName(paths[0]));
             }
             
         }
@@ -273,7 +273,7 @@ namespace kabaladriver
                     catch(Exception)
                     { }
                     Util.deleteFile(local);
-                    Tray.ShowSuccessInfo(KLanguage.getValue("k.serverfiledelete"), KFileTools.getName(local));
+                    com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.serverfiledelete"), KFileTools.getName(local));
                 }
             }catch(Exception e)
             {

@@ -5,11 +5,8 @@ using System.Runtime.Remoting;
 using com.zalsalio.kabala.commons;
 using kabala.sdk;
 using kabala.sdk.components;
-using kabaladriver.updateclient;
 using kabaladriver.filesync;
-using KabalaTransfer;
 using kabaladriver.dokan;
-using kabaladriver.browser;
 using commons;
 
 namespace kabaladriver
@@ -84,7 +81,7 @@ namespace kabaladriver
                     KDialogTools.message(KLanguage.getValue("e.1036"));
                     return "";
                 }
-                Node n = KabalaSpace.getnode(KJsonTools.getValue(filenode, "spacepath"));
+                kabala.sdk.bean.Spacenode n = KabalaSpace.getnode(KJsonTools.getValue(filenode, "spacepath"));
                 if (n == null)
                 {
                     //是否为文件/目录

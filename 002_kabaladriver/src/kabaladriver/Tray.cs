@@ -18,7 +18,7 @@ namespace kabaladriver
         /// The icon and menu are static, so the static exit handler and showTrayMenu can reach them
         /// without a Tray instance; calling init twice would add the menu items twice.
         /// </summary>
-        private static NotifyIcon tray = new NotifyIcon();
+        private static NotifyIcon tray = com.zalsalio.kabala.commons.Tray.getNotifyIcon();
         private static ContextMenuStrip trayMenu = new ContextMenuStrip();
         public static Point lastPoint = new Point();
 

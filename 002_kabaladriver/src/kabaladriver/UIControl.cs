@@ -9,7 +9,6 @@ using kabala.sdk;
 using kabala.sdk.components;
 using kabaladriver.dokan;
 using kabaladriver.filesync;
-using KabalaDriver.Resource;
 
 namespace kabaladriver {
     /// <summary>

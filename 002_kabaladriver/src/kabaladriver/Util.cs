@@ -9,7 +9,6 @@ using kabaladriver.filesync;
 using commons;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using kabaladriver.dokan.ctls;
 using System.Reflection;
 
 namespace kabaladriver {

@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using commons;
-using com.bratenix.util;
 using com.zalsalio.kabala.commons;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.ui;
-using kabaladrivercore.filesync.cbbean;
 using kabaladriver.filesync;
-using kabaladriver.java;
-using kabaladrivercore.driver.core;
 
 namespace kabaladriver.dokan
 {
@@ -66,7 +62,7 @@ namespace kabaladriver.dokan
                 // and the user sees a "not on server" message.
                 if (queue == null || queue.Count <= 0)
                 {
-                    Tray.ShowErrorInfoIgnoreTime(string.Format(KLanguage.getValue("e.serverfilenotexit")), "");
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(string.Format(KLanguage.getValue("e.serverfilenotexit")), "");
                     return;
                 }
                 // A folder in the selection changes only the prompt text. Both prompts have the
@@ -128,7 +124,7 @@ namespace kabaladriver.dokan
                 // maxCacheCount + 1 entries, any overflow ends up in this branch.
                 if (downloaddatas.Count > maxCacheCount)
                 {
-                    Tray.ShowErrorInfoIgnoreTime(string.Format(KLanguage.getValue("k.1036"), maxCacheCount), "");
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(string.Format(KLanguage.getValue("k.1036"), maxCacheCount), "");
                     downloaddatas.Clear();
                     downloaddatas = null;
                     queue.Clear();
@@ -213,7 +209,7 @@ namespace kabaladriver.dokan
                         KLogs.error(ex);
                     }
                 }
-                Tray.ShowSuccessInfoIgnoreTime(KLanguage.getValue("k.lock.filelockready"), "");
+                com.zalsalio.kabala.commons.Tray.ShowSuccessInfoIgnoreTime(KLanguage.getValue("k.lock.filelockready"), "");
                 kabala.ui.Util.refershWindow();
             }
         }
@@ -239,7 +235,7 @@ namespace kabaladriver.dokan
                         KLogs.error(ex);
                     }
                 }
-                Tray.ShowSuccessInfoIgnoreTime(KLanguage.getValue("k.lock.fileunlockready"), "");
+                com.zalsalio.kabala.commons.Tray.ShowSuccessInfoIgnoreTime(KLanguage.getValue("k.lock.fileunlockready"), "");
                 kabala.ui.Util.refershWindow();
             }
         }
@@ -309,7 +305,7 @@ namespace kabaladriver.dokan
                         } 
                     }
                 }
-                Tray.ShowSuccessInfoIgnoreTime(KLanguage.getValue("k.cache.clearready"), "");
+                com.zalsalio.kabala.commons.Tray.ShowSuccessInfoIgnoreTime(KLanguage.getValue("k.cache.clearready"), "");
                 kabala.ui.Util.refershWindow();
             }
         }

@@ -5,17 +5,12 @@ using System.Text;
 using System.Threading;
 using kabaladriver.driversystem.hook;
 using kabaladriver.filesync;
-using kabaladriver.java;
 using commons;
 using com.zalsalio.kabala.commons;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.ui;
-using kabaladrivercore.driver.core;
-using kabaladrivercore.filesync.cbbean;
-using kabaladrivercore.io.drivercore;
 using DokanNet;
-using kabaladrivercore.dokan;
 
 namespace kabaladriver.dokan
 {
@@ -112,9 +107,14 @@ namespace kabaladriver.dokan
                 try
                 { 
                     dokanfs = new DokanFileSystem(new RemoteFileSystem());
-                    // The mount disables oplocks and is limited to the current session. It passes
-                    // 50 worker threads and a 300-second timeout.
-                    Dokan.Mount(dokanfs, DokanPath.GetDokanDriver(), (DokanOptions.DisableOplocks | DokanOptions.CurrentSession), 50, 150, TimeSpan.FromSeconds(300), new DokanNet.Logging.NullLogger());
+                    // The mount is limited to the current session, with worker threads and a
+                    // 300-second timeout; it blocks until the drive is unmounted.
+                    var logger = new DokanNet.Logging.NullLogger();
+                    using (var dokan = new Dokan(logger))
+                    using (var instance = new DokanInstanceBuilder(dokan).ConfigureLogger(() => logger).ConfigureOptions(o => { o.MountPoint = DokanPath.GetDokanDriver(); o.Options = DokanOptions.CurrentSession; o.SingleThread = false; o.TimeOut = TimeSpan.FromSeconds(300); }).Build(dokanfs))
+                    {
+                        instance.WaitForFileSystemClosed(uint.MaxValue);
+                    }
                 }
                 catch (Exception ex)
                 {

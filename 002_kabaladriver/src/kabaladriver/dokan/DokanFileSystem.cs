@@ -109,7 +109,7 @@ namespace kabaladriver.dokan
 
             // The flag is set by DeleteFile or DeleteDirectory; the actual removal happens here,
             // on close of the handle.
-            if (info.DeleteOnClose)
+            if (info.DeletePending)
             {
                 if (info.IsDirectory)
                 {
@@ -331,7 +331,7 @@ namespace kabaladriver.dokan
                 return DokanResult.AccessDenied;
             }
 
-            info.DeleteOnClose = true;
+            info.DeletePending = true;
             return DokanResult.Success;
 
         }
@@ -342,7 +342,7 @@ namespace kabaladriver.dokan
         public NtStatus DeleteFile(string filename, IDokanFileInfo info)
         {
             DokanPrint(info, "DeleteFile", filename);
-            info.DeleteOnClose = true;
+            info.DeletePending = true;
             return DokanResult.Success;
         }
 
@@ -615,7 +615,7 @@ namespace kabaladriver.dokan
             return DokanResult.Success;
         }
 
-        public NtStatus Mounted(IDokanFileInfo info)
+        public NtStatus Mounted(string mountPoint, IDokanFileInfo info)
         {
             DokanPrint(info, "Mounted", "");
             return DokanResult.Success;

@@ -1,13 +1,14 @@
 using DokanNet;
 using kabaladriver;
 using kabaladriver.dokan;
-using kabaladriver.dokan.commons;
+using commons;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using com.zalsalio.kabala.commons;
+using FileAccess = System.IO.FileAccess;
 
 namespace kabaladriver.dokan
 {

@@ -3,7 +3,6 @@ using DokanNet;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.ui;
-using kabaladriver.ui;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,5 @@
 using com.zalsalio.kabala.commons;
 using commons;
-using dokan;
 using kabala.sdk;
 using kabala.sdk.bean;
 using kabala.sdk.upload;

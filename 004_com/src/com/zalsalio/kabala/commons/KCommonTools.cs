@@ -25,7 +25,7 @@ namespace com.zalsalio.kabala.commons
 
         public static string getExeParentPath()
         {
-            return (new FileInfo(Process.GetCurrentProcess().MainModule.FileName)).DirectoryName;
+            return (new FileInfo(typeof(KCommonTools).Assembly.Location)).DirectoryName;
         }
 
         /// <summary>

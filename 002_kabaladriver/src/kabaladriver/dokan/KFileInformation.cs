@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Management;
 
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     /// <summary>
     /// File metadata in the client's own shape. The three time values can be null when they are

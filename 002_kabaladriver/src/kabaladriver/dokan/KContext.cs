@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     /// <summary>
     /// Carries the id of the calling process together with optional named values that are created

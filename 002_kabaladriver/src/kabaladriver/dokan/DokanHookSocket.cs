@@ -1,6 +1,6 @@
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 using commons;
-using selrefen.driversystem.hook;
+using kabaladriver.driversystem.hook;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,7 +10,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     internal class DokanHookSocket
     {
@@ -349,7 +349,7 @@ namespace selrefen.dokan
                 if (hookPath.locals.Count > 0)
                 {
                     //待删除的文件 存在不在驱动器的文件 弹框告警
-                    Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("k.1029"));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("k.1029"));
                     return;
                 }
 
@@ -359,11 +359,11 @@ namespace selrefen.dokan
                 //删除指令不能删除驱动器根目录
                 if (HasSpaceRoot(spacepaths))
                 {
-                    Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("e.forbiddenop"));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("e.forbiddenop"));
                     return;
                 }
 
-                GalvoraSystemUI.DoDeletes(spacepaths.ToArray());
+                KabalaSystemUI.DoDeletes(spacepaths.ToArray());
             }
             catch (Exception ex)
             {
@@ -400,14 +400,14 @@ namespace selrefen.dokan
 
                 if (KFileTools.isDir(desthookpath) == false)
                 {
-                    Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("e.dirnotexit"));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("e.dirnotexit"));
                     return;
                 }
 
                 if (hookPath.drivers.Count > 0 && hookPath.locals.Count > 0)
                 {
                     //复制文件或者文件夹  源文件不能即有驱动器内文件 也有非驱动器文件
-                    Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("k.1029"));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("k.1029"));
                     return;
                 }
 
@@ -417,7 +417,7 @@ namespace selrefen.dokan
                 //不能操作驱动器根目录
                 if (HasSpaceRoot(spacepaths))
                 {
-                    Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("e.forbiddenop"));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfoIgnoreTime(null, KLanguage.getValue("e.forbiddenop"));
                     return;
                 }
 
@@ -431,17 +431,17 @@ namespace selrefen.dokan
 
                         if (move)
                         {
-                            GalvoraSystemUI.DoMoves(spacepaths, DokanPath.ParseSpaceFromVirtual(desthookpath));
+                            KabalaSystemUI.DoMoves(spacepaths, DokanPath.ParseSpaceFromVirtual(desthookpath));
                         }
                         else
                         {
-                            GalvoraSystemUI.DoCopys(spacepaths, DokanPath.ParseSpaceFromVirtual(desthookpath));
+                            KabalaSystemUI.DoCopys(spacepaths, DokanPath.ParseSpaceFromVirtual(desthookpath));
                         }
                     }
                     else if (hookPath.locals.Count > 0)
                     {
                         DokanCtrl.GetLogger().kinfo("LanuchCopyOrMoveOnHookExplorer [" + move + "] 本地复制到云端模式");
-                        GalvoraSystemUI.DoUploads(hookPath.locals.ToArray(), DokanPath.ParseSpaceFromVirtual(desthookpath));
+                        KabalaSystemUI.DoUploads(hookPath.locals.ToArray(), DokanPath.ParseSpaceFromVirtual(desthookpath));
                     }
 
                     return;
@@ -449,7 +449,7 @@ namespace selrefen.dokan
 
                 DokanCtrl.GetLogger().kinfo("LanuchCopyOrMoveOnHookExplorer [" + move + "] 云端复制到本地模式");
                 //驱动器内的文件复制到本地
-                GalvoraSystemUI.DoDownloads(spacepaths, desthookpath);
+                KabalaSystemUI.DoDownloads(spacepaths, desthookpath);
             }
             catch (Exception ex)
             {
@@ -490,7 +490,7 @@ namespace selrefen.dokan
                 DokanCtrl.GetLogger().kinfo("OpenFileOnCreateProcess spacepath=" + spacepath);
                 bool writeable = false;
                 bool lockable = false;
-                if (GalvoraSystemUI.DoReadyFile(spacepath, out writeable, out lockable))
+                if (KabalaSystemUI.DoReadyFile(spacepath, out writeable, out lockable))
                 {
                     DokanCtrl.GetLogger().kinfo("OpenFileOnCreateProcess writeable=" + writeable + "；lockable=" + lockable);
 
@@ -498,7 +498,7 @@ namespace selrefen.dokan
 
                     if (!writeable)
                     {
-                        Tray.ShowWarnInfo(null, String.Format(KLanguage.getValue("k.1033"), KFileTools.getName(spacepath)));
+                        com.zalsalio.kabala.commons.Tray.ShowWarnInfo(null, String.Format(KLanguage.getValue("k.1033"), KFileTools.getName(spacepath)));
                     }
                     ProcessUtil.STARTUPINFO lpStartupInfo = new ProcessUtil.STARTUPINFO();
                     ProcessUtil.PROCESS_INFORMATION lpProcessInformation = new ProcessUtil.PROCESS_INFORMATION();
@@ -586,7 +586,7 @@ namespace selrefen.dokan
                 String spacepath = DokanPath.ParseSpaceFromVirtual(hookpath);
                 bool writeable = false;
                 bool lockable = false;
-                if (GalvoraSystemUI.DoReadyFile(spacepath, out writeable, out lockable))
+                if (KabalaSystemUI.DoReadyFile(spacepath, out writeable, out lockable))
                 {
                     DokanCtrl.GetLogger().kinfo("OpenFileOnDDE writeable=" + writeable + "；lockable=" + lockable);
 
@@ -598,7 +598,7 @@ namespace selrefen.dokan
                     else
                     {
                         KFileTools.setFileOnlyRead(hookpath, true);
-                        Tray.ShowWarnInfo(null, String.Format(KLanguage.getValue("k.1033"), KFileTools.getName(spacepath)));
+                        com.zalsalio.kabala.commons.Tray.ShowWarnInfo(null, String.Format(KLanguage.getValue("k.1033"), KFileTools.getName(spacepath)));
                     }
 
                     KCommonTools.openfile(hookpath);

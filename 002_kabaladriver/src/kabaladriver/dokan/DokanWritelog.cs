@@ -1,7 +1,6 @@
-using galvora.sdk;
-using galvora.sdk.bean;
-using selrefen.driversystem.hook;
-using selrefen.utils;
+using kabala.sdk;
+using kabala.sdk.bean;
+using kabaladriver.driversystem.hook;
 using log4net;
 
 using System;
@@ -12,12 +11,12 @@ using System.Management;
 using System.Text;
 using System.Threading;
 using System.Timers;
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 using System.Diagnostics;
-using static selrefen.driversystem.hook.WMIUtil;
+using static kabaladriver.driversystem.hook.WMIUtil;
 using System.Text.RegularExpressions;
 
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     /// <summary>
     /// Records the file writes of each watched process, one directory per process under the
@@ -417,7 +416,7 @@ namespace selrefen.dokan
                         {
                             GetLogger().kinfo("[写操作回放][" + processid + "] 尝试上传 " + dokanpath);
                             string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
-                            DokanIO.AsyncUploadFromCache(local, spacepath, true);
+                            DokanIO.AsyncUploadFromCache(local, spacepath, true, null);
                             redouploaded.Add(dokanpath, "");
                         }
                         else if (KFileTools.isDir(local))
@@ -428,7 +427,7 @@ namespace selrefen.dokan
                             {
                                 try
                                 {
-                                    GalvoraSpace.mkdir(DokanPath.ParseSpaceFromDokan(dokanpath));
+                                    KabalaSpace.mkdir(DokanPath.ParseSpaceFromDokan(dokanpath), null);
                                     GetLogger().kinfo("[写操作回放][" + processid + "] 延迟创建文件夹 " + dokanpath);
                                 }
                                 catch (Exception e)
@@ -485,8 +484,8 @@ namespace selrefen.dokan
         public static void AppendWriteLog(int processid, WriteType wtype, string dokanpath, string dokannewpath)
         {
 
-            // Files ending in .kdownload or .galvora are never recorded.
-            if (dokanpath.EndsWith(".kdownload") || dokanpath.EndsWith(".galvora"))
+            // Files ending in .kdownload or .kabala are never recorded.
+            if (dokanpath.EndsWith(".kdownload") || dokanpath.EndsWith(".kabala"))
             {
                 return;
             }
@@ -712,7 +711,7 @@ namespace selrefen.dokan
             Thread t = new Thread(()=> { RedoByOnStartup(); });
             t.Start();
 
-            WMIUtil.WatcherStopedProcess("", RedoOnProcessDestory);
+            WMIUtil.WatcherStopedProcess("", RedoOnProcessDestory, 0);
 
 
             System.Timers.Timer timer = new System.Timers.Timer();

@@ -1,14 +1,15 @@
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 using commons;
 using DokanNet;
-using galvora.sdk.bean;
+using kabala.sdk.bean;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
+using FileAccess = System.IO.FileAccess;
 
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     internal class RemoteFileSystem : KFileSystemInterface
     {
@@ -36,7 +37,7 @@ namespace selrefen.dokan
             NtStatus ret;
             try
             {
-                DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.CreateDirectory, dokanpath);
+                DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.CreateDirectory, dokanpath, null);
             }
             catch (Exception ex)
             {
@@ -56,7 +57,7 @@ namespace selrefen.dokan
                 return NtStatus.AccessDenied;
             }
 
-            DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.DeleteDirectory, dokanpath);
+            DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.DeleteDirectory, dokanpath, null);
 
             NtStatus ret = DokanCtrl.DokanDeleteDirectory(context.processId, dokanpath);
 
@@ -105,7 +106,7 @@ namespace selrefen.dokan
                 return NtStatus.AccessDenied;
             }
 
-            DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.DeleteFile, dokanpath);
+            DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.DeleteFile, dokanpath, null);
 
             NtStatus ret = DokanCtrl.DokanDeleteFile(context.processId, dokanpath);
 

@@ -1,4 +1,4 @@
-namespace selrefen
+namespace kabaladriver
 {
     public enum ConsumerType
     {

@@ -2,13 +2,13 @@
 
 using System;
 using System.Collections.Generic;
-using com.zalsalio.galvora.commons;
+using com.zalsalio.kabala.commons;
 using CefSharp.WinForms;
-using galvora.sdk;
-using galvora.sdk.bean;
+using kabala.sdk;
+using kabala.sdk.bean;
 
 #endregion
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     /// <summary>
     /// The methods are called from the embedded cache page. The results are sent back by calling
@@ -40,7 +40,7 @@ namespace selrefen.dokan
 
         public String formatSpacePath(String spacepath)
         {
-            String showpath = GalvoraSession.parseShowPathOfSpath(spacepath);
+            String showpath = KabalaSession.parseShowPathOfSpath(spacepath);
             // Falls back to the raw space path when no display path can be resolved.
             if (showpath == null || showpath.Length == 0)
             {
@@ -87,7 +87,7 @@ namespace selrefen.dokan
 
             List<Spacenode> allnodes = new List<Spacenode>();
             //1、遍历空间文件夹
-            List<SessionSpace> spaces = GalvoraSession.listspaces();
+            List<SessionSpace> spaces = KabalaSession.listspaces();
             // The remote node lookup is grouped by space, one call each, so a file is matched only
             // if its first path part equals a space name, compared without case. For example,
             // "Docs/a.txt" belongs to space "docs".
@@ -113,7 +113,7 @@ namespace selrefen.dokan
                         spacepaths.Add(spacepath);
                     }
                 }
-                List<Spacenode> snodes = GalvoraSpace.getnodes(spacepaths,false);
+                List<Spacenode> snodes = KabalaSpace.getnodes(spacepaths,false);
                 if (snodes != null && snodes.Count > 0)
                 {
                     allnodes.AddRange(snodes);
@@ -169,7 +169,7 @@ namespace selrefen.dokan
             // The list is serialized on its own and then wrapped again, so the page receives
             // "list" as a JSON string that it must parse a second time.
             res.Add("list", KJsonTools.ObjectToJson(list));
-            form.invokeJS("CSharpCallback_ListCacheFiles(" + KJsonTools.Map2Json(res) + ")");
+            form.invokeJS("CSharpCallback_ListCacheFiles(" + KJsonTools.Map2Json(res) + ")", false);
         }
         public void doClear(String localpath)
         {

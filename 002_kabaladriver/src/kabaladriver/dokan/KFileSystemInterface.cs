@@ -3,8 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
+using FileAccess = System.IO.FileAccess;
 
-namespace selrefen.dokan
+namespace kabaladriver.dokan
 {
     public interface KFileSystemInterface
     {

@@ -1,0 +1,67 @@
+// PLACEHOLDER: declarations only, so that the tree compiles; replaced by the real classes.
+using kabala.sdk.bean;
+using kabala.sdk.upload;
+using kabala.ui;
+using System;
+using System.Text;
+using System.Windows.Forms;
+
+namespace kabala.sdk.components
+{
+    public class ProcessMsgForm : Form
+    {
+        public ProcessMsgForm(string a, string b, string c, string d, string e, string f) { throw new NotImplementedException(); }
+        public bool isRemenberMe() { throw new NotImplementedException(); }
+    }
+}
+
+namespace kabaladriver.transfer
+{
+    public class ProcessShellForm : Form
+    {
+        public ProcessShellForm(JobInterface job) { throw new NotImplementedException(); }
+        public ProcessShellForm(JobInterface job, bool errorMode) { throw new NotImplementedException(); }
+    }
+    public class ProcessConflictForm : Form
+    {
+        public ProcessConflictForm(JobInterface job) { throw new NotImplementedException(); }
+        public void ShowErrorInParentWindow(bool b) { throw new NotImplementedException(); }
+    }
+    public class DeleteMsgForm : Form
+    {
+        public DeleteMsgForm(string title, string content) { throw new NotImplementedException(); }
+    }
+    public class ProcessLockWindow : Form
+    {
+        public ProcessLockWindow(Spacenode node, bool isFile) { throw new NotImplementedException(); }
+    }
+    public class OpenConflictDialog : Form
+    {
+        public delegate void MyDownload(string filepath, string spacepath, KabalaUploader.ProgressEventReportDelegate report);
+        public delegate Spacenode MyUpload(string filepath, string spacepath, KabalaUploader.ProgressEventReportDelegate report);
+        public OpenConflictDialog(string localpath, Spacenode node, string showversion, MyDownload download, MyUpload upload) { throw new NotImplementedException(); }
+    }
+    public class KFrom
+    {
+        public static DialogResult ShowDialongOnMain(Form owner, Form dialog) { throw new NotImplementedException(); }
+    }
+}
+
+namespace kabaladriver.dokan
+{
+    public class ErrorDataControl
+    {
+        public ErrorDataControl(CommonForm form, JobInterface job) { throw new NotImplementedException(); }
+    }
+}
+
+namespace kabaladriver.driversystem.hook
+{
+    public class ProcessUtil
+    {
+        public struct STARTUPINFO { }
+        public struct PROCESS_INFORMATION { public IntPtr hProcess; public int dwProcessId; }
+        public static bool CreateProcess(StringBuilder app, StringBuilder cmd, object pa, object ta, bool inherit, int flags, object env, StringBuilder dir, ref STARTUPINFO si, ref PROCESS_INFORMATION pi) { throw new NotImplementedException(); }
+        public static void SetForegroundWindow(IntPtr hwnd) { throw new NotImplementedException(); }
+    }
+}
