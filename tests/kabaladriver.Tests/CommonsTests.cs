@@ -12,17 +12,10 @@ namespace kabaladriver.Tests
 {
     public class CommonsTests
     {
-        static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void XmlSetThenGetOnANewFile()
         {
-            string file = Path.Combine(NewDir(), "config", "user.xml");
+            string file = Path.Combine(TestServer.NewDir(), "config", "user.xml");
             Assert.Equal("", KXmlTools.getElement(file, "/kabala/driver/bootstart"));
             KXmlTools.setElement(file, "/kabala/driver/bootstart", "true");
             KXmlTools.setElement(file, "/kabala/language", "zh_cn");
@@ -34,7 +27,7 @@ namespace kabaladriver.Tests
         [Fact]
         public void DatabaseParameterisedWriteIsReadBack()
         {
-            Environment.SetEnvironmentVariable("sqlite.data.home", NewDir());
+            Environment.SetEnvironmentVariable("sqlite.data.home", TestServer.NewDir());
             KDatabase.initDb(new string[] { "commonstest" });
             KDatabase.execute("commonstest", "create table t (id text, name text, size integer)");
             KDatabase.execute("commonstest", "insert into t values (@1, @2, @3)", "a1", "it's \"quoted\"", 42);
@@ -51,7 +44,7 @@ namespace kabaladriver.Tests
         [Fact]
         public void LeveldbSetGetDelete()
         {
-            Environment.SetEnvironmentVariable("leveldb.data.home", NewDir());
+            Environment.SetEnvironmentVariable("leveldb.data.home", TestServer.NewDir());
             KLeveldb.set("hashes", "/a/文件.txt", "d41d8cd9");
             KLeveldb.set("hashes", "/b", "x");
             Assert.Equal("d41d8cd9", KLeveldb.get("hashes", "/a/文件.txt"));

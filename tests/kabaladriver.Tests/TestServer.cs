@@ -1,0 +1,70 @@
+using commons;
+using kabala.sdk;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+namespace kabaladriver.Tests
+{
+    /// <summary>
+    /// One stand-in server for the test run, on a free port, with the users alice and bob.
+    /// </summary>
+    static class TestServer
+    {
+        public const string Password = "secret";
+        private static KabalaServer.Server server;
+
+        public static string Address
+        {
+            get { return "127.0.0.1:" + Start().Port; }
+        }
+
+        public static string Endpoint
+        {
+            get { return "http://" + Address; }
+        }
+
+        public static KabalaServer.Server Start()
+        {
+            if (server == null)
+            {
+                KLanguage.initLanguage("zh_cn");
+                string data = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(data);
+                File.WriteAllText(Path.Combine(data, "users.txt"), "alice " + Password + " Alice\nbob " + Password + " Bob\n");
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                server = new KabalaServer.Server(port, data);
+                server.Start();
+            }
+            return server;
+        }
+
+        /// <summary>
+        /// Logs in through the SDK and makes it the client's session.
+        /// </summary>
+        public static void Login(string user)
+        {
+            Session session = KabalaLogin.loginbypasswd(Endpoint, user, Password, null);
+            KabalaSession.session(Endpoint, session);
+        }
+
+        /// <summary>
+        /// The user's own space root, e.g. "@ualice".
+        /// </summary>
+        public static string Home(string user)
+        {
+            return "@u" + user;
+        }
+
+        public static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
