@@ -56,14 +56,19 @@ namespace kabaladriver
             try
             {
                 //退出
-                Program.shutdownIPC();
                 KCommonTools.killUserProcess("kabalaexplorer");
                 KCommonTools.killUserProcess("kabalabrowser");
-                KCommonTools.exit();
+                // Releasing the channel from inside this call may abort the calling thread, so
+                // the exit is in finally.
+                Program.shutdownIPC();
             }
             catch(Exception e)
             {
                 KLogs.error(e);
+            }
+            finally
+            {
+                KCommonTools.exit();
             }
         }
         /// <summary>
