@@ -27,6 +27,8 @@ namespace kabaladriver
         public void asyncOpenMainWindow()
         {
             Thread thread = new Thread(threadOpenWindow);
+            // The main window's browser and dialogs need a single-threaded apartment.
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start(new string[] { });
         }
         public static void threadOpenWindow(object parameters)

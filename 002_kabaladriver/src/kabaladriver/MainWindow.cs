@@ -55,6 +55,20 @@ namespace kabaladriver
             }
         }
 
+        /// <summary>
+        /// Showing or hiding is done on the window's own thread, as the page's calls and the IPC
+        /// service arrive on other threads.
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (IsHandleCreated && InvokeRequired)
+            {
+                Invoke((MethodInvoker)delegate { base.SetVisibleCore(value); });
+                return;
+            }
+            base.SetVisibleCore(value);
+        }
+
         public void activeTopLevel()
         {
             WindowState = FormWindowState.Normal;
