@@ -55,13 +55,3 @@ namespace kabaladriver.dokan
     }
 }
 
-namespace kabaladriver.driversystem.hook
-{
-    public class ProcessUtil
-    {
-        public struct STARTUPINFO { }
-        public struct PROCESS_INFORMATION { public IntPtr hProcess; public int dwProcessId; }
-        public static bool CreateProcess(StringBuilder app, StringBuilder cmd, object pa, object ta, bool inherit, int flags, object env, StringBuilder dir, ref STARTUPINFO si, ref PROCESS_INFORMATION pi) { throw new NotImplementedException(); }
-        public static void SetForegroundWindow(IntPtr hwnd) { throw new NotImplementedException(); }
-    }
-}

@@ -1,0 +1,193 @@
+using com.zalsalio.kabala.commons;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+
+namespace kabaladriver.driversystem.hook
+{
+    /// <summary>
+    /// Starts the program that the explorer hook was about to start, in the shape of the Win32
+    /// CreateProcess call, but through System.Diagnostics.Process so that it needs no P/Invoke.
+    /// </summary>
+    public class ProcessUtil
+    {
+        /// <summary>
+        /// Kept for the CreateProcess call form; nothing of it is read.
+        /// </summary>
+        public struct STARTUPINFO
+        {
+        }
+
+        public struct PROCESS_INFORMATION
+        {
+            public IntPtr hProcess;
+            public int dwProcessId;
+        }
+
+        /// <summary>
+        /// As with Win32 CreateProcess, the command line normally begins with the program itself,
+        /// quoted or not, followed by the arguments: that first part is taken off so that only the
+        /// arguments reach the program. An empty app takes the program from the command line's first
+        /// part. A command line whose first part does not name the app is passed whole as the
+        /// arguments. A working folder that does not exist is left out rather than failing the start.
+        /// Returns false when the program cannot be started; the reason is logged.
+        /// </summary>
+        public static bool CreateProcess(StringBuilder app, StringBuilder cmdLine, object processAttributes, object threadAttributes, bool inheritHandles, int creationFlags, object environment, StringBuilder currentDir, ref STARTUPINFO startupInfo, ref PROCESS_INFORMATION processInformation)
+        {
+            try
+            {
+                string file = app == null ? "" : app.ToString().Trim().Trim('"');
+                string args = cmdLine == null ? "" : cmdLine.ToString().Trim();
+
+                string rest;
+                string first = splitFirst(args, out rest);
+                if (file.Length == 0)
+                {
+                    file = first;
+                    args = rest;
+                }
+                else if (args.Equals(file, StringComparison.OrdinalIgnoreCase)
+                    || (args.StartsWith(file, StringComparison.OrdinalIgnoreCase) && char.IsWhiteSpace(args[file.Length])))
+                {
+                    // The app path unquoted, spaces and all.
+                    args = args.Substring(file.Length).TrimStart();
+                }
+                else if (isSameProgram(file, first))
+                {
+                    args = rest;
+                }
+
+                if (file.Length == 0)
+                {
+                    KLogs.info("ProcessUtil.CreateProcess 没有可启动的程序", cmdLine);
+                    return false;
+                }
+
+                ProcessStartInfo info = new ProcessStartInfo(file, args);
+                info.UseShellExecute = false;
+                string dir = currentDir == null ? "" : currentDir.ToString();
+                if (dir.Length > 0 && Directory.Exists(dir))
+                {
+                    info.WorkingDirectory = dir;
+                }
+                KLogs.info("ProcessUtil.CreateProcess", file, args, info.WorkingDirectory);
+
+                Process process = Process.Start(info);
+                if (process == null)
+                {
+                    return false;
+                }
+                processInformation.dwProcessId = process.Id;
+                processInformation.hProcess = process.Handle;
+                return true;
+            }
+            catch (Exception e)
+            {
+                KLogs.error(e, "ProcessUtil.CreateProcess", app, cmdLine);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Brings the window to the front when it is one of this program's own windows. Another
+        /// program's window, or a process handle, cannot be brought to the front without the Win32
+        /// SetForegroundWindow call, which Mono does not have: then nothing happens.
+        /// </summary>
+        public static void SetForegroundWindow(IntPtr hwnd)
+        {
+            try
+            {
+                Form form = hwnd == IntPtr.Zero ? null : Control.FromHandle(hwnd) as Form;
+                if (form == null || form.IsDisposed)
+                {
+                    return;
+                }
+                MethodInvoker activate = delegate
+                {
+                    if (form.WindowState == FormWindowState.Minimized)
+                    {
+                        form.WindowState = FormWindowState.Normal;
+                    }
+                    form.Activate();
+                    form.BringToFront();
+                };
+                if (form.InvokeRequired)
+                {
+                    form.BeginInvoke(activate);
+                }
+                else
+                {
+                    activate();
+                }
+            }
+            catch (Exception e)
+            {
+                KLogs.error(e);
+            }
+        }
+
+        /// <summary>
+        /// The first part of a command line as Windows reads it: up to the closing quote when it
+        /// begins with one, else up to the first blank. rest is what follows, without leading blanks.
+        /// </summary>
+        private static string splitFirst(string cmdLine, out string rest)
+        {
+            int end;
+            string first;
+            if (cmdLine.StartsWith("\""))
+            {
+                end = cmdLine.IndexOf('"', 1);
+                if (end < 0)
+                {
+                    end = cmdLine.Length;
+                }
+                first = cmdLine.Substring(1, end - 1);
+                end = Math.Min(end + 1, cmdLine.Length);
+            }
+            else
+            {
+                end = 0;
+                while (end < cmdLine.Length && !char.IsWhiteSpace(cmdLine[end]))
+                {
+                    end++;
+                }
+                first = cmdLine.Substring(0, end);
+            }
+            rest = cmdLine.Substring(end).TrimStart();
+            return first;
+        }
+
+        /// <summary>
+        /// The same path, or the same file name with or without ".exe", ignoring case: explorer may
+        /// start "C:\Windows\notepad.exe" with a command line beginning with just "notepad".
+        /// </summary>
+        private static bool isSameProgram(string app, string first)
+        {
+            if (first.Length == 0)
+            {
+                return false;
+            }
+            if (app.Equals(first, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+            string appName = fileName(app);
+            string firstName = fileName(first);
+            return appName.Equals(firstName, StringComparison.OrdinalIgnoreCase)
+                || withoutExe(appName).Equals(withoutExe(firstName), StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static string fileName(string path)
+        {
+            int i = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/'));
+            return path.Substring(i + 1);
+        }
+
+        private static string withoutExe(string name)
+        {
+            return name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name;
+        }
+    }
+}
