@@ -6,15 +6,6 @@ using System;
 using System.Text;
 using System.Windows.Forms;
 
-namespace kabala.sdk.components
-{
-    public class ProcessMsgForm : Form
-    {
-        public ProcessMsgForm(string a, string b, string c, string d, string e, string f) { throw new NotImplementedException(); }
-        public bool isRemenberMe() { throw new NotImplementedException(); }
-    }
-}
-
 namespace kabaladriver.transfer
 {
     public class ProcessShellForm : Form
