@@ -8,16 +8,6 @@ using System.Windows.Forms;
 
 namespace kabaladriver.transfer
 {
-    public class ProcessShellForm : Form
-    {
-        public ProcessShellForm(JobInterface job) { throw new NotImplementedException(); }
-        public ProcessShellForm(JobInterface job, bool errorMode) { throw new NotImplementedException(); }
-    }
-    public class ProcessConflictForm : Form
-    {
-        public ProcessConflictForm(JobInterface job) { throw new NotImplementedException(); }
-        public void ShowErrorInParentWindow(bool b) { throw new NotImplementedException(); }
-    }
     public class DeleteMsgForm : Form
     {
         public DeleteMsgForm(string title, string content) { throw new NotImplementedException(); }
