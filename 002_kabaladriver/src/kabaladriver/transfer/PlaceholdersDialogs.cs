@@ -8,10 +8,6 @@ using System.Windows.Forms;
 
 namespace kabaladriver.transfer
 {
-    public class DeleteMsgForm : Form
-    {
-        public DeleteMsgForm(string title, string content) { throw new NotImplementedException(); }
-    }
     public class ProcessLockWindow : Form
     {
         public ProcessLockWindow(Spacenode node, bool isFile) { throw new NotImplementedException(); }
