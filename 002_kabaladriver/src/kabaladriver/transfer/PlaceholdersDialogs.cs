@@ -18,10 +18,6 @@ namespace kabaladriver.transfer
         public delegate Spacenode MyUpload(string filepath, string spacepath, KabalaUploader.ProgressEventReportDelegate report);
         public OpenConflictDialog(string localpath, Spacenode node, string showversion, MyDownload download, MyUpload upload) { throw new NotImplementedException(); }
     }
-    public class KFrom
-    {
-        public static DialogResult ShowDialongOnMain(Form owner, Form dialog) { throw new NotImplementedException(); }
-    }
 }
 
 namespace kabaladriver.dokan
