@@ -8,10 +8,6 @@ using System.Windows.Forms;
 
 namespace kabaladriver.transfer
 {
-    public class ProcessLockWindow : Form
-    {
-        public ProcessLockWindow(Spacenode node, bool isFile) { throw new NotImplementedException(); }
-    }
     public class OpenConflictDialog : Form
     {
         public delegate void MyDownload(string filepath, string spacepath, KabalaUploader.ProgressEventReportDelegate report);
