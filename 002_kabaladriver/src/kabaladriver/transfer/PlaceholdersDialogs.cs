@@ -6,16 +6,6 @@ using System;
 using System.Text;
 using System.Windows.Forms;
 
-namespace kabaladriver.transfer
-{
-    public class OpenConflictDialog : Form
-    {
-        public delegate void MyDownload(string filepath, string spacepath, KabalaUploader.ProgressEventReportDelegate report);
-        public delegate Spacenode MyUpload(string filepath, string spacepath, KabalaUploader.ProgressEventReportDelegate report);
-        public OpenConflictDialog(string localpath, Spacenode node, string showversion, MyDownload download, MyUpload upload) { throw new NotImplementedException(); }
-    }
-}
-
 namespace kabaladriver.dokan
 {
     public class ErrorDataControl
