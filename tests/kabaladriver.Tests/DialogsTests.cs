@@ -12,34 +12,6 @@ namespace kabaladriver.Tests
 {
     public class DialogsTests
     {
-        /// <summary>
-        /// Waits for a shown form of that type other than the one given, clicks its button by name
-        /// on the form's thread and returns the form.
-        /// </summary>
-        static Form Click(string formType, string button, Form previous = null)
-        {
-            for (int i = 0; i < 300; i++)
-            {
-                Thread.Sleep(100);
-                Form[] forms;
-                try
-                {
-                    forms = Application.OpenForms.Cast<Form>().ToArray();
-                }
-                catch (InvalidOperationException)
-                {
-                    continue;
-                }
-                Form form = forms.FirstOrDefault(f => f.GetType().Name == formType && f != previous && f.Visible && f.IsHandleCreated);
-                if (form != null)
-                {
-                    form.Invoke((MethodInvoker)(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick()));
-                    return form;
-                }
-            }
-            throw new Exception("no " + formType + " was shown");
-        }
-
         [Fact]
         public void DeleteJobOfLockedNodesGoesThroughProgressRetryAndClose()
         {
@@ -67,8 +39,8 @@ namespace kabaladriver.Tests
 
             // The progress window closes itself; the conflict window is offered, retry runs the
             // job's handleError, the items fail again, and close ends ShowUI.
-            Form first = Click("ProcessConflictForm", "btn_retry");
-            Click("ProcessConflictForm", "btn_close", first);
+            Form first = TestUi.Click("ProcessConflictForm", "btn_retry");
+            TestUi.Click("ProcessConflictForm", "btn_close", first);
 
             Assert.True(ui.Join(30000));
             Assert.Null(error);

@@ -14,7 +14,7 @@ namespace kabaladriver.Tests
     /// </summary>
     public class ProgramTests
     {
-        static Process Run(string args)
+        internal static Process Run(string args)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "kabaladriver.exe " + args);
             info.WorkingDirectory = KCommonTools.getExeParentPath();
@@ -29,7 +29,7 @@ namespace kabaladriver.Tests
             return (IPCDefaultService)Activator.GetObject(typeof(IPCDefaultService), KWinSession.ParseSessionIpcUrl("ipc://kabaladriver/defaultService"));
         }
 
-        static bool ServiceAnswers()
+        internal static bool ServiceAnswers()
         {
             for (int i = 0; i < 100; i++)
             {

@@ -81,6 +81,7 @@ namespace com.zalsalio.kabala.commons
                 {
                     Button button = new Button();
                     button.Text = buttonTexts != null && i < buttonTexts.Length ? buttonTexts[i] : results[i].ToString();
+                    button.Name = "btn_" + results[i].ToString().ToLower();
                     button.DialogResult = results[i];
                     panel.Controls.Add(button);
                     buttonControls[i] = button;
