@@ -135,6 +135,20 @@ namespace kabaladriver
             }));
         }
 
+        /// <summary>
+        /// Showing or hiding is done on the window's own thread, as the page's calls and the IPC
+        /// service arrive on other threads.
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (IsHandleCreated && InvokeRequired)
+            {
+                Invoke((MethodInvoker)delegate { base.SetVisibleCore(value); });
+                return;
+            }
+            base.SetVisibleCore(value);
+        }
+
         private void CommonForm_Load(object sender, EventArgs e)
         {
             SetForm();

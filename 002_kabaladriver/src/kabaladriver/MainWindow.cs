@@ -55,22 +55,13 @@ namespace kabaladriver
             }
         }
 
-        /// <summary>
-        /// Showing or hiding is done on the window's own thread, as the page's calls and the IPC
-        /// service arrive on other threads.
-        /// </summary>
-        protected override void SetVisibleCore(bool value)
+        public void activeTopLevel()
         {
             if (IsHandleCreated && InvokeRequired)
             {
-                Invoke((MethodInvoker)delegate { base.SetVisibleCore(value); });
+                Invoke((MethodInvoker)activeTopLevel);
                 return;
             }
-            base.SetVisibleCore(value);
-        }
-
-        public void activeTopLevel()
-        {
             WindowState = FormWindowState.Normal;
             Show();
             BringToFront();
