@@ -162,7 +162,7 @@ namespace kabaladriver.dokan
             String key = "SFD_" + dokanpath;
             if (KCacheTools.containsCache(key))
             {
-                return ((String)KCacheTools.getMyCache(key, dokanpath)).ToString();
+                return ((String)KCacheTools.getCache(key)).ToString();
             }
 
             //dokanpath word/abc.docx
