@@ -202,7 +202,7 @@ namespace kabaladriver.dokan
                 else
                 {
                     // This is a local-only path, so nothing is sent to the server.
-                    KFileTools.createDirs(DokanPath.ParseSpaceFromDokan(dokanpath));
+                    KFileTools.createDirs(DokanPath.ParseLocalFromDokan(dokanpath));
                     RecordDokanCtrl("CreateDirectoryInLocal", processid, dokanpath, NtStatus.Success);
                     return NtStatus.Success;
                 }
