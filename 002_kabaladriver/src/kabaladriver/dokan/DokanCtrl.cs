@@ -186,7 +186,7 @@ namespace kabaladriver.dokan
                 if (!DokanProcess.IsDelayUploadProcess(processid))
                 {
                     string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
-                    if (DokanFile.GetSpaceNode(dokanpath) == null)
+                    if (DokanFile.GetSpaceNode(spacepath) == null)
                     {
                         DokanFile.CreateDirectory(
                         spacepath);
