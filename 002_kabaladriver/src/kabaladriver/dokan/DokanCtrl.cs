@@ -359,7 +359,7 @@ namespace kabaladriver.dokan
                 catch(Exception ex)
                 {
                     GetLogger().kerror(ex, spacepath, spacetargetpath);
-                    if (renamedir)
+                    if (renamefile)
                     {
                         if (KFileTools.renameFile(filetargetpath, filename))
                         {
@@ -369,7 +369,7 @@ namespace kabaladriver.dokan
                             RecordDokanCtrl("RenameFileRestory", ProcessId, dokanpath, NtStatus.DirectoryNotEmpty, dokannewpath, ex.ToString());
                         }
                     }
-                    if (renamefile)
+                    if (renamedir)
                     {
                         if (KFileTools.renameDir(filetargetpath, filename))
                         {
