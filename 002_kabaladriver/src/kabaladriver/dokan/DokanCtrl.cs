@@ -466,7 +466,7 @@ namespace kabaladriver.dokan
                     }
                     if (movedir)
                     {
-                        if (KFileTools.renameDir(filetargetpath, filepath))
+                        if (KFileTools.moveDir(filetargetpath, filepath))
                         {
                             RecordDokanCtrl("RenameDirRestory", ProcessId, dokanpath, NtStatus.Success, dokannewpath, ex.ToString());
                         }
