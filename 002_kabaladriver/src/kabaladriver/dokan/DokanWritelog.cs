@@ -512,9 +512,7 @@ namespace kabaladriver.dokan
                             if ((DokanFile.GetLockStatus(spacepath, out cspace)).Equals(DokanFile.LockStatus.None))
                             {
                                 DokanFile.LockFile(spacepath);
-                                // Uses the overload with an empty path, so the space path locked
-                                // here is not the one stored for unlocking.
-                                SetWriteLogLocked(processid);
+                                SetWriteLogLocked(processid, spacepath);
                                 GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 锁定文件 " + dokanpath);
                             }
                         }
