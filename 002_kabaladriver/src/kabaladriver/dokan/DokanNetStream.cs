@@ -193,7 +193,7 @@ namespace kabaladriver.dokan
             try
             {
                 //释放时间间隔
-                long sleepSecond = 14400000L;
+                long sleepSecond = 14400L;
                 List<SafeFileHandle> rm = new List<SafeFileHandle>();
 
                 foreach (KeyValuePair<SafeFileHandle, DokanNetStream> x in StreamHandlers)
