@@ -423,9 +423,11 @@ namespace kabaladriver.dokan
             bool movefile = false;
             bool movedir = false;
             // The local move is done first. If it fails, SharingViolation is returned with nothing
-            // changed on the server.
+            // changed on the server. The cache holds only the folders whose files were opened, so
+            // the target's folder is made there first.
             if (KFileTools.isDir(filepath))
             {
+                KFileTools.createDirs(KFileTools.getParentPath(filetargetpath));
                 if (!KFileTools.moveDir(filepath, filetargetpath))
                 {
                     RecordDokanCtrl("MoveDirectoryInLocal", ProcessId, dokanpath, NtStatus.SharingViolation, dokannewpath, "本地目录移动失败");
@@ -436,6 +438,7 @@ namespace kabaladriver.dokan
             else if (KFileTools.isFile(filepath))
             {
                 GetLogger().kinfo("movefile", filepath, filetargetpath);
+                KFileTools.createDirs(KFileTools.getParentPath(filetargetpath));
                 if (!KFileTools.moveFile(filepath, filetargetpath))
                 {
                     RecordDokanCtrl("MoveFileInLocal", ProcessId, dokanpath, NtStatus.SharingViolation, dokannewpath, "本地文件移动失败");
