@@ -32,21 +32,26 @@ namespace kabaladriver.Tests
         static readonly DokanFileSystem Fs = Mount();
 
         /// <summary>
-        /// DokanCtrl.DokanInit's steps before the mount, without DokanWritelog.Init: its WMI
-        /// watcher throws under Mono, and the watcher's finalizer would end the test host.
+        /// The main window's start: FileSync's tables, FileJob, then DokanCtrl.DokanInit, whose
+        /// failure is logged and passed over (under Mono it stops at DokanWritelog.Init's WMI
+        /// watcher, elsewhere at the mount for want of the driver). The file system is then built
+        /// as DokanCtrl builds it for the mount.
         /// </summary>
         static DokanFileSystem Mount()
         {
             string data = TestServer.NewDir();
             Environment.SetEnvironmentVariable("leveldb.data.home", data + "/leveldb");
             Environment.SetEnvironmentVariable("sqlite.data.home", data + "/sqlite");
-            KUserProfile.SetRunDataHome(data);
             TestServer.Login("alice");
             FileSyncDatabase.CreateTableOfNotExist();
             FileJob.Startup();
-            DokanCtrl.createSpaceIcon();
-            DokanFile.Init();
-            DokanNetStream.Init();
+            try
+            {
+                DokanCtrl.DokanInit();
+            }
+            catch (Exception)
+            {
+            }
             return new DokanFileSystem(new RemoteFileSystem());
         }
 
