@@ -186,7 +186,7 @@ namespace kabaladriver.dokan
                 if (!DokanProcess.IsDelayUploadProcess(processid))
                 {
                     string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
-                    if (DokanFile.GetSpaceNode(dokanpath) == null)
+                    if (DokanFile.GetSpaceNode(spacepath) == null)
                     {
                         DokanFile.CreateDirectory(
                         spacepath);
@@ -202,7 +202,7 @@ namespace kabaladriver.dokan
                 else
                 {
                     // This is a local-only path, so nothing is sent to the server.
-                    KFileTools.createDirs(DokanPath.ParseSpaceFromDokan(dokanpath));
+                    KFileTools.createDirs(DokanPath.ParseLocalFromDokan(dokanpath));
                     RecordDokanCtrl("CreateDirectoryInLocal", processid, dokanpath, NtStatus.Success);
                     return NtStatus.Success;
                 }
@@ -359,7 +359,7 @@ namespace kabaladriver.dokan
                 catch(Exception ex)
                 {
                     GetLogger().kerror(ex, spacepath, spacetargetpath);
-                    if (renamedir)
+                    if (renamefile)
                     {
                         if (KFileTools.renameFile(filetargetpath, filename))
                         {
@@ -369,7 +369,7 @@ namespace kabaladriver.dokan
                             RecordDokanCtrl("RenameFileRestory", ProcessId, dokanpath, NtStatus.DirectoryNotEmpty, dokannewpath, ex.ToString());
                         }
                     }
-                    if (renamefile)
+                    if (renamedir)
                     {
                         if (KFileTools.renameDir(filetargetpath, filename))
                         {
@@ -423,9 +423,11 @@ namespace kabaladriver.dokan
             bool movefile = false;
             bool movedir = false;
             // The local move is done first. If it fails, SharingViolation is returned with nothing
-            // changed on the server.
+            // changed on the server. The cache holds only the folders whose files were opened, so
+            // the target's folder is made there first.
             if (KFileTools.isDir(filepath))
             {
+                KFileTools.createDirs(KFileTools.getParentPath(filetargetpath));
                 if (!KFileTools.moveDir(filepath, filetargetpath))
                 {
                     RecordDokanCtrl("MoveDirectoryInLocal", ProcessId, dokanpath, NtStatus.SharingViolation, dokannewpath, "本地目录移动失败");
@@ -436,6 +438,7 @@ namespace kabaladriver.dokan
             else if (KFileTools.isFile(filepath))
             {
                 GetLogger().kinfo("movefile", filepath, filetargetpath);
+                KFileTools.createDirs(KFileTools.getParentPath(filetargetpath));
                 if (!KFileTools.moveFile(filepath, filetargetpath))
                 {
                     RecordDokanCtrl("MoveFileInLocal", ProcessId, dokanpath, NtStatus.SharingViolation, dokannewpath, "本地文件移动失败");
@@ -466,7 +469,7 @@ namespace kabaladriver.dokan
                     }
                     if (movedir)
                     {
-                        if (KFileTools.renameDir(filetargetpath, filepath))
+                        if (KFileTools.moveDir(filetargetpath, filepath))
                         {
                             RecordDokanCtrl("RenameDirRestory", ProcessId, dokanpath, NtStatus.Success, dokannewpath, ex.ToString());
                         }
