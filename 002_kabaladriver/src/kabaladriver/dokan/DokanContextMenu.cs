@@ -136,10 +136,10 @@ namespace kabaladriver.dokan
                     string localPath = s.Key;
                     Spacenode node = s.Value;
                     KLogs.info("download", localPath, node.path);
-                    // When the result equals OK, a file that already exists locally keeps its
+                    // When the result is Yes (skip), a file that already exists locally keeps its
                     // local copy. Any other result that is not Cancel queues it again and
                     // overwrites it.
-                    if(DialogResult.OK.Equals(dr))
+                    if(DialogResult.Yes.Equals(dr))
                     {
                         if (KFileTools.isFile(localPath))
                         {

@@ -184,8 +184,8 @@ namespace kabaladriver.dokan
                 else
                 {
                     // If the server has not changed since the sync, a local change means upload.
-                    // If the server has changed, the result is Conflict, whether or not the local
-                    // copy also changed.
+                    // If the server has changed, an unchanged local copy is downloaded and a
+                    // changed one is a Conflict.
                     if (swap_spacenode.datahash.Equals(spacenode.datahash))
                     {
                         if (local_datahash.Equals(spacenode.datahash))
@@ -196,6 +196,10 @@ namespace kabaladriver.dokan
                         {
                             ct = ConsumerType.UploadFile;
                         }
+                    }
+                    else if (local_datahash.Equals(swap_spacenode.datahash))
+                    {
+                        ct = ConsumerType.DownloadFile;
                     }
                     else
                     {
@@ -273,9 +277,7 @@ namespace kabaladriver.dokan
                 }
                 hm.Add("conflictCount", conflictCount);
                 hm.Add("downloadCount", downloadCount);
-                // The value sent for deleteCount is the literal 0; the deleteCount tally above is
-                // not passed on.
-                hm.Add("deleteCount", 0);
+                hm.Add("deleteCount", deleteCount);
                 hm.Add("uploadCount", uploadCount);
                 hm.Add("list", KJsonTools.ObjectToJson(difflist)); 
             }
