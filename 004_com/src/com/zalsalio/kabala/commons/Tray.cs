@@ -6,10 +6,11 @@ using System.Windows.Forms;
 namespace com.zalsalio.kabala.commons
 {
     /// <summary>
-    /// The program's notification-area icon and its balloon messages. initTray creates the icon at
-    /// start; the main window's menu (kabaladriver.Tray) is put on the same icon. Every message is
-    /// also logged. Plain messages are dropped while the previous one is still shown; the
-    /// IgnoreTime forms always show.
+    /// The program's notification-area icon and its balloon messages. initTray prepares the icon at
+    /// start; the main window's tray (kabaladriver.Tray) puts its menu on it and shows it, from the
+    /// main window's thread, which is then the one that shows and hides it. Every message is also
+    /// logged; balloons show once the icon does. Plain messages are dropped while the previous one
+    /// is still shown; the IgnoreTime forms always show.
     /// </summary>
     public class Tray
     {
@@ -19,10 +20,8 @@ namespace com.zalsalio.kabala.commons
 
         public static void initTray()
         {
-            notifyIcon = new NotifyIcon();
-            notifyIcon.Icon = new Icon(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/logo.ico"));
+            getNotifyIcon().Icon = new Icon(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/logo.ico"));
             notifyIcon.Text = KLanguage.getValue("k.drivername");
-            notifyIcon.Visible = true;
         }
 
         public static NotifyIcon getNotifyIcon()
