@@ -284,7 +284,7 @@ namespace kabaladriver
                             if (rs.GetSpaceNodeInLeveldb(server) == null)
                                 continue;
                             //加入传输队列
-                            FileSyncDocument job = new FileSyncDocument(driverpath, space,ConsumerType.OnlyDownloadFile);
+                            FileSyncDocument job = new FileSyncDocument(driverpath, server,ConsumerType.OnlyDownloadFile);
                             jobs.Add(job);
                             KGlobal.getSyncLogger().kinfo("[下载同步]-添加下载文件索引[" + i + "]", driverpath, server);
                         }
@@ -303,14 +303,14 @@ namespace kabaladriver
                         i++;
 
                         string driverpath = KFileTools.parsePath(space + "/" + server.Substring(local.Length));
-                        Spacenode spacenode = null;
+                        Spacenode spacenode = rs.GetSpaceNodeInLeveldb(driverpath);
 
-                        // No cached node is passed here, so the compare works from the two paths
-                        // alone.
+                        // The cached node of the server path is passed, so the compare checks the
+                        // local file against its hash.
                         ConsumerType compare = FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyDownload, server, driverpath, spacenode);
                         if (compare == ConsumerType.DownloadFile)
                         { 
-                            FileSyncDocument job = new FileSyncDocument(server, space, ConsumerType.OnlyDownloadFile);
+                            FileSyncDocument job = new FileSyncDocument(server, driverpath, ConsumerType.OnlyDownloadFile);
                             jobs.Add(job);
                             KGlobal.getSyncLogger().kinfo("[下载同步]-添加双边文件下载索引[" + i + "]", server, driverpath);
                         }
