@@ -40,7 +40,7 @@ namespace kabaladriver {
                 if (result.Equals(FileJobResult.Ok)) {
                     com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.title.rename"), KFileTools.getName(document.destspace));
                 } else {
-                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.title.rename") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.destspace));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.title.rename") + KLanguage.getValue("k.failed"), KFileTools.getName(document.destspace));
                 }
                 return;
             }
@@ -48,7 +48,7 @@ namespace kabaladriver {
                 if (result.Equals(FileJobResult.Ok)) {
                     com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.title.dirrename"), KFileTools.getName(document.destspace));
                 } else {
-                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.title.dirrename") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.destspace));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.title.dirrename") + KLanguage.getValue("k.failed"), KFileTools.getName(document.destspace));
                 }
                 return;
             }
@@ -56,7 +56,7 @@ namespace kabaladriver {
                 if (result.Equals(FileJobResult.Ok)) {
                     com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.type.createdir"), KFileTools.getName(document.local));
                 } else {
-                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.type.createdir") + KLanguage.getValue(" k.failed"), KFileTools.getName(document.local));
+                    com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.type.createdir") + KLanguage.getValue("k.failed"), KFileTools.getName(document.local));
                 }
                 return;
             }
