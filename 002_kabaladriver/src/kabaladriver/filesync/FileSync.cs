@@ -62,6 +62,12 @@ namespace kabaladriver.filesync
 					continue;
 				}
 				fso.status = sync["status"].ToString().Equals("1");
+				// A disabled pair gets no sync object, as UIControl gives it none when it is saved.
+				if (!fso.status)
+				{
+					KLogs.info("同步任务未启用,跳过同步任务", new object[] { fso.local, fso.space });
+					continue;
+				}
 				fso.ignoreType = sync["ignoreType"] == null ? "" : sync["ignoreType"].ToString();
 				// An empty syncType or one that cannot be parsed falls back to UploadAndDownload;
 				// a number that parses but has no named value is cast as it is.
