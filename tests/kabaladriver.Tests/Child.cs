@@ -1,5 +1,7 @@
 using com.zalsalio.kabala.commons;
 using commons;
+using kabala.sdk;
+using kabaladriver.filesync;
 using System;
 using System.Windows.Forms;
 
@@ -18,6 +20,16 @@ namespace kabaladriver.Tests
             KParam.initParam();
             ConfigManager.initParam();
             KLanguage.initLanguage(KParam.DefaultLanguage);
+            if (args[0] == "FileSync.Startup")
+            {
+                // The sync engine's start after a login as alice (endpoint args[1]) on the database
+                // in args[2]: prints the ids of the pairs it loaded.
+                KabalaSession.session(args[1], KabalaLogin.loginbypasswd(args[1], "alice", TestServer.Password, null));
+                Environment.SetEnvironmentVariable("sqlite.data.home", args[2]);
+                FileSync.Startup();
+                Console.WriteLine(string.Join(",", FileSync.fileSyncDrivers.ConvertAll(d => d.id)));
+                Environment.Exit(0);
+            }
             new Tray(new Form()).init();
             foreach (ToolStripItem item in com.zalsalio.kabala.commons.Tray.getNotifyIcon().ContextMenuStrip.Items)
             {
