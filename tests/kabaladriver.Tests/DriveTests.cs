@@ -32,26 +32,12 @@ namespace kabaladriver.Tests
         static readonly DokanFileSystem Fs = Mount();
 
         /// <summary>
-        /// The main window's start: FileSync's tables, FileJob, then DokanCtrl.DokanInit, whose
-        /// failure is logged and passed over (under Mono it stops at DokanWritelog.Init's WMI
-        /// watcher, elsewhere at the mount for want of the driver). The file system is then built
-        /// as DokanCtrl builds it for the mount.
+        /// The file system built as DokanCtrl builds it for the mount, after the main window's
+        /// start-up.
         /// </summary>
         static DokanFileSystem Mount()
         {
-            string data = TestServer.NewDir();
-            Environment.SetEnvironmentVariable("leveldb.data.home", data + "/leveldb");
-            Environment.SetEnvironmentVariable("sqlite.data.home", data + "/sqlite");
-            TestServer.Login("alice");
-            FileSyncDatabase.CreateTableOfNotExist();
-            FileJob.Startup();
-            try
-            {
-                DokanCtrl.DokanInit();
-            }
-            catch (Exception)
-            {
-            }
+            TestProgram.Start();
             return new DokanFileSystem(new RemoteFileSystem());
         }
 

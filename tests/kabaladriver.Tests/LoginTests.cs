@@ -105,6 +105,10 @@ namespace kabaladriver.Tests
             finally
             {
                 ProgramTests.Run("doExit").WaitForExit(30000);
+                for (int i = 0; i < 50 && ProgramTests.ServiceAnswers(1); i++)
+                {
+                    Thread.Sleep(200);
+                }
             }
         }
     }

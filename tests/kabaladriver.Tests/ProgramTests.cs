@@ -29,9 +29,9 @@ namespace kabaladriver.Tests
             return (IPCDefaultService)Activator.GetObject(typeof(IPCDefaultService), KWinSession.ParseSessionIpcUrl("ipc://kabaladriver/defaultService"));
         }
 
-        internal static bool ServiceAnswers()
+        internal static bool ServiceAnswers(int tries = 100)
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < tries; i++)
             {
                 try
                 {

@@ -19,26 +19,11 @@ namespace kabaladriver.Tests
     /// </summary>
     public class SyncTests
     {
-        static UIControl ui;
-        static string database;
+        static UIControl ui = new UIControl();
 
-        /// <summary>
-        /// The engine as the main window starts it after login, once per process and on a database
-        /// of its own. The minute timer's full compare is held off, as it would run in the middle of
-        /// a test; each test starts a compare itself by adding or editing a pair.
-        /// </summary>
         static UIControl Engine()
         {
-            TestServer.Login("alice");
-            if (ui == null)
-            {
-                database = TestServer.NewDir();
-                Environment.SetEnvironmentVariable("sqlite.data.home", database);
-                FileSync.Startup();
-                FileSync.syncTaskRunning = true;
-                FileJob.Startup();
-                ui = new UIControl();
-            }
+            TestProgram.Start();
             return ui;
         }
 
@@ -239,7 +224,7 @@ namespace kabaladriver.Tests
             string root = Root(), on = TestServer.NewDir(), off = TestServer.NewDir(), gone = TestServer.NewDir();
             string[] ids = { AddPair(on, root, "1"), (string)JObject.Parse(ui.UpsetSyncConfig("", off, root, 0, "", "1"))["data"]["id"], AddPair(gone, root, "1") };
             Directory.Delete(gone);
-            Process child = Process.Start(new ProcessStartInfo("mono", "kabaladriver.Tests.exe FileSync.Startup " + TestServer.Endpoint + " " + database)
+            Process child = Process.Start(new ProcessStartInfo("mono", "kabaladriver.Tests.exe FileSync.Startup " + TestServer.Endpoint + " " + TestProgram.Database)
             { WorkingDirectory = KCommonTools.getExeParentPath(), UseShellExecute = false, RedirectStandardOutput = true });
             string[] loaded = child.StandardOutput.ReadToEnd().Trim().Split(',');
             Assert.Equal(new[] { ids[0] }, loaded.Intersect(ids).ToArray());
