@@ -13,6 +13,16 @@ namespace kabaladriver.Tests
         /// </summary>
         public static Form Click(string formType, string button, Form previous = null)
         {
+            Form form = Shown(formType, previous);
+            form.Invoke((MethodInvoker)(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick()));
+            return form;
+        }
+
+        /// <summary>
+        /// Waits for a shown form of that type other than the one given.
+        /// </summary>
+        public static Form Shown(string formType, Form previous = null)
+        {
             for (int i = 0; i < 300; i++)
             {
                 Thread.Sleep(100);
@@ -28,7 +38,6 @@ namespace kabaladriver.Tests
                 Form form = forms.FirstOrDefault(f => f.GetType().Name == formType && f != previous && f.Visible && f.IsHandleCreated);
                 if (form != null)
                 {
-                    form.Invoke((MethodInvoker)(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick()));
                     return form;
                 }
             }

@@ -1,0 +1,268 @@
+using com.zalsalio.kabala.commons;
+using kabala.sdk;
+using kabala.sdk.bean;
+using kabala.sdk.upload;
+using kabaladriver.dokan;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace kabaladriver.Tests
+{
+    /// <summary>
+    /// The explorer context menu's commands, sent over IPC as the shell extension would, to the
+    /// services that Program and FileSync.Startup register, against the stand-in server.
+    /// </summary>
+    public class ContextMenuTests
+    {
+        const string Url = "ipc://kabaladrivertest/";
+        static readonly IPCContextMenu menu = Connect();
+
+        static IPCContextMenu Connect()
+        {
+            TestProgram.Window();
+            ChannelServices.RegisterChannel(new IpcChannel("kabaladrivertest"), false);
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(IPCDefaultService), "defaultService", WellKnownObjectMode.SingleCall);
+            return (IPCContextMenu)Activator.GetObject(typeof(IPCContextMenu), Url + "contextmenuService");
+        }
+
+        /// <summary>
+        /// A new folder in alice's space with the files given (name, text), and its drive path.
+        /// </summary>
+        static string Folder(params string[] files)
+        {
+            TestServer.Login("alice");
+            string name = Guid.NewGuid().ToString("N").Substring(0, 8);
+            KabalaSpace.mkdir("@ualice/" + name, null);
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                Put("@ualice/" + name + "/" + files[i], files[i + 1]);
+            }
+            return "K:/My Files/" + name;
+        }
+
+        static void Put(string space, string text)
+        {
+            string local = Path.Combine(TestServer.NewDir(), "f");
+            File.WriteAllText(local, text);
+            new KabalaUploader().upload(local, KFileTools.getMD5(local), space, KabalaSpace.getnode(space, true), null);
+        }
+
+        static string Space(string drivepath) { return DokanPath.ParseSpaceFromVirtual(drivepath); }
+        static string Cache(string drivepath) { return DokanPath.ParseLocalFromVirtual(drivepath); }
+
+        /// <summary>
+        /// A sync pair (two-way) of a new local folder and a new server folder, with a file on
+        /// both sides; returns the local folder.
+        /// </summary>
+        static string Pair(out string space)
+        {
+            space = Space(Folder("both.txt", "both"));
+            string local = TestServer.NewDir();
+            File.WriteAllText(Path.Combine(local, "both.txt"), "both");
+            JObject r = JObject.Parse(new UIControl().UpsetSyncConfig("", local, space, 1, "", "0"));
+            Assert.Equal(0, (int)r["code"]);
+            return KFileTools.parsePath(local);
+        }
+
+        static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(done());
+        }
+
+        static string HelperLog()
+        {
+            string log = Path.Combine(KCommonTools.getExeParentPath(), "helper-programs.log");
+            return File.Exists(log) ? File.ReadAllText(log) : "";
+        }
+
+        /// <summary>
+        /// Picks the first node of the cloud folder tree (a space's root) and presses OK.
+        /// </summary>
+        static void PickFirstSpace()
+        {
+            Form dialog = TestUi.Shown("KabalaBrowserDialog");
+            dialog.Invoke((MethodInvoker)(() =>
+            {
+                TreeView tree = FindTree(dialog);
+                tree.SelectedNode = tree.Nodes.Cast<TreeNode>().First(n => (string)n.Tag == "@ualice");
+                dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().First(b => b.Text == commons.KLanguage.getValue("k.ok")).PerformClick();
+            }));
+        }
+
+        static TreeView FindTree(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                TreeView tree = child as TreeView ?? FindTree(child);
+                if (tree != null)
+                {
+                    return tree;
+                }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void ShowTypeTellsDriveSyncAndPlainPaths()
+        {
+            string space;
+            string local = Pair(out space);
+            string plain = TestServer.NewDir();
+            Assert.True((bool)menu.getPathsShowType(new[] { "K:/My Files/x.txt" })["inpan"]);
+            Dictionary<string, object> sync = menu.getPathsShowType(new[] { local + "/both.txt" });
+            Assert.True((bool)sync["inspace"] && !(bool)sync["inlocal"] && (bool)sync["single"]);
+            Dictionary<string, object> other = menu.getPathsShowType(new[] { plain, local });
+            Assert.True((bool)other["inlocal"] && (bool)other["inspace"] && (bool)other["includedir"] && !(bool)other["single"]);
+        }
+
+        [Fact]
+        public void LockAndUnlockADriveFile()
+        {
+            string file = Folder("a.txt", "a") + "/a.txt";
+            menu.handleRequest("cm_kabala_pan_lock", new[] { file });
+            Until(() => KabalaSpace.getnode(Space(file), true).lockuser == "alice");
+            menu.handleRequest("cm_kabala_pan_unlock", new[] { file });
+            Until(() => string.IsNullOrEmpty(KabalaSpace.getnode(Space(file), true).lockuser));
+        }
+
+        [Fact]
+        public void PreviewOpensTheViewUrlInTheBrowser()
+        {
+            string file = Folder("a.txt", "a") + "/a.txt";
+            menu.handleRequest("cm_kabala_pan_preview", new[] { file });
+            Until(() => HelperLog().Contains("/web/view?token="));
+        }
+
+        /// <summary>
+        /// Cache downloads the files; asked again, skip (Yes) keeps a changed local copy and
+        /// overwrite (No) replaces it. Clear then moves the copy out of the cache.
+        /// </summary>
+        [Fact]
+        public void CacheSkipOverwriteAndClear()
+        {
+            string file = Folder("a.txt", "server") + "/a.txt";
+            menu.handleRequest("cm_kabala_pan_cache", new[] { file });
+            TestUi.Click("Form", "btn_yes");
+            Until(() => File.Exists(Cache(file)) && File.ReadAllText(Cache(file)) == "server");
+
+            File.WriteAllText(Cache(file), "local");
+            menu.handleRequest("cm_kabala_pan_cache", new[] { file });
+            TestUi.Click("Form", "btn_yes");
+            Thread.Sleep(3000);
+            Assert.Equal("local", File.ReadAllText(Cache(file)));
+            menu.handleRequest("cm_kabala_pan_cache", new[] { file });
+            TestUi.Click("Form", "btn_no");
+            Until(() => File.ReadAllText(Cache(file)) == "server");
+
+            menu.handleRequest("cm_kabala_pan_clear", new[] { file });
+            TestUi.Click("Form", "btn_ok");
+            Until(() => !File.Exists(Cache(file)));
+        }
+
+        /// <summary>
+        /// Compare on a drive folder counts an unchanged copy of a changed server file as a
+        /// download and a copy of a file deleted on the server as a local delete.
+        /// </summary>
+        [Fact]
+        public void CompareADriveFolder()
+        {
+            string dir = Folder("changed.txt", "v1", "deleted.txt", "d");
+            menu.handleRequest("cm_kabala_pan_cache", new[] { dir });
+            TestUi.Click("Form", "btn_yes");
+            Until(() => File.Exists(Cache(dir + "/changed.txt")) && File.Exists(Cache(dir + "/deleted.txt")));
+            Thread.Sleep(1000);
+            Put(Space(dir + "/changed.txt"), "v2");
+            KabalaSpace.deletes(new List<string> { Space(dir + "/deleted.txt") });
+
+            menu.handleRequest("cm_kabala_pan_conflict", new[] { dir });
+            TestUi.Shown("CommonForm");
+            TestProgram.Page("diffclient.asyncDiffCompare()");
+            JObject result = JObject.Parse(TestProgram.Script("CSharpCallback_AfterDiffCompare(").Substring("CSharpCallback_AfterDiffCompare(".Length).TrimEnd(')'));
+            Assert.Equal(1, (int)result["downloadCount"]);
+            Assert.Equal(1, (int)result["deleteCount"]);
+            TestProgram.Page("diffclient.closeWindow()");
+        }
+
+        [Fact]
+        public void SyncUploadAndDownloadOfPairItems()
+        {
+            string space;
+            string local = Pair(out space);
+            File.WriteAllText(local + "/up.txt", "up");
+            menu.handleRequest("cm_kabala_cloud_update", new[] { local + "/up.txt" });
+            Until(() => KabalaSpace.getnode(space + "/up.txt") != null);
+
+            Put(space + "/down.txt", "down");
+            menu.handleRequest("cm_kabala_cloud_download", new[] { local });
+            Until(() => File.Exists(local + "/down.txt"));
+        }
+
+        [Fact]
+        public void CompareAPairFile()
+        {
+            string space;
+            string local = Pair(out space);
+            File.WriteAllText(local + "/new.txt", "new");
+            menu.handleRequest("cm_kabala_cloud_diff", new[] { local + "/new.txt" });
+            TestUi.Shown("CommonForm");
+            TestProgram.Page("diffclient.asyncDiffCompare()");
+            Assert.Contains("\"execute\":\"UploadFile\"", TestProgram.Script("CSharpCallback_AfterDiffCompare("));
+            TestProgram.Page("diffclient.closeWindow()");
+        }
+
+        [Fact]
+        public void DeleteAPairFileOnTheServer()
+        {
+            string space;
+            string local = Pair(out space);
+            menu.handleRequest("cm_kabala_sync_delete", new[] { local + "/both.txt" });
+            TestUi.Click("Form", "btn_ok");
+            Until(() => KabalaSpace.getnode(space + "/both.txt") == null && !File.Exists(local + "/both.txt"));
+        }
+
+        [Fact]
+        public void AddAFolderAsAPair()
+        {
+            string local = KFileTools.parsePath(TestServer.NewDir());
+            menu.handleRequest("cm_kabala_sync_add", new[] { local });
+            PickFirstSpace();
+            Until(() => ConfigManager.ListSyncConfigs().Any(c => (string)c["localPath"] == local && (string)c["spacePath"] == "@ualice"));
+            TestProgram.Script("CSharpCallback_ReloadSync()");
+            new UIControl().DeleteSyncConfig((string)ConfigManager.ListSyncConfigs().First(c => (string)c["localPath"] == local)["id"]);
+        }
+
+        [Fact]
+        public void UploadPlainFilesToAChosenFolder()
+        {
+            string local = Path.Combine(TestServer.NewDir(), Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(local, "plain");
+            menu.handleRequest("cm_kabala_local_upload", new[] { local });
+            PickFirstSpace();
+            TestUi.Click("Form", "btn_yes");
+            Until(() => KabalaSpace.getnode("@ualice/" + Path.GetFileName(local)) != null);
+        }
+
+        [Fact]
+        public void DefaultServiceMapsDrivePathsAndOpensUrls()
+        {
+            IPCDefaultService service = (IPCDefaultService)Activator.GetObject(typeof(IPCDefaultService), Url + "defaultService");
+            string dir = Folder();
+            Assert.Equal(Space(dir), JObject.Parse(service.getSpacePaths("[\"" + dir + "\"]"))[dir].ToString());
+            service.openUrl("http://127.0.0.1/page");
+            Until(() => HelperLog().Contains("http://127.0.0.1/page"));
+        }
+    }
+}
