@@ -210,13 +210,13 @@ namespace kabaladriver.dokan
                 ShowUI(j);
                 JobStat stat = j.stat();
                 DokanCtrl.GetLogger().kinfo("移动文件结束");
-                // For each moved item, both arguments passed to MoveLocalFile are taken from
-                // column 0 of the success row.
+                // Each moved item's cached copy follows it: the success row holds the source and
+                // destination space paths, given to MoveLocalFile as their cache paths.
                 for (int i = 0; i < stat.successDatas.Count; i++)
                 {
-                    string spacepath = stat.successDatas[i][0];
-                    string localpath = stat.successDatas[i][0];
-                    DokanIO.MoveLocalFile(spacepath, localpath);
+                    string localpath = DokanPath.ParseLocalFromSpace(stat.successDatas[i][0]);
+                    string destpath = DokanPath.ParseLocalFromSpace(stat.successDatas[i][1]);
+                    DokanIO.MoveLocalFile(localpath, destpath);
                 }
                 kabala.ui.Util.refershWindow();
             };
