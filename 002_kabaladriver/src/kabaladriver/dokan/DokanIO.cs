@@ -189,12 +189,12 @@ namespace kabaladriver.dokan
                 {
                     if (KFileTools.moveFile(localpath, destpath))
                     {
-                        // The swap record is read back and stored under the same source path, so
-                        // it stays with the old path rather than the destination.
+                        // The swap record is read under the source path and stored under the
+                        // destination, so that it follows the file.
                         Spacenode ll = DokanIO.GetLocalSwapInfo(localpath);
                         if (null != ll)
                         {
-                            DokanIO.SetLocalSwapInfo(localpath, ll);
+                            DokanIO.SetLocalSwapInfo(destpath, ll);
                         }
                         DokanCtrl.GetLogger().kinfo("移动虚拟盘文件 " + localpath +" -> "+destpath);
                     }
