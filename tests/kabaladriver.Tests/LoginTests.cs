@@ -16,15 +16,9 @@ namespace kabaladriver.Tests
     /// </summary>
     public class LoginTests
     {
-        static Form trayForm;
-
         static ToolStripItem TrayItem(string key)
         {
-            if (trayForm == null)
-            {
-                trayForm = new Form();
-                new Tray(trayForm).init();
-            }
+            TestUi.Main();
             return com.zalsalio.kabala.commons.Tray.getNotifyIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == KLanguage.getValue(key));
         }
 

@@ -7,11 +7,40 @@ namespace kabaladriver.Tests
 {
     static class TestUi
     {
+        private static MainWindow main;
+
         /// <summary>
-        /// Waits for a shown form of that type other than the one given, clicks its button by name
-        /// on the form's thread and returns the form.
+        /// The program's main window, made once, on an STA thread that runs its message loop, as
+        /// LoginControl.threadOpenWindow makes it; it stays hidden (as in the tray), so its load
+        /// does not start the sync engine and the drive a second time. It puts up the tray menu.
         /// </summary>
-        public static Form Click(string formType, string button, Form previous = null)
+        public static MainWindow Main()
+        {
+            lock (typeof(TestUi))
+            {
+                if (main == null)
+                {
+                    ManualResetEvent ready = new ManualResetEvent(false);
+                    Thread ui = new Thread(() =>
+                    {
+                        main = new MainWindow();
+                        IntPtr handle = main.Handle;
+                        ready.Set();
+                        Application.Run();
+                    });
+                    ui.IsBackground = true;
+                    ui.SetApartmentState(ApartmentState.STA);
+                    ui.Start();
+                    ready.WaitOne();
+                }
+                return main;
+            }
+        }
+
+        /// <summary>
+        /// Waits for a shown form of that type other than the one given and returns it.
+        /// </summary>
+        public static Form Shown(string formType, Form previous = null, Func<Form, bool> match = null)
         {
             for (int i = 0; i < 300; i++)
             {
@@ -25,14 +54,31 @@ namespace kabaladriver.Tests
                 {
                     continue;
                 }
-                Form form = forms.FirstOrDefault(f => f.GetType().Name == formType && f != previous && f.Visible && f.IsHandleCreated);
+                Form form = forms.FirstOrDefault(f => f.GetType().Name == formType && f != previous && f.Visible && f.IsHandleCreated && (match == null || match(f)));
                 if (form != null)
                 {
-                    form.Invoke((MethodInvoker)(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick()));
                     return form;
                 }
             }
-            throw new Exception("no " + formType + " was shown");
+            throw new Exception("no " + formType + " was shown; shown: " + string.Join(", ", Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Visible).Select(f => f.GetType().Name + " " + f.Text)));
+        }
+
+        /// <summary>
+        /// Waits for a shown form of that type other than the one given, ticks the check box
+        /// named, if any, and clicks its button by name on the form's thread; returns the form.
+        /// </summary>
+        public static Form Click(string formType, string button, Form previous = null, string check = null)
+        {
+            Form form = Shown(formType, previous);
+            form.Invoke((MethodInvoker)(() =>
+            {
+                if (check != null)
+                {
+                    ((CheckBox)form.Controls.Find(check, true)[0]).Checked = true;
+                }
+                ((Button)form.Controls.Find(button, true)[0]).PerformClick();
+            }));
+            return form;
         }
     }
 }
