@@ -29,7 +29,7 @@ namespace kabaladriver.Tests
         const string Home = "@ualice";
         const FileAccess Meta = FileAccess.Delete | FileAccess.ReadAttributes | FileAccess.Synchronize, RW = FileAccess.GenericRead | FileAccess.GenericWrite;
         static readonly int Me = Process.GetCurrentProcess().Id;
-        static readonly DokanFileSystem Fs = Mount();
+        internal static readonly DokanFileSystem Fs = Mount();
 
         /// <summary>
         /// The main window's start: FileSync's tables, FileJob, then DokanCtrl.DokanInit, whose
@@ -87,7 +87,7 @@ namespace kabaladriver.Tests
             public void Dispose() { process.Kill(); process.WaitForExit(); }
         }
 
-        static string Root(string space = Home)
+        internal static string Root(string space = Home)
         {
             TestServer.Login("alice");
             string name = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -95,18 +95,18 @@ namespace kabaladriver.Tests
             return name;
         }
 
-        static void Put(string spacepath, string text)
+        internal static void Put(string spacepath, string text)
         {
             string local = Path.Combine(TestServer.NewDir(), "f");
             File.WriteAllText(local, text);
             new KabalaUploader().upload(local, KFileTools.getMD5(local), spacepath, null, null);
         }
 
-        static string Md5(string text) { return string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2"))); }
+        internal static string Md5(string text) { return string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2"))); }
 
         static string D(params string[] parts) { return "\\My Files\\" + string.Join("\\", parts); }
         static string S(params string[] parts) { return Home + "/" + string.Join("/", parts); }
-        static string Local(params string[] parts) { return Path.Combine(DokanPath.GetDokanWorkDirectory(), "My Files", Path.Combine(parts)); }
+        internal static string Local(params string[] parts) { return Path.Combine(DokanPath.GetDokanWorkDirectory(), "My Files", Path.Combine(parts)); }
 
         static Info Open(string path, FileAccess access, FileMode mode, int pid, bool dir = false)
         {
@@ -117,7 +117,7 @@ namespace kabaladriver.Tests
 
         static void Close(string path, Info info) { Fs.Cleanup(path, info); Fs.CloseFile(path, info); }
 
-        static string Read(string path)
+        internal static string Read(string path)
         {
             Info info = Open(path, FileAccess.GenericRead, FileMode.Open, Me);
             byte[] buffer = new byte[4096];
