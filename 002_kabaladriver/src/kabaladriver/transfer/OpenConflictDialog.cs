@@ -4,7 +4,6 @@ using kabala.sdk.bean;
 using kabala.sdk.upload;
 using kabaladriver.dokan;
 using System;
-using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -43,41 +42,26 @@ namespace kabaladriver.transfer
             this.download = download;
             this.upload = upload;
 
-            this.Text = KLanguage.getValue("k.conflict.title");
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.ShowIcon = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
-            this.TopMost = true;
-            this.ClientSize = new Size(520, 160);
+            DialogParts.Setup(this, KLanguage.getValue("k.conflict.title"), 520, 160);
 
             string version = KLanguage.getValue("k.conflict.serverversion", serverVersion(node));
             if (showversion != null && showversion.Length > 0)
             {
                 version += ", " + KLanguage.getValue("k.conflict.localversion", showversion);
             }
-            Label lbl_name = newLabel("lbl_name", node.getShowName(), 16);
-            Label lbl_message = newLabel("lbl_message", KLanguage.getValue("k.conflict.both"), 40);
-            Label lbl_version = newLabel("lbl_version", version, 64);
+            Label lbl_name = DialogParts.NewLabel("lbl_name", node.getShowName(), 16, 16, 488);
+            Label lbl_message = DialogParts.NewLabel("lbl_message", KLanguage.getValue("k.conflict.both"), 16, 40, 488);
+            Label lbl_version = DialogParts.NewLabel("lbl_version", version, 16, 64, 488);
 
-            progressBar = new ProgressBar();
-            progressBar.Name = "progressBar";
-            progressBar.Style = ProgressBarStyle.Continuous;
-            progressBar.Minimum = 0;
-            progressBar.Maximum = 100;
-            progressBar.Location = new Point(16, 90);
-            progressBar.Size = new Size(488, 18);
+            progressBar = DialogParts.NewProgressBar(16, 90, 488, 18);
             progressBar.Visible = false;
 
-            btn_download = newButton("btn_download", KLanguage.getValue("k.conflict.download"), 16);
+            btn_download = DialogParts.NewButton("btn_download", KLanguage.getValue("k.conflict.download"), 16, 120, 116);
             btn_download.Click += (sender, e) => transfer(true);
-            btn_upload = newButton("btn_upload", KLanguage.getValue("k.conflict.upload"), 140);
+            btn_upload = DialogParts.NewButton("btn_upload", KLanguage.getValue("k.conflict.upload"), 140, 120, 116);
             btn_upload.Click += (sender, e) => transfer(false);
-            btn_openlocal = newButton("btn_openlocal", KLanguage.getValue("k.conflict.openlocal"), 264);
-            btn_openlocal.DialogResult = DialogResult.OK;
-            btn_cancel = newButton("btn_cancel", KLanguage.getValue("k.cancel"), 388);
-            btn_cancel.DialogResult = DialogResult.Cancel;
+            btn_openlocal = DialogParts.NewButton("btn_openlocal", KLanguage.getValue("k.conflict.openlocal"), 264, 120, 116, DialogResult.OK);
+            btn_cancel = DialogParts.NewButton("btn_cancel", KLanguage.getValue("k.cancel"), 388, 120, 116, DialogResult.Cancel);
 
             this.Controls.Add(lbl_name);
             this.Controls.Add(lbl_message);
@@ -99,28 +83,6 @@ namespace kabaladriver.transfer
                 return "";
             }
             return node.versions[0].getShowVersion();
-        }
-
-        private static Label newLabel(string name, string text, int top)
-        {
-            Label label = new Label();
-            label.Name = name;
-            label.Text = text;
-            label.AutoSize = false;
-            label.AutoEllipsis = true;
-            label.Location = new Point(16, top);
-            label.Size = new Size(488, 20);
-            return label;
-        }
-
-        private static Button newButton(string name, string text, int left)
-        {
-            Button button = new Button();
-            button.Name = name;
-            button.Text = text;
-            button.Location = new Point(left, 120);
-            button.Size = new Size(116, 28);
-            return button;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using commons;
 using kabala.ui;
-using System.Drawing;
 using System.Windows.Forms;
 using Message = commons.Message;
 
@@ -18,34 +17,15 @@ namespace kabaladriver.transfer
         {
             JobStat stat = job.stat();
 
-            this.Text = stat.title;
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.ShowIcon = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
-            this.TopMost = true;
-            this.ClientSize = new Size(420, 120);
+            DialogParts.Setup(this, stat.title, 420, 120);
 
-            Label lbl_message = new Label();
-            lbl_message.Name = "lbl_message";
-            lbl_message.Text = KLanguage.getValue("k.job.errorcount", stat.errorDatas.Count.ToString());
-            lbl_message.AutoSize = false;
-            lbl_message.Location = new Point(16, 16);
-            lbl_message.Size = new Size(388, 20);
+            Label lbl_message = DialogParts.NewLabel("lbl_message", KLanguage.getValue("k.job.errorcount", stat.errorDatas.Count.ToString()), 16, 16, 388);
+            Label lbl_number = DialogParts.NewLabel("lbl_number", stat.totalnumber, 16, 42, 388);
 
-            Label lbl_number = new Label();
-            lbl_number.Name = "lbl_number";
-            lbl_number.Text = stat.totalnumber;
-            lbl_number.AutoSize = false;
-            lbl_number.AutoEllipsis = true;
-            lbl_number.Location = new Point(16, 42);
-            lbl_number.Size = new Size(388, 20);
-
-            Button btn_retry = newButton("btn_retry", KLanguage.getValue("k.retry"), 88, DialogResult.OK);
-            btn_detail = newButton("btn_detail", KLanguage.getValue(Message.k_errorinfo), 196, DialogResult.Yes);
+            Button btn_retry = DialogParts.NewButton("btn_retry", KLanguage.getValue("k.retry"), 88, 78, 100, DialogResult.OK);
+            btn_detail = DialogParts.NewButton("btn_detail", KLanguage.getValue(Message.k_errorinfo), 196, 78, 100, DialogResult.Yes);
             btn_detail.Visible = false;
-            Button btn_close = newButton("btn_close", KLanguage.getValue("k.cancel"), 304, DialogResult.Cancel);
+            Button btn_close = DialogParts.NewButton("btn_close", KLanguage.getValue("k.cancel"), 304, 78, 100, DialogResult.Cancel);
 
             this.Controls.Add(lbl_message);
             this.Controls.Add(lbl_number);
@@ -63,17 +43,6 @@ namespace kabaladriver.transfer
         public void ShowErrorInParentWindow(bool b)
         {
             btn_detail.Visible = b;
-        }
-
-        private Button newButton(string name, string text, int left, DialogResult result)
-        {
-            Button button = new Button();
-            button.Name = name;
-            button.Text = text;
-            button.Location = new Point(left, 78);
-            button.Size = new Size(100, 28);
-            button.DialogResult = result;
-            return button;
         }
     }
 }

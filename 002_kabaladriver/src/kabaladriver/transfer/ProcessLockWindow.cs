@@ -3,7 +3,6 @@ using commons;
 using kabala.sdk;
 using kabala.sdk.bean;
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace kabaladriver.transfer
@@ -17,14 +16,7 @@ namespace kabaladriver.transfer
     {
         public ProcessLockWindow(Spacenode node, bool isFile)
         {
-            this.Text = KLanguage.getValue("k.msgremind");
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.ShowIcon = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
-            this.TopMost = true;
-            this.ClientSize = new Size(420, 160);
+            DialogParts.Setup(this, KLanguage.getValue("k.msgremind"), 420, 160);
 
             string username = KabalaApis.getUidName(node.lockuser);
             if (username == null || username.Length == 0)
@@ -32,24 +24,12 @@ namespace kabaladriver.transfer
                 username = node.lockuser;
             }
 
-            Label lbl_name = newLabel("lbl_name", node.getShowName(), 16);
-            Label lbl_lockuser = newLabel("lbl_lockuser", KLanguage.getValue("e.filelocked") + ": " + username, 40);
-            Label lbl_locktime = newLabel("lbl_locktime", KLanguage.getValue("k.lock.time") + ": " + formatLockTime(node.locktime), 64);
-            Label lbl_question = newLabel("lbl_question", KLanguage.getValue(isFile ? "k.lock.openlocal" : "k.lock.opendownload"), 88);
-
-            Button btn_readonly = new Button();
-            btn_readonly.Name = "btn_readonly";
-            btn_readonly.Text = KLanguage.getValue("k.ok");
-            btn_readonly.Location = new Point(206, 120);
-            btn_readonly.Size = new Size(95, 28);
-            btn_readonly.DialogResult = DialogResult.Yes;
-
-            Button btn_cancel = new Button();
-            btn_cancel.Name = "btn_cancel";
-            btn_cancel.Text = KLanguage.getValue("k.cancel");
-            btn_cancel.Location = new Point(309, 120);
-            btn_cancel.Size = new Size(95, 28);
-            btn_cancel.DialogResult = DialogResult.Cancel;
+            Label lbl_name = DialogParts.NewLabel("lbl_name", node.getShowName(), 16, 16, 388);
+            Label lbl_lockuser = DialogParts.NewLabel("lbl_lockuser", KLanguage.getValue("e.filelocked") + ": " + username, 16, 40, 388);
+            Label lbl_locktime = DialogParts.NewLabel("lbl_locktime", KLanguage.getValue("k.lock.time") + ": " + formatLockTime(node.locktime), 16, 64, 388);
+            Label lbl_question = DialogParts.NewLabel("lbl_question", KLanguage.getValue(isFile ? "k.lock.openlocal" : "k.lock.opendownload"), 16, 88, 388);
+            Button btn_readonly = DialogParts.NewButton("btn_readonly", KLanguage.getValue("k.ok"), 206, 120, 95, DialogResult.Yes);
+            Button btn_cancel = DialogParts.NewButton("btn_cancel", KLanguage.getValue("k.cancel"), 309, 120, 95, DialogResult.Cancel);
 
             this.Controls.Add(lbl_name);
             this.Controls.Add(lbl_lockuser);
@@ -59,18 +39,6 @@ namespace kabaladriver.transfer
             this.Controls.Add(btn_cancel);
             this.AcceptButton = btn_readonly;
             this.CancelButton = btn_cancel;
-        }
-
-        private static Label newLabel(string name, string text, int top)
-        {
-            Label label = new Label();
-            label.Name = name;
-            label.Text = text;
-            label.AutoSize = false;
-            label.AutoEllipsis = true;
-            label.Location = new Point(16, top);
-            label.Size = new Size(388, 20);
-            return label;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using com.zalsalio.kabala.commons;
 using commons;
 using kabala.ui;
 using System;
-using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -37,33 +36,16 @@ namespace kabaladriver.transfer
             this.job = job;
             this.errorMode = errorMode;
 
-            this.Text = job.stat().title;
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.ShowIcon = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
-            this.TopMost = true;
-            this.ClientSize = new Size(480, 176);
+            DialogParts.Setup(this, job.stat().title, 480, 176);
 
-            lbl_src = newLabel("lbl_src", 12);
-            lbl_dest = newLabel("lbl_dest", 36);
-            lbl_number = newLabel("lbl_number", 60);
-            lbl_progress = newLabel("lbl_progress", 84);
+            lbl_src = DialogParts.NewLabel("lbl_src", "", 12, 12, 456);
+            lbl_dest = DialogParts.NewLabel("lbl_dest", "", 12, 36, 456);
+            lbl_number = DialogParts.NewLabel("lbl_number", "", 12, 60, 456);
+            lbl_progress = DialogParts.NewLabel("lbl_progress", "", 12, 84, 456);
 
-            progressBar = new ProgressBar();
-            progressBar.Name = "progressBar";
-            progressBar.Style = ProgressBarStyle.Continuous;
-            progressBar.Minimum = 0;
-            progressBar.Maximum = 100;
-            progressBar.Location = new Point(12, 108);
-            progressBar.Size = new Size(456, 20);
+            progressBar = DialogParts.NewProgressBar(12, 108, 456, 20);
 
-            btn_cancel = new Button();
-            btn_cancel.Name = "btn_cancel";
-            btn_cancel.Text = KLanguage.getValue("k.cancel");
-            btn_cancel.Location = new Point(378, 138);
-            btn_cancel.Size = new Size(90, 28);
+            btn_cancel = DialogParts.NewButton("btn_cancel", KLanguage.getValue("k.cancel"), 378, 138, 90);
             btn_cancel.Click += (sender, e) => cancelJob();
 
             this.Controls.Add(lbl_src);
@@ -79,17 +61,6 @@ namespace kabaladriver.transfer
 
             this.Shown += ProcessShellForm_Shown;
             this.FormClosing += ProcessShellForm_FormClosing;
-        }
-
-        private Label newLabel(string name, int top)
-        {
-            Label label = new Label();
-            label.Name = name;
-            label.AutoSize = false;
-            label.AutoEllipsis = true;
-            label.Location = new Point(12, top);
-            label.Size = new Size(456, 20);
-            return label;
         }
 
         /// <summary>
