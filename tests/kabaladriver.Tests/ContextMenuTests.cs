@@ -44,16 +44,9 @@ namespace kabaladriver.Tests
             KabalaSpace.mkdir("@ualice/" + name, null);
             for (int i = 0; i < files.Length; i += 2)
             {
-                Put("@ualice/" + name + "/" + files[i], files[i + 1]);
+                TestServer.Put("@ualice/" + name + "/" + files[i], files[i + 1]);
             }
             return "K:/My Files/" + name;
-        }
-
-        static void Put(string space, string text)
-        {
-            string local = Path.Combine(TestServer.NewDir(), "f");
-            File.WriteAllText(local, text);
-            new KabalaUploader().upload(local, KFileTools.getMD5(local), space, KabalaSpace.getnode(space, true), null);
         }
 
         static string Space(string drivepath) { return DokanPath.ParseSpaceFromVirtual(drivepath); }
@@ -71,15 +64,6 @@ namespace kabaladriver.Tests
             JObject r = JObject.Parse(new UIControl().UpsetSyncConfig("", local, space, 1, "", "0"));
             Assert.Equal(0, (int)r["code"]);
             return KFileTools.parsePath(local);
-        }
-
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
         }
 
         static string HelperLog()
@@ -133,9 +117,9 @@ namespace kabaladriver.Tests
         {
             string file = Folder("a.txt", "a") + "/a.txt";
             menu.handleRequest("cm_kabala_pan_lock", new[] { file });
-            Until(() => KabalaSpace.getnode(Space(file), true).lockuser == "alice");
+            TestUi.Until(() => KabalaSpace.getnode(Space(file), true).lockuser == "alice");
             menu.handleRequest("cm_kabala_pan_unlock", new[] { file });
-            Until(() => string.IsNullOrEmpty(KabalaSpace.getnode(Space(file), true).lockuser));
+            TestUi.Until(() => string.IsNullOrEmpty(KabalaSpace.getnode(Space(file), true).lockuser));
         }
 
         [Fact]
@@ -143,7 +127,7 @@ namespace kabaladriver.Tests
         {
             string file = Folder("a.txt", "a") + "/a.txt";
             menu.handleRequest("cm_kabala_pan_preview", new[] { file });
-            Until(() => HelperLog().Contains("/web/view?token="));
+            TestUi.Until(() => HelperLog().Contains("/web/view?token="));
         }
 
         /// <summary>
@@ -156,7 +140,7 @@ namespace kabaladriver.Tests
             string file = Folder("a.txt", "server") + "/a.txt";
             menu.handleRequest("cm_kabala_pan_cache", new[] { file });
             TestUi.Click("Form", "btn_yes");
-            Until(() => File.Exists(Cache(file)) && File.ReadAllText(Cache(file)) == "server");
+            TestUi.Until(() => File.Exists(Cache(file)) && File.ReadAllText(Cache(file)) == "server");
 
             File.WriteAllText(Cache(file), "local");
             menu.handleRequest("cm_kabala_pan_cache", new[] { file });
@@ -165,11 +149,11 @@ namespace kabaladriver.Tests
             Assert.Equal("local", File.ReadAllText(Cache(file)));
             menu.handleRequest("cm_kabala_pan_cache", new[] { file });
             TestUi.Click("Form", "btn_no");
-            Until(() => File.ReadAllText(Cache(file)) == "server");
+            TestUi.Until(() => File.ReadAllText(Cache(file)) == "server");
 
             menu.handleRequest("cm_kabala_pan_clear", new[] { file });
             TestUi.Click("Form", "btn_ok");
-            Until(() => !File.Exists(Cache(file)));
+            TestUi.Until(() => !File.Exists(Cache(file)));
         }
 
         /// <summary>
@@ -182,9 +166,9 @@ namespace kabaladriver.Tests
             string dir = Folder("changed.txt", "v1", "deleted.txt", "d");
             menu.handleRequest("cm_kabala_pan_cache", new[] { dir });
             TestUi.Click("Form", "btn_yes");
-            Until(() => File.Exists(Cache(dir + "/changed.txt")) && File.Exists(Cache(dir + "/deleted.txt")));
+            TestUi.Until(() => File.Exists(Cache(dir + "/changed.txt")) && File.Exists(Cache(dir + "/deleted.txt")));
             Thread.Sleep(1000);
-            Put(Space(dir + "/changed.txt"), "v2");
+            TestServer.Put(Space(dir + "/changed.txt"), "v2");
             KabalaSpace.deletes(new List<string> { Space(dir + "/deleted.txt") });
 
             menu.handleRequest("cm_kabala_pan_conflict", new[] { dir });
@@ -203,11 +187,11 @@ namespace kabaladriver.Tests
             string local = Pair(out space);
             File.WriteAllText(local + "/up.txt", "up");
             menu.handleRequest("cm_kabala_cloud_update", new[] { local + "/up.txt" });
-            Until(() => KabalaSpace.getnode(space + "/up.txt") != null);
+            TestUi.Until(() => KabalaSpace.getnode(space + "/up.txt") != null);
 
-            Put(space + "/down.txt", "down");
+            TestServer.Put(space + "/down.txt", "down");
             menu.handleRequest("cm_kabala_cloud_download", new[] { local });
-            Until(() => File.Exists(local + "/down.txt"));
+            TestUi.Until(() => File.Exists(local + "/down.txt"));
         }
 
         [Fact]
@@ -230,7 +214,7 @@ namespace kabaladriver.Tests
             string local = Pair(out space);
             menu.handleRequest("cm_kabala_sync_delete", new[] { local + "/both.txt" });
             TestUi.Click("Form", "btn_ok");
-            Until(() => KabalaSpace.getnode(space + "/both.txt") == null && !File.Exists(local + "/both.txt"));
+            TestUi.Until(() => KabalaSpace.getnode(space + "/both.txt") == null && !File.Exists(local + "/both.txt"));
         }
 
         [Fact]
@@ -239,7 +223,7 @@ namespace kabaladriver.Tests
             string local = KFileTools.parsePath(TestServer.NewDir());
             menu.handleRequest("cm_kabala_sync_add", new[] { local });
             PickFirstSpace();
-            Until(() => ConfigManager.ListSyncConfigs().Any(c => (string)c["localPath"] == local && (string)c["spacePath"] == "@ualice"));
+            TestUi.Until(() => ConfigManager.ListSyncConfigs().Any(c => (string)c["localPath"] == local && (string)c["spacePath"] == "@ualice"));
             TestProgram.Script("CSharpCallback_ReloadSync()");
             new UIControl().DeleteSyncConfig((string)ConfigManager.ListSyncConfigs().First(c => (string)c["localPath"] == local)["id"]);
         }
@@ -252,7 +236,7 @@ namespace kabaladriver.Tests
             menu.handleRequest("cm_kabala_local_upload", new[] { local });
             PickFirstSpace();
             TestUi.Click("Form", "btn_yes");
-            Until(() => KabalaSpace.getnode("@ualice/" + Path.GetFileName(local)) != null);
+            TestUi.Until(() => KabalaSpace.getnode("@ualice/" + Path.GetFileName(local)) != null);
         }
 
         [Fact]
@@ -262,7 +246,7 @@ namespace kabaladriver.Tests
             string dir = Folder();
             Assert.Equal(Space(dir), JObject.Parse(service.getSpacePaths("[\"" + dir + "\"]"))[dir].ToString());
             service.openUrl("http://127.0.0.1/page");
-            Until(() => HelperLog().Contains("http://127.0.0.1/page"));
+            TestUi.Until(() => HelperLog().Contains("http://127.0.0.1/page"));
         }
     }
 }

@@ -81,15 +81,6 @@ namespace kabaladriver.Tests
             return name;
         }
 
-        internal static void Put(string spacepath, string text)
-        {
-            string local = Path.Combine(TestServer.NewDir(), "f");
-            File.WriteAllText(local, text);
-            new KabalaUploader().upload(local, KFileTools.getMD5(local), spacepath, null, null);
-        }
-
-        internal static string Md5(string text) { return string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2"))); }
-
         static string D(params string[] parts) { return "\\My Files\\" + string.Join("\\", parts); }
         static string S(params string[] parts) { return Home + "/" + string.Join("/", parts); }
         internal static string Local(params string[] parts) { return Path.Combine(DokanPath.GetDokanWorkDirectory(), "My Files", Path.Combine(parts)); }
@@ -163,7 +154,7 @@ namespace kabaladriver.Tests
             Assert.Equal(new[] { "My Files", "Shared" }, List("\\"));
             string root = Root();
             KabalaSpace.mkdir(S(root, "sub"), null);
-            Put(S(root, "f.txt"), "12345");
+            TestServer.Put(S(root, "f.txt"), "12345");
             IList<FileInformation> files = Find(D(root));
             Assert.Equal(new[] { "f.txt", "sub" }, files.Select(f => f.FileName).ToArray());
             Assert.Equal(5, files[0].Length);
@@ -174,7 +165,7 @@ namespace kabaladriver.Tests
         public void ReadingAServerFileDownloadsItIntoTheCache()
         {
             string root = Root();
-            Put(S(root, "r.txt"), "read me");
+            TestServer.Put(S(root, "r.txt"), "read me");
             Assert.Equal("read me", Read(D(root, "r.txt")));
             Assert.Equal("read me", File.ReadAllText(Local(root, "r.txt")));
         }
@@ -189,7 +180,7 @@ namespace kabaladriver.Tests
         public void WrittenFilesAreUploadedAndUnlockedOnceTheWriterHasClosedThem()
         {
             string root = Root();
-            Put(S(root, "a.txt"), "old");
+            TestServer.Put(S(root, "a.txt"), "old");
             using (Proc notepad = new Proc("notepad"))
             using (Proc wordpad = new Proc("wordpad"))
             {
@@ -201,8 +192,8 @@ namespace kabaladriver.Tests
                 Write(b, "a new file", ib);
                 Close(a, ia);
                 Close(b, ib);
-                WaitFor(S(root, "b.txt"), n => n.datahash == Md5("a new file"));
-                WaitFor(S(root, "a.txt"), n => n.datahash == Md5("new text") && n.lockuser == null);
+                WaitFor(S(root, "b.txt"), n => n.datahash == TestServer.Md5("a new file"));
+                WaitFor(S(root, "a.txt"), n => n.datahash == TestServer.Md5("new text") && n.lockuser == null);
             }
         }
 
@@ -234,8 +225,8 @@ namespace kabaladriver.Tests
         {
             string root = Root();
             KabalaSpace.mkdir(S(root, "d"), null);
-            Put(S(root, "d", "in.txt"), "in");
-            Put(S(root, "f.txt"), "f");
+            TestServer.Put(S(root, "d", "in.txt"), "in");
+            TestServer.Put(S(root, "f.txt"), "f");
             Read(D(root, "d", "in.txt"));
             Read(D(root, "f.txt"));
             using (Proc explorer = new Proc("explorer"))
@@ -257,7 +248,7 @@ namespace kabaladriver.Tests
         {
             string root = Root();
             KabalaSpace.mkdir(S(root, "sub"), null);
-            Put(S(root, "a.txt"), "a");
+            TestServer.Put(S(root, "a.txt"), "a");
             Read(D(root, "a.txt"));
             using (Proc explorer = new Proc("explorer"))
             {
@@ -279,7 +270,7 @@ namespace kabaladriver.Tests
         {
             string root = Root("@share"), sp = "@share/" + root, d = "\\Shared\\" + root + "\\d";
             KabalaSpace.mkdir(sp + "/d", null);
-            Put(sp + "/d/f.txt", "f");
+            TestServer.Put(sp + "/d/f.txt", "f");
             Read(d + "\\f.txt");
             TestServer.Login("bob");
             KabalaSpace.lockfile(sp + "/d/f.txt");

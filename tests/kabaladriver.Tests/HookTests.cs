@@ -92,15 +92,6 @@ namespace kabaladriver.Tests
         /// Waits for what comes after the dialogs: the rest of the job's action on the main
         /// window's thread, or the hook's open after the program is started.
         /// </summary>
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
-        }
-
         /// <summary>
         /// Explorer opening the file: the hook sends the program it was about to start, here the
         /// helper-programs stand-in, which logs the arguments it is started with.
@@ -114,21 +105,15 @@ namespace kabaladriver.Tests
         static void Started(string file)
         {
             string log = Path.Combine(KCommonTools.getExeParentPath(), "helper-programs.log");
-            Until(() => File.Exists(log) && File.ReadAllText(log).Contains("kabaladiff.exe\t" + file));
-        }
-
-        static string Node(string spacepath)
-        {
-            kabala.sdk.bean.Spacenode node = KabalaSpace.getnode(spacepath);
-            return node == null ? null : node.datahash;
+            TestUi.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("kabaladiff.exe\t" + file));
         }
 
         [Fact]
         public void DeleteAsksThenDeletesAllButTheLockedFileAndShowsWhyItFailed()
         {
             string root = DriveTests.Root("@share"), sp = "@share/" + root;
-            DriveTests.Put(sp + "/a.txt", "a");
-            DriveTests.Put(sp + "/b.txt", "b");
+            TestServer.Put(sp + "/a.txt", "a");
+            TestServer.Put(sp + "/b.txt", "b");
             DriveTests.Read("\\Shared\\" + root + "\\a.txt");
             TestServer.Login("bob");
             KabalaSpace.lockfile(sp + "/b.txt");
@@ -144,9 +129,9 @@ namespace kabaladriver.Tests
             TestUi.Click("ProcessConflictForm", "btn_close", conflict);
             Settle();
 
-            Assert.Null(Node(sp + "/a.txt"));
-            Assert.NotNull(Node(sp + "/b.txt"));
-            Until(() => !File.Exists(Local(V("Shared", root, "a.txt"))));
+            Assert.Null(TestServer.Hash(sp + "/a.txt"));
+            Assert.NotNull(TestServer.Hash(sp + "/b.txt"));
+            TestUi.Until(() => !File.Exists(Local(V("Shared", root, "a.txt"))));
         }
 
         [Fact]
@@ -157,10 +142,10 @@ namespace kabaladriver.Tests
             KabalaSpace.mkdir(sp + "/dest", null);
             foreach (string name in new[] { "x", "y", "z" })
             {
-                DriveTests.Put(sp + "/src/" + name + ".txt", name);
+                TestServer.Put(sp + "/src/" + name + ".txt", name);
             }
-            DriveTests.Put(sp + "/dest/x.txt", "old x");
-            DriveTests.Put(sp + "/dest/y.txt", "old y");
+            TestServer.Put(sp + "/dest/x.txt", "old x");
+            TestServer.Put(sp + "/dest/y.txt", "old y");
 
             Hook("copy", new[] { My(root, "src", "x.txt"), My(root, "src", "y.txt"), My(root, "src", "z.txt") }, Dir(My(root, "dest")));
             TestUi.Click("ProcessMsgForm", "btn_replace", null, "chk_remember");
@@ -168,7 +153,7 @@ namespace kabaladriver.Tests
 
             foreach (string name in new[] { "x", "y", "z" })
             {
-                Assert.Equal(DriveTests.Md5(name), Node(sp + "/dest/" + name + ".txt"));
+                Assert.Equal(TestServer.Md5(name), TestServer.Hash(sp + "/dest/" + name + ".txt"));
             }
             Assert.Equal(2, KabalaSpace.getnode(sp + "/dest/y.txt").versions.Count);
         }
@@ -178,22 +163,22 @@ namespace kabaladriver.Tests
         {
             string root = DriveTests.Root(), sp = "@ualice/" + root;
             KabalaSpace.mkdir(sp + "/sub", null);
-            DriveTests.Put(sp + "/a.txt", "a");
-            DriveTests.Put(sp + "/b.txt", "b");
-            DriveTests.Put(sp + "/sub/b.txt", "old b");
+            TestServer.Put(sp + "/a.txt", "a");
+            TestServer.Put(sp + "/b.txt", "b");
+            TestServer.Put(sp + "/sub/b.txt", "old b");
             DriveTests.Read("\\My Files\\" + root + "\\a.txt");
 
             Hook("move", new[] { My(root, "a.txt"), My(root, "b.txt") }, Dir(My(root, "sub")));
             TestUi.Click("ProcessMsgForm", "btn_skip");
             Settle();
 
-            Assert.Null(Node(sp + "/a.txt"));
-            Assert.Equal(DriveTests.Md5("a"), Node(sp + "/sub/a.txt"));
-            Assert.Equal(DriveTests.Md5("b"), Node(sp + "/b.txt"));
-            Assert.Equal(DriveTests.Md5("old b"), Node(sp + "/sub/b.txt"));
-            Until(() => !File.Exists(DriveTests.Local(root, "a.txt")));
+            Assert.Null(TestServer.Hash(sp + "/a.txt"));
+            Assert.Equal(TestServer.Md5("a"), TestServer.Hash(sp + "/sub/a.txt"));
+            Assert.Equal(TestServer.Md5("b"), TestServer.Hash(sp + "/b.txt"));
+            Assert.Equal(TestServer.Md5("old b"), TestServer.Hash(sp + "/sub/b.txt"));
+            TestUi.Until(() => !File.Exists(DriveTests.Local(root, "a.txt")));
             Assert.Equal("a", File.ReadAllText(DriveTests.Local(root, "sub", "a.txt")));
-            Assert.Equal(DriveTests.Md5("a"), DokanIO.GetLocalSwapInfo(DriveTests.Local(root, "sub", "a.txt")).datahash);
+            Assert.Equal(TestServer.Md5("a"), DokanIO.GetLocalSwapInfo(DriveTests.Local(root, "sub", "a.txt")).datahash);
         }
 
         [Fact]
@@ -202,14 +187,14 @@ namespace kabaladriver.Tests
             string root = DriveTests.Root(), sp = "@ualice/" + root, dir = TestServer.NewDir();
             File.WriteAllText(Path.Combine(dir, "n.txt"), "new");
             File.WriteAllText(Path.Combine(dir, "e.txt"), "mine");
-            DriveTests.Put(sp + "/e.txt", "theirs");
+            TestServer.Put(sp + "/e.txt", "theirs");
 
             Hook("copy", new[] { Path.Combine(dir, "n.txt"), Path.Combine(dir, "e.txt") }, Dir(My(root)));
             TestUi.Click("ProcessMsgForm", "btn_replace");
             Settle();
 
-            Assert.Equal(DriveTests.Md5("new"), Node(sp + "/n.txt"));
-            Assert.Equal(DriveTests.Md5("mine"), Node(sp + "/e.txt"));
+            Assert.Equal(TestServer.Md5("new"), TestServer.Hash(sp + "/n.txt"));
+            Assert.Equal(TestServer.Md5("mine"), TestServer.Hash(sp + "/e.txt"));
         }
 
         [Fact]
@@ -217,8 +202,8 @@ namespace kabaladriver.Tests
         {
             string root = DriveTests.Root(), sp = "@ualice/" + root, dir = TestServer.NewDir();
             KabalaSpace.mkdir(sp + "/d", null);
-            DriveTests.Put(sp + "/d/f.txt", "f");
-            DriveTests.Put(sp + "/d/g.txt", "g");
+            TestServer.Put(sp + "/d/f.txt", "f");
+            TestServer.Put(sp + "/d/g.txt", "g");
             Directory.CreateDirectory(Path.Combine(dir, "d"));
             File.WriteAllText(Path.Combine(dir, "d", "f.txt"), "local f");
 
@@ -234,7 +219,7 @@ namespace kabaladriver.Tests
         public void OpeningAFileLockedByAnotherUserDownloadsItReadOnlyOnceAgreed()
         {
             string root = DriveTests.Root("@share"), sp = "@share/" + root, file = V("Shared", root, "l.txt");
-            DriveTests.Put(sp + "/l.txt", "locked");
+            TestServer.Put(sp + "/l.txt", "locked");
             TestServer.Login("bob");
             KabalaSpace.lockfile(sp + "/l.txt");
             TestServer.Login("alice");
@@ -252,17 +237,17 @@ namespace kabaladriver.Tests
         public void OpeningAFileChangedOnBothSidesUploadsTheLocalCopyWhenChosenAndLocksIt()
         {
             string root = DriveTests.Root(), sp = "@ualice/" + root, file = My(root, "c.txt");
-            DriveTests.Put(sp + "/c.txt", "v1");
+            TestServer.Put(sp + "/c.txt", "v1");
             DriveTests.Read("\\My Files\\" + root + "\\c.txt");
-            DriveTests.Put(sp + "/c.txt", "v2");
+            TestServer.Put(sp + "/c.txt", "v2");
             File.WriteAllText(Local(file), "mine");
 
             Open(file);
             TestUi.Click("OpenConflictDialog", "btn_upload");
             Started(file);
 
-            Until(() => KabalaSpace.getnode(sp + "/c.txt").lockuser == "alice");
-            Assert.Equal(DriveTests.Md5("mine"), Node(sp + "/c.txt"));
+            TestUi.Until(() => KabalaSpace.getnode(sp + "/c.txt").lockuser == "alice");
+            Assert.Equal(TestServer.Md5("mine"), TestServer.Hash(sp + "/c.txt"));
         }
     }
 }

@@ -35,38 +35,9 @@ namespace kabaladriver.Tests
             return root;
         }
 
-        static string Md5(string text)
-        {
-            string path = Path.Combine(TestServer.NewDir(), "f");
-            File.WriteAllText(path, text);
-            return KFileTools.getMD5(path);
-        }
-
-        static void Put(string space, string text)
-        {
-            string path = Path.Combine(TestServer.NewDir(), "f");
-            File.WriteAllText(path, text);
-            new KabalaUploader().upload(path, KFileTools.getMD5(path), space, KabalaSpace.getnode(space, true), null);
-        }
-
-        static string Hash(string space)
-        {
-            Spacenode node = KabalaSpace.getnode(space);
-            return node == null ? null : node.datahash;
-        }
-
         static string Read(string local)
         {
             return File.Exists(local) ? File.ReadAllText(local) : null;
-        }
-
-        static void Until(Func<bool> done, int seconds = 60)
-        {
-            for (int i = 0; i < seconds * 5 && !done(); i++)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(done());
         }
 
         static string AddPair(string local, string space, string syncType)
@@ -86,21 +57,21 @@ namespace kabaladriver.Tests
         {
             string root = Root(), dir = TestServer.NewDir();
             File.WriteAllText(dir + "/mine.txt", "local 1");
-            Put(root + "/theirs.txt", "server 1");
+            TestServer.Put(root + "/theirs.txt", "server 1");
             string id = AddPair(dir, root, "0");
-            Until(() => Hash(root + "/mine.txt") == Md5("local 1") && Read(dir + "/theirs.txt") == "server 1");
+            TestUi.Until(() => TestServer.Hash(root + "/mine.txt") == TestServer.Md5("local 1") && Read(dir + "/theirs.txt") == "server 1");
             // The watcher's echo of the download (an upload the server skips) has passed.
             Thread.Sleep(4000);
 
             File.WriteAllText(dir + "/mine.txt", "local 2");
-            Until(() => Hash(root + "/mine.txt") == Md5("local 2"));
-            Put(root + "/theirs.txt", "server 2");
+            TestUi.Until(() => TestServer.Hash(root + "/mine.txt") == TestServer.Md5("local 2"));
+            TestServer.Put(root + "/theirs.txt", "server 2");
             // Editing the pair compares it again.
             Assert.Equal(0, (int)JObject.Parse(ui.UpsetSyncConfig(id, dir, root, 1, "", "0"))["code"]);
-            Until(() => Read(dir + "/theirs.txt") == "server 2");
+            TestUi.Until(() => Read(dir + "/theirs.txt") == "server 2");
             // The watcher saw the download's temporary and backup names: no rename came of them.
             Thread.Sleep(4000);
-            Assert.Equal(Md5("server 2"), Hash(root + "/theirs.txt"));
+            Assert.Equal(TestServer.Md5("server 2"), TestServer.Hash(root + "/theirs.txt"));
 
             Assert.True(ui.DeleteSyncConfig(id));
             Assert.DoesNotContain(ConfigManager.ListSyncConfigs(), c => (string)c["id"] == id);
@@ -118,16 +89,16 @@ namespace kabaladriver.Tests
             {
                 File.WriteAllText(dir + "/sub/f" + i + ".txt", "file " + i);
             }
-            Put(root + "/cloud.txt", "server only");
+            TestServer.Put(root + "/cloud.txt", "server only");
             string id = AddPair(dir, root, "1");
-            Until(() => Rows(ui.QueryPageFileSyncTaskLogs(0, 100), dir).Any(r => (string)r["showpercent"] != ""), 20);
-            Until(() => Enumerable.Range(0, 60).All(i => Hash(root + "/sub/f" + i + ".txt") == Md5("file " + i)));
+            TestUi.Until(() => Rows(ui.QueryPageFileSyncTaskLogs(0, 100), dir).Any(r => (string)r["showpercent"] != ""), 20);
+            TestUi.Until(() => Enumerable.Range(0, 60).All(i => TestServer.Hash(root + "/sub/f" + i + ".txt") == TestServer.Md5("file " + i)));
             Assert.Empty(Rows(ui.QueryPageFileSyncTaskLogs(0, 100), dir));
 
             File.WriteAllText(dir + "/sub/f0.txt", "changed");
             Directory.CreateDirectory(dir + "/new/deep");
             File.WriteAllText(dir + "/new/deep/n.txt", "new");
-            Until(() => Hash(root + "/sub/f0.txt") == Md5("changed") && Hash(root + "/new/deep/n.txt") == Md5("new"));
+            TestUi.Until(() => TestServer.Hash(root + "/sub/f0.txt") == TestServer.Md5("changed") && TestServer.Hash(root + "/new/deep/n.txt") == TestServer.Md5("new"));
             Assert.False(File.Exists(dir + "/cloud.txt"));
             ui.DeleteSyncConfig(id);
         }
@@ -137,12 +108,12 @@ namespace kabaladriver.Tests
         {
             string root = Root(), dir = TestServer.NewDir();
             KabalaSpace.mkdir(root + "/sub", null);
-            Put(root + "/sub/new.txt", "new on server");
-            Put(root + "/both.txt", "server copy");
+            TestServer.Put(root + "/sub/new.txt", "new on server");
+            TestServer.Put(root + "/both.txt", "server copy");
             File.WriteAllText(dir + "/both.txt", "stale local copy");
             File.WriteAllText(dir + "/mine.txt", "local only");
             string id = AddPair(dir, root, "2");
-            Until(() => Read(dir + "/sub/new.txt") == "new on server" && Read(dir + "/both.txt") == "server copy");
+            TestUi.Until(() => Read(dir + "/sub/new.txt") == "new on server" && Read(dir + "/both.txt") == "server copy");
             Assert.Null(KabalaSpace.getnode(root + "/mine.txt"));
             ui.DeleteSyncConfig(id);
         }
@@ -156,11 +127,11 @@ namespace kabaladriver.Tests
             File.WriteAllText(dir + "/a/moved.txt", "moved");
             File.WriteAllText(dir + "/old.txt", "renamed");
             string id = AddPair(dir, root, "0");
-            Until(() => Hash(root + "/a/moved.txt") != null && Hash(root + "/old.txt") != null && KabalaSpace.getnode(root + "/b") != null);
+            TestUi.Until(() => TestServer.Hash(root + "/a/moved.txt") != null && TestServer.Hash(root + "/old.txt") != null && KabalaSpace.getnode(root + "/b") != null);
 
             File.Move(dir + "/old.txt", dir + "/new.txt");
             File.Move(dir + "/a/moved.txt", dir + "/b/moved.txt");
-            Until(() => Hash(root + "/new.txt") == Md5("renamed") && Hash(root + "/b/moved.txt") == Md5("moved"));
+            TestUi.Until(() => TestServer.Hash(root + "/new.txt") == TestServer.Md5("renamed") && TestServer.Hash(root + "/b/moved.txt") == TestServer.Md5("moved"));
             Assert.Null(KabalaSpace.getnode(root + "/old.txt"));
             Assert.Null(KabalaSpace.getnode(root + "/a/moved.txt"));
             ui.DeleteSyncConfig(id);
@@ -178,16 +149,16 @@ namespace kabaladriver.Tests
                 KabalaSpace.deletes(new List<string> { root });
                 File.WriteAllText(dir + "/a.txt", "a");
                 File.WriteAllText(dir + "/b.txt", "b");
-                Until(() => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Count == 2);
+                TestUi.Until(() => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Count == 2);
                 JObject a = Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Single(r => ((string)r["local"]).EndsWith("a.txt"));
                 Assert.Contains("parent folder not found", (string)a["error"]);
 
                 KabalaSpace.mkdir(root, null);
                 ui.RetryErrorFileSyncLog((string)a["id"]);
-                Until(() => Hash(root + "/a.txt") == Md5("a"));
+                TestUi.Until(() => TestServer.Hash(root + "/a.txt") == TestServer.Md5("a"));
                 Assert.Single(Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir));
                 ui.RetryAllErrorFileSyncLogs();
-                Until(() => Hash(root + "/b.txt") == Md5("b"));
+                TestUi.Until(() => TestServer.Hash(root + "/b.txt") == TestServer.Md5("b"));
                 Assert.Empty(Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir));
             }
             finally
@@ -210,11 +181,11 @@ namespace kabaladriver.Tests
             string root = Root(), dir = TestServer.NewDir();
             File.WriteAllText(dir + "/f.txt", "1");
             string id = AddPair(dir, root, "0");
-            Until(() => Hash(root + "/f.txt") == Md5("1"));
-            Put(root + "/f.txt", "server 2");
+            TestUi.Until(() => TestServer.Hash(root + "/f.txt") == TestServer.Md5("1"));
+            TestServer.Put(root + "/f.txt", "server 2");
             File.WriteAllText(dir + "/f.txt", "local 2");
-            Until(() => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Any(r => (string)r["error"] == commons.KLanguage.getValue("k.conflict.title")));
-            Assert.Equal(Md5("server 2"), Hash(root + "/f.txt"));
+            TestUi.Until(() => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Any(r => (string)r["error"] == commons.KLanguage.getValue("k.conflict.title")));
+            Assert.Equal(TestServer.Md5("server 2"), TestServer.Hash(root + "/f.txt"));
             ui.DeleteSyncConfig(id);
         }
 

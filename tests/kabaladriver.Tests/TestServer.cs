@@ -1,5 +1,8 @@
+using com.zalsalio.kabala.commons;
 using commons;
 using kabala.sdk;
+using kabala.sdk.bean;
+using kabala.sdk.upload;
 using System;
 using System.IO;
 using System.Net;
@@ -65,6 +68,32 @@ namespace kabaladriver.Tests
             string dir = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+    
+        /// <summary>
+        /// Uploads the text as the file's content, a new version when the file exists.
+        /// </summary>
+        public static void Put(string space, string text)
+        {
+            string path = Path.Combine(NewDir(), "f");
+            File.WriteAllText(path, text);
+            new KabalaUploader().upload(path, KFileTools.getMD5(path), space, KabalaSpace.getnode(space, true), null);
+        }
+
+        public static string Md5(string text)
+        {
+            string path = Path.Combine(NewDir(), "f");
+            File.WriteAllText(path, text);
+            return KFileTools.getMD5(path);
+        }
+
+        /// <summary>
+        /// The server file's content hash, null when there is no such file.
+        /// </summary>
+        public static string Hash(string space)
+        {
+            Spacenode node = KabalaSpace.getnode(space);
+            return node == null ? null : node.datahash;
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 namespace kabaladriver.Tests
 {
@@ -49,6 +50,18 @@ namespace kabaladriver.Tests
                 ((Button)form.Controls.Find(button, true)[0]).PerformClick();
             }));
             return form;
+        }
+    
+        /// <summary>
+        /// Waits until the condition holds, for at most the seconds given.
+        /// </summary>
+        public static void Until(Func<bool> done, int seconds = 60)
+        {
+            for (int i = 0; i < seconds * 5 && !done(); i++)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.True(done());
         }
     }
 }
