@@ -1,7 +1,6 @@
 using com.zalsalio.kabala.commons;
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Text;
 using System.Windows.Forms;
 
@@ -27,58 +26,24 @@ namespace kabaladriver.driversystem.hook
         }
 
         /// <summary>
-        /// As with Win32 CreateProcess, the command line normally begins with the program itself,
-        /// quoted or not, followed by the arguments: that first part is taken off so that only the
-        /// arguments reach the program. An empty app takes the program from the command line's first
-        /// part. A command line whose first part does not name the app is passed whole as the
-        /// arguments. A working folder that does not exist is left out rather than failing the start.
+        /// As with Win32 CreateProcess, the command line begins with the program itself, quoted or
+        /// not, followed by the arguments: that first part is taken off so that only the arguments
+        /// reach the program, which is app, or the command line's first part when app is empty.
         /// Returns false when the program cannot be started; the reason is logged.
         /// </summary>
         public static bool CreateProcess(StringBuilder app, StringBuilder cmdLine, object processAttributes, object threadAttributes, bool inheritHandles, int creationFlags, object environment, StringBuilder currentDir, ref STARTUPINFO startupInfo, ref PROCESS_INFORMATION processInformation)
         {
             try
             {
-                string file = app == null ? "" : app.ToString().Trim().Trim('"');
-                string args = cmdLine == null ? "" : cmdLine.ToString().Trim();
-
-                string rest;
-                string first = splitFirst(args, out rest);
-                if (file.Length == 0)
-                {
-                    file = first;
-                    args = rest;
-                }
-                else if (args.Equals(file, StringComparison.OrdinalIgnoreCase)
-                    || (args.StartsWith(file, StringComparison.OrdinalIgnoreCase) && char.IsWhiteSpace(args[file.Length])))
-                {
-                    // The app path unquoted, spaces and all.
-                    args = args.Substring(file.Length).TrimStart();
-                }
-                else if (isSameProgram(file, first))
-                {
-                    args = rest;
-                }
-
-                if (file.Length == 0)
-                {
-                    KLogs.info("ProcessUtil.CreateProcess 没有可启动的程序", cmdLine);
-                    return false;
-                }
-
+                string args;
+                string first = splitFirst(cmdLine.ToString().Trim(), out args);
+                string file = app.Length > 0 ? app.ToString() : first;
                 ProcessStartInfo info = new ProcessStartInfo(file, args);
                 info.UseShellExecute = false;
-                string dir = currentDir == null ? "" : currentDir.ToString();
-                if (dir.Length > 0 && Directory.Exists(dir))
-                {
-                    info.WorkingDirectory = dir;
-                }
+                info.WorkingDirectory = currentDir.ToString();
                 KLogs.info("ProcessUtil.CreateProcess", file, args, info.WorkingDirectory);
 
                 Process process = Process.Start(info);
-                if (process == null)
-                {
-                    return false;
-                }
                 processInformation.dwProcessId = process.Id;
                 processInformation.hProcess = process.Handle;
                 return true;
@@ -157,37 +122,6 @@ namespace kabaladriver.driversystem.hook
             }
             rest = cmdLine.Substring(end).TrimStart();
             return first;
-        }
-
-        /// <summary>
-        /// The same path, or the same file name with or without ".exe", ignoring case: explorer may
-        /// start "C:\Windows\notepad.exe" with a command line beginning with just "notepad".
-        /// </summary>
-        private static bool isSameProgram(string app, string first)
-        {
-            if (first.Length == 0)
-            {
-                return false;
-            }
-            if (app.Equals(first, StringComparison.OrdinalIgnoreCase))
-            {
-                return true;
-            }
-            string appName = fileName(app);
-            string firstName = fileName(first);
-            return appName.Equals(firstName, StringComparison.OrdinalIgnoreCase)
-                || withoutExe(appName).Equals(withoutExe(firstName), StringComparison.OrdinalIgnoreCase);
-        }
-
-        private static string fileName(string path)
-        {
-            int i = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/'));
-            return path.Substring(i + 1);
-        }
-
-        private static string withoutExe(string name)
-        {
-            return name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name;
         }
     }
 }
