@@ -94,11 +94,9 @@ namespace KabalaServer
                 Func<string, bool> at = p => string.Equals(path, p, StringComparison.OrdinalIgnoreCase);
 
                 if (method == "POST" && at("/kabalaupgrade"))
-                {
-                    var form = ParseForm(ReadBody(req));
-                    if (Get(form, "op") != "checkupgrade") throw new ApiError(404, "unknown op");
-                    Reply(res, 0);
-                }
+                    Reply(res, Upgrade(ParseForm(ReadBody(req))));
+                else if (method == "GET" && path.StartsWith("/kabalaupgrade/", StringComparison.OrdinalIgnoreCase) && path.EndsWith("/" + PackageFile))
+                    ServePackage(res, Published(path.Substring("/kabalaupgrade/".Length, path.Length - "/kabalaupgrade/".Length - PackageFile.Length - 1)));
                 else if (method == "POST" && (at("/klogin") || at("/web/open/loginpasswd")))
                     Reply(res, Login(ParseForm(ReadBody(req))));
                 else if (method == "POST" && at("/kabala"))
@@ -216,6 +214,66 @@ namespace KabalaServer
             res.Close();
         }
 
+        // ================================================================ upgrade
+
+        // What is published for an app, in <data>/upgrade/<appname>/: version.txt, the latest version
+        // and, after a space, the minimum one below which the upgrade is forced; and the package file.
+        const string PackageFile = "package.exe";
+
+        string Published(string appname)
+        {
+            if (appname.Length == 0 || appname.StartsWith(".") || appname.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                throw new ApiError(400, "bad appname");
+            return Path.Combine(dataDir, "upgrade", appname);
+        }
+
+        /// <summary>checkupgrade: 0 none, 1 optional, 2 forced; getupgradepackagedownloadurl: the package's URL.</summary>
+        JToken Upgrade(Dictionary<string, string> form)
+        {
+            string appname = Get(form, "appname");
+            string dir = Published(appname);
+            string versionFile = Path.Combine(dir, "version.txt");
+            string[] versions = File.Exists(versionFile) ? File.ReadAllText(versionFile).Split((char[])null, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+            string client = Get(form, "clientversion");
+            if (Get(form, "op") == "checkupgrade")
+            {
+                if (versions.Length == 0 || CompareVersions(client, versions[0]) >= 0) return 0;
+                return versions.Length > 1 && CompareVersions(client, versions[1]) < 0 ? 2 : 1;
+            }
+            if (Get(form, "op") == "getupgradepackagedownloadurl")
+            {
+                if (versions.Length == 0 || !File.Exists(Path.Combine(dir, PackageFile))) throw new ApiError(404, "nothing published for " + appname);
+                return "/kabalaupgrade/" + Uri.EscapeDataString(appname) + "/" + PackageFile;
+            }
+            throw new ApiError(404, "unknown op");
+        }
+
+        /// <summary>Compares dotted versions part by part as numbers, a missing part counting as 0.</summary>
+        static int CompareVersions(string a, string b)
+        {
+            string[] x = a.Split('.'), y = b.Split('.');
+            for (int i = 0; i < Math.Max(x.Length, y.Length); i++)
+            {
+                long p, q;
+                long.TryParse(i < x.Length ? x[i] : "0", out p);
+                long.TryParse(i < y.Length ? y[i] : "0", out q);
+                if (p != q) return p.CompareTo(q);
+            }
+            return 0;
+        }
+
+        static void ServePackage(HttpListenerResponse res, string dir)
+        {
+            string file = Path.Combine(dir, PackageFile);
+            if (!File.Exists(file)) throw new ApiError(404, "nothing published");
+            byte[] bytes = File.ReadAllBytes(file);
+            res.StatusCode = 200;
+            res.ContentType = "application/octet-stream";
+            res.ContentLength64 = bytes.Length;
+            res.OutputStream.Write(bytes, 0, bytes.Length);
+            res.Close();
+        }
+
         // ================================================================ login and signature
 
         JObject Login(Dictionary<string, string> form)
@@ -256,7 +314,10 @@ namespace KabalaServer
             };
         }
 
-        /// <summary>The password as sent, or its RSA PKCS#1 v1.5 decryption when it is Base64 of such a ciphertext.</summary>
+        /// <summary>
+        /// The password's RSA PKCS#1 v1.5 decryption with the key that queryserver hands out (its answer
+        /// always carries it), or null when the password was not encrypted with that key.
+        /// </summary>
         string DecryptPassword(string sent)
         {
             try
@@ -264,10 +325,10 @@ namespace KabalaServer
                 byte[] ct = Convert.FromBase64String(sent);
                 var engine = new Pkcs1Encoding(new RsaEngine());
                 engine.Init(false, rsa.Private);
-                if (ct.Length != engine.GetInputBlockSize()) return sent;
+                if (ct.Length != engine.GetInputBlockSize()) return null;
                 return new UTF8Encoding(false, true).GetString(engine.ProcessBlock(ct, 0, ct.Length));
             }
-            catch (Exception) { return sent; }
+            catch (Exception) { return null; }
         }
 
         /// <summary>Checks x-date / x-authorization as the client makes them (KabalaSignture.cs).</summary>

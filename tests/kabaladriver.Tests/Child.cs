@@ -24,7 +24,7 @@ namespace kabaladriver.Tests
             {
                 // The sync engine's start after a login as alice (endpoint args[1]) on the database
                 // in args[2]: prints the ids of the pairs it loaded.
-                KabalaSession.session(args[1], KabalaLogin.loginbypasswd(args[1], "alice", TestServer.Password, null));
+                KabalaSession.session(args[1], TestServer.Session(args[1], "alice"));
                 Environment.SetEnvironmentVariable("sqlite.data.home", args[2]);
                 FileSync.Startup();
                 Console.WriteLine(string.Join(",", FileSync.fileSyncDrivers.ConvertAll(d => d.id)));

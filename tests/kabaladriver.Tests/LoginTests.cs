@@ -25,9 +25,6 @@ namespace kabaladriver.Tests
         [Fact]
         public void LoginSavesTheLoginOrAnswersTheServersMessage()
         {
-            TestServer.Start();
-            Assert.Equal(KUpgrade.UpgradeModel_NO, KUpgrade.checkUpgrade(TestServer.Endpoint, "kabaladriver", new ConfigManager().getKabalaVersion()));
-
             string wrong = LoginControl.doLogin("http://", TestServer.Address, "bob", "nope");
             Assert.Equal(1, int.Parse(KJsonTools.getValue(KJsonTools.Json2Map(wrong), "code")));
             Assert.Contains("invalid user or password", wrong);
@@ -39,6 +36,48 @@ namespace kabaladriver.Tests
             Assert.Equal(TestServer.Address, KJsonTools.getValue(saved, "server"));
             Assert.Equal(TestServer.Password, KJsonTools.getValue(saved, "password"));
             Assert.NotEqual(TestServer.Password, KXmlTools.getElement(ConfigManager.getKUserPath(), "/kabala/login/password"));
+        }
+
+        [Fact]
+        public void UpgradeDownloadsTheNewerPackageAndStartsItsInstaller()
+        {
+            string exeDir = KCommonTools.getExeParentPath();
+            string version = new ConfigManager().getKabalaVersion();
+            string package = Path.Combine(exeDir, "kabaladiff.exe");
+            TestServer.Publish("kabaladriver", version + ".1", package);
+            try
+            {
+                Assert.Equal(KUpgrade.UpgradeModel_Optional, KUpgrade.checkUpgrade(TestServer.Endpoint, "kabaladriver", version));
+                string saveFile = KUpgrade.doUpgrade(TestServer.Endpoint, "kabaladriver", version);
+                Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(saveFile));
+                string log = Path.Combine(Path.GetDirectoryName(saveFile), "helper-programs.log");
+                File.Delete(log);
+                KUpgrade.startUpgradeForInnosetup(saveFile, exeDir);
+                TestUi.Until(() => File.Exists(log));
+                Assert.Equal(Path.GetFileName(saveFile) + "\t/silent\t/suppressmsgboxes\t/dir=" + exeDir + Environment.NewLine, File.ReadAllText(log));
+            }
+            finally
+            {
+                TestServer.Publish("kabaladriver", null, null);
+            }
+        }
+
+        [Fact]
+        public void CheckUpgradeComparesVersionsPartByPartAsNumbers()
+        {
+            string package = Path.Combine(KCommonTools.getExeParentPath(), "kabaladiff.exe");
+            Assert.Equal(KUpgrade.UpgradeModel_NO, KUpgrade.checkUpgrade(TestServer.Endpoint, "kabaladriver", "2.9.1"));
+            TestServer.Publish("kabaladriver", "2.10 2.9", package);
+            try
+            {
+                Assert.Equal(KUpgrade.UpgradeModel_NO, KUpgrade.checkUpgrade(TestServer.Endpoint, "kabaladriver", "2.10.0"));
+                Assert.Equal(KUpgrade.UpgradeModel_Optional, KUpgrade.checkUpgrade(TestServer.Endpoint, "kabaladriver", "2.9.1"));
+                Assert.Equal(KUpgrade.UpgradeModel_Force, KUpgrade.checkUpgrade(TestServer.Endpoint, "kabaladriver", "2.8.12"));
+            }
+            finally
+            {
+                TestServer.Publish("kabaladriver", null, null);
+            }
         }
 
         [Fact]

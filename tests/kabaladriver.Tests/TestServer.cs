@@ -17,6 +17,7 @@ namespace kabaladriver.Tests
     {
         public const string Password = "secret";
         private static KabalaServer.Server server;
+        private static string data;
 
         public static string Address
         {
@@ -33,7 +34,7 @@ namespace kabaladriver.Tests
             if (server == null)
             {
                 KLanguage.initLanguage("zh_cn");
-                string data = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
+                data = Path.Combine(Path.GetTempPath(), "kabalatest", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(data);
                 File.WriteAllText(Path.Combine(data, "users.txt"), "alice " + Password + " Alice\nbob " + Password + " Bob\n");
                 TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -51,8 +52,34 @@ namespace kabaladriver.Tests
         /// </summary>
         public static void Login(string user)
         {
-            Session session = KabalaLogin.loginbypasswd(Endpoint, user, Password, null);
-            KabalaSession.session(Endpoint, session);
+            KabalaSession.session(Endpoint, Session(Endpoint, user));
+        }
+
+        /// <summary>
+        /// A login with the password encrypted by the server's key, as LoginControl.doLogin sends it.
+        /// </summary>
+        public static Session Session(string endpoint, string user)
+        {
+            string submitEndpoint, submitPassword;
+            LoginControl.wrapperLogin(endpoint, Password, out submitEndpoint, out submitPassword);
+            return KabalaLogin.loginbypasswd(endpoint, user, submitPassword, null);
+        }
+
+        /// <summary>
+        /// Publishes the app's versions ("latest [minimum]") and package on the server; null versions unpublish.
+        /// </summary>
+        public static void Publish(string appname, string versions, string package)
+        {
+            Start();
+            string dir = Path.Combine(data, "upgrade", appname);
+            if (versions == null)
+            {
+                Directory.Delete(dir, true);
+                return;
+            }
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "version.txt"), versions);
+            File.Copy(package, Path.Combine(dir, "package.exe"), true);
         }
 
         /// <summary>
