@@ -152,6 +152,9 @@ namespace kabaladriver.Tests
             TestUi.Until(() => File.ReadAllText(Cache(file)) == "server");
 
             menu.handleRequest("cm_kabala_pan_clear", new[] { file });
+            Form confirm = TestUi.Shown("Form");
+            Assert.Equal(commons.KLanguage.getValue("k.confirnmsg"), confirm.Text);
+            Assert.Equal(commons.KLanguage.getValue("k.1030"), confirm.Controls.OfType<Label>().Single().Text);
             TestUi.Click("Form", "btn_ok");
             TestUi.Until(() => !File.Exists(Cache(file)));
         }

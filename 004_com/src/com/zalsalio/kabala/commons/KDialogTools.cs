@@ -17,7 +17,7 @@ namespace com.zalsalio.kabala.commons
             Show(text, KLanguage.getValue("k.msgremind"), MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
         }
 
-        public static bool confirm(string text, string caption)
+        public static bool confirm(string caption, string text)
         {
             return Show(text, caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.OK;
         }
