@@ -1,7 +1,6 @@
 using com.zalsalio.kabala.commons;
 using kabala.sdk;
 using kabala.sdk.bean;
-using kabala.sdk.upload;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -193,17 +192,10 @@ namespace kabala.ui
                 else if (upobject.upmethod.Equals("HIT"))
                 {
                     KabalaSpace.submitupload(destPath, upobject.uptoken, preOverwrite, true);
+                    return;
                 }
-                else
-                {
-                    // The server does not take the content by its hash: the source is downloaded to
-                    // a temporary file and uploaded from there as the destination's new version.
-                    string tmppath = KFileTools.parsePath(commons.KUserProfile.GetAccountTempMonth() + "/" + srcNode.datahash + "/" + KFileTools.getName(destPath));
-                    Download download = KabalaSpace.askdownload(srcPath, srcNode.datahash, "", "", "", null);
-                    new KabalaDownload().download(tmppath, download.url, srcNode.datasize, null, 3, true, getLocalRecycled());
-                    new KabalaUploader().upload(tmppath, srcNode.datahash, destPath, true, destNode, 3, null);
-                    KFileTools.deleteFile(tmppath);
-                }
+                KLogs.info("uploadServerFile 未实现 ", srcPath, destPath);
+                throw new Exception(commons.KLanguage.getValue("e.forbiddenop"));
             }
         }
 

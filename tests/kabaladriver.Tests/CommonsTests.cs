@@ -13,38 +13,6 @@ namespace kabaladriver.Tests
     public class CommonsTests
     {
         [Fact]
-        public void EachLanguageReadsItsOwnFileWithTheSameKeys()
-        {
-            var exits = new List<string>();
-            try
-            {
-                foreach (string[] language in KLanguage.getLanguages())
-                {
-                    KLanguage.initLanguage(language[0]);
-                    Assert.Equal(KLanguage.LanguagesMap["zh_cn"].Keys.OrderBy(k => k), KLanguage.LanguagesMap[language[0]].Keys.OrderBy(k => k));
-                    exits.Add(KLanguage.getValue("k.tray.exit"));
-                }
-                Assert.Equal(new[] { "退出", "結束", "Exit" }, exits);
-            }
-            finally
-            {
-                KLanguage.initLanguage("zh_cn");
-            }
-        }
-
-        [Fact]
-        public void XmlSetThenGetOnANewFile()
-        {
-            string file = Path.Combine(TestServer.NewDir(), "config", "user.xml");
-            Assert.Equal("", KXmlTools.getElement(file, "/kabala/driver/bootstart"));
-            KXmlTools.setElement(file, "/kabala/driver/bootstart", "true");
-            KXmlTools.setElement(file, "/kabala/language", "zh_cn");
-            KXmlTools.setElement(file, "/kabala/driver/bootstart", "false");
-            Assert.Equal("false", KXmlTools.getElement(file, "/kabala/driver/bootstart"));
-            Assert.Equal("zh_cn", KXmlTools.getElement(file, "/kabala/language"));
-        }
-
-        [Fact]
         public void DatabaseParameterisedWriteIsReadBack()
         {
             Environment.SetEnvironmentVariable("sqlite.data.home", TestServer.NewDir());

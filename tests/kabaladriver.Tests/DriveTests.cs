@@ -171,10 +171,28 @@ namespace kabaladriver.Tests
         }
 
         /// <summary>
+        /// Explorer's New > Text Document creates a file and closes it without a write: the replay
+        /// that follows its creator's exit (the exit watcher's call; WMI is not here) uploads it.
+        /// </summary>
+        [Fact]
+        public void ANewFileClosedWithoutAWriteIsUploadedByTheReplay()
+        {
+            string root = Root(), path = D(root, "new.txt");
+            int pid;
+            using (Proc explorer = new Proc("explorer"))
+            {
+                pid = explorer.Id;
+                Close(path, Open(path, RW, FileMode.CreateNew, pid));
+            }
+            DokanWritelog.ParseWritelogRedo(pid.ToString());
+            WaitFor(S(root, "new.txt"), n => n.datahash == TestServer.Md5(""));
+            // The folder's listing is cached for 30 s from the create's look-up.
+            TestUi.Until(() => List(D(root)).SequenceEqual(new[] { "new.txt" }));
+        }
+
+        /// <summary>
         /// The first file a process writes is locked on the server while it writes; once all its
-        /// write streams are closed (+5 s) the write log uploads what it wrote and unlocks. One
-        /// file per process: under Mono the log's lines are read back joined by "\n" but split
-        /// on "\r\n", so a log of several lines is not replayed.
+        /// write streams are closed (+5 s) the write log uploads what it wrote and unlocks.
         /// </summary>
         [Fact]
         public void WrittenFilesAreUploadedAndUnlockedOnceTheWriterHasClosedThem()

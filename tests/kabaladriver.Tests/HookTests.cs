@@ -126,7 +126,9 @@ namespace kabaladriver.Tests
             TestProgram.Page("dataclient.listErrorDatas()");
             Assert.Contains("[{\"src\":\"" + sp + "/b.txt\",\"message\":\"" + KLanguage.getValue("e.filelocked") + ": Bob\"", TestProgram.Script("CSharpCallback_ListErrorDatas("));
             TestProgram.Page("dataclient.closeWindow()");
-            TestUi.Click("ProcessConflictForm", "btn_close", conflict);
+            // Retry runs the job's handleError: the locked file fails again and the window comes back.
+            Form retried = TestUi.Click("ProcessConflictForm", "btn_retry", conflict);
+            TestUi.Click("ProcessConflictForm", "btn_close", retried);
             Settle();
 
             Assert.Null(TestServer.Hash(sp + "/a.txt"));

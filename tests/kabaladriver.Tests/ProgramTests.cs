@@ -1,8 +1,10 @@
 using com.zalsalio.kabala.commons;
 using commons;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -126,7 +128,7 @@ namespace kabaladriver.Tests
         }
 
         [Fact]
-        public void ShippedLanguageFileAnswersTheCodesKeys()
+        public void EachShippedLanguageFileAnswersTheSameKeys()
         {
             KParam.initParam();
             KLanguage.initLanguage(KParam.DefaultLanguage);
@@ -134,6 +136,21 @@ namespace kabaladriver.Tests
             Assert.Equal("卡巴拉云盘", KLanguage.getValue("k.drivername"));
             Assert.Contains("KLog.zip", KLanguage.getValue("k.1025", "KLog.zip"));
             Assert.Throws<Exception>(() => KLanguage.initLanguage("zh-cn"));
+            List<string> exits = new List<string>();
+            try
+            {
+                foreach (string[] language in KLanguage.getLanguages())
+                {
+                    KLanguage.initLanguage(language[0]);
+                    Assert.Equal(KLanguage.LanguagesMap["zh_cn"].Keys.OrderBy(k => k), KLanguage.LanguagesMap[language[0]].Keys.OrderBy(k => k));
+                    exits.Add(KLanguage.getValue("k.tray.exit"));
+                }
+                Assert.Equal(new[] { "退出", "結束", "Exit" }, exits);
+            }
+            finally
+            {
+                KLanguage.initLanguage("zh_cn");
+            }
         }
     }
 }

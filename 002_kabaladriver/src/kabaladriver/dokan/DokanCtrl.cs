@@ -101,8 +101,8 @@ namespace kabaladriver.dokan
             DokanNetStream.Init();
             DokanWritelog.Init();
             Exception error = null;
-            // Dokan.Mount blocks until the drive is unmounted, so it runs on its own thread. Any
-            // exception it throws is captured so the caller can rethrow it.
+            // The mount, built by DokanInstanceBuilder, waits until the drive is unmounted, so it
+            // runs on its own thread. Any exception it throws is captured so the caller can rethrow it.
             var dokanserver = new Thread(()=>{
                 try
                 { 

@@ -354,18 +354,20 @@ namespace kabaladriver.dokan
         /// <summary>
         /// Makes the cache copy of a file being created: an empty file with the attributes the
         /// creator asked for. Nothing is made when the cache already has the file or the server
-        /// does, so that an existing file is still downloaded rather than read as empty.
+        /// does, so that an existing file is still downloaded rather than read as empty. True when
+        /// it made the file.
         /// </summary>
-        public static void CreateLocalEmptyFile(string dokanpath, FileAttributes attr)
+        public static bool CreateLocalEmptyFile(string dokanpath, FileAttributes attr)
         {
             string localpath = DokanPath.ParseLocalFromDokan(dokanpath);
             if (KFileTools.exists(localpath) || null != GetSpaceNode(DokanPath.ParseSpaceFromDokan(dokanpath)))
             {
-                return;
+                return false;
             }
             KFileTools.createDirs(KFileTools.getParentPath(localpath));
             KFileTools.createEmptyFile(localpath);
             File.SetAttributes(localpath, attr);
+            return true;
         }
 
         /// <summary>

@@ -377,9 +377,9 @@ namespace kabaladriver.dokan
 
                 if (context != null && context.Length > 0)
                 {
-                    // Each line holds one JSON record ending in CRLF. The final line is empty and
-                    // is skipped below.
-                    List<string> lines = context.Split(new string[] { "\r\n" }, StringSplitOptions.None).ToList();
+                    // Each line holds one JSON record; readContentUTF8 ends each with
+                    // Environment.NewLine. The final line is empty and is skipped below.
+                    List<string> lines = context.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).ToList();
 
                     Dictionary<string, string> redouploaded = new Dictionary<string, string>();
                     for (int i = 0; i < lines.Count; i++)
@@ -494,7 +494,7 @@ namespace kabaladriver.dokan
             //判断是否写过文件
             if (!WriteLogEnabled.ContainsKey(processid))
             {
-                if (wtype.Equals(WriteType.WriteFile) || wtype.Equals(WriteType.CreateDirectory))
+                if (wtype.Equals(WriteType.WriteFile) || wtype.Equals(WriteType.CreateDirectory) || wtype.Equals(WriteType.CreateFile))
                 {
                     GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 标记写开始 " + dokanpath);
                     WriteLogEnabled.Add(processid, true);

@@ -75,7 +75,10 @@ namespace kabaladriver.dokan
 
             if (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate || mode == FileMode.Create)
             {
-                DokanFile.CreateLocalEmptyFile(dokanpath, attributes);
+                if (DokanFile.CreateLocalEmptyFile(dokanpath, attributes))
+                {
+                    DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.CreateFile, dokanpath, null);
+                }
             }
 
             if (InMemory)

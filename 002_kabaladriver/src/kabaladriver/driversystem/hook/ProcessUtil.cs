@@ -1,14 +1,14 @@
 using com.zalsalio.kabala.commons;
 using System;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 
 namespace kabaladriver.driversystem.hook
 {
     /// <summary>
     /// Starts the program that the explorer hook was about to start, in the shape of the Win32
-    /// CreateProcess call, but through System.Diagnostics.Process so that it needs no P/Invoke.
+    /// CreateProcess call, but through System.Diagnostics.Process so that the start needs no P/Invoke.
     /// </summary>
     public class ProcessUtil
     {
@@ -55,37 +55,18 @@ namespace kabaladriver.driversystem.hook
             }
         }
 
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
+        private static extern bool User32SetForegroundWindow(IntPtr hWnd);
+
         /// <summary>
-        /// Brings the window to the front when it is one of this program's own windows. Another
-        /// program's window, or a process handle, cannot be brought to the front without the Win32
-        /// SetForegroundWindow call, which Mono does not have: then nothing happens.
+        /// Brings the window to the front with user32's SetForegroundWindow. Where that call is not
+        /// there (Mono), its exception is logged and nothing happens.
         /// </summary>
         public static void SetForegroundWindow(IntPtr hwnd)
         {
             try
             {
-                Form form = hwnd == IntPtr.Zero ? null : Control.FromHandle(hwnd) as Form;
-                if (form == null || form.IsDisposed)
-                {
-                    return;
-                }
-                MethodInvoker activate = delegate
-                {
-                    if (form.WindowState == FormWindowState.Minimized)
-                    {
-                        form.WindowState = FormWindowState.Normal;
-                    }
-                    form.Activate();
-                    form.BringToFront();
-                };
-                if (form.InvokeRequired)
-                {
-                    form.BeginInvoke(activate);
-                }
-                else
-                {
-                    activate();
-                }
+                User32SetForegroundWindow(hwnd);
             }
             catch (Exception e)
             {
