@@ -196,9 +196,13 @@ namespace KabalaServer
 
         static void WriteJson(HttpListenerResponse res, JObject o)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(o.ToString(Formatting.None));
-            res.StatusCode = 200;
-            res.ContentType = "application/json; charset=utf-8";
+            WriteBytes(res, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(o.ToString(Formatting.None)));
+        }
+
+        static void WriteBytes(HttpListenerResponse res, int status, string contentType, byte[] bytes)
+        {
+            res.StatusCode = status;
+            res.ContentType = contentType;
             res.ContentLength64 = bytes.Length;
             res.OutputStream.Write(bytes, 0, bytes.Length);
             res.Close();
@@ -206,12 +210,7 @@ namespace KabalaServer
 
         static void WritePage(HttpListenerResponse res, int status, string html)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>kabala</title></head><body>" + html + "</body></html>");
-            res.StatusCode = status;
-            res.ContentType = "text/html; charset=utf-8";
-            res.ContentLength64 = bytes.Length;
-            res.OutputStream.Write(bytes, 0, bytes.Length);
-            res.Close();
+            WriteBytes(res, status, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>kabala</title></head><body>" + html + "</body></html>"));
         }
 
         // ================================================================ upgrade
@@ -266,12 +265,7 @@ namespace KabalaServer
         {
             string file = Path.Combine(dir, PackageFile);
             if (!File.Exists(file)) throw new ApiError(404, "nothing published");
-            byte[] bytes = File.ReadAllBytes(file);
-            res.StatusCode = 200;
-            res.ContentType = "application/octet-stream";
-            res.ContentLength64 = bytes.Length;
-            res.OutputStream.Write(bytes, 0, bytes.Length);
-            res.Close();
+            WriteBytes(res, 200, "application/octet-stream", File.ReadAllBytes(file));
         }
 
         // ================================================================ login and signature
