@@ -304,6 +304,20 @@ namespace kabaladriver.Tests
         }
 
         [Fact]
+        public void CreatingDeletingAndRenamingAtTheTopLevelAreRefused()
+        {
+            TestServer.Login("alice");
+            Info folder = new Info { ProcessId = Me, IsDirectory = true };
+            Assert.Equal(DokanResult.AccessDenied, Fs.CreateFile("\\New", FileAccess.GenericRead, FileShare.ReadWrite, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, folder));
+            Info mine = Open("\\My Files", Meta, FileMode.Open, Me, true);
+            Assert.Equal(DokanResult.AccessDenied, Fs.DeleteDirectory("\\My Files", mine));
+            Assert.Equal(DokanResult.AccessDenied, Fs.MoveFile("\\My Files", "\\Mine", false, mine));
+            Close("\\My Files", mine);
+            Assert.Contains("My Files", List("\\"));
+            Assert.DoesNotContain("New", List("\\"));
+        }
+
+        [Fact]
         public void VolumeInformationAndFreeSpace()
         {
             Info info = new Info { ProcessId = Me };

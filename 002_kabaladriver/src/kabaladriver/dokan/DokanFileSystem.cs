@@ -58,8 +58,9 @@ namespace kabaladriver.dokan
 
         /// <summary>
         /// Returns true for the root itself (an empty or null normalized path) and for any entry
-        /// whose parent is "/". A top-level file or folder therefore counts as root, which is what
-        /// blocks creating, deleting and renaming at the top level.
+        /// whose parent is the root (getParentPath gives "" for both). A top-level file or folder
+        /// therefore counts as root, which is what blocks creating, deleting and renaming at the
+        /// top level.
         /// </summary>
         private bool IsDriverRoot(string driverPath)
         {
@@ -69,7 +70,7 @@ namespace kabaladriver.dokan
                 return true;
             }
 
-            if (KFileTools.getParentPath(fmtpath).Equals("/"))
+            if (KFileTools.getParentPath(fmtpath).Length == 0)
             {
                 return true;
             }
