@@ -89,10 +89,6 @@ namespace kabaladriver.Tests
         }
 
         /// <summary>
-        /// Waits for what comes after the dialogs: the rest of the job's action on the main
-        /// window's thread, or the hook's open after the program is started.
-        /// </summary>
-        /// <summary>
         /// Explorer opening the file: the hook sends the program it was about to start, here the
         /// helper-programs stand-in, which logs the arguments it is started with.
         /// </summary>

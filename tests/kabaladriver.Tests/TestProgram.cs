@@ -58,10 +58,18 @@ namespace kabaladriver.Tests
                 writer = TextWriter.Synchronized(output);
                 Console.SetOut(writer);
                 ManualResetEvent ready = new ManualResetEvent(false);
+                Exception failed = null;
                 Thread ui = new Thread(() =>
                 {
-                    window = new MainWindow();
-                    IntPtr handle = window.Handle;
+                    try
+                    {
+                        window = new MainWindow();
+                        IntPtr handle = window.Handle;
+                    }
+                    catch (Exception e)
+                    {
+                        failed = e;
+                    }
                     ready.Set();
                     Application.Run();
                 });
@@ -69,6 +77,10 @@ namespace kabaladriver.Tests
                 ui.IsBackground = true;
                 ui.Start();
                 ready.WaitOne();
+                if (failed != null)
+                {
+                    throw new Exception("the main window failed", failed);
+                }
             }
             return window;
         }

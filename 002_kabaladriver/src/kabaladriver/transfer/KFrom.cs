@@ -22,6 +22,12 @@ namespace kabaladriver.transfer
             {
                 return (DialogResult)owner.Invoke(new Func<DialogResult>(() => ShowDialongOnMain(owner, dialog)));
             }
+            // A dialog that ended and closed itself before its turn came (a download done while
+            // the main window was busy) already holds its result.
+            if (dialog.IsDisposed)
+            {
+                return dialog.DialogResult;
+            }
             dialog.TopMost = true;
             dialog.BringToFront();
             // A hidden or minimized owner would hide the dialog with it (the main window may sit

@@ -215,8 +215,22 @@ namespace kabala.sdk.components
                     if (form != null)
                     {
                         KLogs.info("processwindow 关闭窗口");
-                        form.Close();
-                        form.Dispose();
+                        // Once shown, the window is closed on its own thread, as the other
+                        // transfer dialogs close themselves: closed from this thread while
+                        // ShowDialog sets it up, it never leaves its modal loop under Mono.
+                        if (form.IsHandleCreated)
+                        {
+                            form.BeginInvoke((MethodInvoker)delegate
+                            {
+                                form.Close();
+                                form.Dispose();
+                            });
+                        }
+                        else
+                        {
+                            form.Close();
+                            form.Dispose();
+                        }
                     }
                 }
                 catch (Exception e)
