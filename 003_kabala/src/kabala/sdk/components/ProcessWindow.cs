@@ -218,18 +218,18 @@ namespace kabala.sdk.components
                         // Once shown, the window is closed on its own thread, as the other
                         // transfer dialogs close themselves: closed from this thread while
                         // ShowDialog sets it up, it never leaves its modal loop under Mono.
-                        if (form.IsHandleCreated)
-                        {
-                            form.BeginInvoke((MethodInvoker)delegate
-                            {
-                                form.Close();
-                                form.Dispose();
-                            });
-                        }
-                        else
+                        MethodInvoker close = delegate
                         {
                             form.Close();
                             form.Dispose();
+                        };
+                        if (form.IsHandleCreated)
+                        {
+                            form.BeginInvoke(close);
+                        }
+                        else
+                        {
+                            close();
                         }
                     }
                 }
