@@ -17,7 +17,7 @@ namespace kabaladriver.Tests
         {
             Environment.SetEnvironmentVariable("sqlite.data.home", TestServer.NewDir());
             KDatabase.initDb(new string[] { "commonstest" });
-            KDatabase.execute("commonstest", "create table t (id text, name text, size integer)");
+            KDatabase.execute("commonstest", "create table t (id text primary key, name text, size integer)");
             KDatabase.execute("commonstest", "insert into t values (@1, @2, @3)", "a1", "it's \"quoted\"", 42);
 
             string[][] rows = KDatabase.execuQuery("commonstest", "select name, size from t where id = @1", "a1");
@@ -27,6 +27,11 @@ namespace kabaladriver.Tests
             List<Dictionary<string, object>> json = KDatabase.execuQueryJSON("commonstest", "select * from t where size > @1", 40);
             Assert.Equal("a1", json.Single()["id"]);
             Assert.Null(KDatabase.execuQuery("commonstest", "select * from t where id = @1", "none"));
+
+            // A batch whose second row fails is rolled back, and later writes are committed.
+            KDatabase.execute("commonstest", "insert into t values (@1, @2, @3)", new object[][] { new object[] { "c1", "x", 1 }, new object[] { "a1", "y", 1 } });
+            KDatabase.execute("commonstest", "insert into t values (@1, @2, @3)", "c2", "z", 7);
+            Assert.Equal(new[] { "c2" }, KDatabase.execuQuery("commonstest", "select id from t where id like @1", "c%").Select(r => r[0]));
         }
 
         [Fact]

@@ -487,6 +487,7 @@ namespace com.zalsalio.kabala.commons
         public static void execute(String dbname, String sql, Object[][] datas)
         {
             SQLiteConnection conn = null;
+            SQLiteTransaction trans = null;
             try
             {
                 conn = KDatabase.GetInstance().GetConnection(dbname);
@@ -497,7 +498,7 @@ namespace com.zalsalio.kabala.commons
                 SQLiteCommand cmd = new SQLiteCommand(sql, conn);
                 // All rows share one transaction that is committed once at the end. In SQLite this
                 // is much faster than one implicit transaction per row.
-                SQLiteTransaction trans = conn.BeginTransaction();
+                trans = conn.BeginTransaction();
                 cmd.Transaction = trans;
                 if (null != datas)
                 {
@@ -523,6 +524,12 @@ namespace com.zalsalio.kabala.commons
             }
             finally
             {
+                // Disposing a transaction that was not committed rolls it back, so a failed row
+                // leaves the write connection outside any transaction.
+                if (null != trans)
+                {
+                    trans.Dispose();
+                }
                 KDatabase.GetInstance().ReleaseConn(dbname);
             }
         }
