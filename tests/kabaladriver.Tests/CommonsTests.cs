@@ -48,6 +48,16 @@ namespace kabaladriver.Tests
         }
 
         [Fact]
+        public void DeleteDirsRemovesATreeWithSubdirectories()
+        {
+            string tree = Path.Combine(TestServer.NewDir(), "tree");
+            Directory.CreateDirectory(tree + "/sub");
+            File.WriteAllText(tree + "/sub/a.txt", "a");
+            Assert.True(KFileTools.deleteDirs(tree));
+            Assert.False(Directory.Exists(tree));
+        }
+
+        [Fact]
         public void SignatureMatchesTheServerVector()
         {
             var payload = new Dictionary<string, object>();

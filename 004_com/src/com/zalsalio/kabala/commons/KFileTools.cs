@@ -247,10 +247,13 @@ namespace com.zalsalio.kabala.commons
                     else
                     {
                         DirectoryInfo fd = new DirectoryInfo(file);
-                        // The recursive call has already removed the subdirectory, including the
-                        // directory itself.
+                        // The recursive call removes the subdirectory itself too; only if it failed
+                        // is the directory still there, and deleting it then reports the failure.
                         deleteDirs(fd.FullName);
-                        Directory.Delete(file);
+                        if (KFileTools.isDir(file))
+                        {
+                            Directory.Delete(file);
+                        }
                     }
                 }
                 Directory.Delete(path);
@@ -365,12 +368,12 @@ namespace com.zalsalio.kabala.commons
             return new FileStream(path, FileMode.Open, FileAccess.ReadWrite);
         }
         /// <summary>
-        /// File.OpenWrite does not truncate. Writing fewer bytes than the old length leaves the old
-        /// tail in place.
+        /// Creates the file or truncates an existing one, so nothing of its old content is left
+        /// after what is written.
         /// </summary>
         public static Stream getFileOutputStream(string path)
         {
-            return File.OpenWrite(path);
+            return new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         }
 
         /// <summary>
