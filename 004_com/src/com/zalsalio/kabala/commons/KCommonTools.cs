@@ -66,12 +66,13 @@ namespace com.zalsalio.kabala.commons
                 p.StartInfo.UseShellExecute = false; p.StartInfo.RedirectStandardInput = true; p.StartInfo.RedirectStandardOutput = true;
                 p.StartInfo.RedirectStandardError = true; p.StartInfo.CreateNoWindow = true;
                 p.Start();
+                p.BeginErrorReadLine();
                 // Appending "&exit" makes cmd.exe quit after the command, so ReadToEnd below can
                 // reach end of stream.
                 p.StandardInput.WriteLine(cmd + "&exit");
                 p.StandardInput.AutoFlush = true;
-               // Standard output is drained before WaitForExit so that a full pipe cannot block
-               // the child. Standard error is redirected but never read.
+               // Standard output is drained before WaitForExit, and standard error in the
+               // background since the start, so that a full pipe cannot block the child.
                string output= p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 p.Close();
@@ -121,8 +122,8 @@ namespace com.zalsalio.kabala.commons
         {
             try
             {
-                FileInfo fi = new FileInfo(localpath);
-                File.SetAttributes(localpath, fi.Attributes | FileAttributes.Normal);
+                // Normal is valid only alone: it clears read-only, hidden and the others.
+                File.SetAttributes(localpath, FileAttributes.Normal);
             }
             catch (Exception e)
             {
@@ -196,9 +197,9 @@ namespace com.zalsalio.kabala.commons
             try
             {
                 System.Net.IPHostEntry localIPs = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
-                // The first address returned by DNS for the host name, which may be IPv6 or a
-                // virtual adapter's address despite the method name.
-                System.Net.IPAddress _IPAddress = localIPs.AddressList[0];
+                // The first IPv4 address returned by DNS for the host name, which may still be a
+                // virtual adapter's address.
+                System.Net.IPAddress _IPAddress = localIPs.AddressList.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
                 ClientIPAddress = _IPAddress.ToString();
                 return ClientIPAddress;
             }
