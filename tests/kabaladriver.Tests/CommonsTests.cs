@@ -1,6 +1,7 @@
 using com.zalsalio.kabala.commons;
 using commons;
 using kabala.sdk;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,6 +56,18 @@ namespace kabaladriver.Tests
             File.WriteAllText(tree + "/sub/a.txt", "a");
             Assert.True(KFileTools.deleteDirs(tree));
             Assert.False(Directory.Exists(tree));
+        }
+
+        [Fact]
+        public void GetnodesSendsPathsLongerThanOneEscapePiece()
+        {
+            TestServer.Login("alice");
+            string dir = TestServer.Home("alice") + "/" + Guid.NewGuid().ToString("N").Substring(0, 8) + "/\U0001F600";
+            KabalaSpace.mkdir(dir, null);
+            // The paths' JSON is escaped in pieces of 2048 characters; the emoji straddles the first end.
+            List<string> paths = new List<string> { dir + "/", dir };
+            paths[0] += new string('a', 2051 - JsonConvert.SerializeObject(paths).Length);
+            Assert.Equal(dir, KabalaSpace.getnodes(paths, true).Single().path);
         }
 
         [Fact]

@@ -313,7 +313,8 @@ namespace com.zalsalio.kabala.commons
             { return data; }
             int len = data.Length;
             // Pieces of 2048 characters are escaped one at a time to stay under
-            // Uri.EscapeDataString length limits.
+            // Uri.EscapeDataString length limits. A piece never ends between the two halves of a
+            // surrogate pair: it takes the low half along, and the next piece starts after it.
             int puiece = 2048;
             if (data.Length <= puiece)
             {
@@ -330,11 +331,15 @@ namespace com.zalsalio.kabala.commons
                 string tmp = "";
                 if (pos > puiece)
                 {
-                    tmp = data.Substring(i * puiece, puiece);
+                    tmp = data.Substring(i * puiece, char.IsLowSurrogate(data[(i + 1) * puiece]) ? puiece + 1 : puiece);
                 }
                 else
                 {
                     tmp = data.Substring(i * puiece, pos);
+                }
+                if (i > 0 && tmp.Length > 0 && char.IsLowSurrogate(tmp[0]))
+                {
+                    tmp = tmp.Substring(1);
                 }
                 sd.Append(Uri.EscapeDataString(tmp));
             }
