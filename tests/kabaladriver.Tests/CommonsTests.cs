@@ -1,6 +1,7 @@
 using com.zalsalio.kabala.commons;
 using commons;
 using kabala.sdk;
+using kabala.sdk.bean;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -68,6 +69,17 @@ namespace kabaladriver.Tests
             List<string> paths = new List<string> { dir + "/", dir };
             paths[0] += new string('a', 2051 - JsonConvert.SerializeObject(paths).Length);
             Assert.Equal(dir, KabalaSpace.getnodes(paths, true).Single().path);
+        }
+
+        [Fact]
+        public void MultipartPartUploadIsAnswered()
+        {
+            TestServer.Login("alice");
+            string path = TestServer.Home("alice") + "/" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".txt";
+            UploadObject up = KabalaSpace.askupload(path, TestServer.Md5("part"), 4, 1024, 0, "", true, true, "");
+            UploadObject part = KabalaSpace.exchangeupload(path, up.uptoken, 1, "");
+            KHttpResponse response = KHttpClient.doUploadMutilform(part.httpurl, "post", part.httpheaders, part.httpmultiforms, new MemoryStream(System.Text.Encoding.ASCII.GetBytes("part")), KParam.Http_ConnectionTimeout, KParam.Http_ReadTimeout);
+            Assert.Equal(200, response.getStatusCode());
         }
 
         [Fact]

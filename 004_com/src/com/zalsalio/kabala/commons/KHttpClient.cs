@@ -186,10 +186,11 @@ namespace com.zalsalio.kabala.commons
             {
                 myRequestStream.Write(buffer, 0, bytesRead);
             }
-            // The request stream is not closed before the response is read.
             myRequestStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
+            // Closing the request stream sends the terminating chunk before the response is read.
+            myRequestStream.Close();
 
-            // handleResponse sends the body and waits for the reply.
+            // handleResponse waits for the reply.
             KHttpResponse httpResponse = handleResponse(httpWebRequest);
             return httpResponse;
         }
@@ -236,6 +237,7 @@ namespace com.zalsalio.kabala.commons
             {
                 myRequestStream.Write(buffer, 0, bytesRead);
             }
+            myRequestStream.Close();
             KHttpResponse httpResponse = handleResponse(httpWebRequest);
             return httpResponse;
         }
