@@ -397,8 +397,8 @@ namespace com.zalsalio.kabala.commons
         public static KHttpResponse doGet(string url, Dictionary<string, object> reqParams, Dictionary<string, string> reqHeaders, int connectTimeout, int readTimeout)
         {
             HttpWebRequest httpRequest = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
-            // The request body is written only when there are parameters; an empty map sends
-            // nothing.
+            // A GET carries no body: parameters, when there are any, go into the URL's query,
+            // and an empty map sends none.
             if (reqParams != null && reqParams.Count > 0)
             {
                 Dictionary<string, object>.KeyCollection keys = reqParams.Keys;
@@ -409,11 +409,11 @@ namespace com.zalsalio.kabala.commons
                     {
                         postData.Append("&");
                     }
-                    // Values are written through ToString(), so a null value gives "key=".
-                    postData.Append(key).Append("=").Append(reqParams[key]);
+                    // Values are written through ToString(), so a null value gives "key=". They
+                    // are encoded as doPost encodes them.
+                    postData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
                 }
-                byte[] requestBody = Encoding.UTF8.GetBytes(postData.ToString());
-                sendRequestBody(httpRequest, requestBody);
+                httpRequest = getHttpRequest(url + (url.IndexOf('?') < 0 ? "?" : "&") + postData, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
             }
             KHttpResponse response = handleResponse(httpRequest);
             return response;
@@ -442,7 +442,9 @@ namespace com.zalsalio.kabala.commons
                     {
                         postData.Append("&");
                     }
-                    postData.Append(key).Append("=").Append(reqParams[key]);
+                    // Each value is sent percent-encoded. A caller may pass it escaped already,
+                    // as the signature reads it unescaped, so it is unescaped and escaped once.
+                    postData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
                 }
                 byte[] requestBody = Encoding.UTF8.GetBytes(postData.ToString());
                 sendRequestBody(httpRequest, requestBody);
