@@ -20,15 +20,15 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         private static readonly object objectlock = new object();
         /// <summary>
-        /// A name that is not an existing file resolves against the current directory, so a
-        /// relative name can point somewhere else once the working directory changes.
+        /// A relative name that is not an existing file resolves against the current directory, so
+        /// it can point somewhere else once the working directory changes; an absolute one is kept.
         /// </summary>
         private static SQLiteConnection getConnection(string dbname)
         {
             string url = dbname;
             if (!KFileTools.isFile(dbname))
             {
-                url = Environment.CurrentDirectory + "/" + dbname;
+                url = System.IO.Path.Combine(Environment.CurrentDirectory, dbname);
             }
             SQLiteConnection db = new SQLiteConnection("Data Source=" + url);
             db.Open();
