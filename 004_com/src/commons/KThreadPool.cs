@@ -154,12 +154,27 @@ namespace commons
                             }
                             else
                             {
-                                joblog("任务队列及工作任务已全部处理完毕,共计处理任务数量:" + completeCount);
-                                break;
+                                // Decided under thisLock, which newJob holds to enqueue and call
+                                // startObserve: a job queued meanwhile is taken here, and one
+                                // queued after finds no observer and starts a new one.
+                                lock (thisLock)
+                                {
+                                    if (todojobs.Count > 0)
+                                    {
+                                        continue;
+                                    }
+                                    joblog("任务队列及工作任务已全部处理完毕,共计处理任务数量:" + completeCount);
+                                    observeTask = null;
+                                    break;
+                                }
                             }
                         }
 
-                        KJobStack jobStack = todojobs.Dequeue();
+                        KJobStack jobStack = null;
+                        lock (thisLock)
+                        {
+                            jobStack = todojobs.Dequeue();
+                        }
                         if (jobStack == null)
                         {
                             joblog("队列中无法获取任务信息,共计处理任务数量:" + completeCount);
@@ -188,7 +203,7 @@ namespace commons
                                 joberror(e);
                                 joblog("任务处理异常 " + jobStack.id);
                             }
-                        });
+                        }, TaskCreationOptions.LongRunning);
                         datajob.task.Start();
 
                         // Runs after the job ends, whether it succeeded or failed, marking it for
@@ -229,10 +244,9 @@ namespace commons
             KJobStack jobstack = new KJobStack();
             jobstack.id = jobid;
             jobstack.job = job;
-            todojobs.Enqueue(jobstack);
-
             lock (thisLock)
             {
+                todojobs.Enqueue(jobstack);
                 startObserve();
             }
 
