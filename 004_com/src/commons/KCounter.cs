@@ -17,29 +17,33 @@ namespace commons
 
         public static void add(string tag)
         {
-            // The first add starts the one-minute timer; before any add, nothing is flushed.
-            if(started == false)
+            // MinuteStat is locked here and in the flush, which runs on a timer thread.
+            lock (MinuteStat)
             {
-                System.Timers.Timer timer = new System.Timers.Timer();
-                timer.Elapsed += new System.Timers.ElapsedEventHandler(FlushCounter);
-                timer.Interval = 1000 * 60; //设置时间间隔，1分钟
-                timer.Enabled = true; //启动Timer
-                started = true;
-            }
-            try
-            {
-                if (MinuteStat.ContainsKey(tag))
+                // The first add starts the one-minute timer; before any add, nothing is flushed.
+                if(started == false)
                 {
-                    MinuteStat[tag] = MinuteStat[tag] + 1;
+                    System.Timers.Timer timer = new System.Timers.Timer();
+                    timer.Elapsed += new System.Timers.ElapsedEventHandler(FlushCounter);
+                    timer.Interval = 1000 * 60; //设置时间间隔，1分钟
+                    timer.Enabled = true; //启动Timer
+                    started = true;
                 }
-                else
+                try
                 {
-                    MinuteStat.Add(tag, 1);
-                }
+                    if (MinuteStat.ContainsKey(tag))
+                    {
+                        MinuteStat[tag] = MinuteStat[tag] + 1;
+                    }
+                    else
+                    {
+                        MinuteStat.Add(tag, 1);
+                    }
 
-            }
-            catch (Exception e)
-            {
+                }
+                catch (Exception e)
+                {
+                }
             }
         }
 
@@ -47,25 +51,28 @@ namespace commons
         {
             // count counts minute flushes; at 60 the hourly totals are written and both reset.
             count = count + 1;
-            try
+            lock (MinuteStat)
             {
-                KLogger.getLogger("statlogs").kinfo("分钟统计", KJsonTools.ObjectToJson(MinuteStat));
-                foreach (KeyValuePair<string, long> kvp in MinuteStat)
+                try
                 {
-                    if (HourStat.ContainsKey(kvp.Key))
+                    KLogger.getLogger("statlogs").kinfo("分钟统计", KJsonTools.ObjectToJson(MinuteStat));
+                    foreach (KeyValuePair<string, long> kvp in MinuteStat)
                     {
-                        HourStat[kvp.Key] = HourStat[kvp.Key] + kvp.Value;
+                        if (HourStat.ContainsKey(kvp.Key))
+                        {
+                            HourStat[kvp.Key] = HourStat[kvp.Key] + kvp.Value;
+                        }
+                        else
+                        {
+                            HourStat.Add(kvp.Key, kvp.Value);
+                        }
                     }
-                    else
-                    {
-                        HourStat.Add(kvp.Key, kvp.Value);
-                    }
+                    // Minute counts are cleared only after they are merged into the hourly totals.
+                    MinuteStat.Clear();
                 }
-                // Minute counts are cleared only after they are merged into the hourly totals.
-                MinuteStat.Clear();
-            }
-            catch (Exception err)
-            {
+                catch (Exception err)
+                {
+                }
             }
             
             if(count % 60 == 0)
