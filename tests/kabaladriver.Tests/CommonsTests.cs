@@ -47,6 +47,10 @@ namespace kabaladriver.Tests
             KLeveldb.del("hashes", "/a/文件.txt");
             Assert.Null(KLeveldb.get("hashes", "/a/文件.txt"));
             Assert.Equal("x", KLeveldb.gets("hashes", new List<string> { "/a/文件.txt", "/b" }).Single().Value);
+            // alldatas reads the table when called, under its lock, not when enumerated later.
+            IEnumerable<KeyValuePair<string, string>> all = KLeveldb.alldatas("hashes");
+            KLeveldb.set("hashes", "/c", "y");
+            Assert.Equal("/b", all.Single().Key);
         }
 
         [Fact]

@@ -161,7 +161,8 @@ namespace com.zalsalio.kabala.commons
 
         /// <summary>
         /// Each database has one write connection in connPool, guarded by its ReaderWriterLock, and
-        /// a second connection in connReadPool that the read methods use without taking that lock.
+        /// a second connection in connReadPool that the read methods use without taking that lock,
+        /// one at a time: each holds the read connection's monitor while it uses it.
         /// </summary>
         private static Dictionary<string, SQLiteConnection> connReadPool = new Dictionary<string, SQLiteConnection>();
         private static Dictionary<String, ReaderWriterLock> readerWriterLocks = new Dictionary<String, ReaderWriterLock>();
@@ -264,6 +265,7 @@ namespace com.zalsalio.kabala.commons
             try
             {
                 conn = KDatabase.GetInstance().GetReadConnection(dbname);
+                Monitor.Enter(conn);
                 cmd = new SQLiteCommand(sql, conn);
                 int result = Convert.ToInt32(cmd.ExecuteNonQuery());
                 return result;
@@ -278,6 +280,10 @@ namespace com.zalsalio.kabala.commons
                 if (null != dr)
                 {
                     dr.Close();
+                }
+                if (null != conn)
+                {
+                    Monitor.Exit(conn);
                 }
                 KDatabase.GetInstance().ReleaseConn(dbname);
             }
@@ -297,6 +303,7 @@ namespace com.zalsalio.kabala.commons
             try
             {
                 conn = KDatabase.GetInstance().GetReadConnection(dbname);
+                Monitor.Enter(conn);
                 cmd = new SQLiteCommand(sql, conn);
                 if (null != objectDatas)
                 {
@@ -359,6 +366,10 @@ namespace com.zalsalio.kabala.commons
                 {
                     dr.Close();
                 }
+                if (null != conn)
+                {
+                    Monitor.Exit(conn);
+                }
             }
         }
         public static List<Dictionary<String, Object>> execuQueryJSON(String dbname, String sql)
@@ -379,6 +390,7 @@ namespace com.zalsalio.kabala.commons
             try
             {
                 conn = KDatabase.GetInstance().GetReadConnection(dbname);
+                Monitor.Enter(conn);
                 cmd = new SQLiteCommand(sql, conn);
                 if (null != datas)
                 {
@@ -421,6 +433,10 @@ namespace com.zalsalio.kabala.commons
                 if (null != dr)
                 {
                     dr.Close();
+                }
+                if (null != conn)
+                {
+                    Monitor.Exit(conn);
                 }
             }
             return ob_list;

@@ -221,7 +221,9 @@ namespace com.zalsalio.kabala.commons
                     //此表数据为空
                     return null;
                 }
-                return from kv in db select kv;
+                // Read in full here, under the lock, before another thread can write to the
+                // table or close it.
+                return (from kv in db select kv).ToList();
             }
         }
     }
