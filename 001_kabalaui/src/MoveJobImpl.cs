@@ -102,6 +102,8 @@ namespace kabala.ui
             }
             catch (Exception)
             {
+                // A listing that fails is no empty folder: the caller then keeps the folder.
+                throw;
             }
             if (secondNodes != null && secondNodes.Count > 0)
             {
@@ -283,7 +285,7 @@ namespace kabala.ui
                                 this.isContinue = true;
                             }
                             // OK means skip; otherwise the server file is uploaded over the
-                            // destination.
+                            // destination and the source removed.
                             this.isSkip = msgFrom.DialogResult == DialogResult.OK;
                             top.Dispose();
                         }
@@ -296,6 +298,8 @@ namespace kabala.ui
                         else
                         {
                             Util.uploadServerFile(serversrcpath, destpath);
+                            KabalaSpace.deletes(new List<string>(new string[] { serversrcpath }));
+                            this.jobStat.successDatas.Add(new String[] { this.jobStat.srcpath, this.jobStat.destpath });
                         }
                     }
                 }
