@@ -240,6 +240,7 @@ namespace kabala.ui
                     }
                     // The existing destination file is written over from the server source.
                     Util.uploadServerFile(serversrcpath, destpath);
+                    jobStat.successDatas.Add(new string[] { jobStat.srcpath, jobStat.destpath });
                 }
                 else
                 {

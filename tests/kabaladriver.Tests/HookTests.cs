@@ -146,8 +146,10 @@ namespace kabaladriver.Tests
             TestServer.Put(sp + "/dest/y.txt", "old y");
 
             Hook("copy", new[] { My(root, "src", "x.txt"), My(root, "src", "y.txt"), My(root, "src", "z.txt") }, Dir(My(root, "dest")));
+            Form progress = TestUi.Shown("ProcessShellForm");
             TestUi.Click("ProcessMsgForm", "btn_replace", null, "chk_remember");
             Settle();
+            Assert.Equal(100, progress.Controls.OfType<ProgressBar>().Single().Value);
 
             foreach (string name in new[] { "x", "y", "z" })
             {
@@ -164,16 +166,21 @@ namespace kabaladriver.Tests
             TestServer.Put(sp + "/a.txt", "a");
             TestServer.Put(sp + "/b.txt", "b");
             TestServer.Put(sp + "/sub/b.txt", "old b");
+            TestServer.Put(sp + "/c.txt", "c");
+            TestServer.Put(sp + "/sub/c.txt", "old c");
             DriveTests.Read("\\My Files\\" + root + "\\a.txt");
 
-            Hook("move", new[] { My(root, "a.txt"), My(root, "b.txt") }, Dir(My(root, "sub")));
-            TestUi.Click("ProcessMsgForm", "btn_skip");
+            Hook("move", new[] { My(root, "a.txt"), My(root, "b.txt"), My(root, "c.txt") }, Dir(My(root, "sub")));
+            Form skipped = TestUi.Click("ProcessMsgForm", "btn_skip");
+            TestUi.Click("ProcessMsgForm", "btn_replace", skipped);
             Settle();
 
             Assert.Null(TestServer.Hash(sp + "/a.txt"));
             Assert.Equal(TestServer.Md5("a"), TestServer.Hash(sp + "/sub/a.txt"));
             Assert.Equal(TestServer.Md5("b"), TestServer.Hash(sp + "/b.txt"));
             Assert.Equal(TestServer.Md5("old b"), TestServer.Hash(sp + "/sub/b.txt"));
+            Assert.Null(TestServer.Hash(sp + "/c.txt"));
+            Assert.Equal(TestServer.Md5("c"), TestServer.Hash(sp + "/sub/c.txt"));
             TestUi.Until(() => !File.Exists(DriveTests.Local(root, "a.txt")));
             Assert.Equal("a", File.ReadAllText(DriveTests.Local(root, "sub", "a.txt")));
             Assert.Equal(TestServer.Md5("a"), DokanIO.GetLocalSwapInfo(DriveTests.Local(root, "sub", "a.txt")).datahash);
