@@ -190,8 +190,8 @@ namespace kabala.ui
                         j++;
                     } while (KabalaSpace.getnode(destpath) != null);
                     KLogs.info("文件复制 copyServerFile", serversrcpath, destpath);
-                    // Stores the generated name so that a failure is recorded against the path
-                    // actually used.
+                    // Stores the generated name so that the progress shows the path actually
+                    // used.
                     jobStat.destpath = destpath;
                     KabalaSpace.copy(new List<string>() { serversrcpath }, new List<string>() { destpath });
                 }
@@ -302,8 +302,9 @@ namespace kabala.ui
                 }
                 else
                 {
-                    // The destination folder does not exist yet. Its subfolders and files are
-                    // created below under the given name.
+                    // The destination folder does not exist yet. It is made here under the given
+                    // name, so an empty folder is copied too; its subfolders and files follow.
+                    KabalaSpace.mkdir(destpath, "");
                     KLogs.info("文件复制 copyFolder", serversrcpath, destpath);
                     string destpath1 = "";
                     List<Spacenode> allNodes = getAllFiles(serversrcpath);
@@ -393,9 +394,9 @@ namespace kabala.ui
             catch (Exception e)
             {
                 KLogs.error(e);
-                // Error entries are laid out as [source, message, destination]. handleError reads
-                // index 0 and index 2.
-                jobStat.errorDatas.Add(new string[] { jobStat.srcpath, e.Message, jobStat.destpath });
+                // Error entries are laid out as [source, message, destination] of the selected
+                // item, not of the file inside it that failed. handleError reads index 0 and index 2.
+                jobStat.errorDatas.Add(new string[] { serversrcpath, e.Message, destpath });
             }
         }
         //获取总进度
