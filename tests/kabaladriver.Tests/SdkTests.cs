@@ -67,6 +67,38 @@ namespace kabaladriver.Tests
         }
 
         [Fact]
+        public void GlobalCopyCopiesAndThrowsWhenTheServerRefuses()
+        {
+            string root = Root();
+            KabalaSpace.mkdir(root + "/d", null);
+            TestServer.Put(root + "/f.txt", "f");
+            Assert.True(KabalaApis.globalFilecopy(new[] { root + "/f.txt" }, root + "/d", true));
+            Assert.Equal(TestServer.Md5("f"), TestServer.Hash(root + "/d/f.txt"));
+            Assert.ThrowsAny<Exception>(() => KabalaApis.globalFilecopy(new[] { root + "/gone.txt" }, root + "/d", true));
+        }
+
+        [Fact]
+        public void SignedRequestTakesAQueryNameGivenTwice()
+        {
+            TestServer.Login("alice");
+            string reply = KHttpSignture.DoPost(TestServer.Endpoint + "/kabala?v=1&v=2", new Dictionary<string, object> { { "op", "alluserdatas" } }, true);
+            Assert.NotEmpty(ResponseJSON.toData<List<Uid>>(reply));
+        }
+
+        /// <summary>
+        /// A server clock an hour behind: the signed requests' time follows the server's.
+        /// </summary>
+        [Fact]
+        public void SignInKeepsTheServerClockDifference()
+        {
+            Session session = TestServer.Session(TestServer.Endpoint, "alice");
+            session.accesskey.accesskeytime -= 3600;
+            KabalaSession.session(TestServer.Endpoint, session);
+            Assert.InRange(KabalaSession.getCurrentTime() - KTimeTools.GetUnixTimeSeconds(), -3602, -3598);
+            TestServer.Login("alice");
+        }
+
+        [Fact]
         public void UploadThenDownloadTheSameBytes()
         {
             string root = Root();

@@ -132,12 +132,16 @@ namespace kabala.sdk
             payload.Add("op", "globalfilecopy");
             payload.Add("dirpath", Uri.EscapeDataString(dirpath));
             payload.Add("paths", Uri.EscapeDataString(ps));
-            // This value is a bool, not a string; the signer casts every payload value to string,
-            // so this entry needs attention when changing signing.
+            // This value is a bool, not a string; it is sent and signed as its text, "True" or
+            // "False".
             payload.Add("versionable", versionable);
             string resStr = KHttpSignture.DoPost(KabalaSession.getBaseApi(), payload, true);
-            // The reply is not inspected, so this returns true whenever DoPost returns without
-            // throwing.
+            if (resStr == null || resStr.Length == 0)
+            {
+                return false;
+            }
+            // An error reply throws here with the server's message.
+            ResponseJSON.toDataString(resStr);
             return true;
         }
         public static string getKabalaExplorerUrl()

@@ -143,12 +143,17 @@ namespace kabala.sdk
                         continue;
                     }
                     //查询参数值要经过二次解码
-                    queryParamMap.Add(paramName, Uri.UnescapeDataString(paramValue));
-                    keyList.Add(paramName);
+                    // A name given twice is signed once, with its last value.
+                    if (!queryParamMap.ContainsKey(paramName))
+                    {
+                        keyList.Add(paramName);
+                    }
+                    queryParamMap[paramName] = Uri.UnescapeDataString(paramValue);
                 }
             }
-            // Payload values are unescaped to match how the server sees them, and empty values are
-            // skipped. A key that also appears in the query string makes Add throw.
+            // Payload values are taken as the text the request sends, numbers and flags included,
+            // unescaped to match how the server sees them, and empty values are skipped. A key that
+            // also appears in the query string makes Add throw.
             if (payload != null && payload.Count > 0)
             {
                 foreach (string key2 in payload.Keys)
@@ -157,7 +162,7 @@ namespace kabala.sdk
                     string paramValue="";
                     if (jsonObjVal != null)
                     {
-                        paramValue = Uri.UnescapeDataString((string)jsonObjVal);
+                        paramValue = Uri.UnescapeDataString(jsonObjVal.ToString());
                     }
                     if (paramValue == null || paramValue.Length == 0)
                     {
