@@ -46,11 +46,11 @@ namespace kabala.sdk
         {
             kabalaEndpoint = endpoint;
             hostSession = session;
-            // When the server sent no local time, the server time is used, so getCurrentTime
-            // starts with zero drift.
+            // When the server sent no local time, the local clock at sign-in is used, so
+            // getCurrentTime starts at the server time and keeps the clocks' difference.
             if (session.accesskey.localtime <= 0)
             {
-                session.accesskey.localtime = session.accesskey.accesskeytime;
+                session.accesskey.localtime = KTimeTools.GetUnixTimeSeconds();
             }
             // Only one timer is ever created; signing in again swaps the session but keeps the
             // same timer.
