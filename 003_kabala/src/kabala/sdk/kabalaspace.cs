@@ -360,8 +360,7 @@ namespace kabala.sdk
             Dictionary<string, object> mapdata = new Dictionary<string, object>();
             mapdata.Add("op", "dosetmetas");
             mapdata.Add("paths", Uri.EscapeDataString(pathsjson == null ? "" : pathsjson));
-            // Meta goes out unescaped here, unlike the other calls that send JSON.
-            mapdata.Add("meta", metajson);
+            mapdata.Add("meta", Uri.EscapeDataString(metajson == null ? "" : metajson));
             String url = KabalaSession.parseSpaceApiOfSpath(paths[0]);
             String respjson = KHttpSignture.DoPost(url, mapdata, true);
             return kabala.sdk.ResponseJSON.toData<kabala.sdk.bean.Spacenode>(respjson);
