@@ -77,9 +77,7 @@ namespace kabala.sdk
             dic.Add("spaceroot", spaceroot);
             dic.Add("spacetype", spacetype);
             dic.Add("spaceflags", spaceflags);
-            // Dictionary does not override ToString, so this returns the type name, not the field
-            // values.
-            return dic.ToString();
+            return ResponseJSON.Map2Json(dic);
         }
     }
 }
