@@ -52,9 +52,10 @@ namespace kabala.ui
 
         public static void refersh(string path)
         {
-            // Flag 0x0001 tells the shell that item1 is an ANSI path, which is why the path is
+            // Event 0x2000 is SHCNE_UPDATEITEM, an existing file or folder has changed. Flag
+            // 0x0001 tells the shell that item1 is an ANSI path, which is why the path is
             // marshalled with StringToHGlobalAnsi.
-            SHChangeNotify(0x03E8, 0x0001, Marshal.StringToHGlobalAnsi(System.IO.Path.GetFullPath(path)), System.IntPtr.Zero);
+            SHChangeNotify(0x2000, 0x0001, Marshal.StringToHGlobalAnsi(System.IO.Path.GetFullPath(path)), System.IntPtr.Zero);
         }
 
         public static void refershWindow()
