@@ -319,7 +319,8 @@ namespace kabala.ui
 
 
         /// <summary>
-        /// Runs on pool threads, so the progress fields and shared lists here are written by
+        /// Runs on pool threads, so the result lists, the finished size and the conflict prompt
+        /// are taken under a lock on jobStat; the progress of the file in flight is written by
         /// several downloads at once.
         /// </summary>
         public void start(Spacenode node)
@@ -349,9 +350,12 @@ namespace kabala.ui
                     // its size still counts as done so the percentage can reach 100.
                     if (KFileTools.getMD5(destpath).Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        this.jobStat.skipDatas.Add(new string[] { this.jobStat.srcpath, this.jobStat.destpath });
-                        //跳过，不传输数据
-                        this.currentsize += node.datasize;
+                        lock (this.jobStat)
+                        {
+                            this.jobStat.skipDatas.Add(new string[] { serverpath, destpath });
+                            //跳过，不传输数据
+                            this.currentsize += node.datasize;
+                        }
                         this.downloadsize = 0;
 
                         if (createInfoFile)
@@ -363,30 +367,35 @@ namespace kabala.ui
                     }
                     else //提示
                     {
-                        // Once the user has ticked remember-me, later conflicts reuse the last
-                        // isSkip choice and no dialog is shown.
-                        if (!this.isContinue)
+                        // One conflict is asked about at a time, and its answer is used before
+                        // another file's can replace it.
+                        lock (this.jobStat)
                         {
-                            ProcessMsgForm msgFrom = new ProcessMsgForm(KLanguage.getValue("k.conflictremind"), KLanguage.getValue("e.fileexit"), "/icon/retry.png",
-                                KLanguage.getValue("k.buton.skip"), "/icon/copyfornewversion.png", KLanguage.getValue("k.buton.overwrite"));
-                            TopForm top = new TopForm(msgFrom);
-                            top.ShowDialog();
-                            if (msgFrom.isRemenberMe())
+                            // Once the user has ticked remember-me, later conflicts reuse the last
+                            // isSkip choice and no dialog is shown.
+                            if (!this.isContinue)
                             {
-                                this.isContinue = true;
+                                ProcessMsgForm msgFrom = new ProcessMsgForm(KLanguage.getValue("k.conflictremind"), KLanguage.getValue("e.fileexit"), "/icon/retry.png",
+                                    KLanguage.getValue("k.buton.skip"), "/icon/copyfornewversion.png", KLanguage.getValue("k.buton.overwrite"));
+                                TopForm top = new TopForm(msgFrom);
+                                top.ShowDialog();
+                                if (msgFrom.isRemenberMe())
+                                {
+                                    this.isContinue = true;
+                                }
+                                // OK means skip; any other result overwrites the local file.
+                                this.isSkip = msgFrom.DialogResult == DialogResult.OK;
+                                top.Dispose();
                             }
-                            // OK means skip; any other result overwrites the local file.
-                            this.isSkip = msgFrom.DialogResult == DialogResult.OK;
-                            top.Dispose();
-                        }
 
 
-                        if (this.isSkip)
-                        {
-                            this.jobStat.skipDatas.Add(new string[] { this.jobStat.srcpath, this.jobStat.destpath });
-                            this.currentsize += node.datasize;
-                            this.downloadsize = 0;
-                            return;
+                            if (this.isSkip)
+                            {
+                                this.jobStat.skipDatas.Add(new string[] { serverpath, destpath });
+                                this.currentsize += node.datasize;
+                                this.downloadsize = 0;
+                                return;
+                            }
                         }
 
                     }
@@ -405,8 +414,11 @@ namespace kabala.ui
                 {
                     Util.createInfoFile(destpath, node);
                 }
-                this.jobStat.successDatas.Add(new string[] { this.jobStat.srcpath, this.jobStat.destpath });
-                this.currentsize += node.datasize;
+                lock (this.jobStat)
+                {
+                    this.jobStat.successDatas.Add(new string[] { serverpath, destpath });
+                    this.currentsize += node.datasize;
+                }
                 this.downloadsize = 0;
             }
             catch (Exception e)
@@ -414,7 +426,10 @@ namespace kabala.ui
                 KLogs.error(e);
                 // Error entries keep the server path first, because handleError() rebuilds the
                 // retry list from element [0].
-                this.jobStat.errorDatas.Add(new string[] { serverpath, e.Message, destpath, node.datasize.ToString(), node.datahash });
+                lock (this.jobStat)
+                {
+                    this.jobStat.errorDatas.Add(new string[] { serverpath, e.Message, destpath, node.datasize.ToString(), node.datahash });
+                }
             }
         }
 
