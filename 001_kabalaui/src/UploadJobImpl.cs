@@ -312,8 +312,11 @@ namespace kabala.ui
                     if (md5.Equals(node.datahash, StringComparison.CurrentCultureIgnoreCase))
                     {
                         //skip
-                        jobStat.skipDatas.Add(new String[] { jobStat.srcpath,jobStat.destpath});
-                        currentsize += node.datasize;
+                        lock (jobStat)
+                        {
+                            jobStat.skipDatas.Add(new String[] { localpath, spath });
+                            currentsize += node.datasize;
+                        }
                         uploadsize = 0;
 
                         if (createInfoFile)
@@ -324,28 +327,32 @@ namespace kabala.ui
                         return;
                     }
 
-                    if (!isContinue)
+                    // Pool threads ask about one conflict at a time, and each uses its own answer.
+                    lock (jobStat)
                     {
-                        ProcessMsgForm form = new ProcessMsgForm(KLanguage.getValue("k.conflictremind"), KLanguage.getValue("e.fileexit"), @"/icon/retry.png", KLanguage.getValue("k.buton.skip"), @"/icon/copyfornewversion.png", KLanguage.getValue("k.buton.newversion"));
-                        TopForm topForm = new TopForm(form);
-                        topForm.ShowDialog();
-                        if (form.isRemenberMe())
+                        if (!isContinue)
                         {
-                            isContinue = true;
+                            ProcessMsgForm form = new ProcessMsgForm(KLanguage.getValue("k.conflictremind"), KLanguage.getValue("e.fileexit"), @"/icon/retry.png", KLanguage.getValue("k.buton.skip"), @"/icon/copyfornewversion.png", KLanguage.getValue("k.buton.newversion"));
+                            TopForm topForm = new TopForm(form);
+                            topForm.ShowDialog();
+                            if (form.isRemenberMe())
+                            {
+                                isContinue = true;
+                            }
+                            isSkip = form.DialogResult == DialogResult.OK;
+                            topForm.Dispose();
                         }
-                        isSkip = form.DialogResult == DialogResult.OK;
-                        topForm.Dispose();
-                    }
 
-                    if (isSkip)
-                    {
-                        jobStat.skipDatas.Add(new String[] { jobStat.srcpath, jobStat.destpath });
+                        if (isSkip)
+                        {
+                            jobStat.skipDatas.Add(new String[] { localpath, spath });
 
-                        currentsize += node.datasize;
+                            currentsize += node.datasize;
 
-                        uploadsize = 0;
+                            uploadsize = 0;
 
-                        return;
+                            return;
+                        }
                     }
                 }
 
@@ -369,9 +376,12 @@ namespace kabala.ui
 
                 mykbl.upload(localpath, md5, spath, true, node, 3, myprogress);
 
-                jobStat.successDatas.Add(new String[] { jobStat.srcpath , jobStat.destpath });
+                lock (jobStat)
+                {
+                    jobStat.successDatas.Add(new String[] { localpath, spath });
 
-                currentsize = currentsize + size;
+                    currentsize = currentsize + size;
+                }
 
                 uploadsize = 0;
 
@@ -385,7 +395,10 @@ namespace kabala.ui
             {
                 KLogs.error(ex);
 
-                jobStat.errorDatas.Add(new String[] { jobStat.srcpath, ex.Message, jobStat.destpath });
+                lock (jobStat)
+                {
+                    jobStat.errorDatas.Add(new String[] { localpath, ex.Message, spath });
+                }
 
             }
         }
