@@ -33,8 +33,9 @@ namespace kabala.sdk.components
         }
 
         /// <summary>
-        /// Starts the transfer on a worker thread only when the URL is non-empty. With an empty URL
-        /// the window just shows and nothing closes it on its own.
+        /// Starts the transfer on a worker thread once the window is shown, so that the worker can
+        /// always hand its progress and result to the window's thread, and only when the URL is
+        /// non-empty. With an empty URL the window just shows and nothing closes it on its own.
         /// </summary>
         public ProcessWindow(string localpath, string downloadurl, long size, bool isopen) 
         {
@@ -66,7 +67,7 @@ namespace kabala.sdk.components
             if (null != downloadurl && downloadurl.Length > 0)
             {
                 Thread t = new Thread(doDownloadUrl);
-                t.Start();
+                this.Shown += delegate { t.Start(); };
             }
             KLogs.info("[ProcessWindow] 窗口创建", m_localpath, m_downloadurl, l_size, b_isOpen);
         }
@@ -105,6 +106,8 @@ namespace kabala.sdk.components
 
         void doDownloadUrl()
         {
+            // Given to the window on its own thread when it closes.
+            DialogResult result = DialogResult.None;
             try
             {
                 KLogs.info("[ProcessWindow] 启动下载任务", m_localpath, m_downloadurl);
@@ -121,7 +124,7 @@ namespace kabala.sdk.components
                         if (MessageBox.Show(KLanguage.getValue("k.1001"), KLanguage.getValue("k.1002"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.Cancel)
                         {
                             KLogs.info("[ProcessWindow] 用户取消未知文件类型", m_localpath);
-                            DialogResult = DialogResult.Cancel;
+                            result = DialogResult.Cancel;
                             // Returning still runs the finally block, which closes the window with
                             // the Cancel result.
                             return;
@@ -135,7 +138,7 @@ namespace kabala.sdk.components
                 {
                     KLogs.info("[ProcessWindow] 创建空文件", m_localpath);
                     KFileTools.createEmptyFile(m_localpath);
-                    this.DialogResult = DialogResult.OK;
+                    result = DialogResult.OK;
                 }
                 else
                 {
@@ -145,15 +148,18 @@ namespace kabala.sdk.components
                         // Percent done. For example, 512 of 2048 bytes gives 25. Values above 100
                         // are capped.
                         var cur = (int)(currentsize * 100/ args.datasize);
-                        if (cur > 100)
+                        form.BeginInvoke((MethodInvoker)delegate
                         {
-                            progressUI.Value = 100;
-                        }
-                        else
-                        {
-                            progressUI.Value = cur;
-                        }
-                        progressUI.Update();
+                            if (cur > 100)
+                            {
+                                progressUI.Value = 100;
+                            }
+                            else
+                            {
+                                progressUI.Value = cur;
+                            }
+                            progressUI.Update();
+                        });
                     };
                     KLogs.info("[ProcessWindow] 下载开始", m_localpath, m_downloadurl);
                     download = new KabalaDownload();
@@ -164,7 +170,7 @@ namespace kabala.sdk.components
                     if (state == KabalaDownload.DOWNLOAD_ABORT)
                     {
                         KLogs.info("[ProcessWindow] 传输被外部终止", m_localpath, m_downloadurl, l_size);
-                        DialogResult = DialogResult.Abort;
+                        result = DialogResult.Abort;
                     }
                     else
                     {
@@ -173,13 +179,13 @@ namespace kabala.sdk.components
                         long l = KFileTools.getFileSize(m_localpath);
                         if (l != l_size)
                         {
-                            DialogResult = DialogResult.Retry;
+                            result = DialogResult.Retry;
                             KLogs.info("[ProcessWindow] 传输大小不一致", state, m_localpath, m_downloadurl, l + "/" + l_size);
                         }
                         else
                         {
-                            progressUI.Value = 100;
-                            DialogResult = DialogResult.OK;
+                            form.BeginInvoke((MethodInvoker)delegate { progressUI.Value = 100; });
+                            result = DialogResult.OK;
                             KLogs.info("[ProcessWindow] 传输成功结束", state, m_localpath, m_downloadurl, l_size);
 
                         }
@@ -187,9 +193,9 @@ namespace kabala.sdk.components
                 }
                 // Only an OK result opens the file, and that includes a freshly created empty
                 // file.
-                if (b_isOpen && DialogResult == DialogResult.OK) 
+                if (b_isOpen && result == DialogResult.OK) 
                 {
-                    this.Text = KLanguage.getValue("k.1003");
+                    form.BeginInvoke((MethodInvoker)delegate { this.Text = KLanguage.getValue("k.1003"); });
                     Process myProcess = new Process();  
                     myProcess.StartInfo.FileName = m_localpath;  
                     // Starting with the file itself as FileName and the Open verb launches the
@@ -220,6 +226,7 @@ namespace kabala.sdk.components
                         // ShowDialog sets it up, it never leaves its modal loop under Mono.
                         MethodInvoker close = delegate
                         {
+                            form.DialogResult = result;
                             form.Close();
                             form.Dispose();
                         };
