@@ -256,10 +256,11 @@ namespace kabala.sdk
             for (int i = 0; i < spaces.Count; i++)
             {
                 // This is a plain prefix test, so the first space in list order whose name
-                // prefixes the path wins, even when a longer name would also match.
+                // prefixes the path wins, even when a longer name would also match. Only that
+                // prefix is swapped for the root.
                 if (showpath.StartsWith(spaces[i].spacename))
                 {
-                    return showpath.Replace(spaces[i].spacename, spaces[i].spaceroot);
+                    return spaces[i].spaceroot + showpath.Substring(spaces[i].spacename.Length);
                 }
             }
             return "";
