@@ -46,11 +46,11 @@ namespace kabala.sdk
         {
             kabalaEndpoint = endpoint;
             hostSession = session;
-            // When the server sent no local time, the server time is used, so getCurrentTime
-            // starts with zero drift.
+            // When the server sent no local time, the local clock at sign-in is used, so
+            // getCurrentTime starts at the server time and keeps the clocks' difference.
             if (session.accesskey.localtime <= 0)
             {
-                session.accesskey.localtime = session.accesskey.accesskeytime;
+                session.accesskey.localtime = KTimeTools.GetUnixTimeSeconds();
             }
             // Only one timer is ever created; signing in again swaps the session but keeps the
             // same timer.
@@ -256,10 +256,11 @@ namespace kabala.sdk
             for (int i = 0; i < spaces.Count; i++)
             {
                 // This is a plain prefix test, so the first space in list order whose name
-                // prefixes the path wins, even when a longer name would also match.
+                // prefixes the path wins, even when a longer name would also match. Only that
+                // prefix is swapped for the root.
                 if (showpath.StartsWith(spaces[i].spacename))
                 {
-                    return showpath.Replace(spaces[i].spacename, spaces[i].spaceroot);
+                    return spaces[i].spaceroot + showpath.Substring(spaces[i].spacename.Length);
                 }
             }
             return "";
