@@ -195,6 +195,7 @@ namespace kabaladriver.dokan
                         if (null != ll)
                         {
                             DokanIO.SetLocalSwapInfo(destpath, ll);
+                            DokanIO.SetLocalSwapInfo(localpath, null);
                         }
                         DokanCtrl.GetLogger().kinfo("移动虚拟盘文件 " + localpath +" -> "+destpath);
                     }
