@@ -266,17 +266,24 @@ namespace kabaladriver.Tests
         {
             string root = Root();
             KabalaSpace.mkdir(S(root, "sub"), null);
+            KabalaSpace.mkdir(S(root, "top"), null);
             TestServer.Put(S(root, "a.txt"), "a");
             Read(D(root, "a.txt"));
             using (Proc explorer = new Proc("explorer"))
             {
                 Assert.Equal(DokanResult.Success, Move(D(root, "a.txt"), D(root, "b.txt"), explorer.Id));
-                Assert.Equal(new[] { "b.txt", "sub" }, List(D(root)));
+                Assert.Equal(new[] { "b.txt", "sub", "top" }, List(D(root)));
                 Assert.Equal(DokanResult.Success, Move(D(root, "b.txt"), D(root, "sub", "b.txt"), explorer.Id));
+                Assert.Equal(new[] { "sub", "top" }, List(D(root)));
+                Assert.NotNull(KabalaSpace.getnode(S(root, "sub", "b.txt")));
+                Assert.Equal("a", File.ReadAllText(Local(root, "sub", "b.txt")));
+                Assert.Equal(DokanResult.Success, Move(D(root, "sub"), D(root, "s"), explorer.Id));
+                Assert.Equal(DokanResult.Success, Move(D(root, "s"), D(root, "top", "s"), explorer.Id));
+                // The cached copy kept its record of the server version, so deleting it deletes it
+                // on the server too.
+                Delete(D(root, "top", "s", "b.txt"), explorer.Id, false);
             }
-            Assert.Equal(new[] { "sub" }, List(D(root)));
-            Assert.NotNull(KabalaSpace.getnode(S(root, "sub", "b.txt")));
-            Assert.Equal("a", File.ReadAllText(Local(root, "sub", "b.txt")));
+            Assert.Null(KabalaSpace.getnode(S(root, "top", "s", "b.txt")));
         }
 
         /// <summary>

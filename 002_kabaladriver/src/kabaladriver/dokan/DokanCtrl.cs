@@ -346,7 +346,7 @@ namespace kabaladriver.dokan
             }
 
             // The server rename happens only for Explorer and cmd. If it fails, the local rename
-            // is undone and AccessDenied is returned.
+            // is undone and AccessDenied is returned; otherwise the swap records follow.
             if (fexp)
             {
                 try
@@ -383,6 +383,7 @@ namespace kabaladriver.dokan
                     RecordDokanCtrl("RenameError", ProcessId, dokanpath, NtStatus.AccessDenied, dokannewpath, ex.ToString());
                     return NtStatus.AccessDenied;
                 }
+                DokanIO.MoveLocalSwapInfo(filepath, filetargetpath);
             }
             RecordDokanCtrl("Rename", ProcessId, dokanpath, NtStatus.Success, dokannewpath);
             return NtStatus.Success;
@@ -447,7 +448,8 @@ namespace kabaladriver.dokan
                 movefile = true;
             }
 
-            // If the server move fails, the local item is moved back and AccessDenied is returned.
+            // If the server move fails, the local item is moved back and AccessDenied is returned;
+            // otherwise the swap records follow.
             if (fexp)
             {
                 try
@@ -481,6 +483,7 @@ namespace kabaladriver.dokan
                     RecordDokanCtrl("MoveError", ProcessId, dokanpath, NtStatus.AccessDenied, dokannewpath, ex.ToString());
                     return NtStatus.AccessDenied;
                 }
+                DokanIO.MoveLocalSwapInfo(filepath, filetargetpath);
             }
             RecordDokanCtrl("Move", ProcessId, dokanpath, NtStatus.Success, dokannewpath);
             return NtStatus.Success;

@@ -207,6 +207,20 @@ namespace kabaladriver.dokan
             }
          
         }
+        /// <summary>
+        /// After the server moved or renamed a cached file or folder, the swap records of the file,
+        /// or of the files under the folder, are carried from their old paths to their new ones.
+        /// </summary>
+        public static void MoveLocalSwapInfo(string localpath, string destpath)
+        {
+            List<KFileTools.LFileNode> nodes = KFileTools.isDir(destpath) ? KFileTools.FindDirectoryChildren(destpath, false, true, 0) : new List<KFileTools.LFileNode>() { new KFileTools.LFileNode(destpath, false) };
+            for (int i = 0; i < nodes.Count; i++)
+            {
+                string oldpath = localpath + nodes[i].path.Substring(destpath.Length);
+                DokanIO.SetLocalSwapInfo(nodes[i].path, DokanIO.GetLocalSwapInfo(oldpath));
+                DokanIO.SetLocalSwapInfo(oldpath, null);
+            }
+        }
         /**
          * 检查localpath文件，当前本地文件和云端版本是否存在冲突状态
          * 客户端文件无修改，需要下载
