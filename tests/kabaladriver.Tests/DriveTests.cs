@@ -316,12 +316,12 @@ namespace kabaladriver.Tests
             TestServer.Login("alice");
             Info folder = new Info { ProcessId = Me, IsDirectory = true };
             Assert.Equal(DokanResult.AccessDenied, Fs.CreateFile("\\New", FileAccess.GenericRead, FileShare.ReadWrite, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, folder));
+            Assert.Equal(DokanResult.AccessDenied, Fs.CreateFile("\\New.txt", RW, FileShare.ReadWrite, FileMode.Create, FileOptions.None, FileAttributes.Normal, new Info { ProcessId = Me }));
             Info mine = Open("\\My Files", Meta, FileMode.Open, Me, true);
             Assert.Equal(DokanResult.AccessDenied, Fs.DeleteDirectory("\\My Files", mine));
             Assert.Equal(DokanResult.AccessDenied, Fs.MoveFile("\\My Files", "\\Mine", false, mine));
             Close("\\My Files", mine);
-            Assert.Contains("My Files", List("\\"));
-            Assert.DoesNotContain("New", List("\\"));
+            Assert.Equal(new[] { "My Files", "Shared" }, List("\\"));
         }
 
         [Fact]

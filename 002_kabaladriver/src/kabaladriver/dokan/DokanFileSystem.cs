@@ -282,7 +282,7 @@ namespace kabaladriver.dokan
                 // entries there is still allowed.
                 if (IsDriverRoot(filename))
                 {
-                    if (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate)
+                    if (mode == FileMode.CreateNew || mode == FileMode.OpenOrCreate || (mode == FileMode.Create && !sIsExist))
                     {
                         DokanPrint(info, "CreateFile", filename, "根目录下禁止创建文件[AccessDenied]");
                         return DokanResult.AccessDenied;
