@@ -181,7 +181,7 @@ namespace kabaladriver.dokan
                     return "";
                 }
             }
-            KCacheTools.setCache(key, parentpath,30);
+            KCacheTools.setCache(key, KFileTools.parsePath(parentpath),30);
             return KFileTools.parsePath(parentpath);
         }
 
