@@ -242,18 +242,21 @@ namespace kabaladriver.dokan
             localpath = KFileTools.parsePath(localpath);
 
             bool _conflict = false;
-            if (Confilct.ContainsKey(localpath))
+            // Drive callbacks run on many threads; the check and the add happen under one lock,
+            // which SetLocalSwapInfo also takes to drop an entry.
+            lock (Confilct)
             {
-                _conflict = Confilct[localpath];
-                commons.KCounter.add("ConflictCheckFromCache");
-            }
-            else
-            {
-                _conflict = ConflictCheck(localpath);              
-                // Add throws if another thread inserted the same key between the check and this
-                // call.
-                Confilct.Add(localpath, _conflict);
-                commons.KCounter.add("ConflictCheckFromCheck");
+                if (Confilct.ContainsKey(localpath))
+                {
+                    _conflict = Confilct[localpath];
+                    commons.KCounter.add("ConflictCheckFromCache");
+                }
+                else
+                {
+                    _conflict = ConflictCheck(localpath);              
+                    Confilct.Add(localpath, _conflict);
+                    commons.KCounter.add("ConflictCheckFromCheck");
+                }
             }
             return _conflict;
         }
@@ -303,8 +306,7 @@ namespace kabaladriver.dokan
         private static String SWAPNODE = "swapnode";
         /// <summary>
         /// Passing null removes the record. Paths outside the work directory are ignored. The
-        /// conflict cache entry is removed using the path before it is normalised, so the two keys
-        /// can differ in form.
+        /// conflict cache entry is removed under the same normalised path it is stored under.
         /// </summary>
         public  static void SetLocalSwapInfo(String localpath,Spacenode snode)
         {
@@ -314,9 +316,11 @@ namespace kabaladriver.dokan
                 {
                     return;
                 }
-                Confilct.Remove(localpath);
-
                 localpath = KFileTools.parsePath(localpath);
+                lock (Confilct)
+                {
+                    Confilct.Remove(localpath);
+                }
 
                 if (null != snode)
                 {
