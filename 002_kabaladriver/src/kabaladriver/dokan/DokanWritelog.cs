@@ -28,9 +28,9 @@ namespace kabaladriver.dokan
     {
 
         /// <summary>
-        /// All three dictionaries are keyed by process id. They are reached from the WMI exit
-        /// callback, the timer thread and the startup thread without a lock, so entries are added
-        /// and removed only in the places shown below.
+        /// All three dictionaries are keyed by process id. They are reached from the driver's
+        /// threads, the WMI exit callback, the timer thread and the startup thread, so they are
+        /// read and changed only under a lock on WriteLogStreams.
         /// </summary>
         private static Dictionary<int, FileStream> WriteLogStreams = new Dictionary<int, FileStream>();
 
@@ -331,33 +331,36 @@ namespace kabaladriver.dokan
                 {
 
                     int PI = KStringTools.toInt(processid);
-                    //1、关闭并释放日志操作
-                    if (WriteLogStreams.ContainsKey(PI))
+                    lock (WriteLogStreams)
                     {
-                        try
+                        //1、关闭并释放日志操作
+                        if (WriteLogStreams.ContainsKey(PI))
                         {
-                            FileStream fs = WriteLogStreams[PI];
-                            if (fs != null)
+                            try
                             {
-                                fs.Flush();
-                                fs.Close();
+                                FileStream fs = WriteLogStreams[PI];
+                                if (fs != null)
+                                {
+                                    fs.Flush();
+                                    fs.Close();
+                                }
+                                GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 关闭写操作 ");
                             }
-                            GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 关闭写操作 ");
+                            catch (Exception e) {
+                                GetLogger().kerror(e);
+                                GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 关闭写操作异常 ");
+                            }
                         }
-                        catch (Exception e) {
-                            GetLogger().kerror(e);
-                            GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 关闭写操作异常 ");
+                        else
+                        {
+                            GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 写操作信息不存在 ");
                         }
+                        // These are removed even when closing the stream failed, so the next append
+                        // for this pid reopens the log from the start.
+                        WriteLogStreams.Remove(PI);
+                        WriteLogEnabled.Remove(PI);
+                        WriteLogBuffer.Remove(PI);
                     }
-                    else
-                    {
-                        GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 写操作信息不存在 ");
-                    }
-                    // These are removed even when closing the stream failed, so the next append
-                    // for this pid reopens the log from the start.
-                    WriteLogStreams.Remove(PI);
-                    WriteLogEnabled.Remove(PI);
-                    WriteLogBuffer.Remove(PI);
                     //release log
                     string wdir = GetProcessWriteLogDirectory(PI + "", false);
 
@@ -491,84 +494,87 @@ namespace kabaladriver.dokan
             }
 
             string processname = DokanProcess.GetProcessName(processid);
-            //判断是否写过文件
-            if (!WriteLogEnabled.ContainsKey(processid))
+            lock (WriteLogStreams)
             {
-                if (wtype.Equals(WriteType.WriteFile) || wtype.Equals(WriteType.CreateDirectory) || wtype.Equals(WriteType.CreateFile))
+                //判断是否写过文件
+                if (!WriteLogEnabled.ContainsKey(processid))
                 {
-                    GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 标记写开始 " + dokanpath);
-                    WriteLogEnabled.Add(processid, true);
-                    SetWriteLogProcessName(processid);
-
-                    if (wtype.Equals(WriteType.WriteFile))
+                    if (wtype.Equals(WriteType.WriteFile) || wtype.Equals(WriteType.CreateDirectory) || wtype.Equals(WriteType.CreateFile))
                     {
-                        try
+                        GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 标记写开始 " + dokanpath);
+                        WriteLogEnabled.Add(processid, true);
+                        SetWriteLogProcessName(processid);
+
+                        if (wtype.Equals(WriteType.WriteFile))
                         {
-                            string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
-                            Spacenode cspace = null;
-                            // The lock is taken only when the file is unlocked. A file that is
-                            // already locked is neither locked again nor added to this process's
-                            // unlock list.
-                            if ((DokanFile.GetLockStatus(spacepath, out cspace)).Equals(DokanFile.LockStatus.None))
+                            try
                             {
-                                DokanFile.LockFile(spacepath);
-                                SetWriteLogLocked(processid, spacepath);
-                                GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 锁定文件 " + dokanpath);
+                                string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
+                                Spacenode cspace = null;
+                                // The lock is taken only when the file is unlocked. A file that is
+                                // already locked is neither locked again nor added to this process's
+                                // unlock list.
+                                if ((DokanFile.GetLockStatus(spacepath, out cspace)).Equals(DokanFile.LockStatus.None))
+                                {
+                                    DokanFile.LockFile(spacepath);
+                                    SetWriteLogLocked(processid, spacepath);
+                                    GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 锁定文件 " + dokanpath);
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                GetLogger().kerror(e, dokanpath, processid);
+
                             }
                         }
-                        catch (Exception e)
-                        {
-                            GetLogger().kerror(e, dokanpath, processid);
-
-                        }
+                    }
+                    else
+                    {
+                        //不是，直接退出
+                        return;
                     }
                 }
-                else
+
+                if (!WriteLogStreams.ContainsKey(processid))
                 {
-                    //不是，直接退出
-                    return;
+                    string WriteLogFile = GetProcessWriteLogFile(processid + "", true);
+                    GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 写日志数据库创建 ");
+
+                    // Append mode continues an existing wlog file, for example one reopened after a
+                    // restart.
+                    WriteLogStreams.Add(processid, new FileStream(WriteLogFile, FileMode.Append));
                 }
-            }
 
-            if (!WriteLogStreams.ContainsKey(processid))
-            {
-                string WriteLogFile = GetProcessWriteLogFile(processid + "", true);
-                GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] 写日志数据库创建 ");
+                FileStream logStream = WriteLogStreams[processid];
 
-                // Append mode continues an existing wlog file, for example one reopened after a
-                // restart.
-                WriteLogStreams.Add(processid, new FileStream(WriteLogFile, FileMode.Append));
-            }
-
-            FileStream logStream = WriteLogStreams[processid];
-
-            Dictionary<string, object> logjson = new Dictionary<string, object>();
-            logjson.Add("op", wtype.ToString());
-            logjson.Add("path", dokanpath);
-            if (dokannewpath != null && dokannewpath.Length > 0)
-            {
-                logjson.Add("newpath", dokannewpath);
-            }
-            string content = KJsonTools.ObjectToJson(logjson);
-
-            if (WriteLogBuffer.ContainsKey(processid)){
-                string lasterContent = WriteLogBuffer[processid];
-                // Only the line directly before is compared, so A, B, A writes all three.
-                if (content.Equals(lasterContent))
+                Dictionary<string, object> logjson = new Dictionary<string, object>();
+                logjson.Add("op", wtype.ToString());
+                logjson.Add("path", dokanpath);
+                if (dokannewpath != null && dokannewpath.Length > 0)
                 {
-                    //相同的写操作，跳过
-                    return;
+                    logjson.Add("newpath", dokannewpath);
                 }
+                string content = KJsonTools.ObjectToJson(logjson);
+
+                if (WriteLogBuffer.ContainsKey(processid)){
+                    string lasterContent = WriteLogBuffer[processid];
+                    // Only the line directly before is compared, so A, B, A writes all three.
+                    if (content.Equals(lasterContent))
+                    {
+                        //相同的写操作，跳过
+                        return;
+                    }
+                }
+
+                GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] " + content);
+                byte[] data = Encoding.UTF8.GetBytes(content + "\r\n");
+                logStream.Write(data, 0, data.Length);
+                // Flushed after every line, so a crash of the client loses at most the line being
+                // written.
+                logStream.Flush();
+
+                WriteLogBuffer[processid] = content;
             }
-
-            GetLogger().kinfo("[写操作日志] [" + processname + "] [" + processid + "] " + content);
-            byte[] data = Encoding.UTF8.GetBytes(content + "\r\n");
-            logStream.Write(data, 0, data.Length);
-            // Flushed after every line, so a crash of the client loses at most the line being
-            // written.
-            logStream.Flush();
-
-            WriteLogBuffer[processid] = content;
         }
 
         /// <summary>
@@ -577,15 +583,18 @@ namespace kabaladriver.dokan
         /// </summary>
         private static void RedoOnProcessDestory(ProcessInfomation process, int sleepMillisecond)
         {
-            if (WriteLogEnabled.ContainsKey(process.ProcessId))
+            lock (WriteLogStreams)
             {
-                GetLogger().kinfo("[写进程退出] [" + process.Name + "] [" + process.ProcessId + "]");
-                //做重做+清理资源
-                //异步处理
-                new Thread(()=> { 
-                    //清理日志自动回放，上传数据
-                    BeginWritelogRedo(process.ProcessId + "");
-                }).Start();
+                if (WriteLogEnabled.ContainsKey(process.ProcessId))
+                {
+                    GetLogger().kinfo("[写进程退出] [" + process.Name + "] [" + process.ProcessId + "]");
+                    //做重做+清理资源
+                    //异步处理
+                    new Thread(()=> { 
+                        //清理日志自动回放，上传数据
+                        BeginWritelogRedo(process.ProcessId + "");
+                    }).Start();
+                }
             }
         }
         /// <summary>
@@ -664,13 +673,16 @@ namespace kabaladriver.dokan
                             // the old record is replayed.
                             if (KStringTools.eq(GetWriteLogProcessName(PROCESSIDorWRITELOGNAME), process.ProcessName) && KTimeTools.ConvertDateTimeToUnix(process.StartTime) == wStartTime)
                             {
-                                if (!WriteLogEnabled.ContainsKey(PROCESSID))
+                                lock (WriteLogStreams)
                                 {
-                                    WriteLogEnabled.Add(PROCESSID, true);
-                                }
-                                if (!WriteLogStreams.ContainsKey(PROCESSID))
-                                {
-                                    WriteLogStreams.Add(PROCESSID, new FileStream(GetProcessWriteLogFile(PROCESSIDorWRITELOGNAME,true), FileMode.Append));
+                                    if (!WriteLogEnabled.ContainsKey(PROCESSID))
+                                    {
+                                        WriteLogEnabled.Add(PROCESSID, true);
+                                    }
+                                    if (!WriteLogStreams.ContainsKey(PROCESSID))
+                                    {
+                                        WriteLogStreams.Add(PROCESSID, new FileStream(GetProcessWriteLogFile(PROCESSIDorWRITELOGNAME,true), FileMode.Append));
+                                    }
                                 }
                                 //跳过该进程，直接追加写日志
                                 GetLogger().kinfo("[写操作恢复] 进程存活 继续加入队列 " + PROCESSIDorWRITELOGNAME);
