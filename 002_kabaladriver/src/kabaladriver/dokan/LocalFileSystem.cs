@@ -85,7 +85,7 @@ namespace kabaladriver.dokan
                 {
                     Name = KFileTools.getName(path),
                     Length = file.Length,
-                    Attributes = FileAttributes.Normal,
+                    Attributes = file.Attributes,
                     LastAccessTime = file.LastAccessTime,
                     LastWriteTime = file.LastWriteTime,
                     CreationTime = file.CreationTime,
@@ -100,7 +100,7 @@ namespace kabaladriver.dokan
                 {
                     Name = KFileTools.getName(path),
                     Length = 0,
-                    Attributes = FileAttributes.Directory,
+                    Attributes = dir.Attributes,
                     LastAccessTime = dir.LastAccessTime,
                     LastWriteTime = dir.LastWriteTime,
                     CreationTime = dir.CreationTime,
