@@ -195,6 +195,7 @@ namespace kabaladriver.dokan
                         if (null != ll)
                         {
                             DokanIO.SetLocalSwapInfo(destpath, ll);
+                            DokanIO.SetLocalSwapInfo(localpath, null);
                         }
                         DokanCtrl.GetLogger().kinfo("移动虚拟盘文件 " + localpath +" -> "+destpath);
                     }
@@ -205,6 +206,20 @@ namespace kabaladriver.dokan
                 DokanCtrl.GetLogger().kerror(ex);
             }
          
+        }
+        /// <summary>
+        /// After the server moved or renamed a cached file or folder, the swap records of the file,
+        /// or of the files under the folder, are carried from their old paths to their new ones.
+        /// </summary>
+        public static void MoveLocalSwapInfo(string localpath, string destpath)
+        {
+            List<KFileTools.LFileNode> nodes = KFileTools.isDir(destpath) ? KFileTools.FindDirectoryChildren(destpath, false, true, 0) : new List<KFileTools.LFileNode>() { new KFileTools.LFileNode(destpath, false) };
+            for (int i = 0; i < nodes.Count; i++)
+            {
+                string oldpath = localpath + nodes[i].path.Substring(destpath.Length);
+                DokanIO.SetLocalSwapInfo(nodes[i].path, DokanIO.GetLocalSwapInfo(oldpath));
+                DokanIO.SetLocalSwapInfo(oldpath, null);
+            }
         }
         /**
          * 检查localpath文件，当前本地文件和云端版本是否存在冲突状态
@@ -227,18 +242,21 @@ namespace kabaladriver.dokan
             localpath = KFileTools.parsePath(localpath);
 
             bool _conflict = false;
-            if (Confilct.ContainsKey(localpath))
+            // Drive callbacks run on many threads; the check and the add happen under one lock,
+            // which SetLocalSwapInfo also takes to drop an entry.
+            lock (Confilct)
             {
-                _conflict = Confilct[localpath];
-                commons.KCounter.add("ConflictCheckFromCache");
-            }
-            else
-            {
-                _conflict = ConflictCheck(localpath);              
-                // Add throws if another thread inserted the same key between the check and this
-                // call.
-                Confilct.Add(localpath, _conflict);
-                commons.KCounter.add("ConflictCheckFromCheck");
+                if (Confilct.ContainsKey(localpath))
+                {
+                    _conflict = Confilct[localpath];
+                    commons.KCounter.add("ConflictCheckFromCache");
+                }
+                else
+                {
+                    _conflict = ConflictCheck(localpath);              
+                    Confilct.Add(localpath, _conflict);
+                    commons.KCounter.add("ConflictCheckFromCheck");
+                }
             }
             return _conflict;
         }
@@ -288,8 +306,7 @@ namespace kabaladriver.dokan
         private static String SWAPNODE = "swapnode";
         /// <summary>
         /// Passing null removes the record. Paths outside the work directory are ignored. The
-        /// conflict cache entry is removed using the path before it is normalised, so the two keys
-        /// can differ in form.
+        /// conflict cache entry is removed under the same normalised path it is stored under.
         /// </summary>
         public  static void SetLocalSwapInfo(String localpath,Spacenode snode)
         {
@@ -299,9 +316,11 @@ namespace kabaladriver.dokan
                 {
                     return;
                 }
-                Confilct.Remove(localpath);
-
                 localpath = KFileTools.parsePath(localpath);
+                lock (Confilct)
+                {
+                    Confilct.Remove(localpath);
+                }
 
                 if (null != snode)
                 {
