@@ -132,7 +132,8 @@ namespace kabaladriver.Tests
 
         /// <summary>
         /// Cache downloads the files; asked again, skip (Yes) keeps a changed local copy and
-        /// overwrite (No) replaces it. Clear then moves the copy out of the cache.
+        /// overwrite (No) replaces it. Clear then moves the copy out of the cache, but keeps one
+        /// changed on both sides.
         /// </summary>
         [Fact]
         public void CacheSkipOverwriteAndClear()
@@ -157,6 +158,22 @@ namespace kabaladriver.Tests
             Assert.Equal(commons.KLanguage.getValue("k.1030"), confirm.Controls.OfType<Label>().Single().Text);
             TestUi.Click("Form", "btn_ok");
             TestUi.Until(() => !File.Exists(Cache(file)));
+
+            // Clearing a folder keeps a subfolder's file changed both here and on the server.
+            string sub = Folder() + "/sub";
+            KabalaSpace.mkdir(Space(sub), null);
+            TestServer.Put(Space(sub) + "/c.txt", "v1");
+            TestServer.Put(Space(sub) + "/d.txt", "d");
+            DriveTests.Read(sub.Substring(2).Replace('/', '\\') + "\\c.txt");
+            DriveTests.Read(sub.Substring(2).Replace('/', '\\') + "\\d.txt");
+            TestServer.Put(Space(sub) + "/c.txt", "v2");
+            DokanFile.GetSpaceNode(Space(sub) + "/c.txt", true);
+            File.WriteAllText(Cache(sub + "/c.txt"), "mine");
+            menu.handleRequest("cm_kabala_pan_clear", new[] { KFileTools.getParentPath(sub) });
+            TestUi.Click("Form", "btn_ok");
+            TestUi.Until(() => !File.Exists(Cache(sub + "/d.txt")));
+            Thread.Sleep(1000);
+            Assert.Equal("mine", File.ReadAllText(Cache(sub + "/c.txt")));
         }
 
         /// <summary>

@@ -282,13 +282,14 @@ namespace kabaladriver.dokan
                                 }
                             }
 
-                            // The folder pass runs after the files are gone and also skips program
-                            // paths.
+                            // The folder pass runs after the files are gone, skips program paths
+                            // and leaves a folder that still holds a file kept above.
                             foreach (KFileTools.LFileNode node in nodes)
                             {
                                 if (node.isdir)
                                 {
                                     if (DokanPath.IsDokanProgramPath(node.path)) continue;
+                                    if (KFileTools.FindDirectoryChildren(node.path, false, true, 0).Count > 0) continue;
                                     KFileTools.deleteDirs(node.path);
                                 }
                             }
