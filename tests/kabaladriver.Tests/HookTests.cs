@@ -90,12 +90,13 @@ namespace kabaladriver.Tests
 
         /// <summary>
         /// Explorer opening the file: the hook sends the program it was about to start, here the
-        /// helper-programs stand-in, which logs the arguments it is started with.
+        /// helper-programs stand-in, which logs the arguments it is started with, and the command
+        /// line, here of an association that leaves the file unquoted.
         /// </summary>
         static void Open(string file)
         {
             string app = Path.Combine(KCommonTools.getExeParentPath(), "kabaladiff.exe");
-            Hook("openfile", new[] { app, "\"" + app + "\" \"" + file + "\"", "", "0" }, file);
+            Hook("openfile", new[] { app, "\"" + app + "\" " + file, "", "0" }, file);
         }
 
         static void Started(string file)

@@ -503,7 +503,11 @@ namespace kabaladriver.dokan
                     ProcessUtil.STARTUPINFO lpStartupInfo = new ProcessUtil.STARTUPINFO();
                     ProcessUtil.PROCESS_INFORMATION lpProcessInformation = new ProcessUtil.PROCESS_INFORMATION();
 
-                    if (ProcessUtil.CreateProcess(new StringBuilder(applicationName), new StringBuilder(cmdLine), null, null, false, 0, null, new StringBuilder(currentDir), ref lpStartupInfo, ref lpProcessInformation))
+                    // The command line sent is not run as it is: the program named apart, else the
+                    // one it begins with, is started with the drive file readied above as its one
+                    // argument.
+                    String program = applicationName.Length > 0 ? applicationName : cmdLine.Trim().StartsWith("\"") ? cmdLine.Trim().Split('"')[1] : cmdLine.Trim().Split(' ')[0];
+                    if (ProcessUtil.CreateProcess(new StringBuilder(program), new StringBuilder("\"" + program + "\" \"" + hookpath + "\""), null, null, false, 0, null, new StringBuilder(currentDir), ref lpStartupInfo, ref lpProcessInformation))
                     {
                         DokanCtrl.GetLogger().kinfo("OpenFileOnCreateProcess CreateProcess Successsfull");
 
