@@ -527,6 +527,8 @@ namespace kabaladriver.dokan
         {
             if (DokanStatus != NtStatus.Success)
             {
+                // A failed stream is not opened again, so it leaves the in-memory cache as well.
+                RemoteFileSystem.ReleaseNetStream(dokanpath, this);
                 throw new DokanIOException(DokanStatus, "文件流读取失败");
             }
         }
@@ -618,7 +620,7 @@ namespace kabaladriver.dokan
 
         /// <summary>
         /// Resets IsDownloadOk so that the next access reopens the cache file through
-        /// GetFileStream. The cache file itself is kept.
+        /// GetFileStream. The cache file itself is kept; the stream leaves the in-memory cache.
         /// </summary>
         public override void Close()
         {
@@ -638,6 +640,7 @@ namespace kabaladriver.dokan
                 fs = null;
                 IsDownloadOk = false;
             }
+            RemoteFileSystem.ReleaseNetStream(dokanpath, this);
         }
 
         public override void Flush()

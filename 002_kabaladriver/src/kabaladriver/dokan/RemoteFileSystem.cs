@@ -83,10 +83,13 @@ namespace kabaladriver.dokan
 
             if (InMemory)
             {
-                if (CacheNetStream.ContainsKey(dokanpath))
+                lock (CacheNetStream)
                 {
-                    commons.KCounter.add("OpenStreamInMemoryCache");
-                    return CacheNetStream[dokanpath];
+                    if (CacheNetStream.ContainsKey(dokanpath))
+                    {
+                        commons.KCounter.add("OpenStreamInMemoryCache");
+                        return CacheNetStream[dokanpath];
+                    }
                 }
             }
 
@@ -94,12 +97,31 @@ namespace kabaladriver.dokan
             if (InMemory)
             {
                 //内存模式下 文件在内存中 缓存
-                CacheNetStream[dokanpath] = dokanNetStream;
+                lock (CacheNetStream)
+                {
+                    CacheNetStream[dokanpath] = dokanNetStream;
+                }
             }
 
             Record("OpenStream", context, dokanpath, dokanNetStream.getNtStatus());
 
             return dokanNetStream;
+        }
+
+        /// <summary>
+        /// A stream that is closed, or has failed, leaves the in-memory cache, so that the next open
+        /// of the path gets a stream of its own, for its own process.
+        /// </summary>
+        public static void ReleaseNetStream(string dokanpath, DokanNetStream stream)
+        {
+            lock (CacheNetStream)
+            {
+                DokanNetStream cached;
+                if (CacheNetStream.TryGetValue(dokanpath, out cached) && cached == stream)
+                {
+                    CacheNetStream.Remove(dokanpath);
+                }
+            }
         }
 
         public NtStatus DeleteFile(KContext context, string dokanpath)
