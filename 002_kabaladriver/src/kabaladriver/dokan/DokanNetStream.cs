@@ -196,70 +196,74 @@ namespace kabaladriver.dokan
                 long sleepSecond = 14400L;
                 List<SafeFileHandle> rm = new List<SafeFileHandle>();
 
-                foreach (KeyValuePair<SafeFileHandle, DokanNetStream> x in StreamHandlers)
+                // Dokan threads add streams while this runs, so the map is held for the whole pass.
+                lock (StreamHandlers)
                 {
+                    foreach (KeyValuePair<SafeFileHandle, DokanNetStream> x in StreamHandlers)
+                    {
                     
-                    SafeFileHandle handle = x.Key;
-                    DokanNetStream stream = x.Value;
+                        SafeFileHandle handle = x.Key;
+                        DokanNetStream stream = x.Value;
                     
-                    if (stream == null)
-                    {
-                        rm.Add(handle);
-                        continue;
-                    }
-                    if (handle.IsInvalid || handle.IsClosed)
-                    {
-                        KLogs.info("句柄失效，尝试自动清理文件流对象", stream.localpath, stream.spacepath, stream.processId);
-                        rm.Add(handle);
-                        continue;
-                    }
-                    if (KTimeTools.GetUnixTimeSeconds() - stream.LastAccessUnixTime > sleepSecond)
-                    {
-                        rm.Add(handle);
-                        KLogs.info("空闲时间过长，尝试自动清理文件流对象",
-                            stream.localpath,
-                            stream.spacepath,
-                            stream.processId,
-                            KTimeTools.ConvertUnixToDateTime(stream.LastAccessUnixTime)
-                            );
-                        continue;
-                    }
-                    //进程编号必然重用问题，依据进程编号找到进程名于创建进程时比对
-                    var pid_name = DokanProcess.GetProcessName(stream.processId);
-                    if (!KStringTools.eq(pid_name, stream.processName))
-                    {
-                        rm.Add(handle);
-                        KLogs.info("进程已不存在，尝试自动清理", stream.localpath,
-                            stream.spacepath,
-                            stream.processId,
-                            stream.processName,
-                            pid_name,
-                            KTimeTools.ConvertUnixToDateTime(stream.LastAccessUnixTime)
-                            );
-                    }
-                    
-                }
-                // Each stream is closed before its handle entry is removed. Close also lowers the
-                // write counter for write-mode streams, so a later replay can be triggered.
-                if (rm != null && rm.Count > 0)
-                {
-                    foreach (SafeFileHandle handle in rm)
-                    {
-                        try
+                        if (stream == null)
                         {
-                            DokanNetStream stream = StreamHandlers[handle];
-                            if (stream != null)
+                            rm.Add(handle);
+                            continue;
+                        }
+                        if (handle.IsInvalid || handle.IsClosed)
+                        {
+                            KLogs.info("句柄失效，尝试自动清理文件流对象", stream.localpath, stream.spacepath, stream.processId);
+                            rm.Add(handle);
+                            continue;
+                        }
+                        if (KTimeTools.GetUnixTimeSeconds() - stream.LastAccessUnixTime > sleepSecond)
+                        {
+                            rm.Add(handle);
+                            KLogs.info("空闲时间过长，尝试自动清理文件流对象",
+                                stream.localpath,
+                                stream.spacepath,
+                                stream.processId,
+                                KTimeTools.ConvertUnixToDateTime(stream.LastAccessUnixTime)
+                                );
+                            continue;
+                        }
+                        //进程编号必然重用问题，依据进程编号找到进程名于创建进程时比对
+                        var pid_name = DokanProcess.GetProcessName(stream.processId);
+                        if (!KStringTools.eq(pid_name, stream.processName))
+                        {
+                            rm.Add(handle);
+                            KLogs.info("进程已不存在，尝试自动清理", stream.localpath,
+                                stream.spacepath,
+                                stream.processId,
+                                stream.processName,
+                                pid_name,
+                                KTimeTools.ConvertUnixToDateTime(stream.LastAccessUnixTime)
+                                );
+                        }
+                    
+                    }
+                    // Each stream is closed before its handle entry is removed. Close also lowers the
+                    // write counter for write-mode streams, so a later replay can be triggered.
+                    if (rm != null && rm.Count > 0)
+                    {
+                        foreach (SafeFileHandle handle in rm)
+                        {
+                            try
                             {
+                                DokanNetStream stream = StreamHandlers[handle];
+                                if (stream != null)
+                                {
+                                    stream.Close();
+                                    stream.Dispose();
+                                }
                                 stream.Close();
                                 stream.Dispose();
+                                StreamHandlers.Remove(handle);
                             }
-                            stream.Close();
-                            stream.Dispose();
-                            StreamHandlers.Remove(handle);
-                        }
-                        catch (Exception ex)
-                        {
-                            KLogs.error(ex);
+                            catch (Exception ex)
+                            {
+                                KLogs.error(ex);
+                            }
                         }
                     }
                 }
@@ -464,7 +468,10 @@ namespace kabaladriver.dokan
                                 // The handle registers this stream for the idle release task. Add
                                 // throws on a duplicate key, and that would be reported as
                                 // SharingViolation.
-                                StreamHandlers.Add(fh, this);
+                                lock (StreamHandlers)
+                                {
+                                    StreamHandlers.Add(fh, this);
+                                }
                                 // Only write-access streams are counted, so read-only opens never
                                 // delay a process's write log replay. Close decrements under the
                                 // same condition.
