@@ -516,7 +516,7 @@ namespace kabaladriver.dokan
                 try
                 {
                     DokanWritelog.AppendWriteLog(processId, DokanWritelog.WriteType.WriteFile, dokanpath, null);
-                    triggerWriteLog = false;
+                    triggerWriteLog = true;
                 }
                 catch (Exception ex)
                 {
