@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Windows.Forms;
 using com.zalsalio.kabala.commons;
 using CefSharp.WinForms;
 using kabala.sdk;
@@ -23,14 +24,14 @@ namespace kabaladriver.dokan
         }
 
         /// <summary>
-        /// The form is hidden and disposed on a new thread. The calling thread returns at once.
+        /// The form is hidden and disposed on its own thread. The calling thread returns at once.
         /// </summary>
         public void closeWindow()
         {
-            new System.Threading.Thread(()=> {
+            form.BeginInvoke((MethodInvoker)(()=> {
                 form.Hide();
                 form.Close(); form.Dispose();
-            }).Start();
+            }));
         }
 
         public void openDir(String filepath)
@@ -78,8 +79,8 @@ namespace kabaladriver.dokan
 
         public void listCacheFiles()
         {
-            // TopMost is set from the worker thread started by listFiles, not from the UI thread.
-            form.TopMost = false;
+            // listFiles runs this on a worker thread, so TopMost is set on the form's thread.
+            form.Invoke((MethodInvoker)(() => form.TopMost = false));
             String localhome = DokanPath.GetDokanWorkDirectory();
             //取得2个列表对应关系
             List<KFileTools.LFileNode> filenodes = KFileTools.FindDirectoryChildren(localhome, false, true, 0);
