@@ -218,6 +218,19 @@ namespace kabaladriver.Tests
             menu.handleRequest("cm_kabala_sync_delete", new[] { local + "/both.txt" });
             TestUi.Click("Form", "btn_ok");
             TestUi.Until(() => KabalaSpace.getnode(space + "/both.txt") == null && !File.Exists(local + "/both.txt"));
+
+            // bob holds the file locked, so the server refuses and the local copy stays.
+            string shared = "@share/" + DriveTests.Root("@share"), dir = KFileTools.parsePath(TestServer.NewDir());
+            TestServer.Put(shared + "/l.txt", "l");
+            File.WriteAllText(dir + "/l.txt", "l");
+            Assert.Equal(0, (int)JObject.Parse(new UIControl().UpsetSyncConfig("", dir, shared, 1, "", "0"))["code"]);
+            TestServer.Login("bob");
+            KabalaSpace.lockfile(shared + "/l.txt");
+            TestServer.Login("alice");
+            menu.handleRequest("cm_kabala_sync_delete", new[] { dir + "/l.txt" });
+            TestUi.Click("Form", "btn_ok");
+            Thread.Sleep(3000);
+            Assert.True(File.Exists(dir + "/l.txt"));
         }
 
         [Fact]

@@ -270,8 +270,11 @@ namespace kabaladriver
                     {
                         KabalaSpace.deletes(new List<string>(new string[] { space }));
                     }
-                    catch(Exception)
-                    { }
+                    catch(Exception e)
+                    {
+                        com.zalsalio.kabala.commons.Tray.ShowErrorInfo(KLanguage.getValue("k.failed"), e.Message);
+                        throw;
+                    }
                     Util.deleteFile(local);
                     com.zalsalio.kabala.commons.Tray.ShowSuccessInfo(KLanguage.getValue("k.serverfiledelete"), KFileTools.getName(local));
                 }
