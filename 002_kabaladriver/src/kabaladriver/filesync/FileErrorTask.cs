@@ -104,10 +104,12 @@ namespace kabaladriver.filesync
                 if (log != null) {
                     // The retry goes back into the task queue with order 20 and the stored
                     // synctype and param.
-                    FileSyncTask.AddSyncTask(KStringTools.toInt(log[1]), 20, log[3]);
-                    // The error row is deleted only after the task insert returns; AddSyncTask
-                    // logs its own failures, so the row can be removed even if the insert failed.
-                    FileErrorTask.removeErrorLogsById(id);
+                    // The error row is deleted only when the task insert succeeded, so a failed
+                    // insert leaves the job listed for another retry.
+                    if (FileSyncTask.AddSyncTask(KStringTools.toInt(log[1]), 20, log[3]))
+                    {
+                        FileErrorTask.removeErrorLogsById(id);
+                    }
                 }
             }
             catch (Exception e)
@@ -127,8 +129,8 @@ namespace kabaladriver.filesync
                 List<object[]> lists = new List<object[]>();
                 List<string> ids = new List<string>();
                 // Each pass always reads from offset 0, because the rows from the previous pass
-                // have already been deleted. The loop stops only when the table is empty, so every
-                // row must be deleted on every pass.
+                // have already been deleted. The loop stops when the table is empty, or when an
+                // insert fails, whose rows are then kept.
                 while (FileErrorTask.Count() > 0)
                 {
                    lls = FileErrorTask.getErrorLogs(0,limit);
@@ -142,7 +144,10 @@ namespace kabaladriver.filesync
                             // FileSyncTask.AddSyncTask(List<object[]>) expects.
                             lists.Add(new object[] { KJsonTools.getValue(map, "tx_synctype"), ConsumerOrder.TryErrorOrder, KJsonTools.getValue(map, "tx_param")});
                         }
-                        FileSyncTask.AddSyncTask(lists);
+                        if (!FileSyncTask.AddSyncTask(lists))
+                        {
+                            break;
+                        }
                         removeErrorLogsByIds(ids);
                     }
                 }

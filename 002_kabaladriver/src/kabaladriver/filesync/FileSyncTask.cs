@@ -24,17 +24,19 @@ namespace kabaladriver.filesync
             }
         }
 
-        public static void AddSyncTask(int synctype, int order, string param)
+        public static bool AddSyncTask(int synctype, int order, string param)
         {
             try
             {
                 string sql = "insert into k_sync_task (pk_id,tx_synctype,l_order,l_time,tx_param) values(@1,@2,@3,@4,@5)";
                 KDatabase.execute("k_sync_task", sql, KStringTools.randomId(), synctype, order, KTimeTools.getJavaLongTime(), param);
+                return true;
             }
             catch (Exception e)
             {
                 KLogs.error(e);
             }
+            return false;
         }
 
         /// <summary>
@@ -76,7 +78,7 @@ namespace kabaladriver.filesync
             }
         }
 
-        public static void AddSyncTask(List<object[]> list)
+        public static bool AddSyncTask(List<object[]> list)
         {
             try
             {
@@ -90,11 +92,13 @@ namespace kabaladriver.filesync
                 }
                 string sql = "insert into k_sync_task (pk_id,tx_synctype,l_order,l_time,tx_param) values(@1,@2,@3,@4,@5)";
                 KDatabase.execute("k_sync_task", sql, vs);
+                return true;
             }
             catch (Exception e)
             {
                 KLogs.error(e);
             }
+            return false;
         }
 
         public static void RemoveSyncTask(string id)
