@@ -101,6 +101,12 @@ namespace kabaladriver.Tests
             TestUi.Until(() => TestServer.Hash(root + "/sub/f0.txt") == TestServer.Md5("changed") && TestServer.Hash(root + "/new/deep/n.txt") == TestServer.Md5("new"));
             Assert.False(File.Exists(dir + "/cloud.txt"));
             ui.DeleteSyncConfig(id);
+
+            // The upload compare after a scan of the folder finds a file written since, not read.
+            FileSyncCompare.DiffSubNodeOnlyUpload(dir, root).Clear();
+            Thread.Sleep(100);
+            File.WriteAllText(dir + "/sub/f1.txt", "changed again");
+            Assert.Contains(KFileTools.parsePath(dir + "/sub/f1.txt"), FileSyncCompare.DiffSubNodeOnlyUpload(dir, root).BothFiles);
         }
 
         [Fact]

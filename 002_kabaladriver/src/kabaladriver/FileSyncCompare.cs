@@ -49,7 +49,7 @@ namespace kabaladriver
                         return false;
                     }
                     // Zero or negative means no date filter. Otherwise only entries last accessed
-                    // strictly after unixTime are kept.
+                    // (files: or last written) strictly after unixTime are kept.
                     if (unixTime <= 0)
                     {
                         return true;
@@ -76,7 +76,7 @@ namespace kabaladriver
                         return true;
                     }
                     DirectoryInfo info = new DirectoryInfo(path);
-                    if (KTimeTools.GetUnixTime(info.LastAccessTime) > unixTime)
+                    if (KTimeTools.GetUnixTime(info.LastAccessTime) > unixTime || KTimeTools.GetUnixTime(info.LastWriteTime) > unixTime)
                     {
                         return true;
                     }
