@@ -462,8 +462,9 @@ namespace kabaladriver
             catch (Exception e)
             {
                 // The exception is held and rethrown after cleanup and the end log line, and the
-                // store is cleared first.
+                // store is cleared first. The stamp is dropped, so the next call scans everything.
                 exp = e;
+                SyncDirLastTimes.Remove(localdir);
                 KGlobal.getSyncLogger().kerror(e, localdir, serverdir);
             }
             finally
