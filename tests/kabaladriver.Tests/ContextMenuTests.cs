@@ -204,9 +204,20 @@ namespace kabaladriver.Tests
             string local = Pair(out space);
             File.WriteAllText(local + "/new.txt", "new");
             menu.handleRequest("cm_kabala_cloud_diff", new[] { local + "/new.txt" });
-            TestUi.Shown("CommonForm");
+            Form first = TestUi.Shown("CommonForm");
             TestProgram.Page("diffclient.asyncDiffCompare()");
             Assert.Contains("\"execute\":\"UploadFile\"", TestProgram.Script("CSharpCallback_AfterDiffCompare("));
+            TestProgram.Page("diffclient.closeWindow()");
+
+            // A pair whose folder's name begins with the first one's: its file is compared with its own cloud copy.
+            string space2 = Space(Folder("both.txt", "both"));
+            Directory.CreateDirectory(local + "2");
+            File.WriteAllText(local + "2/both.txt", "both");
+            Assert.Equal(0, (int)JObject.Parse(new UIControl().UpsetSyncConfig("", local + "2", space2, 1, "", "0"))["code"]);
+            menu.handleRequest("cm_kabala_cloud_diff", new[] { local + "2/both.txt" });
+            TestUi.Shown("CommonForm", first);
+            TestProgram.Page("diffclient.asyncDiffCompare()");
+            Assert.Contains("\"execute\":\"Continue\"", TestProgram.Script("CSharpCallback_AfterDiffCompare("));
             TestProgram.Page("diffclient.closeWindow()");
         }
 

@@ -114,10 +114,10 @@ namespace kabaladriver.filesync
 			localpath = KStringTools.ParsePath(localpath);
 			foreach(FileSyncObject fso in fileSyncDrivers)
 			{
-				// Plain prefix match, first hit wins: if fso.local is "D:/a", then "D:/ab/x" also
-				// matches, and nested sync folders depend on list order. For local "D:/a", space
-				// "/s", the path "D:/a/b.txt" maps to "/s/b.txt".
-				if (localpath.StartsWith(fso.local))
+				// The folder itself or a path below it matches, first hit wins: if fso.local is
+				// "D:/a", then "D:/ab/x" does not match, and nested sync folders depend on list
+				// order. For local "D:/a", space "/s", the path "D:/a/b.txt" maps to "/s/b.txt".
+				if ((localpath + "/").StartsWith(fso.local.TrimEnd('/') + "/"))
 				{
 					return KStringTools.ParsePath(fso.space + localpath.Substring(fso.local.Length));
 				}
@@ -133,7 +133,7 @@ namespace kabaladriver.filesync
 			localpath = KStringTools.ParsePath(localpath);
 			foreach (FileSyncObject fso in fileSyncDrivers)
 			{
-				if (localpath.StartsWith(fso.local))
+				if ((localpath + "/").StartsWith(fso.local.TrimEnd('/') + "/"))
 				{
 					return fso;
 				}
