@@ -30,6 +30,15 @@ namespace kabaladriver.Tests
                 Console.WriteLine(string.Join(",", FileSync.fileSyncDrivers.ConvertAll(d => d.id)));
                 Environment.Exit(0);
             }
+            if (args[0] == "LoginControl.asyncLogin")
+            {
+                // A login on the address args[1] that meets a forced upgrade, answered Yes: the
+                // client starts the installer and ends; exit code 2 tells that it did not.
+                new LoginControl().asyncLogin("http://", args[1], "alice", TestServer.Password);
+                TestUi.Click("Form", "btn_ok");
+                System.Threading.Thread.Sleep(20000);
+                Environment.Exit(2);
+            }
             new Tray(new Form()).init();
             foreach (ToolStripItem item in com.zalsalio.kabala.commons.Tray.getNotifyIcon().ContextMenuStrip.Items)
             {

@@ -55,6 +55,14 @@ namespace kabaladriver.Tests
                 KUpgrade.startUpgradeForInnosetup(saveFile, exeDir);
                 TestUi.Until(() => File.Exists(log));
                 Assert.Equal(Path.GetFileName(saveFile) + "\t/silent\t/suppressmsgboxes\t/dir=" + exeDir + Environment.NewLine, File.ReadAllText(log));
+
+                // A forced upgrade at login: on Yes the client starts the installer and ends.
+                TestServer.Publish("kabaladriver", version + ".1 " + version + ".1", package);
+                File.Delete(log);
+                Process child = Process.Start(new ProcessStartInfo("mono", "kabaladriver.Tests.exe LoginControl.asyncLogin " + TestServer.Address) { WorkingDirectory = exeDir, UseShellExecute = false });
+                Assert.True(child.WaitForExit(15000));
+                Assert.NotEqual(2, child.ExitCode);
+                TestUi.Until(() => File.Exists(log));
             }
             finally
             {

@@ -109,6 +109,9 @@ namespace kabaladriver
                             {
                                 LoginWindow.invokeJS("CSharpJS_ChangeLoginText(\"" + commons.KLanguage.getValue("k.1015") + "...\")", false);
                                 KUpgrade.startUpgradeForInnosetup(saveFile, KCommonTools.getExeParentPath());
+                                Program.shutdownIPC();
+                                com.zalsalio.kabala.commons.KCommonTools.exit();
+                                System.Environment.Exit(0);
                             }
                             else
                             {
