@@ -103,11 +103,11 @@ namespace kabaladriver
                     {
                         KFileTools.deleteFile(localupgradefilepath);
                     }
-                    stream = KHttpClient.doDownload(downurl).getResponseStream();
-                    KFileTools.createFile(localupgradefilepath, stream);
-                    if (KFileTools.isFile(localupgradefilepath))
+                    KHttpResponse response = KHttpClient.doDownload(downurl);
+                    stream = response.getResponseStream();
+                    if (response.getStatusCode() == 200 && KFileTools.createFile(localupgradefilepath, stream))
                     {
-                        break;
+                        return localupgradefilepath;
                     }
                 }
                 catch(Exception e)
@@ -129,7 +129,7 @@ namespace kabaladriver
                     }
                 }
             }
-            return localupgradefilepath;
+            return "";
         }
 
         public static void startUpgradeForInnosetup(string upgradeExePath, string installdir)
