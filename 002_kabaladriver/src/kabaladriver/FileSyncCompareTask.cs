@@ -316,7 +316,7 @@ namespace kabaladriver
                         }
                         else
                         {
-                            FileSyncDocument job = new FileSyncDocument(server, space, ConsumerType.Continue);
+                            FileSyncDocument job = new FileSyncDocument(server, driverpath, ConsumerType.Continue);
                             skipJobs.Add(job);
                         }
                     }
