@@ -11,14 +11,16 @@ namespace kabaladriver {
     /// </summary>
     class FileWatcherProcess {
         /// <summary>
-        /// Plain Queue with no locking; the watcher enqueues while Run dequeues on a separate task.
+        /// The watcher enqueues while Run dequeues on a separate task, so each takes the queue's lock.
         /// </summary>
         private static Queue<FileSyncDocument> fileWatcherQueue = new Queue<FileSyncDocument>();
 
         private static string cacheLib = "kabaladriver.watch.process";
 
         public static void AddFileWatcher(FileSyncDocument fd) {
-            fileWatcherQueue.Enqueue(fd);
+            lock (fileWatcherQueue) {
+                fileWatcherQueue.Enqueue(fd);
+            }
         }
 
         public static void Start() {
@@ -37,14 +39,17 @@ namespace kabaladriver {
                 try {
 
                     while (fileWatcherQueue.Count > 0) {
-                        FileSyncDocument doc = fileWatcherQueue.Dequeue();
+                        FileSyncDocument doc;
+                        lock (fileWatcherQueue) {
+                            doc = fileWatcherQueue.Dequeue();
+                        }
                         if (doc != null) {
                             // Requeued at the back, and the loop pauses 200 between retries. While
                             // any locked file stays queued, the inner loop keeps running without
                             // returning to the 2000 outer sleep.
                             if (KFileTools.isLocked(doc.local)) {
                                 //未锁定时再尝试读取,防止处理本系统下载/上传时产生新的任务
-                                fileWatcherQueue.Enqueue(doc);
+                                AddFileWatcher(doc);
                                 System.Threading.Thread.Sleep(200);
                             } else if (KCacheTools.containsMyCache(cacheLib, doc.local)) {
                                 //文件名接收时间过短，添加过有相同文件名的任务
