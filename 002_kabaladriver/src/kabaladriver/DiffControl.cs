@@ -53,17 +53,20 @@ namespace kabaladriver
         }
 
         /// <summary>
-        /// Hides, closes and disposes the form on a separate thread. Any exception from touching
-        /// the form there is caught and logged, not rethrown.
+        /// From a separate thread, hides, closes and disposes the form on the form's own thread.
+        /// Any exception from touching the form there is caught and logged, not rethrown.
         /// </summary>
         public void closeWindow()
         {
             new Thread(new ThreadStart(()=> {
                 try
                 {
-                    this.form.Hide();
-                    this.form.Close();
-                    this.form.Dispose();
+                    this.form.Invoke((MethodInvoker)delegate
+                    {
+                        this.form.Hide();
+                        this.form.Close();
+                        this.form.Dispose();
+                    });
                 }
                 catch (Exception e)
                 {
@@ -148,7 +151,7 @@ namespace kabaladriver
         public void startDiffCompare()
         {
             KLogs.info("开始对比", localpath, KJsonTools.ObjectToJson(difflist));
-            form.TopMost = false;
+            form.Invoke((MethodInvoker)delegate { form.TopMost = false; });
 
             Dictionary<String, Object> diff = new Dictionary<String, Object>();
             // difflist is rebuilt on each run, so the log line above still shows the previous
@@ -271,10 +274,13 @@ namespace kabaladriver
             // only when a folder compare found entries to list.
             if (KFileTools.isDir(localpath) && difflist.Count > 0)
             {
-                this.form.Width = 1000;
-                this.form.Height = 700;
-                this.form.Left = (Screen.PrimaryScreen.WorkingArea.Width - form.Width) / 2;
-                this.form.Top = (Screen.PrimaryScreen.WorkingArea.Height - form.Height) / 2;
+                this.form.Invoke((MethodInvoker)delegate
+                {
+                    this.form.Width = 1000;
+                    this.form.Height = 700;
+                    this.form.Left = (Screen.PrimaryScreen.WorkingArea.Width - form.Width) / 2;
+                    this.form.Top = (Screen.PrimaryScreen.WorkingArea.Height - form.Height) / 2;
+                });
             }
         }
 
@@ -325,7 +331,7 @@ namespace kabaladriver
         /// </summary>
         private void startKabalaDiff(String local, String space)
         {
-            this.form.TopMost = false;
+            this.form.Invoke((MethodInvoker)delegate { this.form.TopMost = false; });
             Spacenode remote_node= KabalaSpace.getnode(space);
             if (remote_node == null)
             {
