@@ -38,7 +38,7 @@ namespace kabaladriver
         {
             RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
             if (!string.IsNullOrEmpty(keyPath))
-                return root.OpenSubKey(keyPath, true);
+                return root.OpenSubKey(keyPath);
             return root;
         }
 
