@@ -15,9 +15,9 @@ namespace kabaladriver
 		switch ((Keys)windowsKeyCode)
                 {
                     case Keys.F5:
-                        // Ctrl alone reloads bypassing the cache. Any other modifier combination,
-                        // such as Ctrl+Shift, does a normal reload.
-                        if (modifiers == CefEventFlags.ControlDown)
+                        // Ctrl held reloads bypassing the cache, whatever flags come with it (Num
+                        // Lock, Caps Lock, Shift); F5 without Ctrl does a normal reload.
+                        if ((modifiers & CefEventFlags.ControlDown) == CefEventFlags.ControlDown)
                             browser.Reload(true);
                         else
                             browser.Reload();
