@@ -160,7 +160,7 @@ namespace kabaladriver
 
         private void mouse_OnMouseLeftDownActivity(object sender, MouseEventArgs e)
         {
-            if(e.X >= LoginWindow.window.Left && e.X <= LoginWindow.window.Left + LoginWindow.window.Width)
+            if(Form.ActiveForm == LoginWindow.window && e.X >= LoginWindow.window.Left && e.X <= LoginWindow.window.Left + LoginWindow.window.Width)
             {
                 dragPageX = e.X - LoginWindow.window.Left;
             }
