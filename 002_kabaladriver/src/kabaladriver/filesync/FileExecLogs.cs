@@ -44,9 +44,8 @@ namespace kabaladriver.filesync
         {
             string sql =
               "insert into k_exec_logs (pk_id,tx_synctype,l_time,tx_localpath,tx_md5,tx_param) values(@1,@2,@3,@4,@5,@6)";
-            // tx_localpath stores doc.local as given, not passed through ParsePath, while lookups
-            // use the parsed path.
-            KDatabase.execute("k_exec_logs", sql, KStringTools.randomId(), (int)doc.type, KTimeTools.getJavaLongTime(), doc.local, tx_md5, doc.ToString());
+            // tx_localpath stores doc.local passed through ParsePath, the form the lookups use.
+            KDatabase.execute("k_exec_logs", sql, KStringTools.randomId(), (int)doc.type, KTimeTools.getJavaLongTime(), KStringTools.ParsePath(doc.local), tx_md5, doc.ToString());
         }
 
         internal static List<Dictionary<string, object>> getFileExecLogs(string localpath)
