@@ -221,9 +221,20 @@ namespace kabaladriver.Tests
             string local = Pair(out space);
             File.WriteAllText(local + "/new.txt", "new");
             menu.handleRequest("cm_kabala_cloud_diff", new[] { local + "/new.txt" });
-            TestUi.Shown("CommonForm");
+            Form first = TestUi.Shown("CommonForm");
             TestProgram.Page("diffclient.asyncDiffCompare()");
             Assert.Contains("\"execute\":\"UploadFile\"", TestProgram.Script("CSharpCallback_AfterDiffCompare("));
+            TestProgram.Page("diffclient.closeWindow()");
+
+            // A pair whose folder's name begins with the first one's: its file is compared with its own cloud copy.
+            string space2 = Space(Folder("both.txt", "both"));
+            Directory.CreateDirectory(local + "2");
+            File.WriteAllText(local + "2/both.txt", "both");
+            Assert.Equal(0, (int)JObject.Parse(new UIControl().UpsetSyncConfig("", local + "2", space2, 1, "", "0"))["code"]);
+            menu.handleRequest("cm_kabala_cloud_diff", new[] { local + "2/both.txt" });
+            TestUi.Shown("CommonForm", first);
+            TestProgram.Page("diffclient.asyncDiffCompare()");
+            Assert.Contains("\"execute\":\"Continue\"", TestProgram.Script("CSharpCallback_AfterDiffCompare("));
             TestProgram.Page("diffclient.closeWindow()");
         }
 
@@ -235,6 +246,19 @@ namespace kabaladriver.Tests
             menu.handleRequest("cm_kabala_sync_delete", new[] { local + "/both.txt" });
             TestUi.Click("Form", "btn_ok");
             TestUi.Until(() => KabalaSpace.getnode(space + "/both.txt") == null && !File.Exists(local + "/both.txt"));
+
+            // bob holds the file locked, so the server refuses and the local copy stays.
+            string shared = "@share/" + DriveTests.Root("@share"), dir = KFileTools.parsePath(TestServer.NewDir());
+            TestServer.Put(shared + "/l.txt", "l");
+            File.WriteAllText(dir + "/l.txt", "l");
+            Assert.Equal(0, (int)JObject.Parse(new UIControl().UpsetSyncConfig("", dir, shared, 1, "", "0"))["code"]);
+            TestServer.Login("bob");
+            KabalaSpace.lockfile(shared + "/l.txt");
+            TestServer.Login("alice");
+            menu.handleRequest("cm_kabala_sync_delete", new[] { dir + "/l.txt" });
+            TestUi.Click("Form", "btn_ok");
+            Thread.Sleep(3000);
+            Assert.True(File.Exists(dir + "/l.txt"));
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace kabaladriver
                         return false;
                     }
                     // Zero or negative means no date filter. Otherwise only entries last accessed
-                    // strictly after unixTime are kept.
+                    // (files: or last written) strictly after unixTime are kept.
                     if (unixTime <= 0)
                     {
                         return true;
@@ -76,7 +76,7 @@ namespace kabaladriver
                         return true;
                     }
                     DirectoryInfo info = new DirectoryInfo(path);
-                    if (KTimeTools.GetUnixTime(info.LastAccessTime) > unixTime)
+                    if (KTimeTools.GetUnixTime(info.LastAccessTime) > unixTime || KTimeTools.GetUnixTime(info.LastWriteTime) > unixTime)
                     {
                         return true;
                     }
@@ -462,8 +462,9 @@ namespace kabaladriver
             catch (Exception e)
             {
                 // The exception is held and rethrown after cleanup and the end log line, and the
-                // store is cleared first.
+                // store is cleared first. The stamp is dropped, so the next call scans everything.
                 exp = e;
+                SyncDirLastTimes.Remove(localdir);
                 KGlobal.getSyncLogger().kerror(e, localdir, serverdir);
             }
             finally
