@@ -185,6 +185,7 @@ namespace kabaladriver.Tests
             TestUi.Until(() => !File.Exists(DriveTests.Local(root, "a.txt")));
             Assert.Equal("a", File.ReadAllText(DriveTests.Local(root, "sub", "a.txt")));
             Assert.Equal(TestServer.Md5("a"), DokanIO.GetLocalSwapInfo(DriveTests.Local(root, "sub", "a.txt")).datahash);
+            Assert.Null(DokanIO.GetLocalSwapInfo(DriveTests.Local(root, "a.txt")));
         }
 
         [Fact]
