@@ -242,21 +242,25 @@ namespace kabaladriver.dokan
             localpath = KFileTools.parsePath(localpath);
 
             bool _conflict = false;
-            // Drive callbacks run on many threads; the check and the add happen under one lock,
-            // which SetLocalSwapInfo also takes to drop an entry.
+            // Drive callbacks run on many threads: the cache is read and written under its lock,
+            // which SetLocalSwapInfo also takes to drop an entry, and the check runs outside it.
+            bool cached;
             lock (Confilct)
             {
-                if (Confilct.ContainsKey(localpath))
+                cached = Confilct.TryGetValue(localpath, out _conflict);
+            }
+            if (cached)
+            {
+                commons.KCounter.add("ConflictCheckFromCache");
+            }
+            else
+            {
+                _conflict = ConflictCheck(localpath);              
+                lock (Confilct)
                 {
-                    _conflict = Confilct[localpath];
-                    commons.KCounter.add("ConflictCheckFromCache");
+                    Confilct[localpath] = _conflict;
                 }
-                else
-                {
-                    _conflict = ConflictCheck(localpath);              
-                    Confilct.Add(localpath, _conflict);
-                    commons.KCounter.add("ConflictCheckFromCheck");
-                }
+                commons.KCounter.add("ConflictCheckFromCheck");
             }
             return _conflict;
         }
