@@ -189,14 +189,8 @@ namespace kabaladriver.dokan
                 {
                     if (KFileTools.moveFile(localpath, destpath))
                     {
-                        // The swap record is read under the source path and stored under the
-                        // destination, so that it follows the file.
-                        Spacenode ll = DokanIO.GetLocalSwapInfo(localpath);
-                        if (null != ll)
-                        {
-                            DokanIO.SetLocalSwapInfo(destpath, ll);
-                            DokanIO.SetLocalSwapInfo(localpath, null);
-                        }
+                        // The swap record follows the file from the source path to the destination.
+                        DokanIO.MoveLocalSwapInfo(localpath, destpath);
                         DokanCtrl.GetLogger().kinfo("移动虚拟盘文件 " + localpath +" -> "+destpath);
                     }
                 }
@@ -208,8 +202,8 @@ namespace kabaladriver.dokan
          
         }
         /// <summary>
-        /// After the server moved or renamed a cached file or folder, the swap records of the file,
-        /// or of the files under the folder, are carried from their old paths to their new ones.
+        /// Once a cached file or folder has moved to destpath, the swap records of the file, or of
+        /// the files under the folder, are carried from their old paths to their new ones.
         /// </summary>
         public static void MoveLocalSwapInfo(string localpath, string destpath)
         {

@@ -396,7 +396,6 @@ namespace com.zalsalio.kabala.commons
         /// <returns></returns>
         public static KHttpResponse doGet(string url, Dictionary<string, object> reqParams, Dictionary<string, string> reqHeaders, int connectTimeout, int readTimeout)
         {
-            HttpWebRequest httpRequest = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
             // A GET carries no body: parameters, when there are any, go into the URL's query,
             // and an empty map sends none.
             if (reqParams != null && reqParams.Count > 0)
@@ -413,8 +412,9 @@ namespace com.zalsalio.kabala.commons
                     // are encoded as doPost encodes them.
                     postData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
                 }
-                httpRequest = getHttpRequest(url + (url.IndexOf('?') < 0 ? "?" : "&") + postData, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
+                url = url + (url.IndexOf('?') < 0 ? "?" : "&") + postData;
             }
+            HttpWebRequest httpRequest = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
             KHttpResponse response = handleResponse(httpRequest);
             return response;
         }
