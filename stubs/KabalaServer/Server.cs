@@ -1,5 +1,5 @@
 // Stand-in for the kabala cloud server, which can't be had; written from the client's calls
-// (002_kabaladriver/src/kabala/sdk, 002_kabaladriver/.../KHttpClient.cs, 002_kabaladriver/.../LoginControl.cs).
+// (kabaladriver/src/kabala/sdk, kabaladriver/.../KHttpClient.cs, kabaladriver/.../LoginControl.cs).
 // HTTP side: routes, login and sessions, the request signature, and every op the client sends.
 // Replies are HTTP 200 {"code":0,"data":...} or {"code":N,"errtip":"..."}.
 using System;
