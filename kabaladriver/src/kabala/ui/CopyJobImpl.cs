@@ -275,11 +275,11 @@ namespace kabala.ui
         {
             if (serverSrcNodes.Count == 0) return 0;
             // Integer percentage of succeeded plus failed items. For 4 of 10, this is 40.
-            int fi = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverSrcNodes.Count;
+            int percent = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverSrcNodes.Count;
             // Skips added during retries are never cleared, so counts can grow past the total.
             // This clamp keeps the result at most 100.
-            if (fi > 100) fi = 100;
-            return fi;
+            if (percent > 100) percent = 100;
+            return percent;
         }
 
         public JobStat stat()

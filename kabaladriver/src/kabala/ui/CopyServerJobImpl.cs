@@ -417,11 +417,11 @@ namespace kabala.ui
         private int getPercent()
         {
             if (serverSrcNodes.Count == 0) return 0;
-            int fi = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverSrcNodes.Count;
+            int percent = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverSrcNodes.Count;
             // Skips added during retries are never cleared, so this clamp keeps the value at most
             // 100.
-            if (fi > 100) fi = 100;
-            return fi;
+            if (percent > 100) percent = 100;
+            return percent;
         }
 
         public JobStat stat()

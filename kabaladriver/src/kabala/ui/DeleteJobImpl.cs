@@ -155,10 +155,10 @@ namespace kabala.ui
         private int getPercent()
         {
             if (serverNodes.Count == 0) return 0;
-            int fi = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverNodes.Count;
+            int percent = (jobStat.successDatas.Count + jobStat.errorDatas.Count) * 100 / serverNodes.Count;
             // Retries can add skips past the node count, so the percentage is capped at 100.
-            if (fi > 100) fi = 100;
-            return fi;
+            if (percent > 100) percent = 100;
+            return percent;
         }
 
         public JobStat stat()
