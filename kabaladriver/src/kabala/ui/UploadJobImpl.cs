@@ -181,35 +181,35 @@ namespace kabala.ui
             //创建线程池
             KThreadPool.create(PoolName, ThreadCount);
 
-            List<string> srcPath = new List<string>();
+            List<string> spacepaths = new List<string>();
 
             if (localfolders != null && localfolders.Count > 0)
             {
                 for (int n = 0; n < localfolders.Count; n++)
                 {
-                    srcPath.Add(local2space(localfolders[n]));
+                    spacepaths.Add(local2space(localfolders[n]));
                 }
-                if(srcPath!=null && srcPath.Count>0)
+                if(spacepaths!=null && spacepaths.Count>0)
                 {
-                    KabalaUtils.blukMkdirs(srcPath);
+                    KabalaUtils.blukMkdirs(spacepaths);
                 }
                 
             }
 
             KLogs.info("blukMkdirs 结束");
 
-            srcPath = new List<string>();
+            spacepaths = new List<string>();
 
             if (localpaths != null && localpaths.Count > 0)
             {
                 for (int k = 0; k < localpaths.Count; k++)
                 {
-                    srcPath.Add(local2space(localpaths[k][0]));
+                    spacepaths.Add(local2space(localpaths[k][0]));
                 }
 
             }
 
-            spacenodes = KabalaUtils.snodesToMap(KabalaUtils.getspacenodes(srcPath, 1000, true));
+            spacenodes = KabalaUtils.snodesToMap(KabalaUtils.getspacenodes(spacepaths, 1000, true));
 
             KLogs.info("snodesToMap 结束");
 
@@ -472,18 +472,18 @@ namespace kabala.ui
 
             KLogs.info("handleError=" + errors.Length);
 
-            List<string> srcPath = new List<string>();
+            List<string> spacepaths = new List<string>();
 
             if (errors != null && errors.Length > 0)
             {
                 for (int n = 0; n < errors.Length; n++)
                 {
-                    srcPath.Add(errors[n][2]);
+                    spacepaths.Add(errors[n][2]);
                 }
 
             }
 
-            spacenodes = KabalaUtils.snodesToMap(KabalaUtils.getspacenodes(srcPath, 1000, true));
+            spacenodes = KabalaUtils.snodesToMap(KabalaUtils.getspacenodes(spacepaths, 1000, true));
 
 
 
