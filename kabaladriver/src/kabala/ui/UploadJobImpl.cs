@@ -366,7 +366,7 @@ namespace kabala.ui
                 KLogs.info(localpath, spath, size.ToString());
 
 
-                KabalaUploader mykbl = new KabalaUploader();
+                KabalaUploader uploader = new KabalaUploader();
 
                 KabalaUploader.ProgressEventReportDelegate myprogress = delegate(Object sender, ProgressEventArgs args){
 
@@ -374,7 +374,7 @@ namespace kabala.ui
 
                 };
 
-                mykbl.upload(localpath, md5, spath, true, node, 3, myprogress);
+                uploader.upload(localpath, md5, spath, true, node, 3, myprogress);
 
                 lock (jobStat)
                 {
