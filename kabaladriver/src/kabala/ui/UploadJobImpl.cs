@@ -133,11 +133,11 @@ namespace kabala.ui
 
             if (dirlist != null && dirlist.Length > 0)
             {
-                foreach (String[] dd in dirlist)
+                foreach (String[] entry in dirlist)
                 {
-                    path = KFileTools.parsePath(dirpath + "/" + dd[0]);
+                    path = KFileTools.parsePath(dirpath + "/" + entry[0]);
 
-                    if (dd[1].Equals("true"))
+                    if (entry[1].Equals("true"))
                     {
                         //文件夹
                         getAllFiles(path);
