@@ -255,7 +255,7 @@ namespace kabala.ui
                     KabalaSpace.mkdir(destpath, "");
                     KLogs.info("文件复制 copyFolder", serversrcpath, destpath);
 
-                    var destpath1 = "";
+                    var nodeDestpath = "";
                     // Walks the whole source tree. Each folder appears before its own contents,
                     // and both files and folders are returned.
                     List<Spacenode> allNodes = getAllFiles(serversrcpath);
@@ -266,14 +266,14 @@ namespace kabala.ui
                         // Re-roots a descendant under the destination folder. For source "/s/f",
                         // node "/s/f/a/b.txt" and destination "/d/f - 副本", this gives "/d/f -
                         // 副本/a/b.txt".
-                        destpath1 = destpath + snode.path.Substring(serversrcpath.Length);
+                        nodeDestpath = destpath + snode.path.Substring(serversrcpath.Length);
                         if (snode.isfile == false)
                         {
-                            dirDestpaths.Add(destpath1);
+                            dirDestpaths.Add(nodeDestpath);
                         }
                         else
                         {
-                            fileDestpaths.Add(destpath1);
+                            fileDestpaths.Add(nodeDestpath);
                         }
                     }
                     // Every subfolder is created before files are copied, so each file finds its
@@ -286,16 +286,16 @@ namespace kabala.ui
                     {
                         if (snode.isfile)
                         {
-                            destpath1 = destpath + snode.path.Substring(serversrcpath.Length);
-                            if (destSpacenodes != null && destSpacenodes.ContainsKey(destpath1.ToLower()))
+                            nodeDestpath = destpath + snode.path.Substring(serversrcpath.Length);
+                            if (destSpacenodes != null && destSpacenodes.ContainsKey(nodeDestpath.ToLower()))
                             {
                                 // A file that already exists inside a copied folder also gets a "
                                 // - 副本" name. No prompt is shown.
-                                copyServerFile(snode.path, destpath1, destSpacenodes[destpath1.ToLower()]);
+                                copyServerFile(snode.path, nodeDestpath, destSpacenodes[nodeDestpath.ToLower()]);
                             }
                             else
                             {
-                                copyServerFile(snode.path, destpath1, null);
+                                copyServerFile(snode.path, nodeDestpath, null);
                             }
                         }
                     }
@@ -306,20 +306,20 @@ namespace kabala.ui
                     // name, so an empty folder is copied too; its subfolders and files follow.
                     KabalaSpace.mkdir(destpath, "");
                     KLogs.info("文件复制 copyFolder", serversrcpath, destpath);
-                    string destpath1 = "";
+                    string nodeDestpath = "";
                     List<Spacenode> allNodes = getAllFiles(serversrcpath);
                     List<string> dirDestpaths = new List<string>();
                     List<string> fileDestpaths = new List<string>();
                     foreach (var snode in allNodes)
                     {
-                        destpath1 = destpath + snode.path.Substring(serversrcpath.Length);
+                        nodeDestpath = destpath + snode.path.Substring(serversrcpath.Length);
                         if (snode.isfile == false)
                         {
-                            dirDestpaths.Add(destpath1);
+                            dirDestpaths.Add(nodeDestpath);
                         }
                         else
                         {
-                            fileDestpaths.Add(destpath1);
+                            fileDestpaths.Add(nodeDestpath);
                         }
                     }
                     KabalaUtils.blukMkdirs(dirDestpaths);
@@ -328,14 +328,14 @@ namespace kabala.ui
                     {
                         if (snode.isfile)
                         {
-                            destpath1 = destpath + snode.path.Substring(serversrcpath.Length);
-                            if (destSpacenodes != null && destSpacenodes.ContainsKey(destpath1.ToLower()))
+                            nodeDestpath = destpath + snode.path.Substring(serversrcpath.Length);
+                            if (destSpacenodes != null && destSpacenodes.ContainsKey(nodeDestpath.ToLower()))
                             {
-                                copyServerFile(snode.path, destpath1, destSpacenodes[destpath1.ToLower()]);
+                                copyServerFile(snode.path, nodeDestpath, destSpacenodes[nodeDestpath.ToLower()]);
                             }
                             else
                             {
-                                copyServerFile(snode.path, destpath1, null);
+                                copyServerFile(snode.path, nodeDestpath, null);
                             }
                         }
                     }
