@@ -424,11 +424,11 @@ namespace kabala.ui
                 {
                     if (item.isfile)//是文件
                     {
-                        string fileName2 = KFileTools.getName(item.path);
+                        string itemName = KFileTools.getName(item.path);
                         bool isSameName = true;//判断是否包含相同的元素
                         for (int j = 0; j < reNames.Length; j++)
                         {
-                            if (!fileName2.Contains(reNames[j]))
+                            if (!itemName.Contains(reNames[j]))
                             {
                                 isSameName = false;
                                 break;
@@ -436,7 +436,7 @@ namespace kabala.ui
                         }
                         if (isSameName)
                         {
-                            return KFileTools.parsePath(parentPath + "/" + fileName2);
+                            return KFileTools.parsePath(parentPath + "/" + itemName);
                         }
                     }
                 }
