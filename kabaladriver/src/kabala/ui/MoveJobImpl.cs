@@ -323,8 +323,8 @@ namespace kabala.ui
         {
             // Skips are left out of done, so with skips the fraction does not reach the full
             // total.
-            int copiedCount = jobStat.successDatas.Count + jobStat.errorDatas.Count;
-            return copiedCount + "/" + this.serverSrcNodes.Count;
+            int finishCount = jobStat.successDatas.Count + jobStat.errorDatas.Count;
+            return finishCount + "/" + this.serverSrcNodes.Count;
         }
 
         private String getTotalNumber()
