@@ -26,17 +26,17 @@ namespace kabala.ui
             _alpha = Alpha;
 
             if(IsShowLoadingImage){
-                PictureBox outMessage = new System.Windows.Forms.PictureBox();
-                outMessage.BackColor = System.Drawing.Color.White;
-                outMessage.Image = Properties.Resources.loading;
-                outMessage.Name = "pictureBox_Loading";
-                outMessage.Size = new System.Drawing.Size(48, 48);
-                outMessage.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
-                System.Drawing.Point center = new System.Drawing.Point(this.Location.X + (this.Width - outMessage.Width) / 2,
-                    this.Location.Y + (this.Height - outMessage.Height) / 2);
-                outMessage.Location = center;
-                outMessage.Anchor = System.Windows.Forms.AnchorStyles.None;
-                this.Controls.Add(outMessage);
+                PictureBox loadingPicture = new System.Windows.Forms.PictureBox();
+                loadingPicture.BackColor = System.Drawing.Color.White;
+                loadingPicture.Image = Properties.Resources.loading;
+                loadingPicture.Name = "pictureBox_Loading";
+                loadingPicture.Size = new System.Drawing.Size(48, 48);
+                loadingPicture.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+                System.Drawing.Point center = new System.Drawing.Point(this.Location.X + (this.Width - loadingPicture.Width) / 2,
+                    this.Location.Y + (this.Height - loadingPicture.Height) / 2);
+                loadingPicture.Location = center;
+                loadingPicture.Anchor = System.Windows.Forms.AnchorStyles.None;
+                this.Controls.Add(loadingPicture);
             }
         
         }
