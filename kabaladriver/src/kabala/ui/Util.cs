@@ -472,14 +472,14 @@ namespace kabala.ui
                     KFileTools.setFileRead(localpath);
                     // Deleted files go into a recycle folder per date. The Unix-time prefix in
                     // brackets keeps files with the same name apart.
-                    string recordDir = getLocalRecycled() + "/" + KTimeTools.getDateString();
-                    recordDir = KFileTools.parsePath(recordDir);
-                    if (!KFileTools.isDir(recordDir))
+                    string recycleDir = getLocalRecycled() + "/" + KTimeTools.getDateString();
+                    recycleDir = KFileTools.parsePath(recycleDir);
+                    if (!KFileTools.isDir(recycleDir))
                     {
-                        KFileTools.createDirs(recordDir);
+                        KFileTools.createDirs(recycleDir);
                     }
                     string targetFileName = "[" + KTimeTools.GetUnixTime().ToString() + "]" + KFileTools.getName(localpath);
-                    string targetPath = recordDir + "/" + targetFileName;
+                    string targetPath = recycleDir + "/" + targetFileName;
                     try
                     {
                         KFileTools.moveFile(localpath, targetPath);
