@@ -186,7 +186,7 @@ namespace kabala.ui
         /// </summary>
         public void getAllFiles(string dirpath)
         {
-            List<Spacenode> nodes = KabalaSpace.listdir(dirpath, true, true, true) as List<Spacenode>;
+            List<Spacenode> nodes = KabalaSpace.listdir(dirpath, true, true, true);
             if (nodes != null && nodes.Count > 0)
             {
                 foreach (Spacenode node in nodes)

@@ -69,7 +69,7 @@ namespace kabala.ui
         /// </summary>
         public void getAllFiles(string dirpath)
         {
-            List<Spacenode> nodes = KabalaSpace.listdir(dirpath, true, true, true) as List<Spacenode>;
+            List<Spacenode> nodes = KabalaSpace.listdir(dirpath, true, true, true);
             if (nodes != null && nodes.Count > 0)
             {
                 foreach (Spacenode node in nodes)
@@ -98,7 +98,7 @@ namespace kabala.ui
             List<Spacenode> secondNodes = null;
             try
             {
-                secondNodes = KabalaSpace.listdir(dirpath, true, true, true) as List<Spacenode>;
+                secondNodes = KabalaSpace.listdir(dirpath, true, true, true);
             }
             catch (Exception)
             {
