@@ -198,7 +198,7 @@ namespace kabala.ui
                     // folders that keep skipped or failed files stay.
                     if (MoveJobImpl.getFileCount(serverfolders[i]) == 0)
                     {
-                        KabalaSpace.deletes(new List<string>(new List<string>() { serverfolders[i] }));
+                        KabalaSpace.deletes(new List<string>() { serverfolders[i] });
                     }
 
                 }
