@@ -475,9 +475,7 @@ namespace kabala.ui
         {
             this.downloadsize = dataread;
 
-            String progress = KStringTools.formatSize(dataread) + "/" + KStringTools.formatSize(datasize) + " " + speed;
-
-            this.jobStat.currentprogress = progress;
+            this.jobStat.currentprogress = KStringTools.formatSize(dataread) + "/" + KStringTools.formatSize(datasize) + " " + speed;
         }
 
         /// <summary>
