@@ -93,8 +93,7 @@ namespace kabaladriver
             this.FormClosed += new FormClosedEventHandler(CommonForm_Disposed);
             CheckForIllegalCrossThreadCalls = false;
             this.window = this;
-            var address = url;
-            chromeBrowser = new ChromiumWebBrowser(address);
+            chromeBrowser = new ChromiumWebBrowser(url);
             //打开后自动填充窗体
             chromeBrowser.Dock = DockStyle.Fill;
             chromeBrowser.BackColor = System.Drawing.Color.Black;
