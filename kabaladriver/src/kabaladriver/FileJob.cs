@@ -219,8 +219,7 @@ namespace kabaladriver {
         /// fills it in later.
         /// </summary>
         private static void initDocumentProgress(string id, string local, string space, long totalsize) {
-            string key = id;
-            if (KCacheTools.containsMyCache(DocumentInJobProgress, key)) {
+            if (KCacheTools.containsMyCache(DocumentInJobProgress, id)) {
                 return;
             }
             /*readsize,totalsize,percent,speed */
@@ -236,7 +235,7 @@ namespace kabaladriver {
             progress.status = Progress.STATUS_WAIT;
             progress.time = KTimeTools.GetUnixTime();
 
-            KCacheTools.setMyCache(DocumentInJobProgress, key, progress);
+            KCacheTools.setMyCache(DocumentInJobProgress, id, progress);
         }
 
     }
