@@ -33,8 +33,6 @@ namespace kabaladriver
         }
         public static void threadOpenWindow(object parameters)
         {
-            string[] arguments = (string[])parameters;
-
             LoginWindow.window.Hide();
 
             System.Windows.Forms.Application.Run(new MainWindow());
