@@ -108,8 +108,8 @@ namespace kabaladriver {
 
             FileJobResult ret = FileJobResult.Ok;
             object mysender = null;
-            Callback callback = new Callback((FileJobResult result, object successdata) => {
-                mysender = successdata;
+            Callback callback = new Callback((FileJobResult result, object data) => {
+                mysender = data;
                 ret = result;
                 ProgressEventArgs args = new ProgressEventArgs();
 
@@ -121,11 +121,11 @@ namespace kabaladriver {
                }
 
                 if (evet != null) {
-                    evet.OnJobFinish(document, result, successdata);
+                    evet.OnJobFinish(document, result, data);
                 }
                 // The tray message comes last, so the job event has already seen the result before
                 // any UI is shown.
-                ShowTryMessage(document, result, successdata);
+                ShowTryMessage(document, result, data);
 
             });
             KLogs.info("FileExecute 执行开始", document.ToString());
@@ -178,22 +178,22 @@ namespace kabaladriver {
                 string spacepath = document.space;
 
                 string md5 = "";                               
-                Spacenode diskface = null;
+                Spacenode node = null;
                 // With an event, the hook supplies the hash and remote node, and it can veto the
                 // upload, which reports Skip. Without one, both are computed here, and the remote
                 // node is fetched by path.
                 if (evet!=null) {
-                    if (!evet.OnExecuteUploadBefore(document, strict, out md5, out diskface)) {
+                    if (!evet.OnExecuteUploadBefore(document, strict, out md5, out node)) {
                         //跳过
                         callback(FileJobResult.Skip, null);
                         return;
                     }
                 } else {
                     md5 = KFileTools.getMD5(localpath);
-                    diskface = KabalaSpace.getnode(spacepath, true);
+                    node = KabalaSpace.getnode(spacepath, true);
                 }
                 
-                int result = new KabalaUploader().upload(localpath,md5,spacepath,diskface,onReport);
+                int result = new KabalaUploader().upload(localpath,md5,spacepath,node,onReport);
                 // datashow result to web
                 Dictionary<string, object> map = new Dictionary<string, object>();
                 map.Add("datahash", md5);
@@ -219,10 +219,10 @@ namespace kabaladriver {
 
 
                 string md5 = "";
-                Spacenode diskface = null;
+                Spacenode node = null;
                 // The hook may veto the download, which reports Skip instead of Fail.
                 if (evet != null) {
-                    if (!evet.OnExecuteDownloadBefore(document, out md5, out diskface)) {
+                    if (!evet.OnExecuteDownloadBefore(document, out md5, out node)) {
                         //跳过
                         callback(FileJobResult.Skip, null);
                         return;
@@ -231,7 +231,7 @@ namespace kabaladriver {
                     // Without an event, the hash is taken from the local file before it is
                     // overwritten, so the reported datahash is the pre-download value.
                     md5 = KFileTools.getMD5(localpath);
-                    diskface = KabalaSpace.getnode(spacepath, true);
+                    node = KabalaSpace.getnode(spacepath, true);
                 }
 
                 string url = KabalaSpace.askdownload(spacepath, null,null,null,null,null).url;
@@ -239,7 +239,7 @@ namespace kabaladriver {
                 // The expected length comes from the remote node's datasize, so a null node fails
                 // here and is reported through the catch. The 3 and true arguments and the recycle
                 // directory go to the downloader unchanged.
-                int result= new KabalaDownload().download(localpath, url, diskface.datasize,onReport, 3, true, Util.getRecycleDir());
+                int result= new KabalaDownload().download(localpath, url, node.datasize,onReport, 3, true, Util.getRecycleDir());
 
 
                 // datashow result to web
