@@ -232,7 +232,7 @@ namespace kabaladriver
             KLogs.info("[完整目录对比] 开始");
             try
             { 
-                List<string> serverpaths = new List<string>(), localNotExistService = new List<string>(), serverNotExistLocal = new List<string>(), serveraddnewnode = new List<string>(), localaddnewnode = new List<string>();
+                List<string> serverpaths = new List<string>(), localNotExistService = new List<string>(), serverNotExistLocal = new List<string>(), bothfiles = new List<string>(), localaddnewnode = new List<string>();
 
                 stat = new FileSyncCompareStat();
 
@@ -264,7 +264,7 @@ namespace kabaladriver
                         serverfile = KFileTools.parsePath( serverdir+"/"+ lf.path.Substring(localdir.Length) );
                         Spacenode serverNode = stat.GetSpaceNodeInLeveldb(serverfile);
                         // Local-only directories and local-only files go to separate lists. A file
-                        // on both sides goes to serveraddnewnode. A type mismatch is only logged
+                        // on both sides goes to bothfiles. A type mismatch is only logged
                         // and enters no list. A directory on both sides needs nothing.
                         if (serverNode == null)
                         {
@@ -281,7 +281,7 @@ namespace kabaladriver
                         {
                             if (lf.isdir == false)
                             {
-                                serveraddnewnode.Add(lf.path);
+                                bothfiles.Add(lf.path);
                             }
                             else
                             {
@@ -303,20 +303,20 @@ namespace kabaladriver
 
                 KGlobal.getSyncLogger().kinfo("[完整目录对比] 挑选云端存在本地没有的节点开始" );
                 // Second pass: every stored server node is checked for a local counterpart.
-                List<string> serverpaths2 = stat.GetPathsInLeveldb();
-                if (serverpaths2 != null && serverpaths2.Count > 0)
+                List<string> storedpaths = stat.GetPathsInLeveldb();
+                if (storedpaths != null && storedpaths.Count > 0)
                 {
-                    foreach (string sp in serverpaths2)
+                    foreach (string sp in storedpaths)
                     {
                         kabala.sdk.bean.Spacenode csn = stat.GetSpaceNodeInLeveldb(sp);
-                        string localbingo = KFileTools.parsePath(localdir + "/" + csn.path.Substring(serverdir.Length));
+                        string localpath = KFileTools.parsePath(localdir + "/" + csn.path.Substring(serverdir.Length));
                         LFileNode lfo = null;
                         // Matching ignores case. Walking backwards lets a match be removed without
                         // skipping entries, and the removal means each local node answers at most
                         // one server path.
                         for(int i = localfile.Count - 1; i >= 0; --i)
                         {
-                            if (localfile[i].path.Equals(localbingo, StringComparison.CurrentCultureIgnoreCase))
+                            if (localfile[i].path.Equals(localpath, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 lfo = localfile[i];
                                 localfile.RemoveAt(i);
@@ -340,10 +340,10 @@ namespace kabaladriver
                 }
                 KGlobal.getSyncLogger().kinfo("[完整目录对比] 挑选云端存在本地没有的节点结束");
 
-                stat.setDiffObject( serveraddnewnode, localNotExistService, serverpaths, localaddnewnode, serverNotExistLocal);
+                stat.setDiffObject( bothfiles, localNotExistService, serverpaths, localaddnewnode, serverNotExistLocal);
               
-                serverpaths2.Clear();
-                serverpaths2 = null;
+                storedpaths.Clear();
+                storedpaths = null;
                 localfile.Clear();
                 localfile = null;
                 return stat;
@@ -416,7 +416,7 @@ namespace kabaladriver
                 FileSyncCompare.QueryServerPathAndSaved(stat, serverpaths);
                 KGlobal.getSyncLogger().kinfo("[上传对比] 分批查询服务器节点信息结束", localdir);
 
-                List<string> serveraddnewnode = new List<string>(), localNotExistService = new List<string>(), localaddnewnode = new List<string>();
+                List<string> bothfiles = new List<string>(), localNotExistService = new List<string>(), localaddnewnode = new List<string>();
 
                 if (localfile != null)
                 {
@@ -439,7 +439,7 @@ namespace kabaladriver
                         {
                             if (lf.isdir == false)
                             {
-                                serveraddnewnode.Add(lf.path);
+                                bothfiles.Add(lf.path);
                             }
                             else
                             {
@@ -457,7 +457,7 @@ namespace kabaladriver
                 }
                 
                 // The server tree was not listed, so the server-only lists are null.
-                stat.setDiffObject( serveraddnewnode, localNotExistService, null, localaddnewnode, null);
+                stat.setDiffObject( bothfiles, localNotExistService, null, localaddnewnode, null);
             }
             catch (Exception e)
             {
