@@ -298,25 +298,25 @@ namespace kabaladriver
                 if (bothFiles != null && bothFiles.Count > 0)
                 {
                     int i = 0;
-                    foreach (string server in bothFiles)
+                    foreach (string driver in bothFiles)
                     {
                         i++;
 
-                        string driverpath = KFileTools.parsePath(space + "/" + server.Substring(local.Length));
-                        Spacenode spacenode = rs.GetSpaceNodeInLeveldb(driverpath);
+                        string spacepath = KFileTools.parsePath(space + "/" + driver.Substring(local.Length));
+                        Spacenode spacenode = rs.GetSpaceNodeInLeveldb(spacepath);
 
                         // The cached node of the server path is passed, so the compare checks the
                         // local file against its hash.
-                        ConsumerType compare = FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyDownload, server, driverpath, spacenode);
+                        ConsumerType compare = FileSyncCompare.DoFileCompareWithFileSyncType(FileSyncType.OnlyDownload, driver, spacepath, spacenode);
                         if (compare == ConsumerType.DownloadFile)
                         { 
-                            FileSyncDocument job = new FileSyncDocument(server, driverpath, ConsumerType.OnlyDownloadFile);
+                            FileSyncDocument job = new FileSyncDocument(driver, spacepath, ConsumerType.OnlyDownloadFile);
                             jobs.Add(job);
-                            KGlobal.getSyncLogger().kinfo("[下载同步]-添加双边文件下载索引[" + i + "]", server, driverpath);
+                            KGlobal.getSyncLogger().kinfo("[下载同步]-添加双边文件下载索引[" + i + "]", driver, spacepath);
                         }
                         else
                         {
-                            FileSyncDocument job = new FileSyncDocument(server, driverpath, ConsumerType.Continue);
+                            FileSyncDocument job = new FileSyncDocument(driver, spacepath, ConsumerType.Continue);
                             skipJobs.Add(job);
                         }
                     }
