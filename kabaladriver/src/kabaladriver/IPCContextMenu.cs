@@ -200,9 +200,9 @@ namespace kabaladriver
                     }
                     else if (type.Equals("cm_kabala_pan_clear"))
                     {
-                        string tipc = KLanguage.getValue("k.confirnmsg");
-                        string tipci = KLanguage.getValue("k.1030");
-                        if (KDialogTools.confirm(tipc, tipci))
+                        string caption = KLanguage.getValue("k.confirnmsg");
+                        string text = KLanguage.getValue("k.1030");
+                        if (KDialogTools.confirm(caption, text))
                         {
                             DokanContextMenu.InvokeClearCacheCommand(paths);
                         }
@@ -242,10 +242,10 @@ namespace kabaladriver
                 string spacepath = FileSync.GetSyncSpacePathFromLocalPath(paths[i]);
                 spacepaths.Add(spacepath);
             }
-            string c = KLanguage.getValue("k.confirnmsg");
-            string ci = KLanguage.getValue("k.1007") + "?";
-            ci += Environment.NewLine + Util.formatSpace(spacepaths[0]);
-            if (KDialogTools.confirm(c, ci))
+            string caption = KLanguage.getValue("k.confirnmsg");
+            string text = KLanguage.getValue("k.1007") + "?";
+            text += Environment.NewLine + Util.formatSpace(spacepaths[0]);
+            if (KDialogTools.confirm(caption, text))
             {
                 KabalaSpace.deletes(spacepaths);
                 for (int i = 0; i < paths.Length; i++)
@@ -261,10 +261,10 @@ namespace kabaladriver
         {
             try
             {
-                string c = KLanguage.getValue("k.confirnmsg");
-                string ci = KLanguage.getValue("k.1007") + "?";
-                ci += Environment.NewLine + Util.formatSpace(space);
-                if (KDialogTools.confirm(c, ci))
+                string caption = KLanguage.getValue("k.confirnmsg");
+                string text = KLanguage.getValue("k.1007") + "?";
+                text += Environment.NewLine + Util.formatSpace(space);
+                if (KDialogTools.confirm(caption, text))
                 {
                     try
                     {
