@@ -34,19 +34,19 @@ namespace kabaladriver
             tray.Visible = true;
             tray.Text = commons.KLanguage.getValue("k.drivername");
 
-            ToolStripMenuItem trayTrace = new ToolStripMenuItem();
-            trayTrace.Text = commons.KLanguage.getValue("k.tray.opendriver");
-            trayTrace.Click += new EventHandler(TrayMenu_DriverOpen_Click);
-            trayMenu.Items.Add(trayTrace);
+            ToolStripMenuItem trayOpenDriver = new ToolStripMenuItem();
+            trayOpenDriver.Text = commons.KLanguage.getValue("k.tray.opendriver");
+            trayOpenDriver.Click += new EventHandler(TrayMenu_DriverOpen_Click);
+            trayMenu.Items.Add(trayOpenDriver);
 
             ToolStripMenuItem trayOpenExplorer = new ToolStripMenuItem();
             trayOpenExplorer.Text = commons.KLanguage.getValue("k.tray.openexplorer");
             trayOpenExplorer.Click += new EventHandler(TrayMenu_Open_Explorer);
             trayMenu.Items.Add(trayOpenExplorer);
 
-            ToolStripSeparator menu1 = new ToolStripSeparator();
-            ToolStripSeparator menu2 = new ToolStripSeparator();
-            trayMenu.Items.Add(menu1);
+            ToolStripSeparator separator1 = new ToolStripSeparator();
+            ToolStripSeparator separator2 = new ToolStripSeparator();
+            trayMenu.Items.Add(separator1);
 
             ToolStripMenuItem trayConfig = new ToolStripMenuItem();
             trayConfig.Text = commons.KLanguage.getValue("k.tray.config");
@@ -63,17 +63,17 @@ namespace kabaladriver
             trayExportLog.Click += new EventHandler(TrayMenu_Export_Log);
             trayMenu.Items.Add(trayExportLog);
 
-            trayMenu.Items.Add(menu2);
+            trayMenu.Items.Add(separator2);
 
             ToolStripMenuItem main_destroy = new ToolStripMenuItem();
             main_destroy.Text = commons.KLanguage.getValue("k.tray.destroy");
             main_destroy.Click += TrayMenu_Main_Destory;
             trayMenu.Items.Add(main_destroy);
 
-            ToolStripMenuItem trayItem = new ToolStripMenuItem();
-            trayItem.Text = commons.KLanguage.getValue("k.tray.exit");
-            trayItem.Click += TrayMenu_Exit_Click;
-            trayMenu.Items.Add(trayItem);
+            ToolStripMenuItem trayExit = new ToolStripMenuItem();
+            trayExit.Text = commons.KLanguage.getValue("k.tray.exit");
+            trayExit.Click += TrayMenu_Exit_Click;
+            trayMenu.Items.Add(trayExit);
 
             tray.ContextMenuStrip = trayMenu;
         }
