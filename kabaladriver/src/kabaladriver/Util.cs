@@ -19,9 +19,9 @@ namespace kabaladriver {
     public class Util {
         #region 公共方法
         public static string getExtParam(string key) {
-            var obj = KabalaSession.getAccessExt(key);
-            if (obj != null) {
-                return obj.ToString();
+            var value = KabalaSession.getAccessExt(key);
+            if (value != null) {
+                return value.ToString();
             }
             return "";
         }
@@ -140,11 +140,11 @@ namespace kabaladriver {
                 string[][] files = KFileTools.getDirList(local, true, true);
                 if (files != null) {
                     foreach (string[] f in files) {
-                        string local_ = local + "/" + f[0];
+                        string childpath = local + "/" + f[0];
                         if (f[1].Equals("true")) {
-                            deleteCache(local_);
+                            deleteCache(childpath);
                         } else {
-                            deleteFile(local_);
+                            deleteFile(childpath);
                         }
                     }
                 }
