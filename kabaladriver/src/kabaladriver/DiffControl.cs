@@ -196,12 +196,12 @@ namespace kabaladriver
                         // path under localpath. For example, spacepath "/a" and file "/a/b.txt"
                         // give the relative path "/b.txt".
                         String lp = KFileTools.parsePath(localpath + "/" + file.Substring(this.spacepath.Length));
-                        Dictionary<String, Object> obj = new Dictionary<String, Object>();
-                        obj.Add("localpath", lp);
-                        obj.Add("spacepath", file);
-                        obj.Add("path", file.Substring(this.spacepath.Length));
-                        obj.Add("type", ConsumerType.DownloadFile.ToString());
-                        difflist.Add(obj);
+                        Dictionary<String, Object> entry = new Dictionary<String, Object>();
+                        entry.Add("localpath", lp);
+                        entry.Add("spacepath", file);
+                        entry.Add("path", file.Substring(this.spacepath.Length));
+                        entry.Add("type", ConsumerType.DownloadFile.ToString());
+                        difflist.Add(entry);
                     }
                     // Counts are taken from the list sizes, not from the entries added. BothFiles
                     // entries add to the same counters below.
@@ -212,12 +212,12 @@ namespace kabaladriver
                     foreach (String file in stat.OnlyLocalFiles)
                     {
                         String sp = KFileTools.parsePath(spacepath + "/" + file.Substring(this.localpath.Length));
-                        Dictionary<String, Object> obj = new Dictionary<String, Object>();
-                        obj.Add("localpath", file);
-                        obj.Add("spacepath", sp);
-                        obj.Add("path", file.Substring(this.localpath.Length));
-                        obj.Add("type", ConsumerType.UploadFile.ToString());
-                        difflist.Add(obj);
+                        Dictionary<String, Object> entry = new Dictionary<String, Object>();
+                        entry.Add("localpath", file);
+                        entry.Add("spacepath", sp);
+                        entry.Add("path", file.Substring(this.localpath.Length));
+                        entry.Add("type", ConsumerType.UploadFile.ToString());
+                        difflist.Add(entry);
                     }
                     uploadcount = stat.OnlyLocalFiles.Count;
                 }
@@ -231,12 +231,12 @@ namespace kabaladriver
                         // the counter chain below, but it matches no branch.
                         if (type == ConsumerType.Conflict || type == ConsumerType.DeleteLocalFile || type == ConsumerType.UploadFile || type == ConsumerType.DownloadFile)
                         {
-                            Dictionary<String, Object> obj = new Dictionary<String, Object>();
-                            obj.Add("localpath", file);
-                            obj.Add("spacepath", sp);
-                            obj.Add("path", file.Substring(this.localpath.Length));
-                            obj.Add("type", type.ToString());
-                            difflist.Add(obj);
+                            Dictionary<String, Object> entry = new Dictionary<String, Object>();
+                            entry.Add("localpath", file);
+                            entry.Add("spacepath", sp);
+                            entry.Add("path", file.Substring(this.localpath.Length));
+                            entry.Add("type", type.ToString());
+                            difflist.Add(entry);
                         }
                         if (type == ConsumerType.Conflict)
                         {
@@ -423,13 +423,13 @@ namespace kabaladriver
                 try
                 {
                     List<FileSyncDocument> list = new List<FileSyncDocument>();
-                    foreach (Dictionary<String, Object> obj in difflist)
+                    foreach (Dictionary<String, Object> entry in difflist)
                     {
                         // Entries are matched by the enum name stored in "type". Conflict and
                         // DeleteLocalFile entries are never queued here.
-                        if (obj["type"].Equals(ConsumerType.UploadFile.ToString()))
+                        if (entry["type"].Equals(ConsumerType.UploadFile.ToString()))
                         {
-                            FileSyncDocument sync_job = new FileSyncDocument(obj["localpath"].ToString(), obj["spacepath"].ToString(), ConsumerType.OnlyUploadFile);
+                            FileSyncDocument sync_job = new FileSyncDocument(entry["localpath"].ToString(), entry["spacepath"].ToString(), ConsumerType.OnlyUploadFile);
                             list.Add(sync_job);
                         }
                     }
@@ -449,13 +449,13 @@ namespace kabaladriver
                 try
                 {
                     List<FileSyncDocument> list = new List<FileSyncDocument>();
-                    foreach (Dictionary<String, Object> obj in difflist)
+                    foreach (Dictionary<String, Object> entry in difflist)
                     {
-                        if (obj["type"].Equals(ConsumerType.DownloadFile.ToString()))
+                        if (entry["type"].Equals(ConsumerType.DownloadFile.ToString()))
                         {
                             // Download entries are queued as DownloadFile, while uploads are
                             // queued as OnlyUploadFile.
-                            FileSyncDocument sync_job = new FileSyncDocument(obj["localpath"].ToString(), obj["spacepath"].ToString(), ConsumerType.DownloadFile);
+                            FileSyncDocument sync_job = new FileSyncDocument(entry["localpath"].ToString(), entry["spacepath"].ToString(), ConsumerType.DownloadFile);
                             list.Add(sync_job);
                         }
                     }
