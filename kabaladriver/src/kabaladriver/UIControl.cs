@@ -245,21 +245,21 @@ namespace kabaladriver {
                 List<Dictionary<string, object>> dirlist = FileExecLogs.queryFileExecLogs(searchword, start, pagesize);
                 if (dirlist != null && dirlist.Count > 0) {
                     foreach (Dictionary<string, object> map in dirlist) {
-                        Dictionary<string, object> m2 = new Dictionary<string, object>();
-                        m2.Add("id", KJsonTools.getValue(map, "pk_id"));
+                        Dictionary<string, object> row = new Dictionary<string, object>();
+                        row.Add("id", KJsonTools.getValue(map, "pk_id"));
                         // l_time holds milliseconds in Java epoch style and is turned into a
                         // DateTime before it is formatted.
-                        m2.Add("time",
+                        row.Add("time",
                             KTimeTools.formatDateTime(
                             KTimeTools.javaLongTime2DateTime(KStringTools.toLong(
                             KJsonTools.getValue(map, "l_time")))));
                         string type = KGlobal.parseConsumerType(
                             KJsonTools.getValue(map, "tx_synctype"));
-                        m2.Add("type", type);
-                        m2.Add("local", KJsonTools.getValue(map, "tx_localpath"));
-                        m2.Add("param", KJsonTools.getValue(map, "tx_param"));
-                        m2.Add("isfile", KGlobal.isFile(KJsonTools.getValue(map, "tx_synctype")));
-                        parseList.Add(m2);
+                        row.Add("type", type);
+                        row.Add("local", KJsonTools.getValue(map, "tx_localpath"));
+                        row.Add("param", KJsonTools.getValue(map, "tx_param"));
+                        row.Add("isfile", KGlobal.isFile(KJsonTools.getValue(map, "tx_synctype")));
+                        parseList.Add(row);
                     }
                 }
             } catch (Exception e) {
@@ -306,25 +306,25 @@ namespace kabaladriver {
                 List<Dictionary<string, object>> dirlist = FileErrorTask.getErrorLogs(start, pagesize);
                 if (dirlist != null && dirlist.Count > 0) {
                     foreach (Dictionary<string, object> map in dirlist) {
-                        Dictionary<string, object> m2 = new Dictionary<string, object>();
-                        m2.Add("id", KJsonTools.getValue(map, "pk_id"));
-                        m2.Add("time",
+                        Dictionary<string, object> row = new Dictionary<string, object>();
+                        row.Add("id", KJsonTools.getValue(map, "pk_id"));
+                        row.Add("time",
                             KTimeTools.formatDateTime(
                             KTimeTools.javaLongTime2DateTime(KStringTools.toLong(
                             KJsonTools.getValue(map, "l_time")))));
                         string type = KGlobal.parseConsumerType(
                             KJsonTools.getValue(map, "tx_synctype"));
-                        m2.Add("type", type);
+                        row.Add("type", type);
 
                         // For error rows the local path sits inside the JSON in tx_param, not in a
                         // column of its own.
                         Dictionary<string, object> json2map = KJsonTools.Json2Map(KJsonTools.getValue(map, "tx_param"));
 
-                        m2.Add("local", KJsonTools.getValue(json2map, "local"));
-                        m2.Add("param", KJsonTools.getValue(map, "tx_param"));
-                        m2.Add("error", KJsonTools.getValue(map, "tx_error"));
-                        m2.Add("isfile", KGlobal.isFile(KJsonTools.getValue(map, "tx_synctype")));
-                        parseList.Add(m2);
+                        row.Add("local", KJsonTools.getValue(json2map, "local"));
+                        row.Add("param", KJsonTools.getValue(map, "tx_param"));
+                        row.Add("error", KJsonTools.getValue(map, "tx_error"));
+                        row.Add("isfile", KGlobal.isFile(KJsonTools.getValue(map, "tx_synctype")));
+                        parseList.Add(row);
                     }
                 }
             } catch (Exception e) {
@@ -363,33 +363,33 @@ namespace kabaladriver {
                 List<Dictionary<string, object>> dirlist = FileSyncTask.getSyncTask(start, pagesize);
                 if (dirlist != null && dirlist.Count > 0) {
                     foreach (Dictionary<string, object> map in dirlist) {
-                        Dictionary<string, object> m2 = new Dictionary<string, object>();
-                        m2.Add("id", KJsonTools.getValue(map, "pk_id"));
-                        m2.Add("time",
+                        Dictionary<string, object> row = new Dictionary<string, object>();
+                        row.Add("id", KJsonTools.getValue(map, "pk_id"));
+                        row.Add("time",
                             KTimeTools.formatDateTime(
                             KTimeTools.javaLongTime2DateTime(KStringTools.toLong(
                             KJsonTools.getValue(map, "l_time")))));
                         string type = KGlobal.parseConsumerType(
                             KJsonTools.getValue(map, "tx_synctype"));
-                        m2.Add("type", type);
+                        row.Add("type", type);
                         string local = KJsonTools.getValue(
                             KJsonTools.Json2Map(KJsonTools.getValue(map, "tx_param")), "local");
-                        m2.Add("local", local);
-                        m2.Add("param", KJsonTools.getValue(map, "tx_param"));
+                        row.Add("local", local);
+                        row.Add("param", KJsonTools.getValue(map, "tx_param"));
                         // Every row starts at 0 percent. A file row whose local file still exists
                         // shows "0/<size>".
-                        m2.Add("percent", 0);
+                        row.Add("percent", 0);
                         string isfile = KGlobal.isFile(KJsonTools.getValue(map, "tx_synctype"));
                         if (isfile.Equals("true") && KFileTools.isFile(local)) {
-                            m2.Add("showpercent",
+                            row.Add("showpercent",
                                 KStringTools.formatSize(0) + "/" +
                                 KStringTools.formatSize(KFileTools.getFileSize(local)));
                         } else {
-                            m2.Add("showpercent", "");
+                            row.Add("showpercent", "");
                         }
-                        m2.Add("speed", "");
-                        m2.Add("isfile", isfile);
-                        parseList.Add(m2);
+                        row.Add("speed", "");
+                        row.Add("isfile", isfile);
+                        parseList.Add(row);
                     }
                 }
             } catch (Exception e) {
