@@ -95,12 +95,12 @@ namespace kabaladriver
 
         public String saveConfig(String json)
         {
-            Dictionary<String, Object> wslist = KJsonTools.Json2Map(json);
+            Dictionary<String, Object> configMap = KJsonTools.Json2Map(json);
             String path = getKUserPath();
-            String loginafter = KJsonTools.getValue(wslist, "loginafter");
-            String openexplorer = KJsonTools.getValue(wslist, "openexplorer");
-            String bootstart = KJsonTools.getValue(wslist, "bootstart");
-            String cachedir = KJsonTools.getValue(wslist, "cachedir");
+            String loginafter = KJsonTools.getValue(configMap, "loginafter");
+            String openexplorer = KJsonTools.getValue(configMap, "openexplorer");
+            String bootstart = KJsonTools.getValue(configMap, "bootstart");
+            String cachedir = KJsonTools.getValue(configMap, "cachedir");
 
             KXmlTools.setElement(path, "/kabala/driver/loginafter", loginafter);
             KXmlTools.setElement(path, "/kabala/driver/openexplorer", openexplorer);
@@ -125,13 +125,13 @@ namespace kabaladriver
         public String saveFirstConfig(String json)
         {
             KLogs.info("saveFirstConfig");
-            Dictionary<String, Object> wslist = KJsonTools.Json2Map(json);
+            Dictionary<String, Object> configMap = KJsonTools.Json2Map(json);
             String path = getKUserPath();
-            String language = KJsonTools.getValue(wslist, "language");
-            String useproxy = KJsonTools.getValue(wslist, "useproxy");
-            String address = KJsonTools.getValue(wslist, "address");
-            String username = KJsonTools.getValue(wslist, "username");
-            String password = KJsonTools.getValue(wslist, "password");
+            String language = KJsonTools.getValue(configMap, "language");
+            String useproxy = KJsonTools.getValue(configMap, "useproxy");
+            String address = KJsonTools.getValue(configMap, "address");
+            String username = KJsonTools.getValue(configMap, "username");
+            String password = KJsonTools.getValue(configMap, "password");
             KXmlTools.setElement(path, "/kabala/language", language);
             KXmlTools.setElement(path, "/kabala/proxy/useproxy", useproxy);
             KXmlTools.setElement(path, "/kabala/proxy/address", address);
