@@ -99,12 +99,12 @@ namespace kabaladriver
                 String ignoreTypes = ignoreTypesObj.ToString();
                 if(ignoreTypes.Length > 0)
                 {
-                    String[] temp = ignoreTypes.Split(",".ToCharArray());
-                    if (KStringTools.stringExit(temp, fileExt))
+                    String[] ignoreTypeList = ignoreTypes.Split(",".ToCharArray());
+                    if (KStringTools.stringExit(ignoreTypeList, fileExt))
                     {
                         return true;
                     }
-                    if(fileExt.Length == 0 && KStringTools.stringExit(temp, "kabalanull"))
+                    if(fileExt.Length == 0 && KStringTools.stringExit(ignoreTypeList, "kabalanull"))
                     {
                         return true;
                     }
