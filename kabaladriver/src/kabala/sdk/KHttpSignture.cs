@@ -65,14 +65,14 @@ namespace kabala.sdk
                 // payload must not change between signing and sending.
                 headers = KabalaSignture.buildSigntureHeader("GET", url, payload);
             }
-            long l1 = KTimeTools.GetUnixTime();
+            long startTime = KTimeTools.GetUnixTime();
             KHttpResponse response = KHttpClient.doGet(url, payload, headers);
             int code = response.getStatusCode();
             if (code == 200)
             {
                 string text = response.getResponseString();
 
-                long total = KTimeTools.GetUnixTime() - l1;
+                long total = KTimeTools.GetUnixTime() - startTime;
                 // Calls slower than 2000 time units are logged, assuming GetUnixTime counts
                 // milliseconds; a 2500 ms call is logged, a 1500 ms call is not.
                 if (total > 2000L)
@@ -108,13 +108,13 @@ namespace kabala.sdk
             {
                 headers = KabalaSignture.buildSigntureHeader("GET", url, payload);
             }
-            long l1 = KTimeTools.GetUnixTime();
+            long startTime = KTimeTools.GetUnixTime();
             KHttpResponse response = KHttpClient.doGet(url, payload, headers, connectionTimeout, readTimeout);
             int code = response.getStatusCode();
             if (code == 200)
             {
                 string text = response.getResponseString();
-                long total = KTimeTools.GetUnixTime() - l1;
+                long total = KTimeTools.GetUnixTime() - startTime;
                 if (total > 2000L)
                 {
                     GetLogger().kinfo("GET LONG TIME " + Uri.UnescapeDataString(url),
@@ -146,15 +146,12 @@ namespace kabala.sdk
         {
             if (url == null || url.Length == 0) return "";
 
-            // l1 is never read; timing uses l3.
-            long l1 = KTimeTools.getJavaLongTime();
-
             Dictionary<string, string> headers = null;
             if(signture)
             {
                 headers = KabalaSignture.buildSigntureHeader("POST", url, payload);
             }
-            long l3 = KTimeTools.GetUnixTime();
+            long startTime = KTimeTools.GetUnixTime();
             // An exception thrown by doPost itself is outside the try below, so it is not passed
             // to KLogs.error.
             KHttpResponse response = KHttpClient.doPost(url, payload, headers);
@@ -164,7 +161,7 @@ namespace kabala.sdk
                 if (code == 200)
                 {
                     string text = response.getResponseString();
-                    long total = KTimeTools.GetUnixTime() - l3;
+                    long total = KTimeTools.GetUnixTime() - startTime;
                     if (total > 2000L)
                     {
                         GetLogger().kinfo("POST LONG TIME " + Uri.UnescapeDataString(url),
@@ -209,13 +206,13 @@ namespace kabala.sdk
             {
                 headers = KabalaSignture.buildSigntureHeader("POST", url, payload);
             }
-            long l3 = KTimeTools.GetUnixTime();
+            long startTime = KTimeTools.GetUnixTime();
             KHttpResponse response = KHttpClient.doPost(url, payload, headers, connectionTimeout, readTimeout);
             int code = response.getStatusCode();
             if (code == 200)
             {
                 string text = response.getResponseString();
-                long total = KTimeTools.GetUnixTime() - l3;
+                long total = KTimeTools.GetUnixTime() - startTime;
                 if (total > 2000L)
                 {
                     GetLogger().kinfo("POST LONG TIME " + Uri.UnescapeDataString(url),
