@@ -46,8 +46,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            List<Uid> uids = ResponseJSON.toData<List<Uid>>(resStr);
-            return uids;
+            return ResponseJSON.toData<List<Uid>>(resStr);
         }
         public static Uid getUidData(string uid)
         {
@@ -59,8 +58,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            Uid uids = ResponseJSON.toData<Uid>(resStr);
-            return uids;
+            return ResponseJSON.toData<Uid>(resStr);
         }
         /// <summary>
         /// Looks the name up in the cached list; returns an empty string when the id is absent or
@@ -91,9 +89,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            string uidUrl = ResponseJSON.toDataString(resStr);
-           
-            return uidUrl;
+            return ResponseJSON.toDataString(resStr);
         }
         public static string askonceloginurl()
         {
@@ -104,8 +100,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            string onceLoginUrl = ResponseJSON.toDataString(resStr);
-            return onceLoginUrl;
+            return ResponseJSON.toDataString(resStr);
         }
         public static string globalNewFile(string dirpath, string newname, string filetype)
         {
@@ -121,8 +116,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            string resultId = ResponseJSON.toDataString(resStr);
-            return resultId;
+            return ResponseJSON.toDataString(resStr);
         }
         public static bool globalFilecopy(string[] paths, string dirpath, bool versionable)
         {
@@ -153,8 +147,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            string expurl = ResponseJSON.toDataString(resStr);
-            return expurl;
+            return ResponseJSON.toDataString(resStr);
         }
         public static string getBrowserUrl()
         {
@@ -165,8 +158,7 @@ namespace kabala.sdk
             {
                 return null;
             }
-            string murl = ResponseJSON.toDataString(resStr);
-            return murl;
+            return ResponseJSON.toDataString(resStr);
         }
         /// <summary>
         /// Asks the server, before login, for the endpoint to log in at and the RSA public key

@@ -54,15 +54,13 @@ namespace kabala.sdk
                     logRes = loginbyurl(redireUrl, userid, passwd, macs);
                 }
             }
-            Session session = ResponseJSON.toData<Session>(logRes);
-            return session;
+            return ResponseJSON.toData<Session>(logRes);
         }
 
         //使用指定的serverbase进行login 例如 http://192.168.253.142:1681
         public static Session loginbypasswd(string serverBase, string userid, string passwd, string[] macs)
         {
-            Session session = KabalaLogin.login(serverBase, userid, passwd, macs);
-            return session;
+            return KabalaLogin.login(serverBase, userid, passwd, macs);
         }
         //使用指定的loginurl进行login 例如 http://localhost:8080/klogin  开发测试使用
         public static string loginbyurl(string loginurl,string userid,string passwd,string[] macs)
@@ -80,9 +78,7 @@ namespace kabala.sdk
             payload.Add("logintype", "windriver");
             payload.Add("mac", Uri.EscapeDataString(cmdMacs));
             // Sent unsigned, because no access key exists yet before sign-in.
-            string resStr = KHttpSignture.DoPost(loginurl,payload,false);
-
-            return resStr;
+            return KHttpSignture.DoPost(loginurl,payload,false);
         }
     }
 }

@@ -331,8 +331,7 @@ namespace kabala.sdk
 
                 DateTime time = DateTime.ParseExact(timeval, "yyyyMMddHHmmss", format1);
                 time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
-                string localTime = time.AddHours(double.Parse(zone)).ToString("yyyy-MM-dd HH:mm");
-                return localTime;
+                return time.AddHours(double.Parse(zone)).ToString("yyyy-MM-dd HH:mm");
             }
             catch (Exception e)
             {

@@ -57,8 +57,7 @@ namespace kabala.sdk
             //hash计算
             byte[] sigBytes = hmacsha1.ComputeHash(b);
             //转Base64
-            string sign = Convert.ToBase64String(sigBytes);
-            return sign;
+            return Convert.ToBase64String(sigBytes);
         }
         /// <summary>
         /// 解析URL中的URI部分用于生成签名resource
