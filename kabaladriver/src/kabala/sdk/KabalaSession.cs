@@ -161,7 +161,7 @@ namespace kabala.sdk
         /// <returns></returns>
         public static List<SessionSpace> listspaces(KabalaSpaceflag spaceflag)
         {
-            List<SessionSpace> spaces1 = new List<SessionSpace>();
+            List<SessionSpace> flaggedSpaces = new List<SessionSpace>();
             List<SessionSpace> spaces = hostSession.spaces;
             for (int i = 0; i < spaces.Count;i++)
             {
@@ -177,9 +177,9 @@ namespace kabala.sdk
                         continue;
                     }
                 }
-                spaces1.Add(spaces[i]);
+                flaggedSpaces.Add(spaces[i]);
             }
-            return spaces1;
+            return flaggedSpaces;
         }
         public static SessionSpace parseSpaceOfSpaceType(string spacetype)
         {
@@ -326,10 +326,10 @@ namespace kabala.sdk
             }
             try
             {
-                DateTimeFormatInfo format1 = new DateTimeFormatInfo();
-                format1.ShortDatePattern = "yyyyMMddHHmmss";
+                DateTimeFormatInfo format = new DateTimeFormatInfo();
+                format.ShortDatePattern = "yyyyMMddHHmmss";
 
-                DateTime time = DateTime.ParseExact(timeval, "yyyyMMddHHmmss", format1);
+                DateTime time = DateTime.ParseExact(timeval, "yyyyMMddHHmmss", format);
                 time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
                 return time.AddHours(double.Parse(zone)).ToString("yyyy-MM-dd HH:mm");
             }

@@ -53,9 +53,9 @@ namespace kabala.sdk
             //hash密钥
             HMACSHA1 hmacsha1 = new HMACSHA1(Encoding.UTF8.GetBytes(accesskeysecret));
             //签名字节序列
-            byte[] b = Encoding.UTF8.GetBytes(signStr);
+            byte[] signStrBytes = Encoding.UTF8.GetBytes(signStr);
             //hash计算
-            byte[] sigBytes = hmacsha1.ComputeHash(b);
+            byte[] sigBytes = hmacsha1.ComputeHash(signStrBytes);
             //转Base64
             return Convert.ToBase64String(sigBytes);
         }
@@ -155,9 +155,9 @@ namespace kabala.sdk
             // also appears in the query string makes Add throw.
             if (payload != null && payload.Count > 0)
             {
-                foreach (string key2 in payload.Keys)
+                foreach (string key in payload.Keys)
                 {
-                    object jsonObjVal = payload[key2];
+                    object jsonObjVal = payload[key];
                     string paramValue="";
                     if (jsonObjVal != null)
                     {
@@ -167,8 +167,8 @@ namespace kabala.sdk
                     {
                         continue;
                     }
-                    queryParamMap.Add(key2, paramValue);
-                    keyList.Add(key2);
+                    queryParamMap.Add(key, paramValue);
+                    keyList.Add(key);
                 }
             }
             if (keyList.Count > 0)
