@@ -38,26 +38,26 @@ namespace kabala.sdk
                     return KabalaSpace.getnodes(paths, simplifynode);
                 }
 
-                List<kabala.sdk.bean.Spacenode> ob = new List<kabala.sdk.bean.Spacenode>();
+                List<kabala.sdk.bean.Spacenode> result = new List<kabala.sdk.bean.Spacenode>();
                 // Requests one slice at a time. For example, 250 paths with partsize 100 give
                 // slices 0-99, 100-199 and 200-249 (the last holds 50).
                 for (int ix = 0; ix < canItake; ix += partsize)
                 {
                     int shengyu = canItake - ix;
-                    int v = partsize;
+                    int count = partsize;
                     if (shengyu < partsize)
                     {
-                        v = shengyu;
+                        count = shengyu;
                     }
 
-                    List<kabala.sdk.bean.Spacenode> datas = KabalaSpace.getnodes(paths.GetRange(ix, v), simplifynode);
+                    List<kabala.sdk.bean.Spacenode> datas = KabalaSpace.getnodes(paths.GetRange(ix, count), simplifynode);
                     if (datas != null && datas.Count > 0)
                     {
-                        ob.AddRange(datas);
+                        result.AddRange(datas);
                     }
                 }
 
-                return ob;
+                return result;
             }
             catch (Exception e)
             {
