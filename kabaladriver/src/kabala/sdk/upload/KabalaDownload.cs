@@ -43,10 +43,10 @@ namespace kabala.sdk.upload
         }
 
         /// <summary>
-        /// tempTime is static, so the 100 ms progress throttle is shared by all instances and all
-        /// downloads.
+        /// lastReportTime is static, so the 100 ms progress throttle is shared by all instances and
+        /// all downloads.
         /// </summary>
-        private static long tempTime = 0L;
+        private static long lastReportTime = 0L;
         public void pStream_BytesRead(Object sender, ProgressStreamReportEventArgs args)
         {
         }
@@ -119,10 +119,10 @@ namespace kabala.sdk.upload
                     ProgressStreamReportDelegate reportD = ((Object sender, ProgressStreamReportEventArgs args) =>
                     {
                         currentRead += args.BytesMoved;
-                        long l2 = KTimeTools.getJavaLongTime();
-                        if (l2 - tempTime > 100)
+                        long now = KTimeTools.getJavaLongTime();
+                        if (now - lastReportTime > 100)
                         {
-                            long costtime = l2 - startTime;
+                            long costtime = now - startTime;
                             if (costtime <= 0) costtime = 1;
                             // Bytes per second from bytes read in this attempt; for example
                             // 2,000,000 bytes in 500 ms gives 4,000,000 per second.
@@ -130,7 +130,7 @@ namespace kabala.sdk.upload
                             // Progress reports the absolute position start + currentRead, so the
                             // bar continues from a resumed offset.
                             onProgress(startTime, KStringTools.formatSize(speed) + "/s", start + currentRead, datasize);
-                            tempTime = l2;
+                            lastReportTime = now;
                         }
 
                     });
@@ -147,9 +147,9 @@ namespace kabala.sdk.upload
                    
                 
                    
-                    byte[] b = new byte[1048576];
-                    int i = 0;
-                    while ((i = ps.Read(b, 0, b.Length)) != 0)
+                    byte[] buffer = new byte[1048576];
+                    int readCount = 0;
+                    while ((readCount = ps.Read(buffer, 0, buffer.Length)) != 0)
                     {
                         if (isStop)
                         {
@@ -159,7 +159,7 @@ namespace kabala.sdk.upload
                             // closes the file stream.
                             return DOWNLOAD_ABORT;
                         }
-                        fs.Write(b, 0, i);
+                        fs.Write(buffer, 0, readCount);
                     }
                     try
                     {
@@ -192,8 +192,8 @@ namespace kabala.sdk.upload
 
                 }
 
-                long datatemp2 = KFileTools.getFileSize(tmppath);
-                GetLogger().kinfo("[下载文件] 第" + retryi + "次下载结束,当前大小: " + datatemp2 + ",剩余:" + (datasize - datatemp2));
+                long endSize = KFileTools.getFileSize(tmppath);
+                GetLogger().kinfo("[下载文件] 第" + retryi + "次下载结束,当前大小: " + endSize + ",剩余:" + (datasize - endSize));
 
                 // An attempt counts as done only when there was no exception and the temp size
                 // equals datasize exactly. A short stream without an error is retried.
@@ -332,14 +332,14 @@ namespace kabala.sdk.upload
                     ProgressStreamReportDelegate reportD = ((Object sender, ProgressStreamReportEventArgs args) =>
                     {
                         currentRead += args.BytesMoved;
-                        long l2 = KTimeTools.getJavaLongTime();
-                        if (l2 - tempTime > 100)
+                        long now = KTimeTools.getJavaLongTime();
+                        if (now - lastReportTime > 100)
                         {
-                            long costtime = l2 - startTime;
+                            long costtime = now - startTime;
                             if (costtime <= 0) costtime = 1;
                             long speed = (currentRead * 1000) / costtime;
                             onProgress(startTime, KStringTools.formatSize(speed) + "/s", start + currentRead, datasize);
-                            tempTime = l2;
+                            lastReportTime = now;
                         }
 
                     });
@@ -354,14 +354,14 @@ namespace kabala.sdk.upload
                         outStream = new FileStream(tmppath, FileMode.Create);
                     }
                     byte[] data = new byte[1048576];
-                    int bytePos = 0;
-                    while ((bytePos = inStream.Read(data, 0, data.Length)) != 0)
+                    int readCount = 0;
+                    while ((readCount = inStream.Read(data, 0, data.Length)) != 0)
                     {
                         if (isStop)
                         {
                             return DOWNLOAD_ABORT;
                         }
-                        outStream.Write(data, 0, bytePos);
+                        outStream.Write(data, 0, readCount);
                     }
                     try
                     {
