@@ -116,9 +116,9 @@ namespace kabala.sdk.components
                 // HKEY_CLASSES_ROOT counts as an unknown type, and the user may cancel.
                 if (b_isOpen)
                 {
-                    RegistryKey machine = Registry.ClassesRoot;
+                    RegistryKey classesRoot = Registry.ClassesRoot;
                     string extension = Path.GetExtension(m_localpath);
-                    RegistryKey regKey = machine.OpenSubKey(extension);
+                    RegistryKey regKey = classesRoot.OpenSubKey(extension);
                     if (null == regKey)
                     {
                         if (MessageBox.Show(KLanguage.getValue("k.1001"), KLanguage.getValue("k.1002"), MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.Cancel)
@@ -176,11 +176,11 @@ namespace kabala.sdk.components
                     {
                         // Any state other than abort is judged by the size on disk. A mismatch
                         // reports Retry to the caller.
-                        long l = KFileTools.getFileSize(m_localpath);
-                        if (l != l_size)
+                        long localSize = KFileTools.getFileSize(m_localpath);
+                        if (localSize != l_size)
                         {
                             result = DialogResult.Retry;
-                            KLogs.info("[ProcessWindow] 传输大小不一致", state, m_localpath, m_downloadurl, l + "/" + l_size);
+                            KLogs.info("[ProcessWindow] 传输大小不一致", state, m_localpath, m_downloadurl, localSize + "/" + l_size);
                         }
                         else
                         {
