@@ -28,7 +28,7 @@ namespace kabala.sdk.components
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "TopForm";
             this.Text = "Form1";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.TopForm_Load);
             this.ResumeLayout(false);
         }
     }

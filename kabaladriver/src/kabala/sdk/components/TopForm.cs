@@ -24,7 +24,7 @@ namespace kabala.sdk.components
             this.Hide();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void TopForm_Load(object sender, EventArgs e)
         {
             shellForm.Visible = false;
             shellForm.Owner = (Form)this;
