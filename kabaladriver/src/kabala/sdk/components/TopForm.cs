@@ -27,7 +27,7 @@ namespace kabala.sdk.components
         private void TopForm_Load(object sender, EventArgs e)
         {
             shellForm.Visible = false;
-            shellForm.Owner = (Form)this;
+            shellForm.Owner = this;
             // Blocks until shellForm closes. A modal form is not disposed on close, so it is
             // disposed below, then this host closes too.
             shellForm.ShowDialog(this);
