@@ -42,7 +42,7 @@ namespace galvora.sdk.components
             this.Width = 0;
             this.Hide();
         }
-        private void LocalBrowserDialog_Load(object sender, EventArgs e)
+        private void LocalFileBrowserDialog_Load(object sender, EventArgs e)
         {
             if (showBrowserDialog)
             {
@@ -129,7 +129,7 @@ namespace galvora.sdk.components
             this.ClientSize = new System.Drawing.Size(800, 450);
             this.Name = "GalvoraBrowserDialog";
             this.Text = "GalvoraBrowserDialog";
-            this.Load += new System.EventHandler(this.LocalBrowserDialog_Load);
+            this.Load += new System.EventHandler(this.LocalFileBrowserDialog_Load);
             this.ResumeLayout(false);
 
         }
