@@ -46,14 +46,14 @@ namespace galvora.sdk.components
         {
             if (showBrowserDialog)
             {
-                OpenFileDialog folderBrowserDialog1 = new OpenFileDialog();
-                folderBrowserDialog1.Multiselect = ismultiselect;
-                DialogResult result = folderBrowserDialog1.ShowDialog(this);
+                OpenFileDialog openFileDialog = new OpenFileDialog();
+                openFileDialog.Multiselect = ismultiselect;
+                DialogResult result = openFileDialog.ShowDialog(this);
                 if (result == DialogResult.OK)
                 {
                     // FileNames holds every chosen file, or a single entry when multiselect is
                     // off.
-                    selectpath = folderBrowserDialog1.FileNames;
+                    selectpath = openFileDialog.FileNames;
                 }
                 // The picker's result is passed through unchanged, so the caller sees Cancel as
                 // Cancel.
