@@ -150,12 +150,12 @@ namespace kabala.sdk.bean
         public Spacenode(string path, string datahash, long size)
         {
             this.path = path;
-            var v = new Version();
-            v.version = 1;
-            v.datasize = size;
-            v.datahash = datahash;
+            var firstVersion = new Version();
+            firstVersion.version = 1;
+            firstVersion.datasize = size;
+            firstVersion.datahash = datahash;
             this.versions = new List<Version>();
-            versions.Add(v);
+            versions.Add(firstVersion);
         }
 
         /// <summary>
