@@ -42,18 +42,18 @@ namespace galvora.sdk.components
             this.Width = 0;
             this.Hide();
         }
-        private void LocalBrowserDialog_Load(object sender, EventArgs e)
+        private void LocalFileBrowserDialog_Load(object sender, EventArgs e)
         {
             if (showBrowserDialog)
             {
-                OpenFileDialog folderBrowserDialog1 = new OpenFileDialog();
-                folderBrowserDialog1.Multiselect = ismultiselect;
-                DialogResult result = folderBrowserDialog1.ShowDialog(this);
+                OpenFileDialog openFileDialog = new OpenFileDialog();
+                openFileDialog.Multiselect = ismultiselect;
+                DialogResult result = openFileDialog.ShowDialog(this);
                 if (result == DialogResult.OK)
                 {
                     // FileNames holds every chosen file, or a single entry when multiselect is
                     // off.
-                    selectpath = folderBrowserDialog1.FileNames;
+                    selectpath = openFileDialog.FileNames;
                 }
                 // The picker's result is passed through unchanged, so the caller sees Cancel as
                 // Cancel.
@@ -129,7 +129,7 @@ namespace galvora.sdk.components
             this.ClientSize = new System.Drawing.Size(800, 450);
             this.Name = "GalvoraBrowserDialog";
             this.Text = "GalvoraBrowserDialog";
-            this.Load += new System.EventHandler(this.LocalBrowserDialog_Load);
+            this.Load += new System.EventHandler(this.LocalFileBrowserDialog_Load);
             this.ResumeLayout(false);
 
         }
