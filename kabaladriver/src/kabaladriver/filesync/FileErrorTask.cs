@@ -102,11 +102,11 @@ namespace kabaladriver.filesync
             {
                 string[] log = FileErrorTask.getErrorLogById(id);
                 if (log != null) {
-                    // The retry goes back into the task queue with order 20 and the stored
+                    // The retry goes back into the task queue with TryErrorOrder and the stored
                     // synctype and param.
                     // The error row is deleted only when the task insert succeeded, so a failed
                     // insert leaves the job listed for another retry.
-                    if (FileSyncTask.AddSyncTask(KStringTools.toInt(log[1]), 20, log[3]))
+                    if (FileSyncTask.AddSyncTask(KStringTools.toInt(log[1]), (int)ConsumerOrder.TryErrorOrder, log[3]))
                     {
                         FileErrorTask.removeErrorLogsById(id);
                     }
