@@ -123,10 +123,10 @@ namespace kabaladriver.filesync
                 localpath = KStringTools.ParsePath(localpath);
                 // The entries are copied to a list first, so that deleting while iterating does
                 // not disturb the enumeration.
-                List<KeyValuePair<string, string>> vs = KLeveldb.alldatas(GetLeveldbCacheName(localpath)).ToList();
-                foreach (KeyValuePair<string,string> vss in vs) {
-                    if (vss.Key.StartsWith(localpath +"/")){
-                        FileSyncInfo.DeleteFileInfoInLeveldb(vss.Key);
+                List<KeyValuePair<string, string>> entries = KLeveldb.alldatas(GetLeveldbCacheName(localpath)).ToList();
+                foreach (KeyValuePair<string,string> entry in entries) {
+                    if (entry.Key.StartsWith(localpath +"/")){
+                        FileSyncInfo.DeleteFileInfoInLeveldb(entry.Key);
                     }
                 }
             }
