@@ -88,11 +88,11 @@ namespace kabaladriver.filesync
 
         internal static string[] getErrorLogById(string id)
         {
-            string[][] ss = KDatabase.execuQuery("k_sync_error", "select pk_id,tx_synctype,l_time,tx_param,tx_error from k_sync_error where pk_id=@1", id);
-            if (ss == null || ss.Length ==0) {
+            string[][] rows = KDatabase.execuQuery("k_sync_error", "select pk_id,tx_synctype,l_time,tx_param,tx_error from k_sync_error where pk_id=@1", id);
+            if (rows == null || rows.Length ==0) {
                 return null;
             }
-            return ss[0];
+            return rows[0];
 
         }
 
@@ -124,27 +124,27 @@ namespace kabaladriver.filesync
             try
             {
                 int limit = 50;
-                List<Dictionary<string, object>> lls = null;
+                List<Dictionary<string, object>> errorLogs = null;
                 int count = FileErrorTask.Count();
-                List<object[]> lists = new List<object[]>();
+                List<object[]> tasks = new List<object[]>();
                 List<string> ids = new List<string>();
                 // Each pass always reads from offset 0, because the rows from the previous pass
                 // have already been deleted. The loop stops when the table is empty, or when an
                 // insert fails, whose rows are then kept.
                 while (FileErrorTask.Count() > 0)
                 {
-                   lls = FileErrorTask.getErrorLogs(0,limit);
+                   errorLogs = FileErrorTask.getErrorLogs(0,limit);
                     ids.Clear();
-                    lists.Clear();
-                    if (lls != null && lls.Count >0) {
-                        foreach (var map in lls)
+                    tasks.Clear();
+                    if (errorLogs != null && errorLogs.Count >0) {
+                        foreach (var map in errorLogs)
                         {
                             ids.Add(KJsonTools.getValue(map,"pk_id"));
                             // Each entry is {synctype, order, param}, the layout
                             // FileSyncTask.AddSyncTask(List<object[]>) expects.
-                            lists.Add(new object[] { KJsonTools.getValue(map, "tx_synctype"), ConsumerOrder.TryErrorOrder, KJsonTools.getValue(map, "tx_param")});
+                            tasks.Add(new object[] { KJsonTools.getValue(map, "tx_synctype"), ConsumerOrder.TryErrorOrder, KJsonTools.getValue(map, "tx_param")});
                         }
-                        if (!FileSyncTask.AddSyncTask(lists))
+                        if (!FileSyncTask.AddSyncTask(tasks))
                         {
                             break;
                         }
