@@ -65,12 +65,12 @@ namespace kabaladriver.filesync
                 // All rows in one batch share a single timestamp, so inside a batch only l_order
                 // and the database decide the order.
                 long time = KTimeTools.getJavaLongTime();
-                object[][] vs = new object[docs.Count][];
+                object[][] rows = new object[docs.Count][];
                 for (int i = 0; i < docs.Count; i++) {
-                    vs[i] = new object[] { docs[i].id, (int)docs[i].type, docs[i].order, time, docs[i].ToString() };
+                    rows[i] = new object[] { docs[i].id, (int)docs[i].type, docs[i].order, time, docs[i].ToString() };
                 }   
                 string sql = "insert into k_sync_task (pk_id,tx_synctype,l_order,l_time,tx_param) values(@1,@2,@3,@4,@5)";
-                KDatabase.execute("k_sync_task", sql, vs);
+                KDatabase.execute("k_sync_task", sql, rows);
             }
             catch (Exception e)
             {
@@ -83,15 +83,15 @@ namespace kabaladriver.filesync
             try
             {
                 long time = KTimeTools.getJavaLongTime();
-                object[][] vs = new object[list.Count][];
+                object[][] rows = new object[list.Count][];
                 for (int i = 0; i < list.Count; i++)
                 {
                     // Each entry must be {synctype, order, param}, and each gets a new id; a null
                     // list throws inside the try and is only logged.
-                    vs[i] = new object[] { KStringTools.randomId(), list[i][0], list[i][1], time, list[i][2] };
+                    rows[i] = new object[] { KStringTools.randomId(), list[i][0], list[i][1], time, list[i][2] };
                 }
                 string sql = "insert into k_sync_task (pk_id,tx_synctype,l_order,l_time,tx_param) values(@1,@2,@3,@4,@5)";
-                KDatabase.execute("k_sync_task", sql, vs);
+                KDatabase.execute("k_sync_task", sql, rows);
                 return true;
             }
             catch (Exception e)
