@@ -40,9 +40,9 @@ namespace kabaladriver.transfer
         /// With true the error details are offered, and shown by the caller (the parent window)
         /// when this form answers Yes; with false, as by default, they are not offered.
         /// </summary>
-        public void ShowErrorInParentWindow(bool b)
+        public void ShowErrorInParentWindow(bool show)
         {
-            btn_detail.Visible = b;
+            btn_detail.Visible = show;
         }
     }
 }
