@@ -177,7 +177,7 @@ namespace kabaladriver.filesync
 				// The file is removed first, then its status, stored info and last swap hash, so
 				// no stale hash stays for a path that no longer exists.
 				Util.deleteFile(document.local);
-				FileSyncStatus.RemoveStatus(document.local); ;
+				FileSyncStatus.RemoveStatus(document.local);
 				FileSyncInfo.DeleteFileInfoInLeveldb(document.local);
 				FileExecLogs.SetLastSwapDatahash(document.local, "");
 				return false;
