@@ -33,10 +33,10 @@ namespace kabaladriver.dokan
                 bool isLocalFileExits = false;
                 for (var j = 0; j < virtualpaths.Length; j++)
                 {
-                    string dokanpath = virtualpaths[j];
-                    string _dokanpath = DokanPath.ParseDokanFromVirtual(dokanpath);
-                    string localPath = DokanPath.ParseLocalFromDokan(_dokanpath);
-                    string spacePath = DokanPath.ParseSpaceFromDokan(_dokanpath);
+                    string virtualpath = virtualpaths[j];
+                    string dokanpath = DokanPath.ParseDokanFromVirtual(virtualpath);
+                    string localPath = DokanPath.ParseLocalFromDokan(dokanpath);
+                    string spacePath = DokanPath.ParseSpaceFromDokan(dokanpath);
                     // The queue is keyed by local path, so an item that appears twice in the
                     // selection is looked up and queued once.
                     if (!queue.ContainsKey(localPath))
@@ -107,8 +107,8 @@ namespace kabaladriver.dokan
                         {
                             for (var j = 0; j < snodes.Count; j++)
                             {
-                                string dokanpath = snodes[j].path;
-                                string localPath = DokanPath.ParseLocalFromSpace(dokanpath);
+                                string spacepath = snodes[j].path;
+                                string localPath = DokanPath.ParseLocalFromSpace(spacepath);
                                 downloaddatas.Add(localPath, snodes[j]);
                                 if (downloaddatas.Count > (maxCacheCount))
                                 {
@@ -166,9 +166,9 @@ namespace kabaladriver.dokan
         /// </summary>
         public static void InvokePreviewCommand(string virtualpath)
         {
-            string spacepath = virtualpath.Substring(DokanPath.GetDokanDriver().Length);
-            string dokanpath = DokanPath.ParseSpaceFromDokan(spacepath);
-            Spacenode spacenode = DokanFile.GetSpaceNode(dokanpath);
+            string dokanpath = virtualpath.Substring(DokanPath.GetDokanDriver().Length);
+            string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
+            Spacenode spacenode = DokanFile.GetSpaceNode(spacepath);
             if (spacenode == null)
             {
                 KDialogTools.message(KLanguage.getValue("e.serverfilenotexit"));
