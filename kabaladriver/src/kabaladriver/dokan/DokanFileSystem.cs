@@ -229,10 +229,10 @@ namespace kabaladriver.dokan
                 }
             }
             else {
-                // sIsReadOnly is true when no data bit is requested. sIsWriteOnly is true when no
+                // sIsReadOnly is true when no data bit is requested. sIsNoWrite is true when no
                 // write bit is requested, and the stream is then opened with Read access.
                 bool sIsReadOnly = ((access & DataAccess) == 0);
-                bool sIsWriteOnly = ((access & DataWriteAccess) == 0);
+                bool sIsNoWrite = ((access & DataWriteAccess) == 0);
 
                 switch (mode)
                 {
@@ -295,7 +295,7 @@ namespace kabaladriver.dokan
                     DokanPrint(info, "CreateFile", filename, "access=" + access.ToString() + ",share=" + share.ToString() + ",mode=" + mode.ToString() + ",options=" + options.ToString() + ",attributes=" + attributes.ToString());
                     // The 4096-byte buffer applies only to this handle stream. Any backend
                     // exception is turned into AccessDenied below.
-                    info.Context = fileSystem.OpenStream(DokanInfo2KContext(info), filename, "CreateFile", false, mode, sIsWriteOnly ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite, share, 4096, options, attributes);
+                    info.Context = fileSystem.OpenStream(DokanInfo2KContext(info), filename, "CreateFile", false, mode, sIsNoWrite ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite, share, 4096, options, attributes);
                     // Following Win32 semantics, OpenOrCreate or Create on an existing file
                     // reports AlreadyExists even though the open succeeded and the context is
                     // kept.
