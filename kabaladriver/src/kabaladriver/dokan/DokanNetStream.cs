@@ -48,7 +48,7 @@ namespace kabaladriver.dokan
         private long filesize = 0;
 
         // 文件打开模式
-        private System.IO.FileMode fileMode1 = System.IO.FileMode.Open;
+        private System.IO.FileMode fileMode = System.IO.FileMode.Open;
         // 文件访问模式
         private System.IO.FileAccess fileAccess = System.IO.FileAccess.Read;
 
@@ -120,21 +120,21 @@ namespace kabaladriver.dokan
             // with no entry gets 0, which also stamps its close time.
             lock (ProcesssOpenFileCounter)
             {
-                int c = ProcesssOpenFileCounter.AddOrUpdate(processId, 0, (key, value) =>
+                int count = ProcesssOpenFileCounter.AddOrUpdate(processId, 0, (key, value) =>
                 {
-                    int x = value - 1;
-                    if (x < 0)
+                    int decreased = value - 1;
+                    if (decreased < 0)
                     {
                         return 0;
                     }
                     else
                     {
-                        return x;
+                        return decreased;
                     }
                 });
                 // Reaching 0 stamps or refreshes the time the replay timer waits 5 seconds from. A
                 // process that opens and closes again keeps pushing the replay back.
-                if (c == 0)
+                if (count == 0)
                 {
                     // 记下进程完结时间
                     Print("计数器完结");
@@ -151,36 +151,36 @@ namespace kabaladriver.dokan
             daeimonTimer.Elapsed += new System.Timers.ElapsedEventHandler(DaemonStreamRelease);
             daeimonTimer.Interval = (int)TimeSpan.FromMinutes(10).TotalMilliseconds; //每隔10分钟检测一次
             daeimonTimer.Enabled = true;
-            var daeimonTimer2 = new System.Timers.Timer();
+            var replayTimer = new System.Timers.Timer();
             // Every 5 seconds, a process is replayed once its write-open count is 0 or missing
             // (-1) and its recorded close time is more than 5000 units of GetUnixTime in the past.
             // Both values come from the same clock.
-            daeimonTimer2.Elapsed += (source, e) =>
+            replayTimer.Elapsed += (source, e) =>
             {
                 // 根据已释放的文件对象触发写操作错误日志
-                foreach (KeyValuePair<int, long> fileOpenR0Process in ProcesssFilesDisposed)
+                foreach (KeyValuePair<int, long> disposedProcess in ProcesssFilesDisposed)
                 {
-                    int r = GetFileOpenCounter(fileOpenR0Process.Key);
-                    long g = 5000;// 延迟5秒
-                    if (r <= 0 && KTimeTools.GetUnixTime() - fileOpenR0Process.Value > g)
+                    int openCount = GetFileOpenCounter(disposedProcess.Key);
+                    long delay = 5000;// 延迟5秒
+                    if (openCount <= 0 && KTimeTools.GetUnixTime() - disposedProcess.Value > delay)
                     {
                         DokanWritelog.GetLogger().kinfo("文件流触发写操作日志回放");
                         try
                         {
-                            DokanWritelog.ParseWritelogRedo(fileOpenR0Process.Key.ToString());
+                            DokanWritelog.ParseWritelogRedo(disposedProcess.Key.ToString());
                         }
                         catch (Exception ex)
                         {
                             KLogs.error(ex);
                         }
                         // 释放进程对象
-                        long t;
-                        ProcesssFilesDisposed.TryRemove(fileOpenR0Process.Key,out t);
+                        long disposedTime;
+                        ProcesssFilesDisposed.TryRemove(disposedProcess.Key,out disposedTime);
                     }
                 }
             };
-            daeimonTimer2.Interval = (int)TimeSpan.FromSeconds(5).TotalMilliseconds; //每隔5秒检测一次进程关闭的写日志同步情况
-            daeimonTimer2.Enabled = true;
+            replayTimer.Interval = (int)TimeSpan.FromSeconds(5).TotalMilliseconds; //每隔5秒检测一次进程关闭的写日志同步情况
+            replayTimer.Enabled = true;
         }
 
         /// <summary>
@@ -199,11 +199,11 @@ namespace kabaladriver.dokan
                 // Dokan threads add streams while this runs, so the map is held for the whole pass.
                 lock (StreamHandlers)
                 {
-                    foreach (KeyValuePair<SafeFileHandle, DokanNetStream> x in StreamHandlers)
+                    foreach (KeyValuePair<SafeFileHandle, DokanNetStream> entry in StreamHandlers)
                     {
                     
-                        SafeFileHandle handle = x.Key;
-                        DokanNetStream stream = x.Value;
+                        SafeFileHandle handle = entry.Key;
+                        DokanNetStream stream = entry.Value;
                     
                         if (stream == null)
                         {
@@ -300,7 +300,7 @@ namespace kabaladriver.dokan
             spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
             localpath = DokanPath.ParseLocalFromDokan(dokanpath);
             // 创建时设置的打开类型
-            fileMode1 = fileMode;
+            this.fileMode = fileMode;
             // 创建时设置的访问类型
             this.fileAccess = fileAccess;
             // Starts the idle clock, so a stream that is never used can still be released by age.
@@ -326,10 +326,10 @@ namespace kabaladriver.dokan
             var stb = new System.Text.StringBuilder();
             foreach (var item in Enum.GetValues(typeof(System.IO.FileMode)))
             {
-                var x = (System.IO.FileMode)item;
-                if (((System.IO.FileMode)fileMode).HasFlag(x))
+                var mode = (System.IO.FileMode)item;
+                if (fileMode.HasFlag(mode))
                 {
-                    stb.Append(x.ToString()).Append(",");
+                    stb.Append(mode.ToString()).Append(",");
                 }
             }
             return stb.ToString();
@@ -344,10 +344,10 @@ namespace kabaladriver.dokan
             var stb = new System.Text.StringBuilder();
             foreach (var item in Enum.GetValues(typeof(System.IO.FileShare)))
             {
-                var x = (System.IO.FileShare)item;
-                if (((System.IO.FileShare)fileShare).HasFlag(x))
+                var share = (System.IO.FileShare)item;
+                if (fileShare.HasFlag(share))
                 {
-                    stb.Append(x.ToString()).Append(",");
+                    stb.Append(share.ToString()).Append(",");
                 }
             }
             return stb.ToString();
@@ -448,20 +448,20 @@ namespace kabaladriver.dokan
                                 // The cache file already exists after the download. Create (2) or
                                 // CreateNew (1) OR'd with Open (3) both give 3, which is Open. The
                                 // cache is opened rather than recreated or rejected.
-                                if (fileMode1.Equals(FileMode.CreateNew) || fileMode1.Equals(FileMode.Create))
+                                if (fileMode.Equals(FileMode.CreateNew) || fileMode.Equals(FileMode.Create))
                                 {
                                     //变更为打开文件
-                                    fileMode1 |= FileMode.Open;
+                                    fileMode |= FileMode.Open;
                                     Print("将创建流变更为打开流");
                                 }
                                 if (KFileTools.getName(localpath).Equals("desktop.ini", StringComparison.CurrentCultureIgnoreCase))
                                 {
-                                    fs = new FileStream(localpath, fileMode1, fileAccess, fileShare);
+                                    fs = new FileStream(localpath, fileMode, fileAccess, fileShare);
                                 }
                                 else
                                 {
-                                    Print("OpenModel=" + toFileModel(fileMode1) + "Share=" + toFileShare(fileShare) + ";Readable=" + fileAccess.HasFlag(FileAccess.Read) + ";Writeable=" + fileAccess.HasFlag(FileAccess.Write));
-                                    fs = new FileStream(localpath, fileMode1, fileAccess, fileShare);
+                                    Print("OpenModel=" + toFileModel(fileMode) + "Share=" + toFileShare(fileShare) + ";Readable=" + fileAccess.HasFlag(FileAccess.Read) + ";Writeable=" + fileAccess.HasFlag(FileAccess.Write));
+                                    fs = new FileStream(localpath, fileMode, fileAccess, fileShare);
                                 }
                                 //加入句柄
                                 SafeFileHandle fh = fs.SafeFileHandle;
