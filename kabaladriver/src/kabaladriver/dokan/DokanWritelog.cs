@@ -294,7 +294,7 @@ namespace kabaladriver.dokan
         /// All replays run one at a time under this lock, across every name, which also keeps the
         /// renames and uploads from interleaving.
         /// </summary>
-        static Object locked = new object();
+        static Object redoLock = new object();
 
         /// <summary>
         /// 回放进程中所有写操作
@@ -302,13 +302,13 @@ namespace kabaladriver.dokan
         /// <param name="processid"></param>
         public static void ParseWritelogRedo(string processid)
         {
-            lock (locked)
+            lock (redoLock)
             {
-                ParseWritelogRedo2(processid);
+                ParseWritelogRedoCore(processid);
             }
         }
 
-        private static void ParseWritelogRedo2(string processid)
+        private static void ParseWritelogRedoCore(string processid)
         {
             try
             {
@@ -330,15 +330,15 @@ namespace kabaladriver.dokan
                 if (!IsRedo)
                 {
 
-                    int PI = KStringTools.toInt(processid);
+                    int pid = KStringTools.toInt(processid);
                     lock (WriteLogStreams)
                     {
                         //1、关闭并释放日志操作
-                        if (WriteLogStreams.ContainsKey(PI))
+                        if (WriteLogStreams.ContainsKey(pid))
                         {
                             try
                             {
-                                FileStream fs = WriteLogStreams[PI];
+                                FileStream fs = WriteLogStreams[pid];
                                 if (fs != null)
                                 {
                                     fs.Flush();
@@ -357,12 +357,12 @@ namespace kabaladriver.dokan
                         }
                         // These are removed even when closing the stream failed, so the next append
                         // for this pid reopens the log from the start.
-                        WriteLogStreams.Remove(PI);
-                        WriteLogEnabled.Remove(PI);
-                        WriteLogBuffer.Remove(PI);
+                        WriteLogStreams.Remove(pid);
+                        WriteLogEnabled.Remove(pid);
+                        WriteLogBuffer.Remove(pid);
                     }
                     //release log
-                    string wdir = GetProcessWriteLogDirectory(PI + "", false);
+                    string wdir = GetProcessWriteLogDirectory(pid + "", false);
 
                     WriteLogName = processid + "." + KTimeTools.GetUnixTime(); 
                     //3、重命名原始参数数据库 PROCESSID => PROCESSID.XXXXXX
