@@ -162,7 +162,7 @@ namespace kabaladriver.dokan
             String key = "SFD_" + dokanpath;
             if (KCacheTools.containsCache(key))
             {
-                return ((String)KCacheTools.getCache(key)).ToString();
+                return KCacheTools.getCache(key).ToString();
             }
 
             //dokanpath word/abc.docx

@@ -376,7 +376,7 @@ namespace kabaladriver.dokan
                     GetLogger().kinfo("[写操作回放] [" + processname + "] [" + processid + "] 写操作变更为回放 " + WriteLogName);
                 }
                 //2、读取进程的写操作参数，并上传
-                string context = KFileTools.readContentUTF8(GetProcessWriteLogFile(WriteLogName,false)).ToString();
+                string context = KFileTools.readContentUTF8(GetProcessWriteLogFile(WriteLogName,false));
 
                 if (context != null && context.Length > 0)
                 {
