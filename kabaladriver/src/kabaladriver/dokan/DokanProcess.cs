@@ -29,12 +29,12 @@ namespace kabaladriver.dokan
             }
             // Split on a string always returns at least one element, so the Length==0 branch never
             // runs. An empty setting yields [""] and matches nothing.
-            String[] _argDatal = KParam.Driver_IgnoreProcessListDir.ToLower().Split(new char[] { ',' });
-            if (null == _argDatal || _argDatal.Length == 0)
+            String[] nameList = KParam.Driver_IgnoreProcessListDir.ToLower().Split(new char[] { ',' });
+            if (null == nameList || nameList.Length == 0)
             {
                 return true;
             }
-            if (KStringTools.stringExit(_argDatal, processName) )
+            if (KStringTools.stringExit(nameList, processName) )
             {
 
                 return false;
@@ -58,12 +58,12 @@ namespace kabaladriver.dokan
                 return true;
             }
 
-            String[] _argDatal = KParam.Driver_IgnoreSeverProcessName.ToLower().Split(new char[] { ',' });
-            if (null == _argDatal || _argDatal.Length == 0)
+            String[] nameList = KParam.Driver_IgnoreSeverProcessName.ToLower().Split(new char[] { ',' });
+            if (null == nameList || nameList.Length == 0)
             {
                 return false;
             }
-            if (KStringTools.stringExit(_argDatal, processName) )
+            if (KStringTools.stringExit(nameList, processName) )
             {
 
                 return true;
@@ -80,12 +80,12 @@ namespace kabaladriver.dokan
                 return true;
             }
 
-            String[] _argDatal = KParam.Driver_IgnoreLocalProcessName.ToLower().Split(new char[] { ',' });
-            if (null == _argDatal || _argDatal.Length == 0)
+            String[] nameList = KParam.Driver_IgnoreLocalProcessName.ToLower().Split(new char[] { ',' });
+            if (null == nameList || nameList.Length == 0)
             {
                 return false;
             }
-            if (KStringTools.stringExit(_argDatal, processName))
+            if (KStringTools.stringExit(nameList, processName))
             {
                 return true;
             }
@@ -100,12 +100,12 @@ namespace kabaladriver.dokan
                 return false;
             }
 
-            String[] _argDatal = KParam.Driver_DelayUpload.ToLower().Split(new char[] { ',' });
-            if (null == _argDatal || _argDatal.Length == 0)
+            String[] nameList = KParam.Driver_DelayUpload.ToLower().Split(new char[] { ',' });
+            if (null == nameList || nameList.Length == 0)
             {
                 return false;
             }
-            if (KStringTools.stringExit(_argDatal, processName))
+            if (KStringTools.stringExit(nameList, processName))
             {
                 return true;
             }
@@ -123,12 +123,12 @@ namespace kabaladriver.dokan
                 return false;
             }
 
-            String[] _argDatal = KParam.Driver_DelayUpload.ToLower().Split(new char[] { ',' });
-            if (null == _argDatal || _argDatal.Length == 0)
+            String[] nameList = KParam.Driver_DelayUpload.ToLower().Split(new char[] { ',' });
+            if (null == nameList || nameList.Length == 0)
             {
                 return false;
             }
-            if (KStringTools.stringExit(_argDatal, processName))
+            if (KStringTools.stringExit(nameList, processName))
             {
                 return true;
             }
@@ -165,13 +165,13 @@ namespace kabaladriver.dokan
             String cacheKey = "CPN_" + ProcessId;
             if (KCacheTools.containsCache(cacheKey))
             {
-                Object name_ = KCacheTools.getCache(cacheKey);
-                if (null != name_)
+                Object cachedName = KCacheTools.getCache(cacheKey);
+                if (null != cachedName)
                 {
-                    String vvv = name_.ToString();
-                    if (null != vvv && vvv.Length > 0)
+                    String name = cachedName.ToString();
+                    if (null != name && name.Length > 0)
                     {
-                        return vvv;
+                        return name;
                     }
                 }
             }
