@@ -447,8 +447,8 @@ namespace kabaladriver.dokan
          */
         internal static string GetFileDatahash(string localpath)
         {
-            string vv = KFileTools.parsePath(localpath);
-            if (null == vv || vv.Length == 0 || !KFileTools.isFile(vv))
+            string fmtpath = KFileTools.parsePath(localpath);
+            if (null == fmtpath || fmtpath.Length == 0 || !KFileTools.isFile(fmtpath))
             {
                 return "";
             }
@@ -461,11 +461,11 @@ namespace kabaladriver.dokan
                 Dictionary<string, object> cachemap = KJsonTools.Json2Map(KLeveldb.get(LOCALMETA, localpath));
                 if (null == cachemap || cachemap.Count <= 0)
                 {
-                    return RefershLocalFileCache(vv);
+                    return RefershLocalFileCache(fmtpath);
                 }
 
-                long size = KFileTools.getFileSize(vv);
-                long modifyTime = KFileTools.getModifyTime(vv);
+                long size = KFileTools.getFileSize(fmtpath);
+                long modifyTime = KFileTools.getModifyTime(fmtpath);
 
                 // A record without one of these keys throws. The catch below then hashes the file
                 // directly without updating the cache.
@@ -475,19 +475,19 @@ namespace kabaladriver.dokan
 
                 if (oldsize != size || mtime != modifyTime)
                 {
-                    return RefershLocalFileCache(vv);
+                    return RefershLocalFileCache(fmtpath);
                 }
 
                 if (null == oldmd5 || oldmd5.Length == 0)
                 {
-                    return RefershLocalFileCache(vv);
+                    return RefershLocalFileCache(fmtpath);
                 }
                 long rtime = KStringTools.toLong(cachemap["rtime"].ToString());
                 if (KTimeTools.GetUnixTimeSeconds() - rtime < 15*24 * 3600)
                 {
                     return oldmd5;
                 }
-                return RefershLocalFileCache(vv);
+                return RefershLocalFileCache(fmtpath);
             }
             catch (Exception ex)
             {
