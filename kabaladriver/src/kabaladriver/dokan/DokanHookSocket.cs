@@ -30,9 +30,9 @@ namespace kabaladriver.dokan
             DokanCtrl.GetLogger().kinfo("Socket服务启动 " + localEndPoint);
         }
 
-        private static void Listen(object obj)
+        private static void Listen(object socket)
         {
-            Socket listener = obj as Socket;
+            Socket listener = socket as Socket;
             if (listener == null)
             {
                 DokanCtrl.GetLogger().kinfo("Socket 无法监听");
@@ -112,11 +112,11 @@ namespace kabaladriver.dokan
 
                     handler.Send(Encoding.Default.GetBytes(response));
 
-                    long jspend2 = KTimeTools.getJavaLongTime() - jtimestart;
+                    long jsocketspend = KTimeTools.getJavaLongTime() - jtimestart;
 
-                    if (jspend2 > 2 * 1000)
+                    if (jsocketspend > 2 * 1000)
                     {
-                        DokanCtrl.GetLogger().kinfo("Socket响应耗时", jspend2);
+                        DokanCtrl.GetLogger().kinfo("Socket响应耗时", jsocketspend);
                     }
 
                     ret.Clear();
@@ -277,14 +277,14 @@ namespace kabaladriver.dokan
 
             for (int i = 0; i < hookpaths_unicode.Length; i++)
             {
-                String p = UnicodeToString(hookpaths_unicode[i]);
-                if (DokanPath.InDokanVirtual(p))
+                String path = UnicodeToString(hookpaths_unicode[i]);
+                if (DokanPath.InDokanVirtual(path))
                 {
-                    hookPath.drivers.Add(p);
+                    hookPath.drivers.Add(path);
                 }
                 else
                 {
-                    hookPath.locals.Add(p);
+                    hookPath.locals.Add(path);
                 }
             }
 
@@ -320,20 +320,20 @@ namespace kabaladriver.dokan
                 return null;
             }
 
-            List<String> sths = new List<String>();
+            List<String> spacepaths = new List<String>();
 
             for (int i = 0; i < hpath.drivers.Count; i++)
             {
                 String space = DokanPath.ParseSpaceFromVirtual(hpath.drivers[i]);
-                sths.Add(space);
+                spacepaths.Add(space);
             }
 
-            return sths.ToArray();
+            return spacepaths.ToArray();
         }
 
-        public static void LanuchDeleteOnHookExplorer(object obj)
+        public static void LanuchDeleteOnHookExplorer(object message)
         {
-            Dictionary<string, object> msg = obj as Dictionary<string, object>;
+            Dictionary<string, object> msg = message as Dictionary<string, object>;
 
             DokanCtrl.GetLogger().kinfo("LanuchDeleteOnHookExplorer", KJsonTools.ObjectToJson(msg));
             try
@@ -371,19 +371,19 @@ namespace kabaladriver.dokan
             }
         }
 
-        public static void LanuchCopyOnHookExplorer(object obj)
+        public static void LanuchCopyOnHookExplorer(object message)
         {
-            LanuchCopyOrMoveOnHookExplorer(obj, false);
+            LanuchCopyOrMoveOnHookExplorer(message, false);
         }
 
-        public static void LanuchMoveOnHookExplorer(object obj)
+        public static void LanuchMoveOnHookExplorer(object message)
         {
-            LanuchCopyOrMoveOnHookExplorer(obj, true);
+            LanuchCopyOrMoveOnHookExplorer(message, true);
         }
 
-        public static void LanuchCopyOrMoveOnHookExplorer(object obj, Boolean move)
+        public static void LanuchCopyOrMoveOnHookExplorer(object message, Boolean move)
         {
-            Dictionary<string, object> msg = obj as Dictionary<string, object>;
+            Dictionary<string, object> msg = message as Dictionary<string, object>;
             DokanCtrl.GetLogger().kinfo("LanuchCopyOrMoveOnHookExplorer", KJsonTools.ObjectToJson(msg), move);
 
             try
@@ -457,9 +457,9 @@ namespace kabaladriver.dokan
             }
         }
 
-        public static void OpenFileOnCreateProcess(object obj)
+        public static void OpenFileOnCreateProcess(object message)
         {
-            Dictionary<string, object> msg = obj as Dictionary<string, object>;
+            Dictionary<string, object> msg = message as Dictionary<string, object>;
 
             try
             {
@@ -574,9 +574,9 @@ namespace kabaladriver.dokan
             }
         }
 
-        public static void OpenFileOnDDE(object obj)
+        public static void OpenFileOnDDE(object message)
         {
-            Dictionary<string, object> msg = obj as Dictionary<string, object>;
+            Dictionary<string, object> msg = message as Dictionary<string, object>;
 
             try
             {
