@@ -244,21 +244,21 @@ namespace kabaladriver.dokan
             //判断 是move 还是 rename
             bool rename = KFileTools.getParentPath(dokanpath).Equals(KFileTools.getParentPath(newpath));
 
-            NtStatus isSuccess = NtStatus.Success;
+            NtStatus status = NtStatus.Success;
 
             if (rename) //rename 方法下 newpath 不要修改最后一个 目录分隔符
             {
                 DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.Rename, dokanpath, newpath);
-                isSuccess = DokanCtrl.DokanRename(context.processId, dokanpath, newpath);
+                status = DokanCtrl.DokanRename(context.processId, dokanpath, newpath);
             }
             else
             {
                 DokanWritelog.AppendWriteLog(context.processId, DokanWritelog.WriteType.Move, dokanpath, newpath);
-                isSuccess = DokanCtrl.DokanMove(context.processId, dokanpath, newpath);
+                status = DokanCtrl.DokanMove(context.processId, dokanpath, newpath);
             }
 
-            Record("MoveOrRename", context, dokanpath, isSuccess);
-            return isSuccess;
+            Record("MoveOrRename", context, dokanpath, status);
+            return status;
         }
 
         public FileSystemSecurity GetAttributes(KContext context, string dokanpath)
