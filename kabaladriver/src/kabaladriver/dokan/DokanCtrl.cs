@@ -264,12 +264,12 @@ namespace kabaladriver.dokan
             {
                 string localpath = DokanPath.ParseLocalFromDokan(dokanpath);
                 string spacepath = DokanPath.ParseSpaceFromLocal(localpath);
-                bool fexp = DokanProcess.IsWindowsExplorer(processid) || DokanProcess.IsWindowsCMD(processid);
+                bool byExplorerOrCmd = DokanProcess.IsWindowsExplorer(processid) || DokanProcess.IsWindowsCMD(processid);
                 if (!KFileTools.isFile(localpath))
                 {
                     DokanFile.Delete(spacepath);
                 }
-                else if (fexp && DokanIO.InFileSwap(localpath))
+                else if (byExplorerOrCmd && DokanIO.InFileSwap(localpath))
                 {
                     DokanFile.Delete(spacepath);
                 }
@@ -314,10 +314,10 @@ namespace kabaladriver.dokan
                 RecordDokanCtrl("Rename", ProcessId, dokanpath, NtStatus.AccessDenied, dokannewpath);
                 return NtStatus.AccessDenied;
             }
-            bool fexp = DokanProcess.IsWindowsExplorer(ProcessId) || DokanProcess.IsWindowsCMD(ProcessId);
+            bool byExplorerOrCmd = DokanProcess.IsWindowsExplorer(ProcessId) || DokanProcess.IsWindowsCMD(ProcessId);
             // The server collision check applies only to Explorer and cmd, because those are the
             // only callers whose rename reaches the server.
-            if (fexp && !isSameName && DokanFile.GetSpaceNode(spacetargetpath) != null)
+            if (byExplorerOrCmd && !isSameName && DokanFile.GetSpaceNode(spacetargetpath) != null)
             {
                 RecordDokanCtrl("Rename", ProcessId, dokanpath, NtStatus.ObjectNameCollision, dokannewpath);
                 return NtStatus.ObjectNameCollision;
@@ -347,7 +347,7 @@ namespace kabaladriver.dokan
 
             // The server rename happens only for Explorer and cmd. If it fails, the local rename
             // is undone and AccessDenied is returned; otherwise the swap records follow.
-            if (fexp)
+            if (byExplorerOrCmd)
             {
                 try
                 {
@@ -413,10 +413,10 @@ namespace kabaladriver.dokan
             }
             string spacepath = DokanPath.ParseSpaceFromDokan(dokanpath);
             string spacetargetpath = DokanPath.ParseSpaceFromDokan(dokannewpath);
-            bool fexp = DokanProcess.IsWindowsExplorer(ProcessId) || DokanProcess.IsWindowsCMD(ProcessId);
+            bool byExplorerOrCmd = DokanProcess.IsWindowsExplorer(ProcessId) || DokanProcess.IsWindowsCMD(ProcessId);
             // The server target is checked only for Explorer and cmd, because only their moves are
             // sent to the server.
-            if (fexp&&DokanFile.GetSpaceNode(spacetargetpath) != null)
+            if (byExplorerOrCmd&&DokanFile.GetSpaceNode(spacetargetpath) != null)
             {
                 RecordDokanCtrl("Move", ProcessId, dokanpath, NtStatus.ObjectNameCollision, dokannewpath, "云端目标位置已存在");
                 return NtStatus.ObjectNameCollision;
@@ -450,7 +450,7 @@ namespace kabaladriver.dokan
 
             // If the server move fails, the local item is moved back and AccessDenied is returned;
             // otherwise the swap records follow.
-            if (fexp)
+            if (byExplorerOrCmd)
             {
                 try
                 {
