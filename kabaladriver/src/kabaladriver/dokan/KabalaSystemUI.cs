@@ -24,8 +24,8 @@ namespace kabaladriver.dokan
         private static void ShowErrorDatas(JobInterface job)
         {
             CommonForm f = new CommonForm(KCommonTools.getExeParentPath() + "/page/errordata.html", KLanguage.getValue(Message.k_errorinfo));
-            ErrorDataControl pc = new ErrorDataControl(f, job);
-            f.RegisterJsObject("dataclient", pc);
+            ErrorDataControl errorDataControl = new ErrorDataControl(f, job);
+            f.RegisterJsObject("dataclient", errorDataControl);
             f.Width = 998;
             f.Height = 700;
             f.TopMost = true;
@@ -314,9 +314,9 @@ namespace kabaladriver.dokan
             // shown, with no version label.
             if (swap_spacenode == null)
             {
-                OpenConflictDialog init_multiparts = new OpenConflictDialog(localpath, snode, "", md, mu);               
-                init_multiparts.Visible = false;
-                if (KFrom.ShowDialongOnMain(KGlobal.mainWindow, init_multiparts) == DialogResult.OK)
+                OpenConflictDialog conflictDialog = new OpenConflictDialog(localpath, snode, "", md, mu);               
+                conflictDialog.Visible = false;
+                if (KFrom.ShowDialongOnMain(KGlobal.mainWindow, conflictDialog) == DialogResult.OK)
                 {
                     return true;
                 }
@@ -344,9 +344,9 @@ namespace kabaladriver.dokan
                         }
                     }
                 }
-                OpenConflictDialog of = new OpenConflictDialog(localpath, snode, showversion, md, mu);
-                of.Visible = false;
-                if (KFrom.ShowDialongOnMain(KGlobal.mainWindow, of) == DialogResult.OK)
+                OpenConflictDialog conflictDialog = new OpenConflictDialog(localpath, snode, showversion, md, mu);
+                conflictDialog.Visible = false;
+                if (KFrom.ShowDialongOnMain(KGlobal.mainWindow, conflictDialog) == DialogResult.OK)
                 {
                     return true;
                 }
