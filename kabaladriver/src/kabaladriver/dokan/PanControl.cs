@@ -108,9 +108,9 @@ namespace kabaladriver.dokan
         /// difflist. The "path" value is the part of the local path after this control's root, so
         /// each local key must start with localpath.
         /// </summary>
-        private void DoFileCompare(Dictionary<string,string> lpaths, List<Spacenode> snode)
+        private void DoFileCompare(Dictionary<string,string> lpaths, List<Spacenode> snodes)
         {
-            Dictionary<string, Spacenode> sdic = WrapperSpacenode(snode);
+            Dictionary<string, Spacenode> sdic = WrapperSpacenode(snodes);
             foreach (KeyValuePair<string,string> kv in lpaths)
             {
                 Spacenode sn = null;
