@@ -106,9 +106,9 @@ namespace kabaladriver.dokan
                     string currspace = kspace.spacename;
                     // The +1 skips the separator after localhome. This assumes every node lies
                     // under localhome.
-                    string localpath = node.path.Substring(localhome.Length + 1);
-                    KLogs.info(node.path, currspace, localpath);
-                    if (localpath.StartsWith(currspace + "/",StringComparison.CurrentCultureIgnoreCase))
+                    string relativepath = node.path.Substring(localhome.Length + 1);
+                    KLogs.info(node.path, currspace, relativepath);
+                    if (relativepath.StartsWith(currspace + "/",StringComparison.CurrentCultureIgnoreCase))
                     {
                         string spacepath = DokanPath.ParseSpaceFromLocal(node.path);
                         spacepaths.Add(spacepath);
