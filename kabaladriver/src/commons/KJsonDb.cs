@@ -13,17 +13,17 @@ namespace commons
         /// </summary>
         private static string getTableHome(string table, bool createnotexitst)
         {
-            string txt_home = System.Environment.GetEnvironmentVariable("filedb.data.home");
-            if (txt_home == null || txt_home.Length == 0)
+            string dbhome = System.Environment.GetEnvironmentVariable("filedb.data.home");
+            if (dbhome == null || dbhome.Length == 0)
             {
-                txt_home = System.Environment.CurrentDirectory + "/datas/filedb";
+                dbhome = System.Environment.CurrentDirectory + "/datas/filedb";
             }
-            string txt_dir = txt_home + "/" + table;
-            if (createnotexitst && !KFileTools.isDir(txt_dir))
+            string tablehome = dbhome + "/" + table;
+            if (createnotexitst && !KFileTools.isDir(tablehome))
             {
-                KFileTools.createDirs(txt_dir);
+                KFileTools.createDirs(tablehome);
             }
-            return txt_dir;
+            return tablehome;
         }
         private static string getTableRowFile(string table, bool createnotexitst, string id)
         {
@@ -46,37 +46,37 @@ namespace commons
         /// </summary>
         private static void saveJson(string table, string id, String text)
         {
-            string f = getTableRowFile(table, true, id);
-            var obj = new Dictionary<String, Object>();
-            obj.Add("id", id);
-            obj.Add("data", text);
-            KFileTools.writeContentUTF8(f, KJsonTools.Map2Json(obj));
+            string file = getTableRowFile(table, true, id);
+            var record = new Dictionary<String, Object>();
+            record.Add("id", id);
+            record.Add("data", text);
+            KFileTools.writeContentUTF8(file, KJsonTools.Map2Json(record));
         }
         /// <summary>
         /// Returns "" both when the file is missing and when it has no "data" field.
         /// </summary>
         public static string readJson(string table, string id)
         {
-            string f = getTableRowFile(table, false, id);
-            if (!KFileTools.isFile(f))
+            string file = getTableRowFile(table, false, id);
+            if (!KFileTools.isFile(file))
             {
                 return "";
             }
-            var obj = KJsonTools.Json2Map(KFileTools.readContentUTF8(f));
-            if (obj.ContainsKey("data"))
+            var record = KJsonTools.Json2Map(KFileTools.readContentUTF8(file));
+            if (record.ContainsKey("data"))
             {
-                return obj["data"].ToString();
+                return record["data"].ToString();
             }
             return "";
         }
 
         public static void del(string table, string id)
         {
-            string f = getTableRowFile(table, false, id);
-            if (KFileTools.isFile(f))
+            string file = getTableRowFile(table, false, id);
+            if (KFileTools.isFile(file))
             {
                 // delete 
-                KFileTools.deleteFile(f);
+                KFileTools.deleteFile(file);
             }
         }
 
@@ -87,17 +87,17 @@ namespace commons
         public static List<String> ids(string table)
         {
             var dir = getTableHome(table, false);
-            String[][] fs = KFileTools.getDirList(dir, false, true);
-            if (fs == null || fs.Length == 0)
+            String[][] entries = KFileTools.getDirList(dir, false, true);
+            if (entries == null || entries.Length == 0)
             {
                 return null;
             }
             var list = new List<String>();
-            foreach (var f in fs)
+            foreach (var entry in entries)
             {
                 // The entry name is the hashed file name, so the real id has to be read from
                 // inside the file.
-                var hashid = f[0];
+                var hashid = entry[0];
                 var file = dir + "/" + hashid;
                 // 判断是不是文件
                 if (KFileTools.isFile(file))
@@ -124,10 +124,10 @@ namespace commons
         public static void upsets(string table, string id, Dictionary<string, object> upjson)
         {
             string text = readJson(table, id);
-            Dictionary<string, object> obj = new Dictionary<string, object>();
+            Dictionary<string, object> fields = new Dictionary<string, object>();
             if (text != null && text.Length > 0)
             {
-                obj = KJsonTools.Json2Map(text);
+                fields = KJsonTools.Json2Map(text);
             }
             foreach (var entry in upjson)
             {
@@ -136,22 +136,22 @@ namespace commons
                 if (entry.Value == null || (entry.Value is String && entry.Value.ToString().Length == 0))
                 {
                     // 空值 则剃掉这个key
-                    obj.Remove(entry.Key);
+                    fields.Remove(entry.Key);
                     continue;
                 }
-                if (obj.ContainsKey(entry.Key))
+                if (fields.ContainsKey(entry.Key))
                 {
-                    obj[entry.Key] = entry.Value;
+                    fields[entry.Key] = entry.Value;
                 }
                 else
                 {
-                    obj.Add(entry.Key, entry.Value);
+                    fields.Add(entry.Key, entry.Value);
                 }
             }
 
-            KLogs.info("upsets-save", KJsonTools.Map2Json(obj));
+            KLogs.info("upsets-save", KJsonTools.Map2Json(fields));
             // write back
-            saveJson(table, id, KJsonTools.Map2Json(obj));
+            saveJson(table, id, KJsonTools.Map2Json(fields));
         }
 
         /// <summary>
@@ -160,14 +160,14 @@ namespace commons
         public static string getKey(string table, string id, string jsonkey)
         {
             string text = readJson(table, id);
-            Dictionary<string, object> obj = new Dictionary<string, object>();
+            Dictionary<string, object> fields = new Dictionary<string, object>();
             if (text != null && text.Length > 0)
             {
-                obj = KJsonTools.Json2Map(text);
+                fields = KJsonTools.Json2Map(text);
             }
-            if (obj.ContainsKey(jsonkey))
+            if (fields.ContainsKey(jsonkey))
             {
-                return obj[jsonkey].ToString();
+                return fields[jsonkey].ToString();
             }
             return "";
         }
