@@ -16,8 +16,8 @@ namespace commons
         }
         public static int generateSessionPort(int portPrefix, int sessionIdSuffix, int defaultPort)
         {
-            int distinid = GetCurrentProcessSessionId();
-            if (distinid < 0)
+            int sessionId = GetCurrentProcessSessionId();
+            if (sessionId < 0)
             {
                 return defaultPort;
             }
@@ -25,7 +25,7 @@ namespace commons
             {
                 // Prefix followed by the session id padded to sessionIdSuffix digits, e.g. prefix
                 // 80, id 2, width 3 gives 80002.
-                return int.Parse(portPrefix.ToString() + distinid.ToString().PadLeft(sessionIdSuffix, '0'));
+                return int.Parse(portPrefix.ToString() + sessionId.ToString().PadLeft(sessionIdSuffix, '0'));
             }
         }
         public static string ParseSessionIpcUrl(string ipcUrl)
