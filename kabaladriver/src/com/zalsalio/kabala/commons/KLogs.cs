@@ -14,8 +14,8 @@ namespace com.zalsalio.kabala.commons
         public static void printCallStack()
         {
             string stackstr = null;
-            StackTrace tt = new StackTrace(true);
-            StackFrame[] stackArray = tt.GetFrames();
+            StackTrace stackTrace = new StackTrace(true);
+            StackFrame[] stackArray = stackTrace.GetFrames();
             for (int i = 0; i < stackArray.Length; i++)
             {
                 // The += starts from null, which C# treats as empty, so the first line is not
