@@ -41,8 +41,7 @@ namespace com.zalsalio.kabala.commons
             }
             if (path.EndsWith("/") && !path.Equals("/"))
             {
-                string mpath = path.Substring(0, path.Length - 1);
-                return mpath;
+                return path.Substring(0, path.Length - 1);
             }
             return path;
         }
