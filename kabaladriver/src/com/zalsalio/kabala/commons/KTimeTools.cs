@@ -36,8 +36,7 @@ namespace com.zalsalio.kabala.commons
             // Measures from local midnight 1970, so the result is local-clock milliseconds, not
             // UTC milliseconds.
             DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0, 0));
-            long t = (time.Ticks - startTime.Ticks) / 10000;
-            return t;
+            return (time.Ticks - startTime.Ticks) / 10000;
         }
 
         /// <summary>
@@ -58,15 +57,13 @@ namespace com.zalsalio.kabala.commons
             // One millisecond is 10000 ticks; the result has Unspecified kind.
             long UTCTimeTick = Jan1st1970.Ticks + javaLongTime * 10000;
             // Always adds eight hours to UTC, whatever the machine's own time zone is.
-            DateTime UTCTime = new DateTime(UTCTimeTick).AddHours(8);
-            return UTCTime;
+            return new DateTime(UTCTimeTick).AddHours(8);
         }
 
         public static DateTime javaLongTime2GMT(long javaLongTime)
         {
             long UTCTimeTick = Jan1st1970.Ticks + javaLongTime * 10000;
-            DateTime UTCTime = new DateTime(UTCTimeTick);
-            return UTCTime;
+            return new DateTime(UTCTimeTick);
         }
 
 
@@ -239,7 +236,7 @@ namespace com.zalsalio.kabala.commons
             dtFormat.ShortDatePattern = "yyyyMMddHHmmss";
             // The parsed time has Unspecified kind, and then timezone hours are added; for example
             // "20130304043102" with 8 gives 12:31:02.
-            DateTime time = Convert.ToDateTime(DateTime.ParseExact(timenumber, "yyyyMMddHHmmss", dtFormat)); //格式化日期时间,为本地化时间
+            DateTime time = DateTime.ParseExact(timenumber, "yyyyMMddHHmmss", dtFormat); //格式化日期时间,为本地化时间
             time = time.AddHours(timezone);
             return time;
         }
