@@ -73,7 +73,7 @@ namespace com.zalsalio.kabala.commons
                     //创建验证实例
                     NetworkCredential myCredent = new NetworkCredential(KParam.ProxyUsername, KParam.ProxyPassword);
                     //验证代理服务器权限
-                    webProxy.Credentials = (ICredentials)myCredent;
+                    webProxy.Credentials = myCredent;
                     hwr.UseDefaultCredentials = true;
                     //把代理服务类实例指定给 myRequest 的proxy
                     hwr.Proxy = webProxy;
@@ -191,8 +191,7 @@ namespace com.zalsalio.kabala.commons
             myRequestStream.Close();
 
             // handleResponse waits for the reply.
-            KHttpResponse httpResponse = handleResponse(httpWebRequest);
-            return httpResponse;
+            return handleResponse(httpWebRequest);
         }
 
 
@@ -238,8 +237,7 @@ namespace com.zalsalio.kabala.commons
                 myRequestStream.Write(buffer, 0, bytesRead);
             }
             myRequestStream.Close();
-            KHttpResponse httpResponse = handleResponse(httpWebRequest);
-            return httpResponse;
+            return handleResponse(httpWebRequest);
         }
 
         /// <summary>
@@ -258,8 +256,7 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         public static KHttpResponse doDownload(string url, long offset)
         {
-            Dictionary<string, string> reqHeaders = null;
-            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", reqHeaders, 60000, 60000);
+            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", null, 60000, 60000);
 
             // With offset 0 the whole body is requested. Any positive offset adds "Range:
             // bytes=offset-", for example offset 1024 gives "bytes=1024-".
@@ -267,8 +264,7 @@ namespace com.zalsalio.kabala.commons
             {
                 httpRequest.AddRange(offset);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
         /// <summary>
@@ -276,15 +272,13 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         public static KHttpResponse doDownload(string url, long offset, int connTimeout, int readTimeout)
         {
-            Dictionary<string, string> reqHeaders = null;
-            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", reqHeaders, connTimeout, readTimeout);
+            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", null, connTimeout, readTimeout);
 
             if (offset > 0)
             {
                 httpRequest.AddRange(offset);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
         /// <summary>
@@ -415,8 +409,7 @@ namespace com.zalsalio.kabala.commons
                 url = url + (url.IndexOf('?') < 0 ? "?" : "&") + postData;
             }
             HttpWebRequest httpRequest = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
         /// <summary>
@@ -449,8 +442,7 @@ namespace com.zalsalio.kabala.commons
                 byte[] requestBody = Encoding.UTF8.GetBytes(postData.ToString());
                 sendRequestBody(httpRequest, requestBody);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
         /// <summary>
         /// 使用HTTP DELETE远程链接结果
@@ -467,8 +459,7 @@ namespace com.zalsalio.kabala.commons
                 byte[] requestBody = Encoding.UTF8.GetBytes(KJsonTools.Map2Json(reqParams));
                 sendRequestBody(httpRequest, requestBody);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
 
