@@ -172,9 +172,9 @@ namespace com.zalsalio.kabala.commons
 
             // The file part always has the field name "file" and the filename "file", whatever the
             // source stream is.
-            string header2 = string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n\r\n", "file", "file");
+            string fileHeader = string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n\r\n", "file", "file");
 
-            byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header2);
+            byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(fileHeader);
 
             myRequestStream.Write(headerbytes, 0, headerbytes.Length);
 
@@ -342,8 +342,8 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         public static Dictionary<string, string> getPersistHeaders(string url)
         {
-            Uri ur = new Uri(url);
-            string filter = ur.Host + ":" + ur.Port;
+            Uri uri = new Uri(url);
+            string filter = uri.Host + ":" + uri.Port;
             if (!persistheaders.ContainsKey(filter))
             {
                 return null;
@@ -395,18 +395,18 @@ namespace com.zalsalio.kabala.commons
             if (reqParams != null && reqParams.Count > 0)
             {
                 Dictionary<string, object>.KeyCollection keys = reqParams.Keys;
-                StringBuilder postData = new StringBuilder();
+                StringBuilder queryData = new StringBuilder();
                 foreach (string key in keys)
                 {
-                    if (postData.Length > 0)
+                    if (queryData.Length > 0)
                     {
-                        postData.Append("&");
+                        queryData.Append("&");
                     }
                     // Values are written through ToString(), so a null value gives "key=". They
                     // are encoded as doPost encodes them.
-                    postData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
+                    queryData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
                 }
-                url = url + (url.IndexOf('?') < 0 ? "?" : "&") + postData;
+                url = url + (url.IndexOf('?') < 0 ? "?" : "&") + queryData;
             }
             HttpWebRequest httpRequest = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
             return handleResponse(httpRequest);
