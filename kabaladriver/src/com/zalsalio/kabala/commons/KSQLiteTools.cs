@@ -79,8 +79,7 @@ namespace com.zalsalio.kabala.commons
                 {
                     dbcon = getConnection(dbname);
                     mycommand = new SQLiteCommand(sql, dbcon);
-                    int res = mycommand.ExecuteNonQuery();
-                    return res;
+                    return mycommand.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
@@ -166,21 +165,21 @@ namespace com.zalsalio.kabala.commons
                     ArrayList list = new ArrayList();
                     while (dr.Read())
                     {
-                        string[] reader = new string[count];
+                        string[] row = new string[count];
                         for (int i = 0; i < count; i++)
                         {
                             try
                             {
                                 // A cell that cannot be read is logged and stays null, and the
                                 // rest of the row is still filled in.
-                                reader[i] = dr.GetValue(i).ToString();
+                                row[i] = dr.GetValue(i).ToString();
                             }
                             catch (Exception e)
                             {
                                 KLogs.error(e, sql);
                             }
                         }
-                        list.Add(reader);
+                        list.Add(row);
                     }
                     string[][] datas = new string[list.Count][];
                     int n = 0;
