@@ -267,8 +267,7 @@ namespace com.zalsalio.kabala.commons
                 conn = KDatabase.GetInstance().GetReadConnection(dbname);
                 Monitor.Enter(conn);
                 cmd = new SQLiteCommand(sql, conn);
-                int result = Convert.ToInt32(cmd.ExecuteNonQuery());
-                return result;
+                return cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -347,9 +346,9 @@ namespace com.zalsalio.kabala.commons
                     // Copies the rows into a jagged array in read order.
                     String[][] result = new String[lis.Count][];
                     int j = 0;
-                    foreach (String[] linea in lis)
+                    foreach (String[] line in lis)
                     {
-                        result[j] = linea;
+                        result[j] = line;
                         j++;
                     }
                     return result;
