@@ -143,10 +143,10 @@ namespace com.zalsalio.kabala.commons
         /// <returns></returns>
         public static string ToMD5(string str)
         {
-            System.Security.Cryptography.MD5CryptoServiceProvider x = new System.Security.Cryptography.MD5CryptoServiceProvider();
+            System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             // Encoding.Default depends on the system code page, so non-ASCII text may hash
             // differently on other machines. The result is 32 uppercase hex characters.
-            string code = BitConverter.ToString(x.ComputeHash(Encoding.Default.GetBytes(str)));
+            string code = BitConverter.ToString(md5.ComputeHash(Encoding.Default.GetBytes(str)));
             return code.Replace("-", "");
         }
 
@@ -321,11 +321,11 @@ namespace com.zalsalio.kabala.commons
                 return Uri.EscapeDataString(data);
             }
 
-            int num = data.Length / puiece;
+            int fullPieces = data.Length / puiece;
             StringBuilder sd = new StringBuilder();
-            // The loop runs num+1 times; when the length is an exact multiple of 2048 the last
+            // The loop runs fullPieces+1 times; when the length is an exact multiple of 2048 the last
             // piece is empty. For example 4096 characters gives pieces of 2048, 2048 and 0.
-            for (int i = 0; i <= num; i++)
+            for (int i = 0; i <= fullPieces; i++)
             {
                 int pos = len - i * puiece;
                 string tmp = "";
