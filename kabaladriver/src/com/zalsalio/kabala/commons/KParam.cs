@@ -92,9 +92,9 @@ namespace com.zalsalio.kabala.commons
 
             try
             {
-                String kabalaXmlContent = installdir + "/config/config.xml";
+                String kabalaXmlPath = installdir + "/config/config.xml";
 
-                String keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/maxclearday");
+                String keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/maxclearday");
                 // A numeric setting is taken only when toInt gives a value above 0. Otherwise the
                 // default stays, so "0" or "-1" is ignored.
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
@@ -103,40 +103,40 @@ namespace com.zalsalio.kabala.commons
                 }
 
                 // Protocol and server are copied exactly as read, even when the element is empty.
-                KParam.DefaultProtocol = KXmlTools.getElement(kabalaXmlContent, "/kabala/protocol");
-                KParam.DefaultServer = KXmlTools.getElement(kabalaXmlContent, "/kabala/server");
+                KParam.DefaultProtocol = KXmlTools.getElement(kabalaXmlPath, "/kabala/protocol");
+                KParam.DefaultServer = KXmlTools.getElement(kabalaXmlPath, "/kabala/server");
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/partsize");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/partsize");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.PartSize = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/transfortrytimes");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/transfortrytimes");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.TransforTryTimes = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/parttrytimes");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/parttrytimes");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.PartTryTimes = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/errorsleeptime");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/errorsleeptime");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.ErrorSleepTime = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/connectiontimeout");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/connectiontimeout");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.Http_ConnectionTimeout = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/readtimeout");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/readtimeout");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.Http_ReadTimeout = KStringTools.toInt(keyValue);
@@ -146,17 +146,17 @@ namespace com.zalsalio.kabala.commons
                 // returning a non-null string. If it does not, the catch below ends loading and
                 // every later setting keeps its value. Only the exact lowercase "false" turns the
                 // flag off.
-                if (KXmlTools.getElement(kabalaXmlContent, "/kabala/uselocalbrowser").Equals("false"))
+                if (KXmlTools.getElement(kabalaXmlPath, "/kabala/uselocalbrowser").Equals("false"))
                 {
                     KParam.UseLocalBrowser = false;
                 }
 
-                if (KXmlTools.getElement(kabalaXmlContent, "/kabala/openlockfile").Equals("false"))
+                if (KXmlTools.getElement(kabalaXmlPath, "/kabala/openlockfile").Equals("false"))
                 {
                     OpenLockFile = false;
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/locktimeout");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/locktimeout");
                 // The lock timeout can only be raised above its current value of 30 minutes. For
                 // example, 20 is ignored and 45 is kept.
                 if (null != keyValue && 0 < keyValue.Length && LockTimeOut < KStringTools.toInt(keyValue))
@@ -164,7 +164,7 @@ namespace com.zalsalio.kabala.commons
                     LockTimeOut = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/waittimeout");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/waittimeout");
                 // Likewise, only wait timeouts above the current 180 minutes are taken.
                 if (null != keyValue && 0 < keyValue.Length && WaitTimeOut < KStringTools.toInt(keyValue))
                 {
@@ -173,31 +173,31 @@ namespace com.zalsalio.kabala.commons
 
                 // Flags set to true here are never set back to false, so a later call to initParam
                 // cannot switch them off.
-                if (KXmlTools.getElement(kabalaXmlContent, "/kabala/ismultiuser").Equals("true"))
+                if (KXmlTools.getElement(kabalaXmlPath, "/kabala/ismultiuser").Equals("true"))
                 {
                     KParam.IsMultiUser = true;
                 }
 
                 //代理
-                if (KXmlTools.getElement(kabalaXmlContent, "/kabala/useproxy").Equals("true"))
+                if (KXmlTools.getElement(kabalaXmlPath, "/kabala/useproxy").Equals("true"))
                 {
                     KParam.UseProxy = true;
                 }
 
                 // The proxy fields are overwritten whenever loading reaches this point, so an
                 // empty element clears an earlier value.
-                ProxyUrl = KXmlTools.getElement(kabalaXmlContent, "/kabala/proxyurl");
-                ProxyUsername = KXmlTools.getElement(kabalaXmlContent, "/kabala/proxyusername");
-                ProxyPassword = KXmlTools.getElement(kabalaXmlContent, "/kabala/proxypassword");
-                NoModifyFileType = KXmlTools.getElement(kabalaXmlContent, "/kabala/nomodifyfiletype");
+                ProxyUrl = KXmlTools.getElement(kabalaXmlPath, "/kabala/proxyurl");
+                ProxyUsername = KXmlTools.getElement(kabalaXmlPath, "/kabala/proxyusername");
+                ProxyPassword = KXmlTools.getElement(kabalaXmlPath, "/kabala/proxypassword");
+                NoModifyFileType = KXmlTools.getElement(kabalaXmlPath, "/kabala/nomodifyfiletype");
 
-                if (KXmlTools.getElement(kabalaXmlContent, "/kabala/usekabalaexplorer").Equals("true"))
+                if (KXmlTools.getElement(kabalaXmlPath, "/kabala/usekabalaexplorer").Equals("true"))
                 {
                     KParam.UseKabalaExplorer = true;//文件夹浏览器
                 }
 
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/syncinterval");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/syncinterval");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     // Unlike the other numbers, this value has no positive check, so 0 or a
@@ -206,44 +206,44 @@ namespace com.zalsalio.kabala.commons
                 }
 
                 // The element name must match the file exactly as written here.
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/lauguage");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/lauguage");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     KParam.DefaultLanguage = keyValue;
                 }
 
                 //线程池个数
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/jobthreadcount");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/jobthreadcount");
                 if (null != keyValue && 0 < keyValue.Length && 0 < KStringTools.toInt(keyValue))
                 {
                     KParam.JobThreadCount = KStringTools.toInt(keyValue);
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/driverignoreserverprocessname");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/driverignoreserverprocessname");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     KParam.Driver_IgnoreSeverProcessName = keyValue;
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/driverignorelocalprocessname");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/driverignorelocalprocessname");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     KParam.Driver_IgnoreLocalProcessName = keyValue;
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/driverignoreprocesslistdir");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/driverignoreprocesslistdir");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     KParam.Driver_IgnoreProcessListDir = keyValue;
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/driverdelayupload");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/driverdelayupload");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     KParam.Driver_DelayUpload = keyValue;
                 }
 
-                keyValue = KXmlTools.getElement(kabalaXmlContent, "/kabala/loginafter");
+                keyValue = KXmlTools.getElement(kabalaXmlPath, "/kabala/loginafter");
                 if (null != keyValue && 0 < keyValue.Length)
                 {
                     KParam.LoginAfter = keyValue;
