@@ -38,13 +38,13 @@ namespace com.zalsalio.kabala.commons
             {
                 string dir = KFileTools.getParentPath(bat);
                 string file = KFileTools.getName(bat);
-                System.Diagnostics.Process startInfo = new System.Diagnostics.Process();
-                startInfo.StartInfo.WorkingDirectory = dir;
-                startInfo.StartInfo.FileName = bat;
-                startInfo.StartInfo.Arguments = param;
-                startInfo.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;///设置窗口的表现样式
-                startInfo.Start();
-                startInfo.WaitForExit();
+                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                process.StartInfo.WorkingDirectory = dir;
+                process.StartInfo.FileName = bat;
+                process.StartInfo.Arguments = param;
+                process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;///设置窗口的表现样式
+                process.Start();
+                process.WaitForExit();
             }
             catch (Exception e)
             {
