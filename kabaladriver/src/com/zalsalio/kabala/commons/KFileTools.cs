@@ -97,7 +97,6 @@ namespace com.zalsalio.kabala.commons
         }
         public static bool isHidden(string localPath)
         {
-            bool hiden = false;
             if (KFileTools.isFile(localPath))
             {
                 FileInfo f = new FileInfo(localPath);
@@ -108,11 +107,10 @@ namespace com.zalsalio.kabala.commons
                 DirectoryInfo f = new DirectoryInfo(localPath);
                 return (f.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden;
             }
-            return hiden;
+            return false;
         }
         public static bool isSystem(string localPath)
         {
-            bool system = false;
             if (KFileTools.isFile(localPath))
             {
                 FileInfo f = new FileInfo(localPath);
@@ -123,7 +121,7 @@ namespace com.zalsalio.kabala.commons
                 DirectoryInfo f = new DirectoryInfo(localPath);
                 return (f.Attributes & FileAttributes.System) == FileAttributes.System;
             }
-            return system;
+            return false;
         }
         public static string getName(string path)
         {
@@ -731,8 +729,8 @@ namespace com.zalsalio.kabala.commons
                 string[] dirs = Directory.GetDirectories((path));
                 foreach (string mpath in dirs)
                 {
-                    DirectoryInfo dir2 = new DirectoryInfo(mpath);
-                    string[] info = new string[] { dir2.Name, "true" };
+                    DirectoryInfo subdir = new DirectoryInfo(mpath);
+                    string[] info = new string[] { subdir.Name, "true" };
                     ds.Add(info);
                 }
                 DirectoryInfo dir = new DirectoryInfo(path);
