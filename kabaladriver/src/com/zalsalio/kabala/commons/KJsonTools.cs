@@ -40,7 +40,7 @@ namespace com.zalsalio.kabala.commons
             return ret;
         }
         /**@desc 将Json转换成map字符串*/
-        public static Dictionary<string, string> Json2Map2(string json)
+        public static Dictionary<string, string> Json2StringMap(string json)
         {
             if (json == null || json.Length == 0)
             {
@@ -63,7 +63,7 @@ namespace com.zalsalio.kabala.commons
         /// Returns a JObject, JArray or primitive, depending on the input; no string conversion
         /// takes place.
         /// </summary>
-        public static object parseJSON2String(string json)
+        public static object parseJSON(string json)
         {
             return JsonConvert.DeserializeObject<object>(json);
         }
@@ -215,12 +215,12 @@ namespace com.zalsalio.kabala.commons
             {
                 return "";
             }
-            object obj = dic[key];
-            if (obj == null)
+            object value = dic[key];
+            if (value == null)
             {
                 return "";
             }
-            return obj.ToString();
+            return value.ToString();
         }
 
 
