@@ -73,7 +73,7 @@ namespace com.zalsalio.kabala.commons
                     //创建验证实例
                     NetworkCredential myCredent = new NetworkCredential(KParam.ProxyUsername, KParam.ProxyPassword);
                     //验证代理服务器权限
-                    webProxy.Credentials = (ICredentials)myCredent;
+                    webProxy.Credentials = myCredent;
                     hwr.UseDefaultCredentials = true;
                     //把代理服务类实例指定给 myRequest 的proxy
                     hwr.Proxy = webProxy;
@@ -172,9 +172,9 @@ namespace com.zalsalio.kabala.commons
 
             // The file part always has the field name "file" and the filename "file", whatever the
             // source stream is.
-            string header2 = string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n\r\n", "file", "file");
+            string fileHeader = string.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n\r\n", "file", "file");
 
-            byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header2);
+            byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(fileHeader);
 
             myRequestStream.Write(headerbytes, 0, headerbytes.Length);
 
@@ -191,8 +191,7 @@ namespace com.zalsalio.kabala.commons
             myRequestStream.Close();
 
             // handleResponse waits for the reply.
-            KHttpResponse httpResponse = handleResponse(httpWebRequest);
-            return httpResponse;
+            return handleResponse(httpWebRequest);
         }
 
 
@@ -238,8 +237,7 @@ namespace com.zalsalio.kabala.commons
                 myRequestStream.Write(buffer, 0, bytesRead);
             }
             myRequestStream.Close();
-            KHttpResponse httpResponse = handleResponse(httpWebRequest);
-            return httpResponse;
+            return handleResponse(httpWebRequest);
         }
 
         /// <summary>
@@ -258,8 +256,7 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         public static KHttpResponse doDownload(string url, long offset)
         {
-            Dictionary<string, string> reqHeaders = null;
-            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", reqHeaders, 60000, 60000);
+            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", null, 60000, 60000);
 
             // With offset 0 the whole body is requested. Any positive offset adds "Range:
             // bytes=offset-", for example offset 1024 gives "bytes=1024-".
@@ -267,8 +264,7 @@ namespace com.zalsalio.kabala.commons
             {
                 httpRequest.AddRange(offset);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
         /// <summary>
@@ -276,15 +272,13 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         public static KHttpResponse doDownload(string url, long offset, int connTimeout, int readTimeout)
         {
-            Dictionary<string, string> reqHeaders = null;
-            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", reqHeaders, connTimeout, readTimeout);
+            HttpWebRequest httpRequest = getHttpRequest(url, "GET", "", null, connTimeout, readTimeout);
 
             if (offset > 0)
             {
                 httpRequest.AddRange(offset);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
         /// <summary>
@@ -348,8 +342,8 @@ namespace com.zalsalio.kabala.commons
         /// </summary>
         public static Dictionary<string, string> getPersistHeaders(string url)
         {
-            Uri ur = new Uri(url);
-            string filter = ur.Host + ":" + ur.Port;
+            Uri uri = new Uri(url);
+            string filter = uri.Host + ":" + uri.Port;
             if (!persistheaders.ContainsKey(filter))
             {
                 return null;
@@ -401,22 +395,21 @@ namespace com.zalsalio.kabala.commons
             if (reqParams != null && reqParams.Count > 0)
             {
                 Dictionary<string, object>.KeyCollection keys = reqParams.Keys;
-                StringBuilder postData = new StringBuilder();
+                StringBuilder queryData = new StringBuilder();
                 foreach (string key in keys)
                 {
-                    if (postData.Length > 0)
+                    if (queryData.Length > 0)
                     {
-                        postData.Append("&");
+                        queryData.Append("&");
                     }
                     // Values are written through ToString(), so a null value gives "key=". They
                     // are encoded as doPost encodes them.
-                    postData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
+                    queryData.Append(key).Append("=").Append(KStringTools.escapHttpdata(Uri.UnescapeDataString(Convert.ToString(reqParams[key]))));
                 }
-                url = url + (url.IndexOf('?') < 0 ? "?" : "&") + postData;
+                url = url + (url.IndexOf('?') < 0 ? "?" : "&") + queryData;
             }
             HttpWebRequest httpRequest = getHttpRequest(url, "get", "text/html;charset=utf-8", reqHeaders, connectTimeout, readTimeout);
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
         /// <summary>
@@ -449,8 +442,7 @@ namespace com.zalsalio.kabala.commons
                 byte[] requestBody = Encoding.UTF8.GetBytes(postData.ToString());
                 sendRequestBody(httpRequest, requestBody);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
         /// <summary>
         /// 使用HTTP DELETE远程链接结果
@@ -467,8 +459,7 @@ namespace com.zalsalio.kabala.commons
                 byte[] requestBody = Encoding.UTF8.GetBytes(KJsonTools.Map2Json(reqParams));
                 sendRequestBody(httpRequest, requestBody);
             }
-            KHttpResponse response = handleResponse(httpRequest);
-            return response;
+            return handleResponse(httpRequest);
         }
 
 
