@@ -32,6 +32,7 @@ namespace kabaladriver
             this.mainWindow.Resize += new EventHandler(MainWindow_Resize);
             tray.Icon = new Icon(KFileTools.parsePath(KCommonTools.getExeParentPath() + "/logo.ico"));
             tray.Visible = true;
+            com.zalsalio.kabala.commons.Tray.setOwner(mainWindow);
             tray.Text = commons.KLanguage.getValue("k.drivername");
 
             ToolStripMenuItem trayOpenDriver = new ToolStripMenuItem();

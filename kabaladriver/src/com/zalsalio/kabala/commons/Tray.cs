@@ -8,15 +8,17 @@ namespace com.zalsalio.kabala.commons
     /// <summary>
     /// The program's notification-area icon and its balloon messages. initTray prepares the icon at
     /// start; the main window's tray (kabaladriver.Tray) puts its menu on it and shows it, from the
-    /// main window's thread, which is then the one that shows and hides it. Every message is also
-    /// logged; balloons show once the icon does. Plain messages are dropped while the previous one
-    /// is still shown; the IgnoreTime forms always show.
+    /// main window's thread, which is then the one that shows and hides it, and shows its balloons:
+    /// a balloon made on a thread without a message loop, such as a worker's, can hang under Mono.
+    /// Every message is also logged; balloons show once the icon does. Plain messages are dropped
+    /// while the previous one is still shown; the IgnoreTime forms always show.
     /// </summary>
     public class Tray
     {
         private const int BalloonMillis = 3000;
         private static NotifyIcon notifyIcon = null;
         private static DateTime lastShown = DateTime.MinValue;
+        private static Control owner = null;
 
         public static void initTray()
         {
@@ -31,6 +33,11 @@ namespace com.zalsalio.kabala.commons
                 notifyIcon = new NotifyIcon();
             }
             return notifyIcon;
+        }
+
+        public static void setOwner(Control control)
+        {
+            owner = control;
         }
 
         private static void show(string title, string text, ToolTipIcon icon, bool ignoreTime)
@@ -49,7 +56,13 @@ namespace com.zalsalio.kabala.commons
             {
                 title = KLanguage.getValue("k.drivername");
             }
-            notifyIcon.ShowBalloonTip(BalloonMillis, title, text == null || text.Length == 0 ? title : text, icon);
+            string balloonText = text == null || text.Length == 0 ? title : text;
+            if (owner != null && owner.IsHandleCreated)
+            {
+                owner.BeginInvoke((MethodInvoker)(() => notifyIcon.ShowBalloonTip(BalloonMillis, title, balloonText, icon)));
+                return;
+            }
+            notifyIcon.ShowBalloonTip(BalloonMillis, title, balloonText, icon);
         }
 
         public static void ShowSuccessInfo(string title, string text = null)
