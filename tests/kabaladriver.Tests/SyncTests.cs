@@ -153,8 +153,14 @@ namespace kabaladriver.Tests
             try
             {
                 KabalaSpace.deletes(new List<string> { root });
-                File.WriteAllText(dir + "/a.txt", "a");
-                File.WriteAllText(dir + "/b.txt", "b");
+                // Moved in, so that the watcher sees each file once: a write may show as a create
+                // and a change, queued as two jobs that would each be listed.
+                string made = TestServer.NewDir();
+                foreach (string name in new[] { "a.txt", "b.txt" })
+                {
+                    File.WriteAllText(Path.Combine(made, name), name.Substring(0, 1));
+                    File.Move(Path.Combine(made, name), Path.Combine(dir, name));
+                }
                 TestUi.Until(() => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Count == 2);
                 JObject a = Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Single(r => ((string)r["local"]).EndsWith("a.txt"));
                 Assert.Contains("parent folder not found", (string)a["error"]);
