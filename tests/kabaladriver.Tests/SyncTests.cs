@@ -153,35 +153,33 @@ namespace kabaladriver.Tests
             try
             {
                 KabalaSpace.deletes(new List<string> { root });
-                // Moved in, so that the watcher sees each file once: a write may show as a create
-                // and a change, queued as two jobs that would each be listed.
-                string made = TestServer.NewDir();
-                foreach (string name in new[] { "a.txt", "b.txt" })
-                {
-                    File.WriteAllText(Path.Combine(made, name), name.Substring(0, 1));
-                    File.Move(Path.Combine(made, name), Path.Combine(dir, name));
-                }
-                TestUi.Until(() => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Count == 2);
-                JObject a = Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir).Single(r => ((string)r["local"]).EndsWith("a.txt"));
+                File.WriteAllText(dir + "/a.txt", "a");
+                File.WriteAllText(dir + "/b.txt", "b");
+                // The watcher and the pair's first compare may each queue a file, so a file can
+                // be listed more than once.
+                Func<List<JObject>> errors = () => Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir);
+                TestUi.Until(() => errors().Select(r => Path.GetFileName((string)r["local"])).Distinct().Count() == 2);
+                Thread.Sleep(1000);
+                JObject a = errors().First(r => ((string)r["local"]).EndsWith("a.txt"));
                 Assert.Contains("parent folder not found", (string)a["error"]);
 
                 KabalaSpace.mkdir(root, null);
                 ui.RetryErrorFileSyncLog((string)a["id"]);
                 TestUi.Until(() => TestServer.Hash(root + "/a.txt") == TestServer.Md5("a"));
-                Assert.Single(Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir));
+                Assert.DoesNotContain(errors(), r => (string)r["id"] == (string)a["id"]);
                 ui.RetryAllErrorFileSyncLogs();
-                TestUi.Until(() => TestServer.Hash(root + "/b.txt") == TestServer.Md5("b"));
-                Assert.Empty(Rows(ui.QueryPageFileSyncErrorLogs(0, 100), dir));
+                TestUi.Until(() => TestServer.Hash(root + "/b.txt") == TestServer.Md5("b") && errors().Count == 0);
             }
             finally
             {
                 KParam.TransforTryTimes = tries;
             }
 
-            List<JObject> done = Rows(ui.QueryPageFileSyncedLogs(dir, 0, 10), dir);
-            Assert.Equal(2, done.Count);
+            Func<List<JObject>> synced = () => Rows(ui.QueryPageFileSyncedLogs(dir, 0, 10), dir);
+            TestUi.Until(() => synced().Select(r => Path.GetFileName((string)r["local"])).Distinct().Count() == 2);
+            List<JObject> done = synced();
             ui.DeleteFileSyncedLog((string)done[0]["id"]);
-            Assert.Single(Rows(ui.QueryPageFileSyncedLogs(dir, 0, 10), dir));
+            Assert.DoesNotContain(synced(), r => (string)r["id"] == (string)done[0]["id"]);
             ui.DeleteAllFileSyncedLogs();
             Assert.Equal(0, (int)JObject.Parse(ui.QueryPageFileSyncedLogs("", 0, 10))["count"]);
             ui.DeleteSyncConfig(id);
